@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Markup;
+
+namespace VallaBex.Addin
+{
+    public partial class ControlUI : UserControl, IComponentConnector, IStyleConnector
+    {
+        private sealed partial class go
+        {
+            internal void OnPresetSelected(
+                object s,
+                SelectionChangedEventArgs args
+            )
+            {
+                string selected = presetName.SelectedItem as string;
+                if (string.IsNullOrWhiteSpace(selected)) return;
+                Dictionary<string, string> preset;
+                if (!aue().TryGetValue(selected, out preset)) return;
+                if (preset.ContainsKey("Quantity")) quantityManuallyEdited = true;
+                updating = true;
+                try
+                {
+                    foreach (KeyValuePair<string, string> pair in preset)
+                        if (fields.ContainsKey(pair.Key) && presetKeys.Contains(pair.Key)) atg(pair.Key, pair.Value);
+                }
+                finally { updating = false; }
+                ats("values");
+            }
+
+            internal void OnNewPresetClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                if (!atb.PromptText("Yeni PreSet", "Ayar adını giriniz", "", out string name) || string.IsNullOrWhiteSpace(name)) return;
+                Dictionary<string, Dictionary<string, string>> presets = aue();
+                presets[name.Trim()] = presetKeys.ToDictionary(key => key, atf);
+                Directory.CreateDirectory(atb._dataDirectory);
+                File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
+                auf(name.Trim());
+            }
+
+            internal void OnUpdatePresetClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                string selected = presetName.Text;
+                if (string.IsNullOrWhiteSpace(selected))
+                {
+                    CorelHost.Message("Önce bir PreSet seçin ya da \"Yeni\" ile oluşturun.", "PreSet Güncelle", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                Dictionary<string, Dictionary<string, string>> presets = aue();
+                presets[selected] = presetKeys.ToDictionary(key => key, atf);
+                Directory.CreateDirectory(atb._dataDirectory);
+                File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
+                auf(selected);
+            }
+
+            internal void OnDeletePresetClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                string selected = presetName.Text;
+                Dictionary<string, Dictionary<string, string>> presets = aue();
+                if (!presets.Remove(selected)) return;
+                File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
+                auf("");
+            }
+
+            internal void OnResetClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                auf("");
+                bool restored = false;
+                try
+                {
+                    if (File.Exists(statePath))
+                    {
+                        Dictionary<string, string> state = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(statePath));
+                        if (state.TryGetValue("Width", out string width) && state.TryGetValue("Height", out string height) && TryDouble(width, out double savedWidth) && TryDouble(height, out double savedHeight) && Math.Abs(savedWidth - sourceWidth) < 0.051 && Math.Abs(savedHeight - sourceHeight) < 0.051)
+                        {
+                            updating = true;
+                            foreach (KeyValuePair<string, string> pair in state) if (fields.ContainsKey(pair.Key) && editableKeys.Contains(pair.Key)) atg(pair.Key, pair.Value);
+                            foreach (string key in new string[] { "MaterialCurrency", "PrintCurrency" }) if (state.TryGetValue(key, out string code)) ((ComboBox)fields[key]).SelectedItem = currencies.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase)) ?? currencies[0];
+                            if (state.TryGetValue("Info", out string customer)) info.Text = customer;
+                            if (state.TryGetValue("Quotation", out string quotation)) quote.Text = quotation;
+                            quantityManuallyEdited = state.TryGetValue("QuantityManual", out string quantityManual) && quantityManual == "1";
+                            restored = true;
+                        }
+                    }
+                }
+                catch { }
+                finally { updating = false; }
+
+                Dictionary<string, string> preferences = atn();
+                updating = true;
+                try
+                {
+                    foreach (string key in new string[] { "Gap", "Margin", "Thickness", "MaterialKgPrice", "PrintPrice" })
+                        if (preferences.TryGetValue(key, out string value)) atg(key, value);
+                    if (!string.IsNullOrWhiteSpace(linkedCustomerName)) info.Text = linkedCustomerName;
+                    foreach (string key in new string[] { "MaterialCurrency", "PrintCurrency" })
+                        if (preferences.TryGetValue(key, out string code)) ((ComboBox)fields[key]).SelectedItem = currencies.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase)) ?? currencies[0];
+                }
+                finally { updating = false; }
+                ats(restored ? "counts" : "automatic");
+            }
+        }
+
+        private sealed class DefaultValueEditorState
+        {
+            public string currencyKey;
+
+            public Window editor;
+
+            public TextBox input;
+
+            public string key;
+
+            public ComboBox currencyInput;
+
+            public go owner;
+
+            internal bool IsSavedCurrency(BrisaRaCurrencyRate x)
+            {
+                return string.Equals(x.Code, owner.atj(currencyKey), StringComparison.OrdinalIgnoreCase);
+            }
+
+            internal void OnCancelClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                editor.DialogResult = false;
+            }
+
+            internal void OnSaveClicked(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                if (!TryDouble(input.Text, out double value) || double.IsNaN(value) || double.IsInfinity(value) || value < 0 || key == "Thickness" && value <= 0)
+                {
+                    CorelHost.Message("Geçerli bir sayı giriniz.", "Varsayılan Değer", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+                string invariant = value.ToString("0.###", CultureInfo.CurrentCulture);
+                var values = owner.atn();
+                values[key] = invariant;
+                if (currencyKey != null)
+                {
+                    var currency = currencyInput.SelectedItem as BrisaRaCurrencyRate;
+                    if (currency != null)
+                    {
+                        values[currencyKey] = currency.Code;
+                        ((ComboBox)owner.fields[currencyKey]).SelectedItem = currency;
+                    }
+                }
+                Directory.CreateDirectory(owner.atb._dataDirectory);
+                File.WriteAllText(owner.defaultsPath, new JavaScriptSerializer().Serialize(values));
+                owner.atg(key, invariant);
+                editor.DialogResult = true;
+            }
+
+            internal void OnEditorLoaded(
+                object s,
+                RoutedEventArgs args
+            )
+            {
+                input.Focus();
+                Keyboard.Focus(input);
+                input.SelectAll();
+            }
+        }
+    }
+}

@@ -1,0 +1,362 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Web;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace VallaBex.Addin
+{
+public partial class ControlUI : System.Windows.Controls.UserControl {
+
+private sealed partial class et
+{
+    internal void UpdateFromSelection_Click(object a, RoutedEventArgs b)
+    {
+        try
+        {
+            if (amo.ami._corelApplication == null || amo.ami._corelApplication.Documents.Count == 0 || amo.ami._corelApplication.ActiveSelectionRange.Count == 0)
+            {
+                throw new InvalidOperationException("Önce Corel'de bir obje seçin.");
+            }
+            string exportedPath = amo.ami.ExportSelectedProductPreview(amo.ami._corelApplication.ActiveDocument);
+            string paddedPath = AddPngPadding(exportedPath, 10);
+            try { File.Delete(exportedPath); } catch { }
+            if (!string.IsNullOrWhiteSpace(generatedImagePath))
+            {
+                try { File.Delete(generatedImagePath); } catch { }
+            }
+            generatedImagePath = paddedPath;
+            replacementImagePath = paddedPath;
+            showReplacement(paddedPath);
+            pasteHint.Text = "Seçili obje 10 px boşlukla hazırlandı. Kaydettiğinizde yüklenecek.";
+        }
+        catch (Exception exception)
+        {
+            CorelHost.Message(exception.Message, "Seçili Objeden Güncelle", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    internal void RefreshCurrencyInfo()
+    {
+        BrisaRaCurrencyRate col = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
+        bool gte = col != null && !string.IsNullOrWhiteSpace(col.Code) && col.Rate > 0m;
+        referenceSales.IsEnabled = (calculateReference.IsEnabled = gte);
+        rateInfo.Text = (gte ? ("1 " + col.Code + " = " + col.Rate.ToString("0.000000", CultureInfo.CurrentCulture) + " TL") : "Referans kur kullanılmayacak.");
+        if (!gte)
+        {
+            referenceSales.Clear();
+        }
+    }
+
+    internal void CalculateReference_Click(object a, RoutedEventArgs b)
+    {
+        BrisaRaCurrencyRate col = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
+        decimal num;
+        if (col != null && col.Rate > 0m && ControlUI.TryDecimal(sales.Text, out num))
+        {
+            referenceSales.Text = (num / col.Rate).ToString("0.######", CultureInfo.CurrentCulture);
+        }
+    }
+
+    internal void ReferenceCurrency_SelectionChanged(object a, SelectionChangedEventArgs b)
+    {
+        refreshCurrency();
+    }
+
+    internal void Editor_PreviewKeyDown(object keySender, KeyEventArgs keyArgs)
+    {
+        if (keyArgs.Key != Key.V || (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+        {
+            return;
+        }
+        try
+        {
+            BitmapSource bitmapSource = (Clipboard.ContainsImage() ? Clipboard.GetImage() : null);
+            if (bitmapSource == null)
+            {
+                return;
+            }
+            string directoryName = Path.Combine(amo.ami._dataDirectory, "ClipboardImages");
+            Directory.CreateDirectory(directoryName);
+            string text = Path.Combine(directoryName, "product-" + Guid.NewGuid().ToString("N") + ".png");
+            BitmapFrame bitmapFrame = BitmapFrame.Create((BitmapSource)bitmapSource);
+            PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
+            pngBitmapEncoder.Frames.Add(bitmapFrame);
+            using (FileStream stream = File.Create(text))
+            {
+                pngBitmapEncoder.Save((Stream)stream);
+            }
+            if (!string.IsNullOrWhiteSpace(clipboardImagePath))
+            {
+                try { File.Delete(clipboardImagePath); } catch { }
+            }
+            clipboardImagePath = text;
+            replacementImagePath = text;
+            showReplacement(text);
+            pasteHint.Text = "Panodaki resim hazır. Kaydettiğinizde yüklenecek.";
+            keyArgs.Handled = true;
+        }
+        catch (Exception exception)
+        {
+            CorelHost.Message("Panodaki resim alınamadı: " + exception.Message, "Resim Yapıştır", MessageBoxButton.OK, MessageBoxImage.Warning);
+            keyArgs.Handled = true;
+        }
+    }
+
+    internal async void Save_Click(object a, RoutedEventArgs b)
+    {
+        if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(code.Text) || !ControlUI.TryDecimal(sales.Text, out var value) || value < 0m)
+        {
+            CorelHost.Message("Ürün adı, kodu ve satış fiyatını kontrol edin.");
+            return;
+        }
+
+        BrisaRaCurrencyRate item = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
+        decimal value2 = default;
+        if (item != null && !string.IsNullOrWhiteSpace(item.Code) && (!ControlUI.TryDecimal(referenceSales.Text, out value2) || value2 < 0m))
+        {
+            CorelHost.Message("Referans satış fiyatını kontrol edin.");
+            return;
+        }
+
+        save.IsEnabled = false;
+        try
+        {
+            string imageUrl = ((replacementImagePath == null) ? null : await amo.ami._apiClient.UploadProductImageAsync(replacementImagePath));
+            string imageUrl2 = imageUrl;
+            BrisaRaCreateResult brisaRaCreateResult = await amo.ami._apiClient.UpdateProductAsync(amo.product.ProductId, new BrisaRaProductUpdateRequest
+            {
+                ProductName = name.Text.Trim(),
+                ProductCode = code.Text.Trim(),
+                SalesRate = value,
+                Description = description.Text,
+                ImageUrl = imageUrl2,
+                ReferenceCurrencyCode = item?.Code ?? string.Empty,
+                BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null)
+            });
+            amo.product.ProductName = name.Text.Trim();
+            amo.product.ProductCode = code.Text.Trim();
+            amo.product.SalesRate = value;
+            amo.product.Narration = description.Text;
+            amo.product.ReferenceCurrencyCode = item?.Code ?? string.Empty;
+            amo.product.BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null);
+            if (imageUrl2 != null)
+            {
+                amo.product.ImageUrl = imageUrl2;
+                amo.ami._productImageCacheKey.Invalidate(amo.ami._apiClient.CurrentCompanyId, amo.product.ProductId);
+                amo.product.LocalImagePath = null;
+                try
+                {
+                    string directoryName = Path.Combine(amo.ami._dataDirectory, "ProductImages");
+                    Directory.CreateDirectory(directoryName);
+                    string text = Path.Combine(directoryName, amo.ami._productImageCacheKey.FileName(amo.ami._apiClient.CurrentCompanyId, amo.product.ProductId, imageUrl2));
+                    File.Copy(replacementImagePath, text, overwrite: true);
+                    amo.product.LocalImagePath = text;
+                }
+                catch
+                {
+                    await amo.ami.DownloadMissingProductImagesAsync(new List<BrisaRaCustomerProduct> { amo.product }, null);
+                }
+            }
+            amo.ami.RefreshEditedProductRows(amo.product);
+            editor.DialogResult = true;
+            amo.preview.Close();
+            await amo.ami.RefreshSelectionBusinessContextAsync();
+        }
+        catch (Exception exception)
+        {
+            CorelHost.Message(exception.Message, "Ürün güncellenemedi");
+            save.IsEnabled = true;
+        }
+    }
+
+    internal void Editor_Closed(object a, EventArgs b)
+    {
+        if (!string.IsNullOrWhiteSpace(clipboardImagePath))
+        {
+            try { File.Delete(clipboardImagePath); } catch { }
+        }
+        if (!string.IsNullOrWhiteSpace(generatedImagePath))
+        {
+            try { File.Delete(generatedImagePath); } catch { }
+        }
+    }
+}
+
+private sealed partial class eu
+{
+    public ControlUI owner;
+    public BrisaRaCustomer customer;
+    public ComboBox recipe;
+    public ComboBox recipeVariant;
+    public BrisaRaNewProductSchema schema;
+    public bool settingAutomaticDescription;
+    public bool descriptionIsAutomatic;
+    public ComboBox template;
+    public ComboBox referenceCurrency;
+    public TextBox referenceSales;
+    public TextBlock currencyRateInfo;
+    public TextBox sales;
+    public int priceRevision;
+    public Func<bool> isManualPrice;
+    public bool priceReady;
+    public bool closed;
+    public bool attributesReady;
+    public List<Func<BrisaRaAttributeSelection>> readers;
+    public TextBlock priceStatus;
+    public decimal widthMm;
+    public decimal heightMm;
+    public List<Func<string>> descriptionReaders;
+    public TextBox description;
+    public string descriptionBase;
+    public int configurationRevision;
+    public StackPanel attributePanel;
+    public ComboBox unitBox;
+    public TextBox name;
+    public TextBox purchase;
+    public ComboBox group;
+    public ComboBox brand;
+    public ComboBox tax;
+    public Button save;
+    public string previewImagePath;
+    public TextBox code;
+    public CheckBox ecommerce;
+    public CheckBox autoProduction;
+    public Window window;
+    public RoutedEventHandler recipeCheckedHandler;
+    public RoutedEventHandler recipeUncheckedHandler;
+    public SelectionChangedEventHandler recipeChangedHandler;
+    public TextChangedEventHandler descriptionChangedHandler;
+
+    public eu()
+    {
+    }
+
+        internal void Recipe_SelectionChanged(object a, SelectionChangedEventArgs b)
+        {
+            BrisaRaLookupItem selectedRecipe = recipe.SelectedItem as BrisaRaLookupItem;
+            recipeVariant.ItemsSource = ((selectedRecipe == null) ? ((IEnumerable)new object[0]) : ((IEnumerable)Enumerable.ToList(Enumerable.Cast<object>(Enumerable.Where(schema.RecipeVariants ?? new List<BrisaRaLookupItem>(), (BrisaRaLookupItem x) => x.ParentId == selectedRecipe.Id)))));
+            recipeVariant.SelectedIndex = 0;
+            recipeVariant.IsEnabled = selectedRecipe != null;
+        }
+
+        internal void RecipeOption_Checked(object a, RoutedEventArgs b)
+        {
+            recipe.IsEnabled = true;
+            recipeVariant.IsEnabled = recipe.SelectedItem != null;
+        }
+
+        internal void RecipeOption_Unchecked(object a, RoutedEventArgs b)
+        {
+            recipe.IsEnabled = (recipeVariant.IsEnabled = false);
+        }
+
+        internal void Description_TextChanged(object a, TextChangedEventArgs b)
+        {
+            if (!settingAutomaticDescription)
+            {
+                descriptionIsAutomatic = false;
+            }
+        }
+
+        internal bool IsManualPrice()
+        {
+            if (template.SelectedItem is BrisaRaLookupItem brisaRaLookupItem)
+            {
+                return brisaRaLookupItem.Id == Guid.Empty;
+            }
+            return true;
+        }
+
+        internal void RefreshReferencePrice()
+        {
+            if (!(referenceCurrency.SelectedItem is BrisaRaCurrencyRate brisaRaCurrencyRate) || brisaRaCurrencyRate.Rate <= 0m)
+            {
+                referenceSales.Text = string.Empty;
+                currencyRateInfo.Text = "Referans döviz seçin.";
+            }
+            else
+            {
+                currencyRateInfo.Text = "1 " + brisaRaCurrencyRate.Code + " = " + brisaRaCurrencyRate.Rate.ToString("0.000000", CultureInfo.CurrentCulture) + " TL (BrisaRa güncel kuru)";
+                referenceSales.Text = (TryDecimal(sales.Text, out var value) ? (value / brisaRaCurrencyRate.Rate).ToString("0.000000", CultureInfo.CurrentCulture) : string.Empty);
+            }
+        }
+
+        internal void ReferenceCurrency_SelectionChanged(object a, SelectionChangedEventArgs b)
+        {
+            RefreshReferencePrice();
+        }
+
+        internal void Sales_TextChanged(object a, TextChangedEventArgs b)
+        {
+            RefreshReferencePrice();
+        }
+
+        internal async void RecalculatePrice()
+        {
+            int revision = ++priceRevision;
+            if (!isManualPrice())
+            {
+                priceReady = false;
+                sales.Text = "";
+                if (!closed && attributesReady && template.SelectedItem is BrisaRaLookupItem selected)
+                {
+                    try
+                    {
+                        List<BrisaRaAttributeSelection> selections = readers.Select((Func<BrisaRaAttributeSelection> read) => read()).ToList();
+                        priceStatus.Text = "Fiyat hesaplanıyor…";
+                        await Task.Delay(300);
+                        if (!closed && revision == priceRevision)
+                        {
+                            BrisaRaDesignPrice designPrice = await owner._apiClient.GetDesignPriceAsync(new BrisaRaDesignPriceRequest
+                            {
+                                CustomerId = customer.CustomerId,
+                                ProductId = selected.Id,
+                                WidthMm = widthMm,
+                                HeightMm = heightMm,
+                                Attributes = selections
+                            });
+                            if (!closed && revision == priceRevision)
+                            {
+                                sales.Text = designPrice.UnitPrice.ToString("0.00", CultureInfo.CurrentCulture);
+                                RefreshReferencePrice();
+                                priceStatus.Text = "KDV hariç, 1 adet tasarım fiyatı (TL).";
+                                priceReady = true;
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!closed && revision == priceRevision)
+                        {
+                            priceStatus.Text = ex.Message;
+                        }
+                    }
+                }
+            }
+        }
+
+        internal void RefreshAutomaticDescription()
+        {
+            if (!descriptionIsAutomatic)
+            {
+                return;
+            }
+            List<string> list2 = Enumerable.Where(Enumerable.Select(descriptionReaders, (Func<string> read) => read()), (string value) => !string.IsNullOrWhiteSpace(value)).ToList();
+            string str = (template.SelectedItem is BrisaRaLookupItem brisaRaLookupItem ? ("Özelleştirilebilir ürün: " + brisaRaLookupItem.Name) : string.Empty);
+            settingAutomaticDescription = true;
+            description.Text = string.Join("\n", Enumerable.Where(Enumerable.Concat(new string[] { descriptionBase, str }, list2), (string value) => !string.IsNullOrWhiteSpace(value)));
+            settingAutomaticDescription = false;
+        }
+    }
+}
+}
