@@ -75,6 +75,10 @@ namespace VallaBex.Addin
         }
     }
 
+    internal enum ObralorFillMode { Drops, Lines, Mixed }
+
+    internal enum ObralorLinePattern { Auto, Angle, Contour }
+
     internal sealed class ObralorFillSettings
     {
         public ObralorFillMode Mode;

@@ -55,4 +55,24 @@ namespace VallaBex.Addin
             return slots;
         }
     }
+
+    internal sealed class SheetGridSettings
+    {
+        public double LabelWidthMm, LabelHeightMm, GapXMm, GapYMm, SheetGapMm;
+        public int CountX, CountY, SheetsX, SheetsY, TotalLabels;
+
+        public double SheetWidthMm => CountX * LabelWidthMm + (CountX - 1) * GapXMm;
+        public double SheetHeightMm => CountY * LabelHeightMm + (CountY - 1) * GapYMm;
+        public int LabelsPerPage => CountX * CountY * SheetsX * SheetsY;
+        public int PageCount => (TotalLabels + LabelsPerPage - 1) / LabelsPerPage;
+        public double PageWidthMm => SheetsX * SheetWidthMm + (SheetsX - 1) * SheetGapMm;
+        public double PageHeightMm => SheetsY * SheetHeightMm + (SheetsY - 1) * SheetGapMm;
+    }
+
+    // Sayfanın sol üst köşesinden mm; Y aşağı doğru.
+    internal sealed class SheetSlot
+    {
+        public int Page, Index;
+        public double X, Y;
+    }
 }

@@ -258,4 +258,16 @@ namespace VallaBex.Addin
             return -1;
         }
     }
+
+    public sealed class CdrFontEntry
+    {
+        public string Family { get; set; }
+        public int Charset { get; set; }
+        public uint Flags { get; set; }
+
+        public bool IsScriptDefault =>
+            CdrFontTable.IsAsianOrRtlCharset(Charset)
+            || string.Equals(Family?.Trim(), "System", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(Family?.Trim(), "Default", StringComparison.OrdinalIgnoreCase);
+    }
 }
