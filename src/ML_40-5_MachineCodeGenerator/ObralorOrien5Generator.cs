@@ -35,7 +35,7 @@ namespace VallaBex.Addin
     }
     internal sealed class ObralorV5Settings
     {
-        public string FileName; public int Quantity, HorizontalCount, VerticalCount, NeedleCount, Turns=1, SimultaneousCount=1;
+        public string FileName; public int Quantity, HorizontalCount, VerticalCount, NeedleCount, OriginalNeedleCount, Turns=1, SimultaneousCount=1;
         public double LabelWidth,LabelHeight,Thickness,HorizontalStep,VerticalStep,CylinderHeight,ManualCylinderHeight,DosePercent=100,Speed=1000;
         public bool PourHorizontal=true,Bidirectional,ReversePourOrder,MacroMode,UseDepth,UseM3M5,PauseBeforePour,PauseAfterPour,PauseSmallDrops,FirstLinePause,UseBacklash,UseEndPosition,UseAdjustmentPosition;
         public double Depth,PauseSeconds,SmallDropThreshold,SmallDropPause,FirstLinePauseSeconds,Backlash,EndX,EndY,EndA=90,AdjustmentX,AdjustmentY;
@@ -53,7 +53,7 @@ namespace VallaBex.Addin
         {
             if(settings==null) throw new ArgumentNullException("settings");
             if(verticalCount<1) throw new InvalidOperationException("Dikey etiket sayısı sıfır olamaz.");
-            int needles=settings.NeedleCount;
+            int needles=settings.NeedleCount; settings.OriginalNeedleCount=needles;
             if(needles!=verticalCount)
             {
                 if(verticalCount<=12) needles=verticalCount;
@@ -65,7 +65,7 @@ namespace VallaBex.Addin
 
         public string Generate(IList<ObralorPath> paths)
         {
-            Validate(paths); lastX=lastY=aPosition=0; pauseProcessed=false; FirstLabelCode=null;
+            Validate(paths); lastX=lastY=double.MaxValue; aPosition=0; pauseProcessed=false; FirstLabelCode=null;
             var o=new StringBuilder();
             if(s.UseAdjustmentPosition) o.AppendLine("G0 X"+F(s.AdjustmentX)+" Y"+F(s.AdjustmentY)).AppendLine("M2");
             bool reverse=false;
@@ -240,24 +240,24 @@ namespace VallaBex.Addin
             o.AppendLine("(Dikey Etiket Adim : "+F(s.VerticalStep)+" mm.)");
             o.AppendLine(); o.AppendLine("(#100 = DosyaID | "+(s.FileName??"").Replace('(','<').Replace(')','>').Replace('\r',' ').Replace('\n',' ')+")");
             o.AppendLine("(#101 = Tahta Sayac)"); o.AppendLine("(#102 = Silindir Yuksekligi | "+F(s.CylinderHeight)+")");
-            o.AppendLine("(#103 = Dozaj Yuzdesi | "+F(s.DosePercent/100)+")");
+            o.AppendLine("(#103 = Dozaj Yuzdesi | "+F(s.DosePercent)+")");
             o.AppendLine("(#104 = Yatay Etiket Sayisi | "+s.HorizontalCount+")");
             o.AppendLine("(#105 = Dikey Etiket Sayisi | "+Math.Min(s.VerticalCount,s.NeedleCount)+")");
-            o.AppendLine("(#106 = Tahta Malz. Miktari | "+Math.Round(s.HorizontalCount*s.VerticalCount*s.CylinderHeight/5.16,2).ToString("0.00",CultureInfo.GetCultureInfo("tr-TR"))+")");
+            o.AppendLine("(#106 = Tahta Malz. Miktari | "+Math.Round(s.HorizontalCount*s.VerticalCount*s.CylinderHeight/5.16,2).ToString("0.00",CultureInfo.InvariantCulture)+")");
             o.AppendLine("(#107 = Kac Tahta | "+F(boards)+")"); o.AppendLine("(#108 = Kac Etiket | "+s.Quantity+")");
             o.AppendLine("(#109 = Kac Etiket cikiyor | "+F(boards*perRow*2)+")");
-            o.AppendLine("(#110 = Igne Sayisi | "+s.NeedleCount+")"); o.AppendLine("(#1110 = Orjinal Igne Sayisi Degistirme | "+s.NeedleCount+")");
+            o.AppendLine("(#110 = Igne Sayisi | "+s.NeedleCount+")"); o.AppendLine("(#1110 = Orjinal Igne Sayisi Degistirme | "+s.OriginalNeedleCount+")");
             o.AppendLine("(#111 = Etiket Dikey Adim | "+F(s.LabelVerticalStep)+")");
             o.AppendLine("(#112 = Tahta Dikey Adim | "+F(s.BoardVerticalStep)+")");
-            o.AppendLine("(#113 = Dikey Etiket Sayisi | "+s.LabelsPerBoardRow.ToString("0.###############",CultureInfo.GetCultureInfo("tr-TR"))+")");
+            o.AppendLine("(#113 = Dikey Etiket Sayisi | "+s.LabelsPerBoardRow.ToString("0.###############",CultureInfo.InvariantCulture)+")");
             o.AppendLine("(#114 = Dikey Tahta Sayisi | "+F(s.BoardRows)+")");
             o.AppendLine();
             o.AppendLine("(Developed By Deniz Kaya - Yeni Sistem V6)");
             o.AppendLine("#100="+NewFileId());
             o.AppendLine("#102="+F(s.CylinderHeight)).AppendLine("#103="+F(s.DosePercent)).AppendLine("#104="+s.HorizontalCount);
-            o.AppendLine("#105="+Math.Min(s.VerticalCount,s.NeedleCount)).AppendLine("#106="+Math.Round(s.HorizontalCount*s.VerticalCount*s.CylinderHeight/5.16,2).ToString("0.00",CultureInfo.GetCultureInfo("tr-TR")));
-            o.AppendLine("#107="+F(boards)).AppendLine("#108="+s.Quantity).AppendLine("#109="+F(boards*perRow*2)); o.AppendLine("#110="+s.NeedleCount).AppendLine("#1110="+s.NeedleCount);
-            o.AppendLine("#111="+F(s.LabelVerticalStep)).AppendLine("#112="+F(s.BoardVerticalStep)); o.AppendLine("#113="+s.LabelsPerBoardRow.ToString("0.###############",CultureInfo.GetCultureInfo("tr-TR"))).AppendLine("#114="+F(s.BoardRows));
+            o.AppendLine("#105="+Math.Min(s.VerticalCount,s.NeedleCount)).AppendLine("#106="+Math.Round(s.HorizontalCount*s.VerticalCount*s.CylinderHeight/5.16,2).ToString("0.00",CultureInfo.InvariantCulture));
+            o.AppendLine("#107="+F(boards)).AppendLine("#108="+s.Quantity).AppendLine("#109="+F(boards*perRow*2)); o.AppendLine("#110="+s.NeedleCount).AppendLine("#1110="+s.OriginalNeedleCount);
+            o.AppendLine("#111="+F(s.LabelVerticalStep)).AppendLine("#112="+F(s.BoardVerticalStep)); o.AppendLine("#113="+s.LabelsPerBoardRow.ToString("0.###############",CultureInfo.InvariantCulture)).AppendLine("#114="+F(s.BoardRows));
             foreach(string line in new[]{"G21","G17","G64","G80","G90","G49","G40","G49","G94 G00","F"+F(s.Speed),"M82","G0 A"+F(RaisedDepth)}) o.AppendLine(line);
         }
         private double RaisedDepth{get{return s.UseDepth ? Math.Abs((double)LabelDuplicateEngine.VbaInteger(s.Depth)) : 0;}}
@@ -273,12 +273,12 @@ namespace VallaBex.Addin
         internal static string QuantityFromPageName(string name)
         {
             name=name ?? ""; var match=System.Text.RegularExpressions.Regex.Match(name,"Bask.*?(?=D[oö]k[uü]m)",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if(match.Success){var digits=new string(match.Value.Where(char.IsDigit).ToArray());if(digits.Length>0)return digits;}
+            if(match.Success){var groups=System.Text.RegularExpressions.Regex.Matches(match.Value,@"\d+");if(groups.Count>0)return groups[groups.Count-1].Value;}
             // manuel kullanıcı girdilerinde "1200 adet" biçimini de koru.
             var m=System.Text.RegularExpressions.Regex.Match(name,@"(\d+)\s*adet\b",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return m.Success ? m.Groups[1].Value : "0";
         }
         private static string Delay(double value){return value.ToString("0.########",CultureInfo.InvariantCulture);}
-        private static string F(double value){return value.ToString("0.########",CultureInfo.GetCultureInfo("tr-TR"));}
+        private static string F(double value){return value.ToString("0.########",CultureInfo.InvariantCulture);}
     }
 }
