@@ -1,6 +1,6 @@
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ControlUI : System.Windows.Controls.UserControl
     {
         async void CustomerSearchTimer_Tick(object sender, System.EventArgs e)
         {

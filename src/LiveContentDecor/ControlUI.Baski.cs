@@ -12,7 +12,7 @@ using System.Windows.Threading;
 
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : UserControl, IComponentConnector, IStyleConnector
+    public partial class ControlUI : UserControl
     {
         private sealed class BaskiNestDialogState
         {

@@ -7,7 +7,7 @@ using System.Windows.Markup;
 
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : UserControl, IComponentConnector, IStyleConnector
+    public partial class ControlUI : UserControl
     {
         private sealed class DefaultCaptionState
         {

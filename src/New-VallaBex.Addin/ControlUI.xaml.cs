@@ -11,7 +11,7 @@ using ShapeRange = Corel.Interop.VGCore.ShapeRange;
 
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : UserControl, IComponentConnector, IStyleConnector
+    public partial class ControlUI : UserControl
     {
         private Shape BleedPowerClipContainer(Shape container, double offset, Corel.Interop.VGCore.Color cutContour)
         {

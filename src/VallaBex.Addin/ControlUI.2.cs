@@ -29,7 +29,6 @@ namespace VallaBex.Addin;
 
 public partial class ControlUI : UserControl
 {
-    private readonly Corel.Interop.VGCore.Application _corelApplication;
 
     private static double ParseNonNegativeDouble(string text, string field)
     {

@@ -318,7 +318,7 @@ namespace VallaBex.Addin
                 void SelectTax(Guid? taxId, decimal taxRate)
                 {
                     itemTax.SelectedItem = taxes.FirstOrDefault(x => taxId.HasValue && x.Id == taxId.Value)
-                        ?? taxes.FirstOrDefault(x => Math.Abs(x.Value - taxRate) < 0.001m);
+                        ?? taxes.FirstOrDefault(x => Math.Abs(x.Value.GetValueOrDefault() - taxRate) < 0.001m);
                 }
                 SelectTax(draft?.TaxId, draft?.TaxRate ?? ((BrisaRaProductSummary)itemProduct.SelectedItem).TaxRate);
                 bool updatingProductItems = false;
@@ -330,7 +330,7 @@ namespace VallaBex.Addin
                     {
                         itemRate.Text = selected.SalesRate.ToString("0.##", CultureInfo.CurrentCulture);
                         BrisaRaLookupItem matching = taxes.FirstOrDefault(x => (draft != null && x.Id == draft.TaxId) ||
-                            Math.Abs(x.Value - (draft == null ? selected.TaxRate : draft.TaxRate)) < 0.001m);
+                            Math.Abs(x.Value.GetValueOrDefault() - (draft == null ? selected.TaxRate : draft.TaxRate)) < 0.001m);
                         if (matching != null) itemTax.SelectedItem = matching;
                     }
                     updatingProductItems = false;

@@ -28,7 +28,7 @@ using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : UserControl, IComponentConnector, IStyleConnector
+    public partial class ControlUI : UserControl
     {
         private async void NewProduct_Click(object sender, RoutedEventArgs eventArgs)
         {
@@ -123,9 +123,9 @@ namespace VallaBex.Addin
                     throw new InvalidOperationException("Seçili tasarımın içinde CutContour çerçevesi bulunamadı.");
                 }
 
-                double width = DesignProductDefaults.RoundMm(_corelApplication.ConvertUnits(
+                double width = (double)DesignProductDefaults.RoundMm(_corelApplication.ConvertUnits(
                     cutContour.SizeWidth, cdrDocument.Unit, cdrUnit.cdrMillimeter));
-                double height = DesignProductDefaults.RoundMm(_corelApplication.ConvertUnits(
+                double height = (double)DesignProductDefaults.RoundMm(_corelApplication.ConvertUnits(
                     cutContour.SizeHeight, cdrDocument.Unit, cdrUnit.cdrMillimeter));
                 string previewImagePath = ExportSelectedProductPreview(cdrDocument);
                 // Ürün açıklaması TEK kaynaktır; ölçü bilgisi ayrı alanlardadır (çift metin
@@ -344,7 +344,7 @@ namespace VallaBex.Addin
                     BrisaRaCurrencyRate currency =
                         referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
                     currencyRateInfo.Text = currency == null ? ""
-                        : currency.Code + "  =  " + CurrencyNum(currency.Rate.Sales)
+                        : currency.Code + "  =  " + CurrencyNum(currency.Rate)
                         + " ₺   ·   " + currency.SourceDescription
                         + (string.IsNullOrWhiteSpace(currency.RateUpdatedAt) ? ""
                             : "   ·   " + currency.RateUpdatedAt);
@@ -510,7 +510,7 @@ namespace VallaBex.Addin
                         ProductPricingResult result = await _productCostEngine.EvaluateAsync(
                             new DesignPricingRequest
                             {
-                                CustomerId = customer.Id,
+                                CustomerId = customer.CustomerId,
                                 Quantity = 1,
                                 Unit = selectedUnit
                             },

@@ -507,7 +507,7 @@ namespace VallaBex.Addin
             try
             {
                 int activeIndex = _corelApplication.ActivePalette.FindColor(colorName);
-                if (activeIndex > 0) return _corelApplication.ActivePalette[activeIndex];
+                if (activeIndex > 0) return _corelApplication.ActivePalette.get_Color(activeIndex);
             }
             catch { }
             try
@@ -516,7 +516,7 @@ namespace VallaBex.Addin
                 {
                     Palette palette = _corelApplication.Palettes[paletteIndex];
                     int colorIndex = palette.FindColor(colorName);
-                    if (colorIndex > 0) return palette[colorIndex];
+                    if (colorIndex > 0) return palette.get_Color(colorIndex);
                 }
             }
             catch { }
@@ -534,7 +534,7 @@ namespace VallaBex.Addin
                     if (!string.Equals(palette.Name, paletteName, StringComparison.OrdinalIgnoreCase) &&
                         !string.Equals(palettePathName, paletteName, StringComparison.OrdinalIgnoreCase)) continue;
                     int colorIndex = palette.FindColor(colorName);
-                    if (colorIndex > 0) return palette[colorIndex];
+                    if (colorIndex > 0) return palette.get_Color(colorIndex);
                 }
             }
             catch { }

@@ -19,20 +19,8 @@ using Microsoft.Win32;
 using Corel.Interop.VGCore;
 namespace VallaBex.Addin
 {
-    public partial class ControlUI : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ControlUI : System.Windows.Controls.UserControl
     {
-		private readonly Corel.Interop.VGCore.Application _corelApplication;
-		private AutoUpdateService.CorelUpdateInfo _availableUpdate;
-		internal TextBlock WidthValue;
-		internal TextBlock HeightValue;
-		internal TextBlock CutContourWidthValue;
-		internal TextBlock CutContourHeightValue;
-		internal TextBlock ToolsStatusText;
-		internal TextBlock BrisaRaVersionText;
-		internal TextBlock ManualUpdateLink;
-		internal TextBlock CurrentVersionText;
-		internal TextBlock AvailableVersionText;
-		internal Button SettingsUpdateButton;
 		private void PrepareModernWindow(System.Windows.Window window, Func<string> draftState = null)
 		{
 			CorelHost.Attach(window);
@@ -252,7 +240,7 @@ namespace VallaBex.Addin
 					string spotColorName = color.SpotColorName;
 					if (string.IsNullOrWhiteSpace(spotColorName))
 					{
-						spotColorName = ((IVGColor)color)[false];
+						spotColorName = color.get_Name(false);
 					}
 
 					if (string.Equals(spotColorName?.Trim(), "CutContour", StringComparison.OrdinalIgnoreCase))

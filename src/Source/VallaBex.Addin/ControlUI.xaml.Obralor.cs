@@ -293,8 +293,7 @@ namespace VallaBex.Addin
         private Shape ObralorContour(Shape shape, cdrContourDirection direction, double offset, List<Shape> owned)
         {
             Color black = _corelApplication.CreateCMYKColor(0, 0, 0, 100);
-            ShapeRange sr = shape.CreateContour(direction, offset, 1, cdrFountainFillBlendType.cdrDirectFountainFillBlend, black, black, black, 0, 0, cdrContourEndCapType.cdrContourSquareCap, cdrContourCornerType.cdrContourCornerMiteredOffsetBevel, 15);
-            sr = sr.Separate();
+            ShapeRange sr = shape.CreateContour(direction, offset, 1, cdrFountainFillBlendType.cdrDirectFountainFillBlend, black, black, black, 0, 0, cdrContourEndCapType.cdrContourSquareCap, cdrContourCornerType.cdrContourCornerMiteredOffsetBevel, 15).Separate();
             foreach (Shape s in sr.Shapes) owned.Add(s);
             Shape result = sr.Shapes.First;
             if (result.Type == cdrShapeType.cdrGroupShape) result = result.UngroupEx().Combine();

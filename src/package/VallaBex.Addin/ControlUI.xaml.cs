@@ -253,7 +253,7 @@ namespace VallaBex.Addin
         private static string GetSpotName(Color color)
         {
             try { if (!string.IsNullOrWhiteSpace(color.SpotColorName)) return color.SpotColorName.Trim(); } catch { }
-            try { if (!string.IsNullOrWhiteSpace(color.get_Value(false))) return color.get_Value(false).Trim(); } catch { }
+            try { if (!string.IsNullOrWhiteSpace(color.get_Name(false))) return color.get_Name(false).Trim(); } catch { }
             return string.Empty;
         }
 

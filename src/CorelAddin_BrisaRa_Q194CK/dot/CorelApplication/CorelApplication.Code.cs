@@ -9,6 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using Corel.Interop.VGCore;
 using Microsoft.Win32;
+using Grid = System.Windows.Controls.Grid;
+using Window = System.Windows.Window;
 
 namespace VallaBex.Addin;
 
@@ -226,7 +228,7 @@ public partial class ControlUI
                 totalBox.Text = source.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 preview.Text = source.Count + " değer bulundu. İlk değerler: " + (source.Count == 0 ? "—" : string.Join("  •  ", Enumerable.Range(0, (int)Math.Min(5L, source.Count)).Select(i => source.ValueAt(i))));
             };
-            browse.Click += (_, __) => {
+            browse.Click += (s, e) => {
                 var dialog = new OpenFileDialog { Title = "Veri dosyası seç", Filter = "Veri dosyaları (*.xlsx;*.xlsm;*.csv;*.tsv;*.txt)|*.xlsx;*.xlsm;*.csv;*.tsv;*.txt|Tüm dosyalar|*.*" };
                 if (dialog.ShowDialog() != true) return;
                 try {

@@ -18,7 +18,7 @@ namespace VallaBex.Addin
     /// <summary>
     /// ControlUI
     /// </summary>
-    public partial class ControlUI : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ControlUI : System.Windows.Controls.UserControl
     {
         private sealed class SharedLambdas
         {

@@ -212,8 +212,8 @@ public partial class ControlUI : System.Windows.Controls.UserControl
         try
         {
             EnsureSelection();
-            var source = CreateColorInputs();
-            var target = CreateColorInputs();
+            var source = CreateColorInputs(false);
+            var target = CreateColorInputs(false);
             var tolerance = new TextBox
             {
                 Text = "0",
@@ -513,7 +513,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
 
     private async System.Threading.Tasks.Task SelectCopiedCustomerProductAsync(BrisaRaCustomer? customer, Guid productId)
     {
-        await LoadCustomerDetailsAsync(customer, forceProducts: true);
+        await LoadCustomerDetailsAsync(customer, forceRefresh: true);
         if (SelectProductInGrid(CustomerProductList, productId))
             return;
         if (string.IsNullOrWhiteSpace(ProductSearchText.Text))
@@ -521,7 +521,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
         ProductSearchText.Text = string.Empty;
         _productSearchTimer.Stop();
         _productPage = 1;
-        await LoadCustomerProductsAsync(customer, forceProducts: true);
+        await LoadCustomerProductsAsync(customer, forceRefresh: true);
         SelectProductInGrid(CustomerProductList, productId);
     }
 
