@@ -465,6 +465,28 @@ namespace VallaBex.Addin
             }
         }
 
+        // Seçilen nesnenin etiketi (sıra, ad, ölçü), kimliği, ölçüsü ve CutContour çizgisi olup olmadığı.
+        private NestCandidate DescribeNestShape(Corel.Interop.VGCore.Shape shape, int index)
+        {
+            string name = "";
+            try { name = shape.Name; } catch { }
+            double width = ToMillimeters(shape.SizeWidth);
+            double height = ToMillimeters(shape.SizeHeight);
+            Corel.Interop.VGCore.ShapeRange cuts = _corelApplication.CreateShapeRange();
+            AddCutContourShapes(shape, cuts);
+            return new NestCandidate
+            {
+                Shape = shape,
+                Label = index + ". " + (string.IsNullOrWhiteSpace(name) ? "Nesne" : name) + " ("
+                    + width.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + " × "
+                    + height.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + " mm)",
+                StaticId = SafeStaticId(shape),
+                WidthMm = width,
+                HeightMm = height,
+                HasCut = cuts.Count > 0,
+            };
+        }
+
         private List<NestRegion> ExtractNestRegions(NestCandidate candidate, double cellMm, out NestDebugShape info)
         {
             info = new NestDebugShape { Label = candidate.Label };
