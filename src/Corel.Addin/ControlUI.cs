@@ -543,6 +543,7 @@ namespace VallaBex.Addin
         {
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, new JavaScriptSerializer().Serialize(value),
                     new UTF8Encoding(false));
             }
