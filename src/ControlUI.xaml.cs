@@ -53,6 +53,7 @@ namespace VallaBex.Addin
         {
             value = 0;
             if (string.IsNullOrWhiteSpace(entry)) return false;
+            entry = System.Text.RegularExpressions.Regex.Replace(entry, @"^\s*\d{1,2}:\d{2}\s+", string.Empty);
             int separatorIndex = entry.LastIndexOf('=');
             string source = separatorIndex >= 0 ? entry.Substring(separatorIndex + 1) : entry;
             var matches = System.Text.RegularExpressions.Regex.Matches(source, @"[-+−]?\d[\d.,]*");
@@ -120,7 +121,7 @@ namespace VallaBex.Addin
 
         private void Calculate()
         {
-            if (_pendingOperator == null) return;
+            if (_pendingOperator == null) { Expression = string.Empty; return; }
             decimal right = GetValue();
             string expression = Format(_accumulator) + " " + Symbol(_pendingOperator) + " " + Format(right) + " =";
             if (!TryApply(right)) return;
@@ -190,6 +191,274 @@ namespace VallaBex.Addin
             if (operation == "/") return "÷";
             if (operation == "-") return "−";
             return operation;
+        }
+    }
+
+    // Hesap makinesi fonksiyonlarının formül dili: satır satır "ad = ifade", "# açıklama",
+    // tam bir kez "{sonuc} = ifade". {ad} ve ad değişken tablosundan okunur.
+    internal static class CalculatorFunctionEngine
+    {
+        public static bool TryParseInputNumber(string text, out decimal value)
+        {
+            value = 0;
+            if (string.IsNullOrWhiteSpace(text)) return false;
+            string number = text.Replace(" ", string.Empty).Trim();
+            int separator = Math.Max(number.LastIndexOf(','), number.LastIndexOf('.'));
+            if (separator >= 0)
+                number = number.Substring(0, separator).Replace(",", string.Empty).Replace(".", string.Empty) + "." + number.Substring(separator + 1);
+            return decimal.TryParse(number, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.InvariantCulture, out value);
+        }
+
+        public static decimal Execute(string formula, Dictionary<string, decimal> values, Func<string, bool, string> prompt)
+        {
+            var variables = new LenientValues();
+            foreach (KeyValuePair<string, decimal> pair in values ?? new Dictionary<string, decimal>()) variables[pair.Key] = pair.Value;
+            decimal? result = null;
+            string[] lines = (formula ?? string.Empty).Replace("\r", string.Empty).Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string line = lines[i].Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                try
+                {
+                    var parser = new Parser(line, variables, prompt);
+                    string target = parser.ReadTarget();
+                    object value = parser.ReadExpression();
+                    parser.ExpectEnd();
+                    if (string.Equals(target, "sonuc", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (result.HasValue) throw new InvalidOperationException("{sonuc} satırı bir kez olmalıdır.");
+                        result = Parser.Number(value, "{sonuc}");
+                    }
+                    variables[target] = value;
+                }
+                catch (InvalidOperationException ex)
+                {
+                    throw new InvalidOperationException("Satır " + (i + 1) + ": " + ex.Message, ex);
+                }
+                catch (Exception ex) when (ex is DivideByZeroException || ex is OverflowException)
+                {
+                    throw new InvalidOperationException("Satır " + (i + 1) + ": " + (ex is DivideByZeroException ? "Sıfıra bölünemez." : "Sayı çok büyük."), ex);
+                }
+            }
+            if (!result.HasValue) throw new InvalidOperationException("Formülde \"{sonuc} = …\" satırı yok.");
+            return result.Value;
+        }
+
+        private sealed class Parser
+        {
+            private readonly string text;
+            private readonly LenientValues variables;
+            private readonly Func<string, bool, string> prompt;
+            private int position;
+
+            public Parser(string text, LenientValues variables, Func<string, bool, string> prompt)
+            {
+                this.text = text;
+                this.variables = variables;
+                this.prompt = prompt;
+            }
+
+            public string ReadTarget()
+            {
+                SkipSpaces();
+                bool braced = TryRead('{');
+                string name = ReadName();
+                if (name == null || (braced && !TryRead('}'))) throw new InvalidOperationException("Satır \"ad = ifade\" biçiminde olmalıdır.");
+                if (!TryRead('=')) throw new InvalidOperationException("'" + name + "' sonrasında '=' bekleniyor.");
+                return name;
+            }
+
+            public object ReadExpression()
+            {
+                object left = ReadTerm();
+                while (true)
+                {
+                    if (TryRead('+')) left = Number(left) + Number(ReadTerm());
+                    else if (TryRead('-')) left = Number(left) - Number(ReadTerm());
+                    else return left;
+                }
+            }
+
+            public void ExpectEnd()
+            {
+                SkipSpaces();
+                if (position < text.Length) throw new InvalidOperationException("Beklenmeyen '" + text.Substring(position) + "'.");
+            }
+
+            private object ReadTerm()
+            {
+                object left = ReadUnary();
+                while (true)
+                {
+                    if (TryRead('*')) left = Number(left) * Number(ReadUnary());
+                    else if (TryRead('/')) left = Number(left) / Number(ReadUnary());
+                    else if (TryRead('%')) left = Number(left) % Number(ReadUnary());
+                    else return left;
+                }
+            }
+
+            private object ReadUnary()
+            {
+                if (TryRead('-')) return -Number(ReadUnary());
+                if (TryRead('+')) return Number(ReadUnary());
+                object value = ReadPrimary();
+                if (TryRead('^')) return Power(Number(value), Number(ReadUnary()));
+                return value;
+            }
+
+            private object ReadPrimary()
+            {
+                SkipSpaces();
+                if (TryRead('('))
+                {
+                    object inner = ReadExpression();
+                    Expect(')');
+                    return inner;
+                }
+                if (TryRead('"'))
+                {
+                    int end = text.IndexOf('"', position);
+                    if (end < 0) throw new InvalidOperationException("Kapanmamış tırnak.");
+                    string literal = text.Substring(position, end - position);
+                    position = end + 1;
+                    return literal;
+                }
+                if (TryRead('{'))
+                {
+                    string placeholder = ReadName();
+                    if (placeholder == null || !TryRead('}')) throw new InvalidOperationException("{…} içinde bir ad bekleniyor.");
+                    return Lookup(placeholder);
+                }
+                if (position < text.Length && (char.IsDigit(text[position]) || text[position] == '.'))
+                {
+                    int start = position;
+                    while (position < text.Length && (char.IsDigit(text[position]) || text[position] == '.')) position++;
+                    if (!decimal.TryParse(text.Substring(start, position - start), System.Globalization.NumberStyles.AllowDecimalPoint,
+                        System.Globalization.CultureInfo.InvariantCulture, out decimal number))
+                        throw new InvalidOperationException("Geçersiz sayı: " + text.Substring(start, position - start));
+                    return number;
+                }
+                string name = ReadName();
+                if (name == null) throw new InvalidOperationException(position < text.Length ? "Beklenmeyen '" + text[position] + "'." : "İfade eksik.");
+                if (!TryRead('(')) return Lookup(name);
+                var arguments = new List<object>();
+                if (!TryRead(')'))
+                {
+                    do arguments.Add(ReadExpression()); while (TryRead(','));
+                    Expect(')');
+                }
+                return Call(name.ToLowerInvariant(), arguments);
+            }
+
+            private object Call(string name, List<object> arguments)
+            {
+                int count = name == "round" || name == "min" || name == "max" || name == "pow" || name == "inputbox" ? 2 : 1;
+                if (name == "true" || name == "false" || (count == 1 && name != "abs" && name != "sqrt" && name != "ceil" && name != "floor"))
+                    throw new InvalidOperationException("Bilinmeyen fonksiyon: " + name + "()");
+                if (arguments.Count != count) throw new InvalidOperationException(name + "() " + count + " değer alır.");
+                switch (name)
+                {
+                    case "abs": return Math.Abs(Number(arguments[0]));
+                    case "sqrt": return Number(arguments[0]) < 0 ? throw new InvalidOperationException("sqrt() negatif sayı alamaz.") : (decimal)Math.Sqrt((double)Number(arguments[0]));
+                    case "ceil": return Math.Ceiling(Number(arguments[0]));
+                    case "floor": return Math.Floor(Number(arguments[0]));
+                    case "round": return Math.Round(Number(arguments[0]), (int)Number(arguments[1]), MidpointRounding.AwayFromZero);
+                    case "min": return Math.Min(Number(arguments[0]), Number(arguments[1]));
+                    case "max": return Math.Max(Number(arguments[0]), Number(arguments[1]));
+                    case "pow": return Power(Number(arguments[0]), Number(arguments[1]));
+                    default:
+                        if (!(arguments[0] is string title) || !(arguments[1] is bool numeric)) throw new InvalidOperationException("inputbox(\"Başlık\", true) biçiminde yazın.");
+                        string answer = prompt?.Invoke(title, numeric);
+                        if (answer == null) throw new OperationCanceledException();
+                        if (!numeric) return answer;
+                        if (!TryParseInputNumber(answer, out decimal number)) throw new InvalidOperationException("'" + title + "' için sayı yazın.");
+                        return number;
+                }
+            }
+
+            private object Lookup(string name)
+            {
+                if (string.Equals(name, "true", StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(name, "false", StringComparison.OrdinalIgnoreCase)) return false;
+                if (variables.TryGetValue(name, out object value)) return value;
+                throw new InvalidOperationException("Bilinmeyen ad: " + name);
+            }
+
+            internal static decimal Number(object value, string name = null)
+            {
+                if (value is decimal number) return number;
+                throw new InvalidOperationException((name ?? "Metin ve mantıksal değerler") + " hesapta kullanılamaz.");
+            }
+
+            private static decimal Power(decimal value, decimal exponent)
+            {
+                return (decimal)Math.Pow((double)value, (double)exponent);
+            }
+
+            private string ReadName()
+            {
+                SkipSpaces();
+                int start = position;
+                while (position < text.Length && (char.IsLetterOrDigit(text[position]) || text[position] == '_')) position++;
+                return position > start && !char.IsDigit(text[start]) ? text.Substring(start, position - start) : null;
+            }
+
+            private void Expect(char character)
+            {
+                if (!TryRead(character)) throw new InvalidOperationException("'" + character + "' bekleniyor.");
+            }
+
+            private bool TryRead(char character)
+            {
+                SkipSpaces();
+                if (position >= text.Length || text[position] != character) return false;
+                position++;
+                return true;
+            }
+
+            private void SkipSpaces()
+            {
+                while (position < text.Length && char.IsWhiteSpace(text[position])) position++;
+            }
+        }
+    }
+
+    internal sealed class CalculatorInputBox : Window
+    {
+        private readonly TextBox input = new TextBox { Margin = new Thickness(16, 6, 16, 12), Height = 34, FontSize = 16 };
+        private readonly bool numeric;
+
+        public string Answer { get; private set; }
+
+        public CalculatorInputBox(string title, bool numeric)
+        {
+            this.numeric = numeric;
+            Title = title;
+            Width = 360;
+            SizeToContent = SizeToContent.Height;
+            ResizeMode = ResizeMode.NoResize;
+            Button ok = new Button { Content = "Tamam", Width = 90, Height = 32, Margin = new Thickness(0, 0, 16, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            StackPanel panel = new StackPanel();
+            panel.Children.Add(new TextBlock { Text = title, Margin = new Thickness(16, 14, 16, 0), TextWrapping = TextWrapping.Wrap });
+            panel.Children.Add(input);
+            panel.Children.Add(ok);
+            Content = panel;
+            ok.Click += (sender, e) => Accept();
+            Loaded += (sender, e) => input.Focus();
+        }
+
+        private void Accept()
+        {
+            if (numeric && !CalculatorFunctionEngine.TryParseInputNumber(input.Text, out _))
+            {
+                input.Focus();
+                input.SelectAll();
+                return;
+            }
+            Answer = input.Text;
+            DialogResult = true;
         }
     }
 

@@ -416,7 +416,7 @@ public partial class ControlUI : UserControl
                 Margin = new Thickness(3.0),
                 Padding = new Thickness(8.0, 2.0, 8.0, 2.0),
                 ToolTip = function.Formula + "\nTek tık: çalıştır • Çift tık: düzenle • Basılı tut: sil",
-                Style = (Style)FindResource(typeof(Button))
+                Style = TryFindResource(typeof(Button)) as Style
             };
             CalculatorFunctionButtons.Children.Add(button);
         }
@@ -576,6 +576,67 @@ public partial class ControlUI : UserControl
         {
         }
         return values;
+    }
+
+    private double SelectionBoundingAreaMm2(ShapeRange selection)
+    {
+        double area = 0.0;
+        foreach (Shape shape in selection.Shapes)
+        {
+            area += ToSquareMillimeters(shape.SizeWidth * shape.SizeHeight);
+        }
+        return area;
+    }
+
+    // Delikler düşülmüş alan: ToolShowArea_Click'teki çift-tek kuralı, geçici kopyalar üzerinde.
+    private double SelectionTrueAreaMm2(ShapeRange selection)
+    {
+        List<TemporaryMeasurement> measurements = new List<TemporaryMeasurement>();
+        try
+        {
+            foreach (Shape selected in selection.Shapes)
+            {
+                TemporaryMeasurement item = new TemporaryMeasurement { Copy = ((IVGShape)selected).Duplicate(0, 0) };
+                MeasureTemporaryShape(item.Copy, item);
+                measurements.Add(item);
+            }
+            double net = 0.0;
+            foreach (TemporaryMeasurement item in measurements)
+            {
+                int depth = measurements.Count((TemporaryMeasurement other) => !ReferenceEquals(item, other) && other.Area > item.Area && ContainsPoint(other, item.SampleX, item.SampleY));
+                net += (depth % 2 == 0 ? 1 : -1) * item.Area;
+            }
+            return ToSquareMillimeters(Math.Abs(net));
+        }
+        finally
+        {
+            foreach (TemporaryMeasurement item in measurements)
+            {
+                try { item.Copy.Delete(); } catch { }
+            }
+        }
+    }
+
+    private double SelectionCutLengthMm(ShapeRange selection)
+    {
+        ShapeRange cutContours = _corelApplication.CreateShapeRange();
+        foreach (Shape shape in selection.Shapes)
+        {
+            AddCutContourShapes(shape, cutContours);
+        }
+        if (cutContours.Count == 0)
+        {
+            foreach (Shape shape in _corelApplication.ActivePage.Shapes)
+            {
+                AddCutContourShapes(shape, cutContours);
+            }
+        }
+        double length = 0.0;
+        foreach (Shape shape in cutContours.Shapes)
+        {
+            try { length += shape.Curve.Length; } catch { }
+        }
+        return ToMillimeters(length);
     }
 
     private void EditSavedCalculatorFunction(CalculatorFunctionDefinition function)

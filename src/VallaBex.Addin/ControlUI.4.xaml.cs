@@ -318,7 +318,7 @@ public partial class ControlUI
         }
         else
         {
-            PopulateVatList(_vatRates.Count > 0 ? _vatRates[0] : 20m);
+            PopulateVatList(_lastVatRate);
         }
     }
     private void VatRateSelector_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)

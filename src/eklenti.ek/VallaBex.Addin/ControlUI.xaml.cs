@@ -101,6 +101,73 @@ namespace VallaBex.Addin
             new FunctionSnippet { Label = "# açıklama", Insert = "# ", Tip = "Açıklama satırı; hesaba katılmaz", OwnLine = true },
         };
 
+        // Fonksiyon düzenleyici: ad, döviz ve formül; formül kutusunun altında parça paleti.
+        private CalculatorFunctionDefinition EditCalculatorFunction(CalculatorFunctionDefinition function)
+        {
+            TextBox name = new TextBox { Text = function.Name, Height = 30, Margin = new Thickness(0, 4, 0, 8) };
+            ComboBox currency = new ComboBox { Height = 30, Margin = new Thickness(0, 4, 0, 8) };
+            currency.Items.Add("TL");
+            foreach (BrisaRaCurrencyRate rate in _calculatorCurrencies) currency.Items.Add(rate.Code);
+            string code = string.IsNullOrWhiteSpace(function.CurrencyCode) ? "TL" : function.CurrencyCode;
+            if (!currency.Items.Contains(code)) currency.Items.Add(code);
+            currency.SelectedItem = code;
+            TextBox formula = new TextBox
+            {
+                Text = function.Formula, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 150,
+                FontFamily = new System.Windows.Media.FontFamily("Consolas"), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 4, 0, 8)
+            };
+            StackPanel panel = new StackPanel { Margin = new Thickness(16) };
+            panel.Children.Add(new TextBlock { Text = "Ad" });
+            panel.Children.Add(name);
+            panel.Children.Add(new TextBlock { Text = "Döviz" });
+            panel.Children.Add(currency);
+            panel.Children.Add(new TextBlock { Text = "Formül" });
+            panel.Children.Add(formula);
+            foreach (var group in new[] { ("Değerler", FunctionKeySnippets), ("İşlemler", FunctionOperatorSnippets), ("Fonksiyonlar", FunctionCallSnippets), ("Şablonlar", FunctionTemplateSnippets) })
+            {
+                panel.Children.Add(new TextBlock { Text = group.Item1, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 2) });
+                WrapPanel keys = new WrapPanel();
+                foreach (FunctionSnippet snippet in group.Item2)
+                {
+                    MoreButton key = new MoreButton { Content = snippet.Label, ToolTip = snippet.Tip, Margin = new Thickness(2), Padding = new Thickness(6, 2, 6, 2), Focusable = false };
+                    key.Click += (s, e) => InsertFunctionSnippet(formula, snippet);
+                    keys.Children.Add(key);
+                }
+                panel.Children.Add(keys);
+            }
+            MoreButton ok = new MoreButton { Content = "Kaydet", Width = 90, Height = 32, IsDefault = true, Margin = new Thickness(0, 12, 8, 0) };
+            MoreButton cancel = new MoreButton { Content = "İptal", Width = 90, Height = 32, IsCancel = true, Margin = new Thickness(0, 12, 0, 0) };
+            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(ok);
+            buttons.Children.Add(cancel);
+            panel.Children.Add(buttons);
+            Window dialog = new Window
+            {
+                Title = "Fonksiyonu Düzenle", Width = 580, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel
+            };
+            ok.Click += (s, e) =>
+            {
+                if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(formula.Text)) return;
+                dialog.DialogResult = true;
+            };
+            PrepareModernWindow(dialog, null);
+            if (dialog.ShowDialog() != true) return null;
+            return new CalculatorFunctionDefinition { Id = function.Id, Name = name.Text.Trim(), Formula = formula.Text, CurrencyCode = currency.SelectedItem as string ?? "TL" };
+        }
+
+        private static void InsertFunctionSnippet(TextBox formula, FunctionSnippet snippet)
+        {
+            int start = formula.SelectionStart;
+            string text = formula.Text.Remove(start, formula.SelectionLength);
+            string before = snippet.OwnLine && start > 0 && text[start - 1] != '\n' ? "\n" : string.Empty;
+            string after = snippet.OwnLine && start < text.Length && text[start] != '\r' && text[start] != '\n' ? "\n" : string.Empty;
+            formula.Text = text.Insert(start, before + snippet.Insert + after);
+            formula.SelectionStart = start + before.Length + snippet.Insert.Length - snippet.CaretBack;
+            formula.SelectionLength = snippet.SelectLength;
+            formula.Focus();
+        }
+
         internal static string FormatNumber(double value)
             => value.ToString("0.###", CultureInfo.CurrentCulture);
 
