@@ -58,6 +58,7 @@ namespace VallaBex.Addin
         private NestCandidate _nestContainer;
         private bool _nestRunning;
         private bool _updatingNestAttempts;
+        private int _nestAttemptCounter;
         private int _orderLineLoadVersion;
         private bool _updatingOrderLines;
         private HashSet<Guid> _orderLineProducts;
@@ -152,7 +153,8 @@ namespace VallaBex.Addin
                         {
                             Document = doc,
                             Page = pg,
-                            Label = BaskiNestPageLabel(doc, pg)
+                            Label = BaskiNestPageLabel(doc, pg),
+                            TypeKey = rows.Count // tasarım eşliği bilinmiyor: her sayfa ayrı tasarım
                         });
                     }
                 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Corel.Interop.VGCore;
-using VallaBex.Core;
 using Window = System.Windows.Window;
 using Page = Corel.Interop.VGCore.Page;
 
@@ -23,6 +22,19 @@ namespace VallaBex.Addin
             if (!TryDouble(text, out value) || value <= 0)
                 throw new InvalidOperationException(label + " sıfırdan büyük bir ölçü olmalı.");
             return value;
+        }
+
+        private static double ParseNonNegativeMm(string text, string label)
+        {
+            double value;
+            if (!TryDouble(text, out value) || value < 0)
+                throw new InvalidOperationException(label + " negatif olamaz.");
+            return value;
+        }
+
+        private static Button LabelFormButton(string text, double height)
+        {
+            return new Button { Content = text, Height = height, Margin = new Thickness(4), Padding = new Thickness(14, 0, 14, 0), FontSize = 13 };
         }
 
         private static string FormatMm(double value)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Corel.Interop.VGCore;
-using VallaBex.Core;
 using Window = System.Windows.Window;
 using Grid = System.Windows.Controls.Grid;
 
@@ -62,15 +61,15 @@ namespace VallaBex.Addin
                 var detectedBox = new TextBlock { Text = detectedText, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4), FontSize = 12 };
                 Grid.SetRow(detectedBox, rr); Grid.SetColumn(detectedBox, 1);
                 grid.Children.Add(detectedBox);
-                state.StepWidthBox = LabelFormBox(fmt(state.DetectedWidthMm), false);
+                state.StepWidthBox = ObralorBox(fmt(state.DetectedWidthMm), false);
                 state.StepWidthBox.Margin = new Thickness(4);
                 Grid.SetRow(state.StepWidthBox, rr); Grid.SetColumn(state.StepWidthBox, 2);
                 grid.Children.Add(state.StepWidthBox);
-                state.StepHeightBox = LabelFormBox(fmt(state.DetectedHeightMm), false);
+                state.StepHeightBox = ObralorBox(fmt(state.DetectedHeightMm), false);
                 state.StepHeightBox.Margin = new Thickness(4);
                 Grid.SetRow(state.StepHeightBox, rr); Grid.SetColumn(state.StepHeightBox, 3);
                 grid.Children.Add(state.StepHeightBox);
-                state.QuantityBox = LabelFormBox("1", false);
+                state.QuantityBox = ObralorBox("1", false);
                 state.QuantityBox.Margin = new Thickness(4);
                 Grid.SetRow(state.QuantityBox, rr); Grid.SetColumn(state.QuantityBox, 4);
                 grid.Children.Add(state.QuantityBox);
@@ -116,7 +115,7 @@ namespace VallaBex.Addin
             DockPanel.SetDock(gridScroll, Dock.Top);
             content.Children.Add(gridScroll);
 
-            var settingsGroup = LabelFormGroup("Baskı Ayarları", form);
+            var settingsGroup = ObralorGroup("Baskı Ayarları", form);
             DockPanel.SetDock(settingsGroup, Dock.Top);
             content.Children.Add(settingsGroup);
 
@@ -170,7 +169,7 @@ namespace VallaBex.Addin
                 }
                 catch (Exception err) { status.Text = err.Message; return; }
 
-                if (states.Exists(s => s.Source.Page > s.Source.Document.Pages.Count))
+                if (states.Exists(s => { try { return s.Source.Page.Index > s.Source.Document.Pages.Count; } catch { return true; } }))
                 {
                     status.Text = "Seçilen belge veya sayfa bu arada kapatıldı/yeniden düzenlendi; pencereyi kapatıp tekrar seçin.";
                     return;
@@ -226,8 +225,8 @@ namespace VallaBex.Addin
                         foreach (var wide in context.WideNoFit)
                         {
                             var chosen = AskBaskiNestOrientation(wide, sheetWidth, wide.NaturalOption, wide.RotatedOption);
-                            if (chosen != null)
-                                orientationChosen[wide] = chosen;
+                            if (chosen == null) { status.Text = ""; return; }
+                            orientationChosen[wide] = chosen;
                         }
 
                     var pages = BaskiNestPlacementEngine.FitOrientations(items, sheetWidth, gap, sheetLimit, orientationChosen);
@@ -260,6 +259,23 @@ namespace VallaBex.Addin
 
             PrepareModernWindow(dialog, null);
             dialog.ShowDialog();
+        }
+
+        // Kayıtlı varsayılanlar (anahtar → metin JSON'u); dosya/anahtar yoksa ya da okunamazsa fallback.
+        private static string ReadSavedText(string jsonPath, string key, string fallback)
+        {
+            try
+            {
+                if (!System.IO.File.Exists(jsonPath)) return fallback;
+                var values = new System.Web.Script.Serialization.JavaScriptSerializer()
+                    .Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(jsonPath));
+                string value;
+                return values != null && values.TryGetValue(key, out value) && value != null ? value : fallback;
+            }
+            catch
+            {
+                return fallback;
+            }
         }
     }
 }

@@ -50,6 +50,121 @@ namespace VallaBex.Addin
             }
         }
 
+        private void NestPickContainer_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                EnsureSelection();
+                if (_corelApplication.ActiveSelectionRange.Count != 1)
+                {
+                    throw new InvalidOperationException("Kapsayıcı olarak yalnızca bir nesne seçin.");
+                }
+                NestCandidate container = DescribeNestShape(_corelApplication.ActiveSelectionRange.Shapes[1], 0);
+                _nestContainer = container;
+                // Parçalar kapsayıcıyı atladığı gibi, kapsayıcı da parça listesinden çıkar.
+                if (_nestParts.RemoveAll(p => p.StaticId == container.StaticId) > 0)
+                {
+                    NestPartsText.Text = "Parçalar: " + _nestParts.Count + " nesne ("
+                        + _nestParts.Count(p => p.HasCut) + " kesim çizgili)";
+                }
+                NestContainerText.Text = "Kapsayıcı: " + container.Label + " (" + F2(container.WidthMm)
+                    + " x " + F2(container.HeightMm) + " mm)";
+                UpdateNestReadyState("Kapsayıcı alındı."
+                    + (_nestParts.Count == 0
+                        ? " Şimdi parçaları seçip \"İç Objeleri Seç\"e basın."
+                        : " Yerleştir'e basabilirsiniz."));
+            }
+            catch (Exception ex)
+            {
+                CorelHost.Message(ex.Message, "Kapsayıcıyı Seç", MessageBoxButton.OK,
+                    MessageBoxImage.Asterisk, MessageBoxResult.None);
+            }
+        }
+
+        private string NestSettingsPath => Path.Combine(_dataDirectory, "nest-settings.json");
+
+        private string NestDebugPath => Path.Combine(_dataDirectory, "nest-debug.json");
+
+        private NestUiSettings ReadNestSettingsFromUi()
+        {
+            double Read(TextBox box, string message, Func<double, bool> valid)
+            {
+                double value;
+                if (!TryDouble(box.Text, out value) || !valid(value))
+                {
+                    throw new InvalidOperationException(message);
+                }
+                return value;
+            }
+            int cell = NestCellSelector.SelectedIndex;
+            return new NestUiSettings
+            {
+                Margin = Read(NestMarginText, "Kenar payı (mm) negatif olmayan bir sayı olmalı.", v => v >= 0),
+                Spacing = Read(NestSpacingText, "Parça aralığı (mm) negatif olmayan bir sayı olmalı.", v => v >= 0),
+                Step = Read(NestStepText, "Döndürme adımı (°) sıfırdan büyük olmalı.", v => v > 0),
+                Quantity = Read(NestQuantityText, "Adet en az 1 olan bir tamsayı olmalı.", v => v >= 1 && v == Math.Floor(v)),
+                Seconds = Read(NestTimeText, "Süre (sn) sıfırdan büyük olmalı.", v => v > 0),
+                Cell = cell >= 0 && cell < NestCellSizes.Length ? cell : 1,
+                Mode = Math.Max(0, NestModeSelector.SelectedIndex),
+                AllowInside = NestAllowInsideCheck.IsChecked == true
+            };
+        }
+
+        private void SaveNestSettings(NestUiSettings settings)
+        {
+            try
+            {
+                Directory.CreateDirectory(_dataDirectory);
+                File.WriteAllText(NestSettingsPath, new JavaScriptSerializer().Serialize(settings));
+            }
+            catch (Exception error)
+            {
+                LogSaveFailure("nest-settings", error);
+            }
+        }
+
+        private void LoadNestSettings()
+        {
+            if (NestStepText == null)
+            {
+                return;
+            }
+            var saved = new NestUiSettings();
+            try
+            {
+                if (File.Exists(NestSettingsPath))
+                {
+                    saved = new JavaScriptSerializer().Deserialize<NestUiSettings>(File.ReadAllText(NestSettingsPath)) ?? saved;
+                }
+            }
+            catch
+            {
+            }
+            NestStepText.Text = F2(saved.Step);
+            NestSpacingText.Text = F2(saved.Spacing);
+            NestMarginText.Text = F2(saved.Margin);
+            NestCellSelector.SelectedIndex = Math.Max(0, Math.Min(NestCellSizes.Length - 1, saved.Cell));
+            NestModeSelector.SelectedIndex = Math.Max(0, Math.Min(1, saved.Mode));
+            NestQuantityText.Text = F2(saved.Quantity);
+            NestTimeText.Text = F2(saved.Seconds);
+            NestAllowInsideCheck.IsChecked = saved.AllowInside;
+            UpdateNestReadyState("Önce kapsayıcıyı, sonra parçaları seçin.");
+        }
+
+        // Döndürme açıları: 0, adım, 2·adım, … < 360° (DTF dönüşleriyle aynı kural).
+        private static double[] NestAngles(double step)
+        {
+            var angles = new List<double> { 0d };
+            if (step > 0 && step < 360d)
+            {
+                for (double a = step; a < 360d - 1e-6; a += step)
+                {
+                    angles.Add(Math.Round(a, 4));
+                }
+            }
+            return angles.ToArray();
+        }
+
         private void UpdateNestReadyState(string status)
         {
             NestRunButton.IsEnabled = _nestContainer != null && _nestParts.Count > 0 && !_nestRunning;
@@ -128,7 +243,7 @@ namespace VallaBex.Addin
             double[] angles = NestAngles(ui.Step);
             dump.Angles = angles.Length;
             // Each run is seeded with its attempt number, so pressing again tries a different layout.
-            int attemptNumber = _nestAttempts.Count + 1;
+            int attemptNumber = ++_nestAttemptCounter;
             var settings = new NestSettings
             {
                 CellMm = cellUsed,

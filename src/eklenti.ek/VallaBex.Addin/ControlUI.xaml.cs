@@ -114,6 +114,7 @@ namespace VallaBex.Addin
             public Corel.Interop.VGCore.Document Document;
             public Corel.Interop.VGCore.Page Page;
             public string Label;
+            public int TypeKey;
         }
 
         private sealed class BaskiNestRowState
@@ -125,6 +126,9 @@ namespace VallaBex.Addin
             public TextBox StepWidthBox;
             public TextBox StepHeightBox;
             public TextBox QuantityBox;
+            public double FormWidth;
+            public double FormHeight;
+            public int Quantity;
         }
 
         private sealed class ColorInputFields
