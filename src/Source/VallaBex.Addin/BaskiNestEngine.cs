@@ -179,8 +179,8 @@ namespace VallaBex.Addin
 
     internal static class BaskiNestPlacementEngine
     {
-        // Her tasarımın iki yöndeki dizilişini doldurur; adedi tek satıra sığmayıp yön
-        // seçimi gerektirenleri döndürür.
+        // Her tasarımın iki yöndeki dizilişini doldurur; adedi tek satıra sığmayıp
+        // (adet × genişlik > baskı alanı) yön seçimi gerektirenleri döndürür.
         public static IEnumerable<BaskiNestFitContext> Analyze(List<BaskiNestItem> items, double sheetWidth, double gap, double sheetLimit)
         {
             var context = new BaskiNestFitContext();
@@ -188,7 +188,7 @@ namespace VallaBex.Addin
             {
                 item.NaturalOption = BaskiNestEngine.Fit(item, sheetWidth, gap, sheetLimit, false);
                 item.RotatedOption = BaskiNestEngine.Fit(item, sheetWidth, gap, sheetLimit, true);
-                if (item.NaturalOption != null && item.NaturalOption.Rows > 1)
+                if (item.NaturalOption != null && item.Quantity * item.Width > sheetWidth)
                     context.WideNoFit.Add(item);
             }
             return context.WideNoFit.Count > 0 ? new[] { context } : new BaskiNestFitContext[0];
