@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Corel.Interop.VGCore;
-using VallaBex.Core;
 using Window = System.Windows.Window;
 
 namespace VallaBex.Addin
