@@ -135,10 +135,18 @@ namespace VallaBex.Addin
         public async Task DownloadProductDesignFileAsync(Guid fileId, string targetPath)
         {
             string partial = targetPath + ".part";
-            using (HttpResponseMessage response = await SendRawAsync(HttpMethod.Get, "design-files/" + fileId.ToString("D") + "/content", null, CancellationToken.None))
-            using (Stream source = await response.Content.ReadAsStreamAsync())
-            using (FileStream target = File.Create(partial))
-                await source.CopyToAsync(target);
+            try
+            {
+                using (HttpResponseMessage response = await SendRawAsync(HttpMethod.Get, "design-files/" + fileId.ToString("D") + "/content", null, CancellationToken.None))
+                using (Stream source = await response.Content.ReadAsStreamAsync())
+                using (FileStream target = File.Create(partial))
+                    await source.CopyToAsync(target);
+            }
+            catch
+            {
+                try { File.Delete(partial); } catch { }
+                throw;
+            }
             if (File.Exists(targetPath)) File.Delete(targetPath);
             File.Move(partial, targetPath);
         }
@@ -281,11 +289,11 @@ namespace VallaBex.Addin
         {
             using (HttpResponseMessage response = await SendRawAsync(method, path, content, ct))
             {
-                if (method != HttpMethod.Get) _cache.Clear();
+                if (method != HttpMethod.Get && path != "design-price") _cache.Clear();
                 string body = await response.Content.ReadAsStringAsync();
                 if (typeof(T) == typeof(object) || string.IsNullOrWhiteSpace(body)) return null;
                 try { return _json.Deserialize<T>(body); }
-                catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException)
+                catch (Exception)
                 { throw new InvalidOperationException("BrisaRa sunucusunun yanıtı okunamadı (" + path.Split('?')[0] + ")."); }
             }
         }
@@ -347,7 +355,7 @@ namespace VallaBex.Addin
                                 return message.Trim();
                 return null;
             }
-            catch (ArgumentException) { }
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException) { }
             string plain = body.Trim();
             return plain.StartsWith("<") ? null : plain.Length > 300 ? plain.Substring(0, 300) + "…" : plain;
         }
