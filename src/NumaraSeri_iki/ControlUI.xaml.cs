@@ -178,6 +178,67 @@ namespace VallaBex.Addin
             catch (Exception exception) { throw new InvalidOperationException("Etiket Çoğalt (" + step + "): " + exception.Message, exception); }
         }
 
+        void ToolLabelDuplicate_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                EnsureSelection();
+                ShapeRange source = _corelApplication.CreateShapeRange();
+                source.AddRange(_corelApplication.ActiveSelectionRange);
+                double cutWidth, cutHeight;
+                GetLabelCutSizeMm(source, out cutWidth, out cutHeight);
+                string customerName, productName, productCode;
+                if (!TryResolveDesignNaming(out customerName, out productName, out productCode)) customerName = string.Empty;
+                TextBox total = DialogTextBox(ObralorV5Engine.QuantityFromPageName(_corelApplication.ActivePage.Name)), gap = DialogTextBox("0"), frameGap = DialogTextBox("5");
+                var columnCounts = new List<object>();
+                for (int n = 1; n <= 20; n++) columnCounts.Add(n.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                ComboBox labelColumns = DialogCombo(columnCounts, "1", true);
+                TextBox labelRows = DialogTextBox("1"), sheetColumns = DialogTextBox("1"), sheetRows = DialogTextBox("1");
+                TextBox labelStepX = DialogTextBox(F2(cutWidth)), labelStepY = DialogTextBox(F2(cutHeight)), sheetStepX = DialogTextBox(""), sheetStepY = DialogTextBox(""), info = DialogTextBox(customerName);
+                CheckBox addInfo = new CheckBox { Content = "Tabakaya bilgi yazısı ekle", IsChecked = true, Margin = new Thickness(0, 4, 0, 4) };
+                CheckBox appendHorizontal = new CheckBox { Content = "Mevcut içeriğin yanına yerleştir (değilse altına)", IsChecked = true, Margin = new Thickness(0, 4, 0, 4) };
+                CheckBox separateDesigns = new CheckBox { Content = "Seçili tasarımları ayrı ayrı çoğalt", Margin = new Thickness(0, 4, 0, 4) };
+                CheckBox asSymbol = new CheckBox { Content = "Tasarımı sembol olarak çoğalt", Margin = new Thickness(0, 4, 0, 4) };
+                // Tabaka adımı varsayılanı: etiketler + çerçeve payı (kullanıcı tabaka ölçüsünü yazabilir).
+                Action fitSheet = () =>
+                {
+                    double stepX, stepY, space, frame; int columns, rows;
+                    if (!TryDouble(labelStepX.Text, out stepX) || !TryDouble(labelStepY.Text, out stepY) || !TryDouble(gap.Text, out space) || !TryDouble(frameGap.Text, out frame) ||
+                        !int.TryParse(labelColumns.Text, out columns) || !int.TryParse(labelRows.Text, out rows)) return;
+                    sheetStepX.Text = F2(columns * LabelDuplicateEngine.CopyStep(stepX, space) - space + 2 * frame);
+                    sheetStepY.Text = F2(rows * LabelDuplicateEngine.CopyStep(stepY, space) - space + 2 * frame);
+                };
+                fitSheet();
+                foreach (TextBox box in new[] { gap, frameGap, labelRows, labelStepX, labelStepY }) box.TextChanged += (_, __) => fitSheet();
+                labelColumns.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, __) => fitSheet()));
+                Grid grid = CreateFormGrid(17);
+                AddDialogRow(grid, 0, "Sipariş adedi", total);
+                AddDialogRow(grid, 1, "Yatay etiket adedi", labelColumns); AddDialogRow(grid, 2, "Dikey etiket adedi", labelRows);
+                AddDialogRow(grid, 3, "Etiket eni (mm)", labelStepX); AddDialogRow(grid, 4, "Etiket boyu (mm)", labelStepY);
+                AddDialogRow(grid, 5, "Etiket aralığı (mm)", gap); AddDialogRow(grid, 6, "Çerçeve payı (mm)", frameGap);
+                AddDialogRow(grid, 7, "Yatay tabaka adedi", sheetColumns); AddDialogRow(grid, 8, "Dikey tabaka adedi", sheetRows);
+                AddDialogRow(grid, 9, "Tabaka eni (mm)", sheetStepX); AddDialogRow(grid, 10, "Tabaka boyu (mm)", sheetStepY);
+                AddDialogRow(grid, 11, "Bilgi yazısı", info);
+                int row = 12;
+                foreach (CheckBox option in new[] { addInfo, appendHorizontal, separateDesigns, asSymbol }) { Grid.SetRow(option, row++); Grid.SetColumn(option, 0); Grid.SetColumnSpan(option, 2); grid.Children.Add(option); }
+                Button create = new Button { Content = "Çoğalt", Height = 40, Margin = new Thickness(0, 8, 0, 0), IsDefault = true }; Grid.SetRow(create, row); Grid.SetColumnSpan(create, 2); grid.Children.Add(create);
+                var dialog = new Window { Title = "Etiket Çoğalt", Width = 400, Height = 720, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = new ScrollViewer { Content = grid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+                create.Click += (_, __) =>
+                {
+                    try
+                    {
+                        CreateLabelDuplicateLayout(source, total, gap, frameGap, labelColumns, labelRows, sheetColumns, sheetRows, labelStepX, labelStepY, sheetStepX, sheetStepY,
+                            info.Text, addInfo.IsChecked == true, appendHorizontal.IsChecked == true, separateDesigns.IsChecked == true, asSymbol.IsChecked == true);
+                        dialog.DialogResult = true;
+                    }
+                    catch (Exception exception) { CorelHost.Message(exception.Message, "Etiket Çoğalt", MessageBoxButton.OK, MessageBoxImage.Warning); }
+                };
+                dialog.Loaded += (_, __) => { total.Focus(); Keyboard.Focus(total); total.SelectAll(); };
+                PrepareModernWindow(dialog); dialog.ShowDialog();
+            }
+            catch (Exception exception) { CorelHost.Message(exception.Message, "Etiket Çoğalt", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        }
+
         async void ToolOpenDocument_Click(object sender, RoutedEventArgs e)
         {
             try {

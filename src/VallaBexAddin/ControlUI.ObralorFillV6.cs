@@ -371,7 +371,7 @@ namespace VallaBex.Addin
                     double radius;
                     if (!PromptNumber("Köşeli Çizgiler",
                             sharp.Count.ToString() + " keskin köşe bulundu. Döküm alanında köşe olmamalı.\n" +
-                            "Tüm köşelere verilecek yarıçap (mm):", "1,5", out radius) || radius <= 0)
+                            "Tüm köşelere verilecek yarıçap (mm):", F2(1.5), out radius) || radius <= 0)
                     {
                         ObralorFillStatusText.Text = "Köşeler yuvarlatılmadan döküm nesnesi oluşturulmadı.";
                         return;

@@ -342,6 +342,238 @@ namespace VallaBex.Addin
         }
 
         #endregion
+
+        #region Obralor Penceresi
+
+        // Seçimdeki döküm nesneleri, tabladaki yatay/dikey etiketler ve makine ayarlarıyla G-code üretir.
+        private void ShowObralorV5Window()
+        {
+            var scope = new ObralorDialogScope
+            {
+                owner = this,
+                fields = new Dictionary<string, Control>(),
+                flags = new Dictionary<string, CheckBox>(),
+                horizontal = CreateObralorObjectList(),
+                vertical = CreateObralorObjectList(),
+                pours = CreateObralorObjectList(),
+                originals = new List<Shape>(),
+                output = ObralorCodeBox(),
+                first = ObralorCodeBox(),
+                column1 = new System.Windows.Controls.Grid(),
+                lists = new System.Windows.Controls.Grid()
+            };
+            foreach (Shape shape in _corelApplication.ActiveSelectionRange.Shapes) scope.originals.Add(shape);
+            PopulateObralorObjectLists(scope.horizontal, scope.vertical, scope.pours);
+            scope.refreshEnabled = scope.RefreshEnabled;
+            scope.invalidate = () => { scope.ClearResults(); scope.copy.IsEnabled = false; };
+            scope.fillSummary = scope.FillSummary;
+            scope.refreshOnChecked = scope.OnFlagChecked;
+            scope.refreshOnUnchecked = scope.OnFlagUnchecked;
+            scope.invalidateOnFieldText = scope.OnFieldTextChanged;
+            scope.invalidateOnSelection = scope.OnFieldSelectionChanged;
+            scope.invalidateOnBoxText = scope.OnBoxTextChanged;
+            scope.invalidateOnChecked = scope.OnOptionChecked;
+            scope.invalidateOnUnchecked = scope.OnOptionUnchecked;
+
+            string documentName = Path.GetFileNameWithoutExtension(_corelApplication.ActiveDocument.Name);
+            string thickness = string.IsNullOrWhiteSpace(ObralorThicknessText.Text) ? F2(1.7) : ObralorThicknessText.Text;
+            var basics = ObralorRows(150);
+            ObralorRow(basics, "Dosya adı", scope.AddBox("Dosya adı", documentName));
+            ObralorRow(basics, "Adet", scope.AddBox("Adet", ObralorV5Engine.QuantityFromPageName(_corelApplication.ActivePage.Name)));
+            ObralorRow(basics, "İğne sayısı", scope.AddBox("İğne sayısı", scope.vertical.Items.Count.ToString(System.Globalization.CultureInfo.CurrentCulture)));
+            ObralorRow(basics, "Dozaj", scope.AddBox("Dozaj", "100"), "%");
+            ObralorRow(basics, "Hız", scope.AddBox("Hız", "1000"), "F");
+            ObralorRow(basics, "Et kalınlığı", scope.AddBox("Et kalınlığı", thickness), "mm");
+            ObralorRow(basics, "Elle strok (0 = hesapla)", scope.AddBox("Elle strok", "0"), "mm");
+            ObralorRow(basics, "İki düğümlü çizgi adımı", scope.AddBox("İki düğümlü çizgi adımı", F2(2)), "mm");
+
+            var pouring = ObralorRows(150);
+            scope.pourDirection = ObralorCombo(new object[] { "Yatay", "Dikey" }, "Yatay", false);
+            scope.movement = ObralorCombo(new object[] { "Tek yön", "Çift yön (geri dönüşlü)" }, "Tek yön", false);
+            scope.turn = ObralorCombo(new object[] { "Tahta kadar", "Etiket kadar" }, "Tahta kadar", false);
+            scope.sort = ObralorCombo(new object[] { "En yakın (0,0'dan)", "Ters sıra", "Nesne sırası (Z)" }, "En yakın (0,0'dan)", false);
+            ObralorRow(pouring, "Döküm yönü", scope.pourDirection);
+            ObralorRow(pouring, "Hareket", scope.movement);
+            ObralorRow(pouring, "Tur adımı", scope.turn);
+            foreach (var option in new[] { scope.AddFlag("Reverse", "Geri dönüşte döküm sırasını ters çevir"), scope.AddFlag("Macro", "Makro kipi (M555/M556)"),
+                scope.AddFlag("M3M5", "M3/M5 kullan"), scope.AddFlag("Before", "Dökümden önce bekle (M2)"),
+                scope.AddFlag("Repeated", "Tekrarlamalı kod (O9001 alt programı)"), scope.AddFlag("Optimize", "Etiket sonlarını alt programa topla (M98 P9000)") })
+                ObralorRow(pouring, null, option);
+
+            var options = ObralorRows(190);
+            scope.depthBox = scope.AddBox("Derinlik", "0");
+            scope.afterBox = scope.AddBox("Döküm sonrası bekleme", F2(0.5));
+            scope.backlashBox = scope.AddBox("Backlash", "0");
+            scope.firstBox = scope.AddBox("İlk çizgi bekleme", F2(0.5));
+            AddObralorOptionRow(options, scope.AddFlag("Depth", "Derinlik (A)"), scope.depthBox, "°");
+            AddObralorOptionRow(options, scope.AddFlag("After", "Döküm sonrası bekle"), scope.afterBox, "sn");
+            AddObralorOptionRow(options, scope.AddFlag("Backlash", "Backlash ekle"), scope.backlashBox, "mm");
+            AddObralorOptionRow(options, scope.AddFlag("First", "İlk çizgide bekle"), scope.firstBox, "sn");
+            AddObralorOptionRow(options, scope.AddFlag("Small", "Az obralorda bekle, sınır"), scope.AddBox("Az obralor sınırı", "1"), "mm");
+            ObralorRow(options, "Az obralor bekleme", scope.AddBox("Az obralor bekleme", F2(0.5)), "sn");
+            AddObralorOptionRow(options, scope.AddFlag("End", "Bitiş konumu X"), scope.AddBox("Bitiş X", "0"), "mm");
+            ObralorRow(options, "Bitiş Y", scope.AddBox("Bitiş Y", "0"), "mm");
+            ObralorRow(options, "Bitiş A", scope.AddBox("Bitiş A", "90"), "°");
+
+            var summary = ObralorRows(150);
+            scope.perPourBox = ObralorBox("", true);
+            scope.turnsBox = ObralorBox("", true);
+            scope.strokeBox = ObralorBox("", true);
+            scope.boardNoteText = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new Thickness(2, 4, 2, 0) };
+            ObralorRow(summary, "Eşzamanlı döküm", scope.perPourBox);
+            ObralorRow(summary, "Tur", scope.turnsBox);
+            ObralorRow(summary, "Strok (SY)", scope.strokeBox, "mm");
+            ObralorRow(summary, null, scope.boardNoteText);
+
+            scope.calculate = new Button { Content = "Hesapla", Height = 34, Margin = new Thickness(2), IsDefault = true };
+            scope.copy = new Button { Content = "Kopyala", Height = 34, Margin = new Thickness(2), IsEnabled = false };
+            var save = new Button { Content = "Dosyaya Kaydet", Height = 34, Margin = new Thickness(2) };
+            save.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding("IsEnabled") { Source = scope.copy });
+            var buttons = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1 };
+            buttons.Children.Add(scope.calculate);
+            buttons.Children.Add(scope.copy);
+            buttons.Children.Add(save);
+
+            foreach (var element in new UIElement[] { ObralorGroup("Genel", basics), ObralorGroup("Döküm", pouring), ObralorGroup("Bekleme ve konum", options), ObralorGroup("Özet", summary), buttons })
+            {
+                scope.column1.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                scope.AddToColumn(element, scope.column1.RowDefinitions.Count - 1);
+            }
+
+            var poursPanel = new DockPanel();
+            DockPanel.SetDock(scope.sort, Dock.Top);
+            poursPanel.Children.Add(scope.sort);
+            poursPanel.Children.Add(ObralorListWithArrows(scope.pours));
+            var listElements = new UIElement[]
+            {
+                ObralorFrame(ObralorListWithArrows(scope.horizontal), "Yatay etiketler"),
+                ObralorFrame(ObralorListWithArrows(scope.vertical), "Dikey etiketler"),
+                ObralorFrame(poursPanel, "Döküm nesneleri (sıra)"),
+                ObralorFrame(scope.output, "G-Code"),
+                ObralorFrame(scope.first, "İlk etiket")
+            };
+            foreach (var height in new[] { 1.0, 1.0, 2.0, 4.0, 2.0 })
+                scope.lists.RowDefinitions.Add(new RowDefinition { Height = new GridLength(height, GridUnitType.Star) });
+            for (int row = 0; row < listElements.Length; row++) scope.AddToLists(listElements[row], row);
+
+            var root = new System.Windows.Controls.Grid { Margin = new Thickness(8) };
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(430) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var left = new ScrollViewer { Content = scope.column1, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            System.Windows.Controls.Grid.SetColumn(scope.lists, 1);
+            root.Children.Add(left);
+            root.Children.Add(scope.lists);
+            scope.window = new System.Windows.Window
+            {
+                Title = "Obralor Etiket V6",
+                Width = 1180,
+                Height = 820,
+                MinWidth = 900,
+                MinHeight = 600,
+                Content = root,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen
+            };
+
+            scope.prepare = repeated =>
+            {
+                try
+                {
+                    scope.invalidate();
+                    var settings = new ObralorV5Settings
+                    {
+                        FileName = scope.ReadText("Dosya adı"),
+                        Quantity = scope.ReadInt("Adet"),
+                        NeedleCount = scope.ReadInt("İğne sayısı"),
+                        DosePercent = scope.ReadDouble("Dozaj"),
+                        Speed = scope.ReadDouble("Hız"),
+                        Thickness = scope.ReadDouble("Et kalınlığı"),
+                        ManualCylinderHeight = scope.ReadDouble("Elle strok"),
+                        TwoNodeStep = scope.ReadDouble("İki düğümlü çizgi adımı"),
+                        PourHorizontal = scope.pourDirection.SelectedIndex != 1,
+                        Bidirectional = scope.movement.SelectedIndex == 1,
+                        ReversePourOrder = scope.IsFlagSet("Reverse"),
+                        MacroMode = scope.IsFlagSet("Macro"),
+                        UseM3M5 = scope.IsFlagSet("M3M5"),
+                        PauseBeforePour = scope.IsFlagSet("Before"),
+                        UseDepth = scope.IsFlagSet("Depth"),
+                        Depth = scope.ReadDouble("Derinlik"),
+                        PauseAfterPour = scope.IsFlagSet("After"),
+                        PauseSeconds = scope.ReadDouble("Döküm sonrası bekleme"),
+                        UseBacklash = scope.IsFlagSet("Backlash"),
+                        Backlash = scope.ReadDouble("Backlash"),
+                        FirstLinePause = scope.IsFlagSet("First"),
+                        FirstLinePauseSeconds = scope.ReadDouble("İlk çizgi bekleme"),
+                        PauseSmallDrops = scope.IsFlagSet("Small"),
+                        SmallDropThreshold = scope.ReadDouble("Az obralor sınırı"),
+                        SmallDropPause = scope.ReadDouble("Az obralor bekleme"),
+                        UseEndPosition = scope.IsFlagSet("End"),
+                        EndX = scope.ReadDouble("Bitiş X"),
+                        EndY = scope.ReadDouble("Bitiş Y"),
+                        EndA = scope.ReadDouble("Bitiş A")
+                    };
+                    if (scope.pours.Items.Count == 0) throw new InvalidOperationException("Döküm nesnesi seçilmedi.");
+                    ReadObralorBoard(settings, scope.horizontal, scope.vertical, scope.turn.SelectedIndex == 0);
+                    var paths = PrepareObralorPaths(scope.pours.Items.Cast<ObralorShapeItem>().Select(item => item.Shape).ToList(), settings);
+                    var engine = new ObralorV5Engine(settings);
+                    string code = repeated ? engine.GenerateRepeated(paths) : engine.Generate(paths);
+                    if (scope.IsFlagSet("Optimize")) code = ObralorRepeatedGCodeOptimizer.Optimize(code);
+                    scope.output.Text = code;
+                    scope.first.Text = engine.FirstLabelCode ?? string.Empty;
+                    scope.lastSettings = settings;
+                    if (settings.ManualCylinderHeight > 0) scope.strokeBox.Text = settings.ManualCylinderHeight.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+                    scope.fillSummary(settings);
+                    scope.copy.IsEnabled = true;
+                }
+                catch (Exception error)
+                {
+                    CorelHost.Message(error.Message, "Obralor Etiket V6", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            };
+            scope.calculate.Click += (s, e) => scope.prepare(scope.IsFlagSet("Repeated"));
+            scope.copy.Click += (s, e) =>
+            {
+                System.Windows.Clipboard.SetText(scope.output.Text);
+                e.Handled = true;
+            };
+            save.Click += (s, e) =>
+            {
+                e.Handled = true;
+                var dialog = new Microsoft.Win32.SaveFileDialog
+                {
+                    Title = "G-Code Kaydet",
+                    Filter = "G-Code (*.nc)|*.nc|Metin (*.txt)|*.txt|Tüm dosyalar (*.*)|*.*",
+                    FileName = SanitizeFileName(scope.lastSettings?.FileName ?? documentName),
+                    AddExtension = true,
+                    DefaultExt = ".nc",
+                    OverwritePrompt = true
+                };
+                if (dialog.ShowDialog(scope.window) != true) return;
+                try { File.WriteAllText(dialog.FileName, scope.output.Text, new System.Text.UTF8Encoding(false)); }
+                catch (Exception error) { CorelHost.Message(error.Message, "G-Code Kaydet", MessageBoxButton.OK, MessageBoxImage.Warning); }
+            };
+
+            scope.sort.SelectionChanged += scope.OnSortChanged;
+            scope.sort.SelectionChanged += scope.invalidateOnSelection;
+            scope.pourDirection.SelectionChanged += scope.OnPourDirectionChanged;
+            scope.movement.SelectionChanged += scope.OnMovementChanged;
+            scope.turn.SelectionChanged += scope.invalidateOnSelection;
+            scope.horizontal.SelectionChanged += scope.OnHorizontalChanged;
+            scope.vertical.SelectionChanged += scope.OnVerticalChanged;
+            foreach (var field in scope.fields.Values.OfType<TextBox>()) field.TextChanged += scope.invalidateOnFieldText;
+            foreach (var flag in scope.flags.Values)
+            {
+                flag.Checked += scope.invalidateOnChecked;
+                flag.Unchecked += scope.invalidateOnUnchecked;
+                flag.Checked += scope.refreshOnChecked;
+                flag.Unchecked += scope.refreshOnUnchecked;
+            }
+            root.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(scope.OnButtonClick));
+            scope.refreshEnabled();
+            PrepareModernWindow(scope.window);
+            scope.window.ShowDialog();
+        }
+
+        #endregion
         #region Obralor Yardımcılar
 
         private ObralorShapeItem ToObralorShapeItem(Shape shape)
