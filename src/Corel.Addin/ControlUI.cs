@@ -185,7 +185,7 @@ namespace VallaBex.Addin
                             }
                             if (updated > 0) { changed++; gradientStops += updated; }
                         }
-                        else
+                        else if (shape.Fill.Type == cdrFillType.cdrUniformFill)
                         {
                             Color updated = shape.Fill.Type == cdrFillType.cdrUniformFill
                                 ? AddColorDelta(shape.Fill.UniformColor, input, inputIsCmyk)

@@ -118,6 +118,121 @@ namespace VallaBex.Addin
                 finally { updating = false; }
                 ats(restored ? "counts" : "automatic");
             }
+
+            // The price-calculator dialog that owns this state fills these fields and sets `recalculate`.
+            internal ControlUI atb;
+            internal ComboBox presetName;
+            internal Dictionary<string, Control> fields = new Dictionary<string, Control>();
+            internal List<string> presetKeys = new List<string>();
+            internal HashSet<string> editableKeys = new HashSet<string>();
+            internal bool updating;
+            internal bool quantityManuallyEdited;
+            internal string presetPath;
+            internal string defaultsPath;
+            internal string statePath;
+            internal double sourceWidth;
+            internal double sourceHeight;
+            internal TextBox info;
+            internal TextBox quote;
+            internal List<BrisaRaCurrencyRate> currencies = new List<BrisaRaCurrencyRate>();
+            internal string linkedCustomerName;
+            internal Action<string> recalculate;
+
+            internal Dictionary<string, Dictionary<string, string>> aue()
+            {
+                try
+                {
+                    if (File.Exists(presetPath))
+                        return new JavaScriptSerializer().Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(presetPath)) ?? new Dictionary<string, Dictionary<string, string>>();
+                }
+                catch { }
+                return new Dictionary<string, Dictionary<string, string>>();
+            }
+
+            internal void auf(string select)
+            {
+                presetName.Items.Clear();
+                foreach (string name in aue().Keys.OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)) presetName.Items.Add(name);
+                presetName.SelectedItem = string.IsNullOrEmpty(select) ? null : select;
+            }
+
+            internal void atg(string key, string value)
+            {
+                if (!fields.TryGetValue(key, out Control control)) return;
+                if (control is TextBox box) box.Text = value ?? string.Empty;
+                else if (control is ComboBox combo)
+                    combo.SelectedItem = combo.Items.Cast<object>().FirstOrDefault(item => string.Equals(item is BrisaRaCurrencyRate rate ? rate.Code : item?.ToString(), value, StringComparison.OrdinalIgnoreCase)) ?? combo.SelectedItem;
+            }
+
+            internal string atf(string key)
+            {
+                if (!fields.TryGetValue(key, out Control control)) return string.Empty;
+                if (control is TextBox box) return box.Text ?? string.Empty;
+                if (control is ComboBox combo) return combo.SelectedItem is BrisaRaCurrencyRate rate ? rate.Code : combo.SelectedItem?.ToString() ?? combo.Text ?? string.Empty;
+                return string.Empty;
+            }
+
+            // Recalculates through the dialog, then keeps the state that "reset" restores for the same source size.
+            internal void ats(string action)
+            {
+                recalculate?.Invoke(action);
+                try
+                {
+                    Dictionary<string, string> state = fields.Keys.ToDictionary(key => key, atf);
+                    if (info != null) state["Info"] = info.Text;
+                    if (quote != null) state["Quotation"] = quote.Text;
+                    state["QuantityManual"] = quantityManuallyEdited ? "1" : "0";
+                    Directory.CreateDirectory(atb._dataDirectory);
+                    File.WriteAllText(statePath, new JavaScriptSerializer().Serialize(state));
+                }
+                catch { }
+            }
+
+            internal Dictionary<string, string> atn()
+            {
+                try
+                {
+                    if (File.Exists(defaultsPath))
+                        return new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(defaultsPath)) ?? new Dictionary<string, string>();
+                }
+                catch { }
+                return new Dictionary<string, string>();
+            }
+
+            internal string atj(string currencyKey)
+            {
+                return currencyKey != null && atn().TryGetValue(currencyKey, out string code) ? code : null;
+            }
+
+            internal void atp(string key, string caption, string currencyKey)
+            {
+                var state = new DefaultValueEditorState { owner = this, key = key, currencyKey = currencyKey };
+                state.input = DialogTextBox(atn().TryGetValue(key, out string saved) ? saved : atf(key));
+                state.input.Margin = new Thickness(12, 6, 12, 6);
+                var content = new StackPanel();
+                content.Children.Add(new TextBlock { Text = caption + " varsayılan değeri", FontWeight = FontWeights.SemiBold, Margin = new Thickness(12, 14, 12, 2), TextWrapping = TextWrapping.Wrap });
+                content.Children.Add(state.input);
+                if (currencyKey != null)
+                {
+                    state.currencyInput = new ComboBox { ItemsSource = currencies, DisplayMemberPath = "Code", Height = 32, Margin = new Thickness(12, 0, 12, 6) };
+                    state.currencyInput.SelectedItem = currencies.FirstOrDefault(state.IsSavedCurrency) ?? (fields.TryGetValue(currencyKey, out Control current) ? (current as ComboBox)?.SelectedItem : null);
+                    content.Children.Add(state.currencyInput);
+                }
+                Button save = LabelFormButton("Kaydet", 38);
+                save.IsDefault = true;
+                save.Click += state.OnSaveClicked;
+                Button cancel = LabelFormButton("İptal", 38);
+                cancel.IsCancel = true;
+                cancel.Click += state.OnCancelClicked;
+                var buttons = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(6, 0, 6, 8) };
+                buttons.Children.Add(cancel);
+                buttons.Children.Add(save);
+                content.Children.Add(buttons);
+                state.editor = new Window { Title = "Varsayılan Değer · " + caption, Width = 360, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = content };
+                state.editor.Loaded += state.OnEditorLoaded;
+                atb.PrepareModernWindow(state.editor);
+                state.editor.ShowDialog();
+            }
         }
 
         private sealed class DefaultValueEditorState

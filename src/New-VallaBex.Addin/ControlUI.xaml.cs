@@ -125,7 +125,9 @@ namespace VallaBex.Addin
                 {
                     moved.Rotate(-90);
                 }
-                moved.SetPositionEx(cdrReferencePoint.cdrCenter, page.CenterX, page.CenterY);
+                // The cut page moves the contours by the print area's offset so they stay aligned with its frame.
+                if (casting) moved.SetPositionEx(cdrReferencePoint.cdrCenter, page.CenterX, page.CenterY);
+                else moved.Move(page.CenterX - (printableLeft + printableRight) / 2, page.CenterY - (printableTop + printableBottom) / 2);
                 moved.CreateSelection();
 
                 if (casting)

@@ -119,7 +119,7 @@ namespace VallaBex.Addin
                         return;
                     }
                     dynamic settings = document.PDFSettings;
-                    settings.PublishRange = selectedOnly.IsChecked == true ? 2 : 0;
+                    settings.PublishRange = selectedOnly.IsChecked == true ? 2 : 1;
                     settings.TextAsCurves = false;
                     settings.EmbedFonts = true;
                     settings.Overprints = true;
@@ -157,8 +157,9 @@ namespace VallaBex.Addin
             // Türkçe karakterleri ASCII'ye indir — baskı PDF dosya adı ve metin placeholder için.
             // "İ" NFD'de "I" + combining U+0307 olur; birleşik işaretler ayrıca temizlenir.
             return SanitizeFileName((value ?? string.Empty)
-                .Replace("Ç", "C").Replace('ğ', 'g').Replace('ş', 's').Replace('Ş', 'S').Replace('Ğ', 'G')
-                .Replace('İ', 'I').Replace('Ç', 'C').Replace("̇", string.Empty).Replace("̧", string.Empty)).Trim();
+                .Replace('Ç', 'C').Replace('ç', 'c').Replace('ğ', 'g').Replace('Ğ', 'G').Replace('ı', 'i').Replace('İ', 'I')
+                .Replace('ö', 'o').Replace('Ö', 'O').Replace('ş', 's').Replace('Ş', 'S').Replace('ü', 'u').Replace('Ü', 'U')
+                .Replace("̇", string.Empty).Replace("̧", string.Empty)).Trim();
         }
 
         private string BaskiPdfDirectory()
@@ -179,7 +180,8 @@ namespace VallaBex.Addin
                 var index = labelName.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
                 if (index >= 0 && (cut < 0 || index < cut)) cut = index;
             }
-            return (cut < 0 ? labelName : labelName.Substring(0, cut)).Trim().Trim('-', '_', ',', '.').Trim();
+            if (cut >= 0) labelName = Regex.Replace(labelName.Substring(0, cut), @"[\s_\-]*\d+(?:[.,]\d+)?[\s_]*mm[\s_]*x[\s_]*\d+(?:[.,]\d+)?[\s_]*mm[\s_\-]*$", string.Empty, RegexOptions.IgnoreCase);
+            return labelName.Trim().Trim('-', '_', ',', '.').Trim();
         }
 
         private static string BaskiPdfBaseName(string customerName, string productName, string productCode, string quantityText = null)

@@ -490,6 +490,34 @@ namespace VallaBex.Addin
 			}
 		}
 
+		private void ToolSetWidth_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				EnsureSelection();
+				if (!PromptSizeWithLock("Aynı Genişlik", "Genişlik (mm)", "50", out double rawWidth, out bool keepRatio) || rawWidth <= 0)
+				{
+					return;
+				}
+				var document = _corelApplication.ActiveDocument;
+				double target = _corelApplication.ConvertUnits(rawWidth, cdrUnit.cdrMillimeter, document.Unit);
+				document.BeginCommandGroup("Aynı Genişliğe Ayarla");
+				try
+				{
+					foreach (Shape item in _corelApplication.ActiveSelectionRange.Shapes)
+					{
+						item.SetSize(target, keepRatio && item.SizeWidth > 0 ? item.SizeHeight * target / item.SizeWidth : item.SizeHeight);
+					}
+				}
+				finally { document.EndCommandGroup(); _corelApplication.Refresh(); }
+				ToolsStatusText.Text = "Seçili objeler " + rawWidth.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) + " mm genişliğe ayarlandı" + (keepRatio ? " (boy orantılı)." : " (boy sabit).");
+			}
+			catch (Exception x)
+			{
+				CorelHost.Message(x.Message, "Aynı Genişlik", MessageBoxButton.OK, MessageBoxImage.Warning);
+			}
+		}
+
 		private void ToolDrawFrame_Click(object sender, RoutedEventArgs e)
 		{
 			try

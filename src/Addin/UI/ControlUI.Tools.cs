@@ -25,7 +25,7 @@ public partial class ControlUI
                         longest = shape.Curve.SubPaths[index];
                 }
                 longest.Nodes.First.BreakApart();
-                longest.Segments.First.AddNodeAt(0.4, cdrSegmentOffsetType.cdrAbsoluteSegmentOffset).Type = cdrNodeType.cdrCuspNode;
+                longest.Segments.First.AddNodeAt(_corelApplication.ConvertUnits(0.4, cdrUnit.cdrMillimeter, _corelApplication.ActiveDocument.Unit), cdrSegmentOffsetType.cdrAbsoluteSegmentOffset).Type = cdrNodeType.cdrCuspNode;
                 try
                 {
                     longest.Nodes.First.Delete();
@@ -61,9 +61,9 @@ public partial class ControlUI
                     {
                         if (shape.Transparency.Type == cdrTransparencyType.cdrNoTransparency
                             || (shape.Name ?? string.Empty).EndsWith(" Converted", StringComparison.OrdinalIgnoreCase)) continue;
-                        shape.Name = $"{++converted} Converted";
-                        shape.ConvertToBitmap(32, false, false, true, (int)resolution,
+                        var bitmap = shape.ConvertToBitmap(32, false, false, true, (int)resolution,
                             cdrAntiAliasingType.cdrNormalAntiAliasing, true, false);
+                        (bitmap ?? shape).Name = $"{++converted} Converted";
                     }
                     catch
                     {

@@ -286,7 +286,7 @@ namespace VallaBex.Addin
                             if (keepSegment == null || keepSegment.Length <= 0.0)
                                 continue;
 
-                            keepSegment.AddNodeAt(remaining / keepSegment.Length, cdrSegmentOffsetType.cdrParamSegmentOffset);
+                            keepSegment.AddNodeAt(remaining, cdrSegmentOffsetType.cdrAbsoluteSegmentOffset);
                             count++;
                         }
                     }
@@ -313,7 +313,18 @@ namespace VallaBex.Addin
                 double radiusMillimeters;
                 if (!PromptNumber("Köşeleri Yuvarla", "Yarıçap (mm)", "1,5", out radiusMillimeters) || radiusMillimeters <= 0)
                     return;
+                FilletCuspNodes(radiusMillimeters);
+            }
+            catch (Exception exception)
+            {
+                CorelHost.Message(exception.Message, "Köşeleri Yuvarla", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
+        }
 
+        private void FilletCuspNodes(double radiusMillimeters)
+        {
+            try
+            {
                 Document document = _corelApplication.ActiveDocument;
                 double radius = _corelApplication.ConvertUnits(radiusMillimeters, cdrUnit.cdrMillimeter, document.Unit);
                 int count = 0;
@@ -373,7 +384,7 @@ namespace VallaBex.Addin
                 dynamic shapeRange = ((dynamic)shape.Curve).Selection();
                 if (shapeRange.Count < 1)
                 {
-                    ToolFillet_Click(sender, e);
+                    FilletCuspNodes(radiusMillimeters);
                     return;
                 }
 

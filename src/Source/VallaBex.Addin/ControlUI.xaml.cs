@@ -97,7 +97,7 @@ namespace VallaBex.Addin
                 string customer, product, code;
                 if (!TryResolveDesignNaming(out customer, out product, out code)) { CorelHost.Message("Ürün belli değil. Açık dosyayı bir ürünle eşleştirin veya listeden müşteri ve ürün seçin.", "ExportToBaski", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None); return; }
                 EnsureActiveDocument(); var document = _corelApplication.ActiveDocument; var directory = BaskiPdfDirectory();
-                Window dialog = BuildBaskiExportWindow(customer, code, product, GetQuantityFromPageName(document.ActivePage.Name), _corelApplication.ActiveSelectionRange.Count > 0, directory, out _, out var quantity, out var selectedOnly, out var fileName, out var save);
+                Window dialog = BuildBaskiExportWindow(customer, code, product, GetQuantityFromPageName(document.ActivePage.Name), _corelApplication.ActiveSelectionRange.Count > 0, directory, out var queue, out var quantity, out var selectedOnly, out var fileName, out var save);
                 save.Click += (s, args) =>
                 {
                     try
@@ -106,11 +106,12 @@ namespace VallaBex.Addin
                         var extension = hasSymbol ? ".eps" : ".pdf";
                         var name = BaskiFileNameText(fileName.Text); if (string.IsNullOrWhiteSpace(name)) { CorelHost.Message("Dosya adı boş olamaz.", "ExportToBaski", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None); return; }
                         if (!name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) name += extension;
-                        try { Directory.CreateDirectory(directory); } catch { }
+                        var queueDirectory = Path.Combine(directory, queue.SelectedItem as string ?? string.Empty);
+                        try { Directory.CreateDirectory(queueDirectory); } catch { }
                         string savePath;
                         while (true)
                         {
-                            var dlg = new SaveFileDialog { Title = hasSymbol ? "Baskı EPS'ini kaydet" : "Baskı PDF'ini kaydet", Filter = hasSymbol ? "Encapsulated PostScript (*.eps)|*.eps" : "Adobe Portable Document (*.pdf)|*.pdf", FileName = name, InitialDirectory = Directory.Exists(directory) ? directory : string.Empty, AddExtension = true, DefaultExt = extension, OverwritePrompt = false };
+                            var dlg = new SaveFileDialog { Title = hasSymbol ? "Baskı EPS'ini kaydet" : "Baskı PDF'ini kaydet", Filter = hasSymbol ? "Encapsulated PostScript (*.eps)|*.eps" : "Adobe Portable Document (*.pdf)|*.pdf", FileName = name, InitialDirectory = Directory.Exists(queueDirectory) ? queueDirectory : string.Empty, AddExtension = true, DefaultExt = extension, OverwritePrompt = false };
                             if (dlg.ShowDialog() != true) return; savePath = dlg.FileName;
                             if (!File.Exists(savePath)) break;
                             var answer = CorelHost.Message("Bu isimde dosya var, üzerine kaydetmek istiyor musunuz?", "Üstüne yazilsin mi?", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.None);
@@ -152,7 +153,14 @@ namespace VallaBex.Addin
             value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, DtfCutMarginMm), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 0) }); panel.Children.Add(input); panel.Children.Add(ok);
             var dialog = new Window { Title = title, Width = 310, Height = 170, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel }; dialog.Loaded += (s, args) => { input.Focus(); Keyboard.Focus(input); input.SelectAll(); }; PrepareModernWindow(dialog); ok.Click += (s, args) => { dialog.DialogResult = true; };
-            return dialog.ShowDialog() == true && double.TryParse(input.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+            return dialog.ShowDialog() == true && TryDouble(input.Text, out value);
+        }
+        private bool PromptSizeWithLock(string title, string label, string initial, out double value, out bool keepRatio)
+        {
+            value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, 6), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var keep = new CheckBox { Content = "Oranları koru", IsChecked = true, Margin = new Thickness(12, 0, 12, DtfCutMarginMm) }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 0) }); panel.Children.Add(input); panel.Children.Add(keep); panel.Children.Add(ok);
+            var dialog = new Window { Title = title, Width = 310, Height = 200, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel }; dialog.Loaded += (s, args) => { input.Focus(); Keyboard.Focus(input); input.SelectAll(); }; PrepareModernWindow(dialog); ok.Click += (s, args) => { dialog.DialogResult = true; };
+            bool accepted = dialog.ShowDialog() == true && TryDouble(input.Text, out value); keepRatio = keep.IsChecked == true; return accepted;
         }
         private bool PromptText(string title, string label, string initial, out string value)
         {

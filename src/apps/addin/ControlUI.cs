@@ -37,7 +37,76 @@ namespace VallaBex.Addin {
             _fileCustomerSearchTimer.Tick += FileCustomerSearchTimer_Tick;
             _fileProductSearchTimer.Tick += FileProductSearchTimer_Tick;
             _documentLinkTimer.Tick += DocumentLinkTimer_Tick;
+        }
+
+        private async void ControlUI_Loaded(object sender, RoutedEventArgs e) {
+            // Loaded fires again whenever CorelDRAW re-hosts the docker; Unloaded undid the steps before the flag checks.
+            CorelHost.Initialize(GetCorelWindowHandle, this);
+            if (!_isSubscribed && _applicationEvents != null) {
+                _applicationEvents.SelectionChange += Application_SelectionChange;
+                _applicationEvents.DocumentOpen += Application_DocumentOpen;
+                _applicationEvents.DocumentNew += Application_DocumentNew;
+                _applicationEvents.DocumentClose += Application_DocumentClose;
+                _isSubscribed = true;
+            }
+            _documentLinkTimer.Start();
+            WireTabDragReorder();
+            if (_dockerHotKey == null && PresentationSource.FromVisual(this) is System.Windows.Interop.HwndSource source) {
+                try {
+                    _dockerHotKey = new HotKeyService(source, Key.F12, ModifierKeys.Control | ModifierKeys.Shift, () => { if (_licenseActive) ShowDocker(); });
+                } catch (Exception ex) {
+                    LogSaveFailure("docker-hotkey", ex);
+                }
+            }
+            if (_stateLoaded) {
+                return;
+            }
+            _stateLoaded = true;
+            LoadSavedState();
+            // Built-in defaults are the texts the boxes have once the saved state is in.
             WireFieldDefaults();
+            LoadFieldDefaults();
+            foreach (KeyValuePair<string, string> pair in _fieldDefaults) {
+                if (FindName(pair.Key) is TextBox box) {
+                    box.Text = pair.Value;
+                }
+            }
+            LoadApiSettingsIntoForm();
+            await RefreshLicenseStateAsync();
+            if (_licenseActive) {
+                if (_apiSettings.LoadCustomersOnStartup) {
+                    _ = LoadCustomersAsync(string.Empty);
+                }
+                _ = RefreshCalculatorCurrenciesAsync();
+            }
+            if (!_updateCheckCompleted) {
+                _updateCheckCompleted = true;
+                _ = CheckManualUpdateAsync(promptOnStartup: true);
+            }
+        }
+
+        private void ControlUI_Unloaded(object sender, RoutedEventArgs e) {
+            _documentLinkTimer.Stop();
+            if (_isSubscribed && _applicationEvents != null) {
+                _applicationEvents.SelectionChange -= Application_SelectionChange;
+                _applicationEvents.DocumentOpen -= Application_DocumentOpen;
+                _applicationEvents.DocumentNew -= Application_DocumentNew;
+                _applicationEvents.DocumentClose -= Application_DocumentClose;
+                _isSubscribed = false;
+            }
+            _dockerHotKey?.Dispose();
+            _dockerHotKey = null;
+        }
+
+        private static Button LabelIconButton(string glyph, string toolTip, double size) {
+            return new Button {
+                Content = new TextBlock { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = size / 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+                ToolTip = toolTip,
+                Width = size,
+                Height = size,
+                Padding = new Thickness(0),
+                Margin = new Thickness(3, 0, 0, 0)
+            };
         }
 
         private static string ButtonLabel(Button button) {
@@ -249,18 +318,21 @@ namespace VallaBex.Addin {
                         status.Text = "İptal edildi.";
                         return;
                     }
-                    ShortcutTarget conflictTarget = targets.FirstOrDefault(t => t.Id == conflict.Id);
-                    if (conflictTarget?.Tab != null) {
-                        _tabShortcuts.Remove(conflictTarget.Tab.Name);
-                    } else if (conflictTarget != null) {
-                        _buttonShortcuts.Remove(conflictTarget.Id);
-                    }
                 }
                 // Lazy OS-level probe: only here, when the user explicitly assigns a shortcut.
                 if (HotKeyService.TryProbeGlobalConflict(key, Keyboard.Modifiers, out string globalConflict)
                     && CorelHost.Message(globalConflict + "\n\nYine de bu kısayolu atamak istiyor musunuz?", "Olası Kısayol Çakışması", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes) {
                     status.Text = "İptal edildi.";
                     return;
+                }
+                // The other target loses its shortcut only once this assignment is certain.
+                if (conflict.Id != null) {
+                    ShortcutTarget conflictTarget = targets.FirstOrDefault(t => t.Id == conflict.Id);
+                    if (conflictTarget?.Tab != null) {
+                        _tabShortcuts.Remove(conflictTarget.Tab.Name);
+                    } else if (conflictTarget != null) {
+                        _buttonShortcuts.Remove(conflictTarget.Id);
+                    }
                 }
                 if (target.Tab != null) {
                     _tabShortcuts[target.Tab.Name] = gesture;
