@@ -127,7 +127,7 @@ namespace VallaBex.Addin
                 }
                 // The cut page moves the contours by the print area's offset so they stay aligned with its frame.
                 if (casting) moved.SetPositionEx(cdrReferencePoint.cdrCenter, page.CenterX, page.CenterY);
-                else moved.Move(page.CenterX - (printableLeft + printableRight) / 2, page.CenterY - (printableTop + printableBottom) / 2);
+                else foreach (Shape item in sourceShapes) item.Move(page.CenterX - (printableLeft + printableRight) / 2, page.CenterY - (printableTop + printableBottom) / 2);
                 moved.CreateSelection();
 
                 if (casting)
