@@ -1,0 +1,36 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- CorelDRAW reads this file from the add-in's folder (Addons\VallaBex) and adds the VallaBex docker:
+     a WPF item hosting VallaBex.Addin.ControlUI, inside the docker whose guid is DockerGuid
+     (src/VallaBex/ControlUI.xaml.cs), which ShowDocker opens. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:frmwrk="Corel Framework Data">
+  <xsl:output method="xml" encoding="UTF-8" indent="yes"/>
+
+  <frmwrk:uiconfig>
+    <frmwrk:applicationInfo userConfiguration="true" />
+  </frmwrk:uiconfig>
+
+  <xsl:template match="node()|@*">
+    <xsl:copy>
+      <xsl:apply-templates select="node()|@*"/>
+    </xsl:copy>
+  </xsl:template>
+
+  <xsl:template match="uiConfig/items">
+    <xsl:copy>
+      <xsl:apply-templates select="node()|@*"/>
+      <itemData guid="5dfc1d6a-1c45-48c2-8800-10671bf9b3af" type="wpfhost"
+                hostedType="Addons\VallaBex\VallaBex.Addin.dll,VallaBex.Addin.ControlUI" enable="true"/>
+    </xsl:copy>
+  </xsl:template>
+
+  <xsl:template match="uiConfig/dockers">
+    <xsl:copy>
+      <xsl:apply-templates select="node()|@*"/>
+      <dockerData guid="735cab5d-010d-4847-b430-ea9153a4085d" userCaption="VallaBex" wantReturn="true" focusStyle="noThrough">
+        <container>
+          <item dock="fill" margin="0,0,0,0" guidRef="5dfc1d6a-1c45-48c2-8800-10671bf9b3af"/>
+        </container>
+      </dockerData>
+    </xsl:copy>
+  </xsl:template>
+</xsl:stylesheet>
