@@ -42,7 +42,7 @@ namespace VallaBex.Addin
                 attributePanel.Children.Add(new TextBlock { Text = "Nitelikler yükleniyor…" });
                 try
                 {
-                    BrisaRaProductConfiguration config = await amy._apiClient.GetProductConfigurationAsync(selectedTemplate.Id);
+                    BrisaRaProductConfiguration config = await owner._apiClient.GetProductConfigurationAsync(selectedTemplate.Id);
                     if (closed || configVersion != configurationRevision) return;
                     attributePanel.Children.Clear();
                     foreach (BrisaRaProductAttribute attribute in config.Attributes ?? new List<BrisaRaProductAttribute>())
@@ -175,8 +175,8 @@ namespace VallaBex.Addin
                 save.IsEnabled = false;
                 try
                 {
-                    string image = await amy._apiClient.UploadProductImageAsync(previewImagePath);
-                    BrisaRaCreateResult created = await amy._apiClient.CreateProductAsync(new BrisaRaProductCreateRequest
+                    string image = await owner._apiClient.UploadProductImageAsync(previewImagePath);
+                    BrisaRaCreateResult created = await owner._apiClient.CreateProductAsync(new BrisaRaProductCreateRequest
                     {
                         AutoPrice = !manualPrice,
                         WidthMm = widthMm,
@@ -205,7 +205,7 @@ namespace VallaBex.Addin
                     });
                     CorelHost.Message(created.Message + "\nÜrün kodu: " + created.ProductCode, "BrisaRa");
                     window.DialogResult = true;
-                    await amy.LoadCustomerDetailsAsync(customer, false);
+                    await owner.LoadCustomerDetailsAsync(customer, false);
                 }
                 catch (Exception ex) { CorelHost.Message(ex.Message, "Ürün kaydedilemedi"); save.IsEnabled = true; }
             }

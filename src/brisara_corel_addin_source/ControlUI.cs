@@ -17,17 +17,17 @@ namespace VallaBex.Addin
 {
 public partial class ControlUI : System.Windows.Controls.UserControl {
 
-private sealed partial class et
+private sealed partial class ProductEditContext
 {
     internal void UpdateFromSelection_Click(object a, RoutedEventArgs b)
     {
         try
         {
-            if (amo.ami._corelApplication == null || amo.ami._corelApplication.Documents.Count == 0 || amo.ami._corelApplication.ActiveSelectionRange.Count == 0)
+            if (context.owner._corelApplication == null || context.owner._corelApplication.Documents.Count == 0 || context.owner._corelApplication.ActiveSelectionRange.Count == 0)
             {
                 throw new InvalidOperationException("Önce Corel'de bir obje seçin.");
             }
-            string exportedPath = amo.ami.ExportSelectedProductPreview(amo.ami._corelApplication.ActiveDocument);
+            string exportedPath = context.owner.ExportSelectedProductPreview(context.owner._corelApplication.ActiveDocument);
             string paddedPath = AddPngPadding(exportedPath, 10);
             try { File.Delete(exportedPath); } catch { }
             if (!string.IsNullOrWhiteSpace(generatedImagePath))
@@ -85,7 +85,7 @@ private sealed partial class et
             {
                 return;
             }
-            string directoryName = Path.Combine(amo.ami._dataDirectory, "ClipboardImages");
+            string directoryName = Path.Combine(context.owner._dataDirectory, "ClipboardImages");
             Directory.CreateDirectory(directoryName);
             string text = Path.Combine(directoryName, "product-" + Guid.NewGuid().ToString("N") + ".png");
             BitmapFrame bitmapFrame = BitmapFrame.Create((BitmapSource)bitmapSource);
@@ -131,9 +131,9 @@ private sealed partial class et
         save.IsEnabled = false;
         try
         {
-            string imageUrl = ((replacementImagePath == null) ? null : await amo.ami._apiClient.UploadProductImageAsync(replacementImagePath));
+            string imageUrl = ((replacementImagePath == null) ? null : await context.owner._apiClient.UploadProductImageAsync(replacementImagePath));
             string imageUrl2 = imageUrl;
-            BrisaRaCreateResult brisaRaCreateResult = await amo.ami._apiClient.UpdateProductAsync(amo.product.ProductId, new BrisaRaProductUpdateRequest
+            BrisaRaCreateResult brisaRaCreateResult = await context.owner._apiClient.UpdateProductAsync(context.product.ProductId, new BrisaRaProductUpdateRequest
             {
                 ProductName = name.Text.Trim(),
                 ProductCode = code.Text.Trim(),
@@ -143,34 +143,34 @@ private sealed partial class et
                 ReferenceCurrencyCode = item?.Code ?? string.Empty,
                 BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null)
             });
-            amo.product.ProductName = name.Text.Trim();
-            amo.product.ProductCode = code.Text.Trim();
-            amo.product.SalesRate = value;
-            amo.product.Narration = description.Text;
-            amo.product.ReferenceCurrencyCode = item?.Code ?? string.Empty;
-            amo.product.BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null);
+            context.product.ProductName = name.Text.Trim();
+            context.product.ProductCode = code.Text.Trim();
+            context.product.SalesRate = value;
+            context.product.Narration = description.Text;
+            context.product.ReferenceCurrencyCode = item?.Code ?? string.Empty;
+            context.product.BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null);
             if (imageUrl2 != null)
             {
-                amo.product.ImageUrl = imageUrl2;
-                amo.ami._productImageCacheKey.Invalidate(amo.ami._apiClient.CurrentCompanyId, amo.product.ProductId);
-                amo.product.LocalImagePath = null;
+                context.product.ImageUrl = imageUrl2;
+                context.owner._productImageCacheKey.Invalidate(context.owner._apiClient.CurrentCompanyId, context.product.ProductId);
+                context.product.LocalImagePath = null;
                 try
                 {
-                    string directoryName = Path.Combine(amo.ami._dataDirectory, "ProductImages");
+                    string directoryName = Path.Combine(context.owner._dataDirectory, "ProductImages");
                     Directory.CreateDirectory(directoryName);
-                    string text = Path.Combine(directoryName, amo.ami._productImageCacheKey.FileName(amo.ami._apiClient.CurrentCompanyId, amo.product.ProductId, imageUrl2));
+                    string text = Path.Combine(directoryName, context.owner._productImageCacheKey.FileName(context.owner._apiClient.CurrentCompanyId, context.product.ProductId, imageUrl2));
                     File.Copy(replacementImagePath, text, overwrite: true);
-                    amo.product.LocalImagePath = text;
+                    context.product.LocalImagePath = text;
                 }
                 catch
                 {
-                    await amo.ami.DownloadMissingProductImagesAsync(new List<BrisaRaCustomerProduct> { amo.product }, null);
+                    await context.owner.DownloadMissingProductImagesAsync(new List<BrisaRaCustomerProduct> { context.product }, null);
                 }
             }
-            amo.ami.RefreshEditedProductRows(amo.product);
+            context.owner.RefreshEditedProductRows(context.product);
             editor.DialogResult = true;
-            amo.preview.Close();
-            await amo.ami.RefreshSelectionBusinessContextAsync();
+            context.preview.Close();
+            await context.owner.RefreshSelectionBusinessContextAsync();
         }
         catch (Exception exception)
         {
@@ -239,6 +239,7 @@ private sealed partial class eu
 
     public eu()
     {
+        isManualPrice = IsManualPrice;
     }
 
         internal void Recipe_SelectionChanged(object a, SelectionChangedEventArgs b)
@@ -343,6 +344,17 @@ private sealed partial class eu
                     }
                 }
             }
+        }
+
+        internal void SyncPreview()
+        {
+            RefreshAutomaticDescription();
+        }
+
+        internal void RefreshPriceFreshness()
+        {
+            priceReady = false;
+            RecalculatePrice();
         }
 
         internal void RefreshAutomaticDescription()

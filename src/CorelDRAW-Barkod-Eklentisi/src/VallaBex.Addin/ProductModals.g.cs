@@ -114,7 +114,7 @@ namespace VallaBex.Addin
 
             internal bool IsNotSizeKey(string key)
             {
-                if (!(key != "Width"))
+                if (key != "Width")
                 {
                     return key != "Height";
                 }
@@ -248,10 +248,10 @@ namespace VallaBex.Addin
                 };
                 changeImage.Click += edit.ChangeImage_Click;
                 edit.generatedImagePath = null;
-                fromSelection.Click += edit.amr;
-                edit.refreshCurrency = edit.ams;
-                edit.calculateReference.Click += edit.amt;
-                edit.referenceCurrency.SelectionChanged += edit.amu;
+                fromSelection.Click += edit.UpdateFromSelection_Click;
+                edit.refreshCurrency = edit.RefreshCurrencyInfo;
+                edit.calculateReference.Click += edit.CalculateReference_Click;
+                edit.referenceCurrency.SelectionChanged += edit.ReferenceCurrency_SelectionChanged;
                 edit.refreshCurrency();
 
                 StackPanel imagePanel = new StackPanel();
@@ -300,9 +300,9 @@ namespace VallaBex.Addin
                     Content = layout
                 };
                 edit.clipboardImagePath = null;
-                edit.editor.PreviewKeyDown += edit.amv;
-                edit.save.Click += edit.amw;
-                edit.editor.Closed += edit.amx;
+                edit.editor.PreviewKeyDown += edit.Editor_PreviewKeyDown;
+                edit.save.Click += edit.Save_Click;
+                edit.editor.Closed += edit.Editor_Closed;
                 owner.PrepareModernWindow(edit.editor, null);
                 edit.editor.ShowDialog();
             }
