@@ -15,7 +15,7 @@ namespace VallaBex.Addin
 {
     public partial class ControlUI
     {
-        private async void CreateInvoice(object sender, RoutedEventArgs e)
+        private async void CreateDocument_Click(object sender, RoutedEventArgs e)
         {
             var documentCopySource = _documentCopySource;
             _documentCopySource = null;
@@ -70,6 +70,7 @@ namespace VallaBex.Addin
                         lines.Add(new BrisaRaSalesLineDraft { Product = prefilled, Quantity = 1, UnitPrice = prefilled.SalesRate, TaxId = tax?.Id });
                     }
                 }
+                _salesDocument = new SalesDocumentDialog { context = new SalesDocumentContext { owner = this, kind = kind, customer = customer, title = title, prefillProduct = prefillProduct }, documentCurrencyCode = documentCurrencyCode, lines = lines, products = products, taxes = taxes, billDiscount = billDiscount, billTotal = billTotal, exchangeRate = exchangeRate, date = date, validity = validity, narration = narration };
                 LineGrid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, MinHeight = 260, Margin = new Thickness(0, 6, 0, 6) };
                 LineGrid.Columns.Add(new DataGridTextColumn { Header = "Ürün Kodu", Binding = new Binding("Product.Code"), Width = 95 });
                 LineGrid.Columns.Add(new DataGridTextColumn { Header = "Açıklama", Binding = new Binding("Product.Name"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
@@ -86,6 +87,7 @@ namespace VallaBex.Addin
                 var form = CreateFormGrid(6); AddDialogRow(form, 0, "Tarih", date); AddDialogRow(form, 1, "Geçerlilik", validity); AddDialogRow(form, 2, "Döviz", currency); AddDialogRow(form, 3, "Belge kuru", exchangeRate); AddDialogRow(form, 4, "Fiş indirimi (%)", billDiscount); AddDialogRow(form, 5, "Fiş toplamı (TL)", billTotal);
                 var narrationPanel = new StackPanel(); narrationPanel.Children.Add(new TextBlock { Text = "Belge açıklaması", Margin = new Thickness(0, 8, 0, 2) }); narrationPanel.Children.Add(narration);
                 var save = new Button { Content = kind == "invoice" ? "Taslak Fatura Olarak Kaydet" : "Kaydet", Height = 42, Margin = new Thickness(12), IsDefault = true };
+                _salesDocument.save = save;
                 var root = new DockPanel(); DockPanel.SetDock(save, Dock.Bottom); root.Children.Add(save);
                 var body = new StackPanel { Margin = new Thickness(12) };
                 body.Children.Add(form); body.Children.Add(new TextBlock { Text = "Fatura satırları", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, DtfCutMarginMm, 0, 0) }); body.Children.Add(LineGrid); body.Children.Add(lineActions); body.Children.Add(Totals); body.Children.Add(narrationPanel);
@@ -95,7 +97,9 @@ namespace VallaBex.Addin
                     try
                     {
                         var product = products[0];
-                        if (lines.Count > 0 && MessageBox.Show("Listeden seçilen ürünü mevcut ürünle değiştirmek için Evet; listenin sonuna ayrı satır eklemek için Hayır seçin.", title, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Cancel) return;
+                        var answer = lines.Count > 0 ? MessageBox.Show("Listeden seçilen ürünü mevcut ürünle değiştirmek için Evet; listenin sonuna ayrı satır eklemek için Hayır seçin.", title, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes) : MessageBoxResult.No;
+                        if (answer == MessageBoxResult.Cancel) return;
+                        if (answer == MessageBoxResult.Yes && LineGrid.SelectedItem is BrisaRaSalesLineDraft current) product = current.Product; else LineGrid.SelectedItem = null;
                         ChangeLineProduct(lines, products, taxes, product);
                         RefreshSalesLines();
                     }
@@ -122,6 +126,31 @@ namespace VallaBex.Addin
                 Window.ShowDialog();
             }
             catch (Exception ex) { CorelHost.Message(ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None); }
+        }
+
+        // The open sales-document window: its state lives in SalesDocumentDialog.
+        private SalesDocumentDialog _salesDocument;
+        private Window Window { get { return _salesDocument?.window; } set { _salesDocument.window = value; } }
+        private DataGrid LineGrid { get { return _salesDocument?.lineGrid; } set { _salesDocument.lineGrid = value; } }
+        private TextBlock Totals { get { return _salesDocument?.totals; } set { _salesDocument.totals = value; } }
+        private bool synchronizingBillFields { get { return _salesDocument != null && _salesDocument.synchronizingBillFields; } set { _salesDocument.synchronizingBillFields = value; } }
+
+        /// <summary>Edits the selected line when it holds <paramref name="product"/>, otherwise adds a new line.</summary>
+        private void ChangeLineProduct(List<BrisaRaSalesLineDraft> lines, List<BrisaRaProductSummary> products, List<BrisaRaLookupItem> taxes, BrisaRaProductSummary product)
+        {
+            var draft = LineGrid.SelectedItem as BrisaRaSalesLineDraft;
+            _salesDocument.EditLine(draft != null && draft.Product == product && lines.Contains(draft) ? draft : null);
+        }
+
+        private void RefreshSalesLines()
+        {
+            if (_salesDocument.billTotal.IsKeyboardFocused) _salesDocument.OnBillTotalChanged(_salesDocument.billTotal, null);
+            else _salesDocument.refreshLineTotals();
+        }
+
+        private void SaveConnectorInvoice(object sender, RoutedEventArgs e)
+        {
+            _salesDocument.OnSaveClick(sender, e);
         }
     }
 }

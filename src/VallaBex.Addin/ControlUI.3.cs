@@ -233,7 +233,7 @@ namespace VallaBex.Addin
             }
         }
 
-        private sealed partial class fd
+        private sealed partial class SalesDocumentDialog
         {
             public string documentCurrencyCode;
             public DataGrid lineGrid;
@@ -251,6 +251,21 @@ namespace VallaBex.Addin
             public TextBox narration;
             public Window window;
             public SalesDocumentContext context;
+            public Action refreshBillSummary;
+            public Action refreshLineTotals;
+
+            public SalesDocumentDialog()
+            {
+                refreshBillSummary = RefreshBillSummary;
+                refreshLineTotals = RefreshExchangeLines;
+            }
+
+            internal void RefreshBillSummary()
+            {
+                synchronizingBillFields = true;
+                RefreshLines();
+                synchronizingBillFields = false;
+            }
 
             internal bool MatchesDocumentCurrency(BrisaRaProductSummary x)
             {
@@ -306,7 +321,7 @@ namespace VallaBex.Addin
 
             internal bool EditLine(BrisaRaSalesLineDraft draft)
             {
-                decimal originalRate = draft?.Rate ?? 0m;
+                decimal? originalRate = draft?.Rate;
                 ComboBox itemProduct = DialogCombo(products.Cast<object>(), "", true);
                 itemProduct.IsTextSearchEnabled = false;
                 itemProduct.SelectedItem = draft?.Product ?? products[0];
@@ -407,8 +422,9 @@ namespace VallaBex.Addin
                     draft.DiscountPercent = itemLineDiscountPercent;
                     draft.PriceFromExchangeRate = string.Equals((selectedProduct.ReferenceCurrencyCode ?? "").Trim(),
                         documentCurrencyCode, StringComparison.OrdinalIgnoreCase)
-                        && Math.Abs(price - originalRate) < 0.001m;
+                        && Math.Abs(price - (originalRate ?? selectedProduct.SalesRate)) < 0.001m;
                     draft.TaxId = ((BrisaRaLookupItem)itemTax.SelectedItem).Id;
+                    draft.TaxRateOverride = ((BrisaRaLookupItem)itemTax.SelectedItem).Value;
                     draft.Description = itemDescription.Text;
                     saved = true;
                     editor.DialogResult = true;

@@ -249,6 +249,77 @@ namespace VallaBex.Addin
             }
         }
 
+        private async Task ShowDocumentPreviewAsync(BrisaRaDocumentDetail detail)
+        {
+            var customer = await ResolveDocumentCustomerAsync(detail);
+            await Task.Run(() => MarkDocumentLinesWithLocalDesign(detail, customer));
+            var lines = detail.Lines ?? new List<BrisaRaDocumentLine>();
+            string kindText = detail.Kind == "invoice" ? "Fatura" : detail.Kind == "order" ? "Sipariş" : "Teklif";
+
+            var header = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
+            header.Text = kindText + " " + detail.VoucherNo + "  •  " + detail.Date.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture)
+                + "  •  " + detail.Status + "\n" + detail.LedgerName;
+            var grid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, MinHeight = 260, ItemsSource = lines };
+            grid.Columns.Add(new DataGridTextColumn { Header = "Ürün Kodu", Binding = new System.Windows.Data.Binding("ProductCode"), Width = 95 });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Ürün", Binding = new System.Windows.Data.Binding("ProductName"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Miktar", Binding = new System.Windows.Data.Binding("Qty") { StringFormat = "N2" }, Width = 72 });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Satır açıklaması", Binding = new System.Windows.Data.Binding("LineDescription"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridCheckBoxColumn { Header = "Yerel tasarım", Binding = new System.Windows.Data.Binding("HasLocalDesign"), Width = 90 });
+
+            var openDesign = new Button { Content = "Satırın Tasarımını Aç", Height = 36, Margin = new Thickness(3), IsEnabled = false };
+            var linkLine = new Button { Content = "Bu Satırla Eşleştir", Height = 36, Margin = new Thickness(3), IsEnabled = false };
+            var copy = new Button { Content = "Belgeyi Kopyala", Height = 36, Margin = new Thickness(3) };
+            var close = new Button { Content = "Kapat", Height = 36, Margin = new Thickness(3), IsCancel = true };
+            var actions = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4, Margin = new Thickness(12, 0, 12, 12) };
+            actions.Children.Add(openDesign); actions.Children.Add(linkLine); actions.Children.Add(copy); actions.Children.Add(close);
+            var body = new DockPanel { Margin = new Thickness(12) };
+            DockPanel.SetDock(header, Dock.Top);
+            body.Children.Add(header);
+            body.Children.Add(grid);
+            var root = new DockPanel();
+            DockPanel.SetDock(actions, Dock.Bottom);
+            root.Children.Add(actions);
+            root.Children.Add(body);
+            var window = new System.Windows.Window
+            {
+                Title = kindText + " Önizleme · " + detail.VoucherNo,
+                Width = 860,
+                Height = 560,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                Content = root
+            };
+
+            grid.SelectionChanged += (s, args) =>
+            {
+                bool hasProduct = grid.SelectedItem is BrisaRaDocumentLine selected && selected.ProductId != Guid.Empty;
+                openDesign.IsEnabled = hasProduct;
+                linkLine.IsEnabled = hasProduct;
+            };
+            openDesign.Click += (s, args) =>
+            {
+                if (grid.SelectedItem is BrisaRaDocumentLine line) OpenDocumentLineDesign(detail, customer, line, lines.IndexOf(line) + 1);
+            };
+            grid.MouseDoubleClick += (s, args) =>
+            {
+                if (IsMouseOverDataRow(args) && grid.SelectedItem is BrisaRaDocumentLine line && line.HasLocalDesign) OpenDocumentLineDesign(detail, customer, line, lines.IndexOf(line) + 1);
+            };
+            linkLine.Click += async (s, args) =>
+            {
+                if (!(grid.SelectedItem is BrisaRaDocumentLine line)) return;
+                await LinkOpenDocumentToDocumentLineAsync(detail, customer, line, lines.IndexOf(line) + 1);
+                grid.Items.Refresh();
+            };
+            copy.Click += (s, args) =>
+            {
+                window.Close();
+                _documentCopySource = detail;
+                CreateDocument_Click(new Button { Tag = detail.Kind }, new RoutedEventArgs());
+            };
+            close.Click += (s, args) => window.Close();
+            PrepareModernWindow(window, null);
+            window.ShowDialog();
+        }
+
         private async Task<BrisaRaCustomer> ResolveDocumentCustomerAsync(BrisaRaDocumentDetail detail)
         {
             foreach (var source in new[] {

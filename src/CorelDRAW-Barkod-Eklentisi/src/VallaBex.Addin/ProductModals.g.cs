@@ -131,6 +131,84 @@ namespace VallaBex.Addin
             }
         }
 
+        private void CustomerProductList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (!IsMouseOverDataRow(e)) return;
+            BrisaRaCustomerProduct product = (sender as DataGrid)?.SelectedItem as BrisaRaCustomerProduct;
+            if (product == null) return;
+            ProductPreviewContext context = new ProductPreviewContext
+            {
+                owner = this,
+                product = product,
+                fromFileOperations = sender == FileProductList
+            };
+
+            Border image = new Border
+            {
+                Height = 260,
+                Background = new SolidColorBrush(Color.FromRgb(248, 250, 252)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(203, 213, 225)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(7),
+                Padding = new Thickness(7),
+                Margin = new Thickness(14, 14, 14, 0)
+            };
+            if (!string.IsNullOrWhiteSpace(product.LocalImagePath) && System.IO.File.Exists(product.LocalImagePath))
+                image.Child = new Image { Source = SharedLambdas.Instance.LoadBitmap(product.LocalImagePath), Stretch = Stretch.Uniform };
+            else
+                image.Child = new TextBlock { Text = "Görsel yok", Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+
+            Func<string, TextBox> field = text =>
+            {
+                TextBox box = DialogTextBox(text ?? "");
+                box.IsReadOnly = true;
+                return box;
+            };
+            TextBox narration = field(product.Narration);
+            narration.TextWrapping = TextWrapping.Wrap;
+            narration.Height = 80;
+            Grid form = CreateFormGrid(5);
+            AddDialogRow(form, 0, "Ürün kodu", field(product.ProductCode));
+            AddDialogRow(form, 1, "Ürün adı", field(product.ProductName));
+            AddDialogRow(form, 2, "Satış fiyatı (TL)", field(product.SalesRate.ToString("0.##", CultureInfo.CurrentCulture)));
+            AddDialogRow(form, 3, "Referans satış fiyatı", field(product.BaseSalesPriceInRefCurrency.HasValue
+                ? product.BaseSalesPriceInRefCurrency.Value.ToString("0.######", CultureInfo.CurrentCulture) + " " + product.ReferenceCurrencyCode
+                : ""));
+            AddDialogRow(form, 4, "Açıklama", narration);
+
+            Button close = new Button { Content = "Kapat", Height = 38, Margin = new Thickness(3) };
+            Button addToInvoice = new Button { Content = "Faturaya Ekle", Height = 38, Margin = new Thickness(3) };
+            Button edit = new Button { Content = "Düzenle", Height = 38, Margin = new Thickness(3) };
+            context.delete = new Button { Content = "Sil", Height = 38, Margin = new Thickness(3), IsEnabled = product.CanDelete };
+            close.Click += context.Close_Click;
+            addToInvoice.Click += context.AddToInvoice_Click;
+            edit.Click += context.Edit_Click;
+            context.delete.Click += context.Delete_Click;
+            UniformGrid actions = new UniformGrid { Columns = 4, Margin = new Thickness(11) };
+            actions.Children.Add(close);
+            actions.Children.Add(addToInvoice);
+            actions.Children.Add(edit);
+            actions.Children.Add(context.delete);
+
+            StackPanel body = new StackPanel();
+            body.Children.Add(image);
+            body.Children.Add(form);
+            DockPanel layout = new DockPanel();
+            DockPanel.SetDock(actions, Dock.Bottom);
+            layout.Children.Add(actions);
+            layout.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            context.preview = new Window
+            {
+                Title = "Ürün · " + product.ProductCode + " " + product.ProductName,
+                Width = 560,
+                Height = 700,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                Content = layout
+            };
+            PrepareModernWindow(context.preview, null);
+            context.preview.ShowDialog();
+        }
+
         private sealed class ProductPreviewContext
         {
             public Window preview;
