@@ -20,6 +20,9 @@ namespace VallaBex.Addin
         public string VoucherNo { get; set; }
         public int LineNo { get; set; }
         public string LineText { get; set; }
+        // Folder names of a link read from the file's path ({root}\{company}\{customer}\{product}\file):
+        // GUIDs in the older scheme, company name / customer code / product code today. Not written to the document.
+        internal string CompanyFolder, CustomerFolder, ProductFolder;
         internal bool HasOrderLine { get { return !string.IsNullOrWhiteSpace(LineId); } }
         internal string LineKey { get { return HasOrderLine ? DocumentKind + ":" + LineId : null; } }
         internal string LineDisplay { get { return HasOrderLine ? (VoucherNo ?? DocumentKind) + "/" + LineNo + (string.IsNullOrWhiteSpace(LineText) ? "" : " " + LineText) : null; } }
@@ -50,9 +53,10 @@ namespace VallaBex.Addin
                 var fullFile = Path.GetFullPath(file);
                 if (!fullFile.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
                 var parts = fullFile.Substring(prefix.Length).Split(Path.DirectorySeparatorChar);
-                if (parts.Length != 4 || !Guid.TryParseExact(parts[0], "N", out Guid company) || !Guid.TryParseExact(parts[1], "N", out Guid customer) || !Guid.TryParseExact(parts[2], "N", out Guid product)) continue;
-                var link = new DesignDocumentLink { CompanyId = company, CustomerId = customer, ProductId = product };
-                if (link.Valid) return link;
+                if (parts.Length != 4) continue;
+                Guid.TryParseExact(parts[0], "N", out Guid company); Guid.TryParseExact(parts[1], "N", out Guid customer); Guid.TryParseExact(parts[2], "N", out Guid product);
+                var link = new DesignDocumentLink { CompanyId = company, CustomerId = customer, ProductId = product, CompanyFolder = parts[0], CustomerFolder = parts[1], ProductFolder = parts[2] };
+                return link;
             }
             return null;
         }

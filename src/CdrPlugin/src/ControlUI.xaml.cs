@@ -112,14 +112,16 @@ namespace VallaBex.Addin
                 throw new InvalidOperationException("Dosyanın firması ile açık firma hesabı eşleşmiyor.");
             var client = _apiClient;
             var customers = await client.GetCustomersAsync(string.Empty);
-            var customer = customers.FirstOrDefault(c => c.CustomerId == link.CustomerId);
+            var customer = customers.FirstOrDefault(c => c.CustomerId == link.CustomerId
+                || (link.CustomerId == Guid.Empty && string.Equals(CustomerLocalFolderName(c), link.CustomerFolder, StringComparison.OrdinalIgnoreCase)));
             if (customer == null) throw new InvalidOperationException("Bağlı müşteri bulunamadı veya erişim yetkiniz yok.");
             const int pageSize = 100;
             int page = 1;
             while (true)
             {
                 var products = await client.GetCustomerProductsAsync(customer.CustomerId, page, pageSize, string.Empty, true);
-                var product = products.Items.FirstOrDefault(p => p.ProductId == link.ProductId);
+                var product = products.Items.FirstOrDefault(p => p.ProductId == link.ProductId
+                    || (link.ProductId == Guid.Empty && string.Equals(ProductLocalFolderName(p), link.ProductFolder, StringComparison.OrdinalIgnoreCase)));
                 if (product != null) return Tuple.Create(customer, product);
                 if (page >= products.TotalPages || products.Items.Count == 0) break;
                 page++;
@@ -161,7 +163,7 @@ namespace VallaBex.Addin
                 {
                     var customers = (FileCustomerSelector.ItemsSource as IEnumerable<BrisaRaCustomer>)?.ToList()
                                     ?? new List<BrisaRaCustomer>();
-                    customers.RemoveAll(c => c.CustomerId == link.CustomerId);
+                    customers.RemoveAll(c => c.CustomerId == resolved.Item1.CustomerId);
                     customers.Insert(0, resolved.Item1);
                     FileCustomerSelector.ItemsSource = customers;
                     FileCustomerSelector.SelectedItem = resolved.Item1;

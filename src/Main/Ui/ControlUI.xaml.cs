@@ -159,8 +159,8 @@ namespace VallaBex.Addin
 
         private string FindExistingLocalDesignFileAnyScheme(BrisaRaCustomer customer, BrisaRaCustomerProduct product)
         {
-            string current = FindExistingLocalDesignFile(ProductLocalDirectory(customer, product, false));
-            if (current != null) return current;
+            string current = ProductLocalDesignPath(customer, product);
+            if (File.Exists(current)) return current;
 
             // Eski kimlik şemalarıyla kaydedilmiş dosyaları da bul (ör. ürün adından türeyen klasör adı).
             string root = _apiSettings?.LocalDesignRoot;
@@ -180,6 +180,110 @@ namespace VallaBex.Addin
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The customer's local design folders (current and legacy schemes), scanned at most once a minute.
+        /// Files are indexed by product folder name. Safe to call from worker threads.
+        /// </summary>
+        private LocalDesignEntry GetOrScanLocalDesignEntry(BrisaRaCustomer customer)
+        {
+            string root = _apiSettings?.LocalDesignRoot;
+            string key = (root ?? "") + "|" + _apiClient.CurrentCompanyId.ToString("N") + "|" + customer.CustomerId.ToString("N");
+            lock (_localDesignScanLock)
+            {
+                if (_localDesignCache.TryGetValue(key, out LocalDesignEntry cached) && !cached.Stale
+                    && DateTime.UtcNow - cached.ScannedAtUtc < LocalDesignRescanInterval) return cached;
+                var entry = new LocalDesignEntry { ScannedAtUtc = DateTime.UtcNow };
+                string company = string.IsNullOrWhiteSpace(root) || !Directory.Exists(root) ? null : ResolveExistingCompanyDirectory(root);
+                if (company != null)
+                {
+                    foreach (string customerDir in new[] { Path.Combine(company, CustomerLocalFolderName(customer)), Path.Combine(company, customer.CustomerId.ToString("N")) }.Distinct(StringComparer.OrdinalIgnoreCase))
+                    {
+                        if (!Directory.Exists(customerDir)) continue;
+                        foreach (string productDir in Directory.GetDirectories(customerDir))
+                        {
+                            string folder = Path.GetFileName(productDir);
+                            if (!entry.Files.TryGetValue(folder, out List<string> files)) entry.Files[folder] = files = new List<string>();
+                            files.AddRange(Directory.GetFiles(productDir, "*.cdr").Select(Path.GetFileName));
+                        }
+                    }
+                }
+                _localDesignCache[key] = entry;
+                return entry;
+            }
+        }
+
+        private static IEnumerable<string> EntryProductFiles(LocalDesignEntry entry, BrisaRaCustomerProduct product)
+        {
+            return new[] { ProductLocalFolderName(product), product.ProductId.ToString("N") }.Distinct(StringComparer.OrdinalIgnoreCase)
+                .SelectMany(folder => entry.Files.TryGetValue(folder, out List<string> files) ? files : new List<string>());
+        }
+
+        private static bool EntryHasProductDesign(LocalDesignEntry entry, BrisaRaCustomerProduct product)
+        {
+            return EntryProductFiles(entry, product).Any();
+        }
+
+        private static bool EntryHasOrderLineDesign(LocalDesignEntry entry, BrisaRaCustomerProduct product, BrisaRaOrderLine line)
+        {
+            string stem = OrderLineFileStem(line);
+            return EntryProductFiles(entry, product).Select(Path.GetFileNameWithoutExtension).Any(name =>
+                name.StartsWith(stem, StringComparison.OrdinalIgnoreCase) && (name.Length == stem.Length || name[stem.Length] == ' '));
+        }
+
+        private void InvalidateLocalDesignScan()
+        {
+            lock (_localDesignScanLock)
+            {
+                foreach (LocalDesignEntry entry in _localDesignCache.Values) entry.Stale = true;
+            }
+        }
+
+        private async void MarkLocalDesignFilesAsync(BrisaRaCustomer customer, List<BrisaRaCustomerProduct> products, Func<bool> stillCurrent, string statusText)
+        {
+            if (customer == null || products == null || products.Count == 0 || _apiClient == null) return;
+            try
+            {
+                List<bool> marks = await Task.Run(() =>
+                {
+                    LocalDesignEntry entry = GetOrScanLocalDesignEntry(customer);
+                    return products.Select(product => EntryHasProductDesign(entry, product)).ToList();
+                });
+                if (!stillCurrent()) return;
+                for (int i = 0; i < products.Count; i++) products[i].HasLocalDesignFile = marks[i];
+                UpdateOpenLocalButtonState();
+                int count = marks.Count(mark => mark);
+                if (count > 0 && FileOperationsStatusText.Text == statusText)
+                    FileOperationsStatusText.Text = statusText + " " + count + " tanesinin yerel tasarımı var.";
+            }
+            catch (Exception ex)
+            {
+                if (stillCurrent() && FileOperationsStatusText.Text == statusText)
+                    FileOperationsStatusText.Text = statusText + " Yerel tasarımlar taranamadı: " + ExplainLocalFolderError(ex);
+            }
+        }
+
+        private void MarkOrderLinesWithLocalDesign(BrisaRaCustomer customer, BrisaRaCustomerProduct product, List<BrisaRaOrderLine> lines)
+        {
+            LocalDesignEntry entry = GetOrScanLocalDesignEntry(customer);
+            foreach (BrisaRaOrderLine line in lines) line.HasLocalDesignFile = EntryHasOrderLineDesign(entry, product, line);
+        }
+
+        private static string ExplainLocalFolderError(Exception ex)
+        {
+            if (ex is UnauthorizedAccessException)
+                return "Klasöre veya dosyaya erişim izni yok. Yerel tasarım klasörünü Ayarlar sekmesinden kontrol edin.\n" + ex.Message;
+            if (ex is FileNotFoundException missingFile)
+                return ex.Message + (string.IsNullOrWhiteSpace(missingFile.FileName) ? "" : "\nBeklenen konum: " + missingFile.FileName);
+            if (ex is DirectoryNotFoundException || ex is DriveNotFoundException)
+                return "Klasör bulunamadı. Yerel tasarım klasörü silinmiş, taşınmış ya da ağ sürücüsü bağlı değil olabilir.\n" + ex.Message;
+            if (ex is PathTooLongException)
+                return "Dosya yolu Windows için çok uzun. Yerel tasarım klasörünü daha kısa bir yola taşıyın.";
+            int win32 = ex.HResult & 0xFFFF;
+            if (ex is IOException && (win32 == 32 || win32 == 33))
+                return "Dosya başka bir programda açık. Dosyayı kapatıp yeniden deneyin.\n" + ex.Message;
+            return ex.Message;
         }
 
         private void UpdateOpenLocalButtonState()

@@ -280,7 +280,11 @@ public partial class ControlUI
 
     private DesignDocumentLink ReadDocumentLink(Document document)
     {
-        return DesignDocumentLink.Read(document, new[] { _apiSettings?.LocalDesignRoot, _apiSettings?.DownloadRoot });
+        var link = DesignDocumentLink.Read(document, new[] { _apiSettings?.LocalDesignRoot, _apiSettings?.DownloadRoot });
+        // A link read from a company-named folder belongs to the signed-in company when the folder is its name.
+        if (link != null && link.CompanyId == Guid.Empty && _apiClient != null && _apiClient.CurrentCompanyId != Guid.Empty
+            && string.Equals(link.CompanyFolder, CompanyLocalFolderName(), StringComparison.OrdinalIgnoreCase)) link.CompanyId = _apiClient.CurrentCompanyId;
+        return link;
     }
 
     private string ActiveDesignCustomerName()
