@@ -30,6 +30,15 @@ namespace VallaBex.Addin
         internal static List<string> PrintFileNameParts(string customerName, string productName, string productCode) =>
             new[] { FirstWord(customerName), FirstWord(productName), (productCode ?? string.Empty).Trim() }.Where(p => p.Length > 0).ToList();
 
+        /// <summary>Ürünle gönderilen .cdr dosyasının adı: "Parfum_Etiketi_100_mm_x_20_mm_ebatında.cdr".</summary>
+        internal static string BuildDesignProductFileName(string safeName, double widthMm, double heightMm)
+        {
+            string name = Regex.Replace((safeName ?? string.Empty).Trim(), @"\s+", "_");
+            if (name.Length == 0) name = "tasarim";
+            return name + "_" + widthMm.ToString("0", CultureInfo.InvariantCulture) + "_mm_x_"
+                + heightMm.ToString("0", CultureInfo.InvariantCulture) + "_mm_ebatında.cdr";
+        }
+
         /// <summary>KDV seçenekleri arasında 20 oranını içeren ilk seçeneği tercih eder.</summary>
         internal static int PreferredTaxIndex(IList<string> taxNames)
         {

@@ -79,7 +79,7 @@ namespace VallaBex.Addin
                         && !item.Id.Equals(Guid.Empty)
                             ? schema.Recipes.First(r => r.Id == item.Id).Variants ?? new List<BrisaRaRecipeVariant>()
                             : new List<BrisaRaRecipeVariant>();
-                    IList<string> values = new List<string>();
+                    IList<object> values = new List<object>();
                     if (variants.Count != 1)
                     {
                         values.Add("Üretim varyantı seçin");
@@ -87,7 +87,7 @@ namespace VallaBex.Addin
 
                     foreach (BrisaRaRecipeVariant variant in variants)
                     {
-                        values.Add(variant.Name);
+                        values.Add(variant);
                     }
 
                     recipeVariant.ItemsSource = values;
@@ -149,6 +149,7 @@ namespace VallaBex.Addin
                 ComboBox tax = DialogCombo(
                     (schema.Taxes ?? new List<BrisaRaLookupItem>()).Cast<object>(), "", false);
                 group.SelectedIndex = brand.SelectedIndex = unitBox.SelectedIndex = tax.SelectedIndex = 0;
+                group.SelectedValuePath = brand.SelectedValuePath = unitBox.SelectedValuePath = tax.SelectedValuePath = recipe.SelectedValuePath = recipeVariant.SelectedValuePath = "Id";
                 int preferredTaxIndex = DesignProductDefaults.PreferredTaxIndex(
                     (schema.Taxes ?? new List<BrisaRaLookupItem>()).Select(x => x.Name).ToList());
                 if (preferredTaxIndex >= 0) tax.SelectedIndex = preferredTaxIndex;
@@ -410,6 +411,11 @@ namespace VallaBex.Addin
                             };
                             return textPanel;
                         };
+                        Func<decimal, decimal> withSurcharges = basePrice => basePrice + readers.Select(read => read())
+                            .Where(selection => !selection.IsLinkedText)
+                            .Sum(selection => selection.PriceType == BrisaRaCustomizableAttribute.PricePercentage
+                                ? basePrice * (selection.PriceValue ?? 0m) / 100m
+                                : selection.PriceValue ?? 0m);
                         foreach (BrisaRaCustomizableAttribute attribute in
                                  (data.Attributes ?? new List<BrisaRaCustomizableAttribute>())
                                  .OrderBy(x => x.SortOrder).ThenBy(x => x.Name))
@@ -466,12 +472,7 @@ namespace VallaBex.Addin
                             Action<object, RoutedEventArgs> update = (s, x) =>
                             {
                                 decimal basePrice = selected.Price ?? 0;
-                                BrisaRaLookupItem selectedValue = choice.SelectedItem as BrisaRaLookupItem;
-                                string priceType = selectedValue?.PriceType ?? attribute.PriceType;
-                                decimal increase = priceType == BrisaRaCustomizableAttribute.PricePercentage
-                                    ? basePrice * (selectedValue?.Price ?? attribute.Price) / 100m
-                                    : selectedValue?.Price ?? attribute.Price;
-                                decimal finalPrice = basePrice + increase;
+                                decimal finalPrice = withSurcharges(basePrice);
                                 sales.IsReadOnly = true;
                                 sales.Text = finalPrice.ToString("0.00", CultureInfo.CurrentCulture);
                                 attributesReady = attributePanel.Children.Count > 0 && readers.All(r =>
@@ -503,7 +504,7 @@ namespace VallaBex.Addin
                             return;
                         }
                         decimal selectedBasePrice = selected.Price ?? 0;
-                        sales.Text = selectedBasePrice.ToString("0.00", CultureInfo.CurrentCulture);
+                        sales.Text = withSurcharges(selectedBasePrice).ToString("0.00", CultureInfo.CurrentCulture);
                         sales.IsReadOnly = true;
                         ProductPricingUnit selectedUnit = data.PricingUnit ?? new ProductPricingUnit();
                         priceStatus.Text = "Fiyatlandırma sunucudan alınıyor...";
@@ -644,8 +645,8 @@ namespace VallaBex.Addin
 
                         // Ürün adındaki geçersiz karakterler dosya adına yansımaz;
                         // adındaki tüm Windows yasaklı karakterler temizlenir.
-                        string safeProductName = SanitizeDesignFileName(name.Text);
-                        string cdrFileName = BuildDesignProductFileName(
+                        string safeProductName = SanitizeFileName(name.Text);
+                        string cdrFileName = DesignProductDefaults.BuildDesignProductFileName(
                             safeProductName, width, height);
                         // Otomatik üretim yalnızca "Özelleştirilebilir ürün" olarak seçilen
                         // şablon üzerinden kaydedilir; ürün özelliği (nitelik) olmadan
@@ -692,7 +693,7 @@ namespace VallaBex.Addin
                                     ProductData = productPayload,
                                     CustomerCode = (code.Text ?? string.Empty).Trim(),
                                     FromArea = 2,
-                                    Description = automaticComment,
+                                    Description = automaticComment ?? description.Text,
                                     CadFileType = "cdr",
                                     CadFileName = cdrFileName
                                 }, CancellationToken.None)
@@ -740,6 +741,43 @@ namespace VallaBex.Addin
             {
                 CorelHost.Message(exception.Message, "Yeni Ürün");
             }
+        }
+
+        private readonly ProductCostEngine _productCostEngine = new ProductCostEngine();
+
+        private static string CurrencyNum(decimal value)
+        {
+            return value.ToString("0.######", CultureInfo.CurrentCulture);
+        }
+
+        /// <summary>TCMB kuruyla TL tutarını referans dövize çevirir (1 birim döviz = Rate TL).</summary>
+        private static decimal ConvertTcmbTlToReference(decimal tl, BrisaRaCurrencyRate currency)
+        {
+            return currency != null && currency.Rate > 0m ? Math.Round(tl / currency.Rate, 6, MidpointRounding.AwayFromZero) : 0m;
+        }
+
+        private string BuildAutomaticProductionComment(BrisaRaCustomer customer, string productName, bool manualPrice,
+            decimal salesPrice, decimal referenceSales, BrisaRaCurrencyRate referenceCurrency)
+        {
+            List<string> lines = new List<string>
+            {
+                "Corel eklentisinden otomatik üretimli ürün: " + productName,
+                "Cari: " + customer.Name + (string.IsNullOrWhiteSpace(customer.Code) ? "" : " (" + customer.Code + ")"),
+                "Fiyat: " + (manualPrice ? "elle girildi" : "özelleştirilebilir ürün niteliklerinden hesaplandı")
+                    + ", " + salesPrice.ToString("N2", CultureInfo.CurrentCulture) + " TL (KDV hariç)"
+            };
+            if (referenceCurrency != null && referenceCurrency.Rate > 0m)
+            {
+                lines.Add("Referans: " + CurrencyNum(referenceSales) + " " + referenceCurrency.Code
+                    + " (1 " + referenceCurrency.Code + " = " + CurrencyNum(referenceCurrency.Rate) + " TL)");
+            }
+            lines.Add("Oluşturma: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture));
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        private static BrisaRaProductionPlan BuildAutomaticProductionPlan(Guid? recipeId, Guid? variantId, double widthMm, double heightMm)
+        {
+            return new BrisaRaProductionPlan { RecipeId = recipeId, RecipeVariantId = variantId, WidthMm = widthMm, HeightMm = heightMm };
         }
 
         private static void BrowseFolder(TextBox target, string description)

@@ -60,7 +60,7 @@ namespace VallaBex.Addin {
 	sealed class BrisaRaProductConfigurationData { public List<BrisaRaCustomizableAttribute> Attributes { get; set; } public List<BrisaRaCustomizableText> Texts { get; set; } public ProductPricingUnit PricingUnit { get; set; } public ProductCostControl CostControl { get; set; } }
 	// Yalnız ProductCostEngine'e aktarılır (ürün maliyeti; products-documents).
 	sealed class ProductPricingUnit { }
-	sealed class ProductCostControl { }
+	sealed class ProductCostControl { public string CurrencyCode { get; set; } public decimal UnitPrice { get; set; } public decimal MinimumQuantity { get; set; } }
 
 	sealed class BrisaRaProductionPlan { public Guid? RecipeId { get; set; } public Guid? RecipeVariantId { get; set; } public double WidthMm { get; set; } public double HeightMm { get; set; } }
 
