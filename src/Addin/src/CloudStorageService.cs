@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -15,6 +17,9 @@ namespace VallaBex.Addin
         private readonly BrisaRaApiSettings _settings;
         private readonly JavaScriptSerializer _json = new JavaScriptSerializer();
         public CloudStorageService(BrisaRaApiSettings settings) { _settings = settings; }
+        // Hizmet adresleri (testlerde bu makinedeki bir sunucuya yöneltilir).
+        internal string GoogleDriveUrl { get; set; } = "https://www.googleapis.com";
+        internal string DropboxContentUrl { get; set; } = "https://content.dropboxapi.com";
         public async Task UploadAsync(string filePath)
         {
             if (!_settings.IsCloudStorageConfigured) throw new InvalidOperationException("Önce Ayarlar sekmesinden bir bulut depolama hizmeti yapılandırın.");
@@ -36,11 +41,24 @@ namespace VallaBex.Addin
             using (var client = CreateBearerClient())
             using (var form = new MultipartContent("related"))
             {
-                var metadata = new { name = Path.GetFileName(path), parents = string.IsNullOrWhiteSpace(_settings.StorageFolder) ? null : new[] { _settings.StorageFolder.Trim() } };
+                // Drive "parents" alanında klasör adı değil klasör kimliği bekler.
+                string folderId = string.IsNullOrWhiteSpace(_settings.StorageFolder) ? null : await GoogleDriveFolderIdAsync(client, _settings.StorageFolder.Trim());
+                var metadata = new { name = Path.GetFileName(path), parents = folderId == null ? null : new[] { folderId } };
                 form.Add(new StringContent(_json.Serialize(metadata), Encoding.UTF8, "application/json"));
                 form.Add(new StreamContent(File.OpenRead(path)) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } });
-                await EnsureSuccessAsync(await client.PostAsync("https://www.googleapis.com/upload/drive/v3/files?uploadType=multipart", form));
+                await EnsureSuccessAsync(await client.PostAsync(GoogleDriveUrl + "/upload/drive/v3/files?uploadType=multipart", form));
             }
+        }
+        private async Task<string> GoogleDriveFolderIdAsync(HttpClient client, string folderName)
+        {
+            const string folderType = "application/vnd.google-apps.folder";
+            string query = "mimeType='" + folderType + "' and name='" + folderName.Replace("\\", "\\\\").Replace("'", "\\'") + "' and trashed=false";
+            var list = _json.Deserialize<Dictionary<string, object>>(await EnsureSuccessAsync(await client.GetAsync(GoogleDriveUrl + "/drive/v3/files?fields=files(id)&q=" + Uri.EscapeDataString(query))));
+            var existing = (list != null && list.TryGetValue("files", out object files) ? files as IEnumerable : null)?.OfType<Dictionary<string, object>>().FirstOrDefault();
+            if (existing != null) return Convert.ToString(existing["id"]);
+            var created = _json.Deserialize<Dictionary<string, object>>(await EnsureSuccessAsync(await client.PostAsync(GoogleDriveUrl + "/drive/v3/files?fields=id",
+                new StringContent(_json.Serialize(new { name = folderName, mimeType = folderType }), Encoding.UTF8, "application/json"))));
+            return Convert.ToString(created["id"]);
         }
         private async Task UploadOneDriveAsync(string path)
         {
@@ -55,9 +73,11 @@ namespace VallaBex.Addin
             using (var client = CreateBearerClient())
             using (var content = new StreamContent(File.OpenRead(path)))
             {
-                client.DefaultRequestHeaders.Add("Dropbox-API-Arg", _json.Serialize(new { path = remotePath, mode = "overwrite", autorename = false, mute = false }));
+                // HTTP başlığı ASCII olmalı: Dropbox ASCII dışı karakterleri \uXXXX kaçışıyla ister.
+                string arg = _json.Serialize(new { path = remotePath, mode = "overwrite", autorename = false, mute = false });
+                client.DefaultRequestHeaders.Add("Dropbox-API-Arg", string.Concat(arg.Select(c => c > 127 ? "\\u" + ((int)c).ToString("x4") : c.ToString())));
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-                await EnsureSuccessAsync(await client.PostAsync("https://content.dropboxapi.com/2/files/upload", content));
+                await EnsureSuccessAsync(await client.PostAsync(DropboxContentUrl + "/2/files/upload", content));
             }
         }
         private async Task UploadCustomAsync(string path)
@@ -72,7 +92,7 @@ namespace VallaBex.Addin
             }
         }
         private static string JoinRemotePath(string folder, string fileName) { return (folder ?? string.Empty).Trim().Trim('/', '\\') + "/" + fileName; }
-        private static async Task EnsureSuccessAsync(HttpResponseMessage response)
-        { using (response) { if (response.IsSuccessStatusCode) return; string body = await response.Content.ReadAsStringAsync(); throw new InvalidOperationException("Depolama hizmeti yüklemeyi reddetti (" + (int)response.StatusCode + "): " + body); } }
+        private static async Task<string> EnsureSuccessAsync(HttpResponseMessage response)
+        { using (response) { string body = await response.Content.ReadAsStringAsync(); if (response.IsSuccessStatusCode) return body; throw new InvalidOperationException("Depolama hizmeti yüklemeyi reddetti (" + (int)response.StatusCode + "): " + body); } }
     }
 }
