@@ -284,7 +284,20 @@ public partial class ControlUI
         // A link read from a company-named folder belongs to the signed-in company when the folder is its name.
         if (link != null && link.CompanyId == Guid.Empty && _apiClient != null && _apiClient.CurrentCompanyId != Guid.Empty
             && string.Equals(link.CompanyFolder, CompanyLocalFolderName(), StringComparison.OrdinalIgnoreCase)) link.CompanyId = _apiClient.CurrentCompanyId;
+        if (link != null && !link.Valid) ResolveLinkFoldersFromSelection(link);
         return link;
+    }
+
+    /// <summary>Fills a folder-read link's customer and product from the selected ones whose folders it names.</summary>
+    private void ResolveLinkFoldersFromSelection(DesignDocumentLink link)
+    {
+        var customer = new[] { FileCustomerSelector?.SelectedItem, CustomerSelector?.SelectedItem }.OfType<BrisaRaCustomer>().FirstOrDefault(c => link.CustomerId == Guid.Empty
+            ? string.Equals(CustomerLocalFolderName(c), link.CustomerFolder, StringComparison.OrdinalIgnoreCase) : c.CustomerId == link.CustomerId);
+        var product = new[] { FileProductList?.SelectedItem, CustomerProductList?.SelectedItem }.OfType<BrisaRaCustomerProduct>().FirstOrDefault(p => link.ProductId == Guid.Empty
+            ? string.Equals(ProductLocalFolderName(p), link.ProductFolder, StringComparison.OrdinalIgnoreCase) : p.ProductId == link.ProductId);
+        if (customer == null || product == null) return;
+        link.CustomerId = customer.CustomerId; link.CustomerName = customer.Name;
+        link.ProductId = product.ProductId; link.ProductCode = product.ProductCode; link.ProductName = product.ProductName;
     }
 
     private string ActiveDesignCustomerName()
