@@ -41,6 +41,23 @@ namespace VallaBex.Addin.Tests
         }
 
         [Fact]
+        public void LocalDesignScan_IndexesProductFoldersAndFindsTheOrderLineFile()
+        {
+            string customer = Path.Combine(Path.GetTempPath(), "products-tests-" + Guid.NewGuid().ToString("N"), "Acme Reklam", "C001");
+            Directory.CreateDirectory(Path.Combine(customer, "K-01"));
+            File.WriteAllText(Path.Combine(customer, "K-01", "K-01 Sticker.cdr"), "");
+            File.WriteAllText(Path.Combine(customer, "K-01", "SIP-0042-2 Ön yüz.cdr"), "");
+            File.WriteAllText(Path.Combine(customer, "K-01", "notlar.txt"), "");
+            var files = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+
+            LocalDesignScan.AddProductFolders(customer, files);
+
+            Assert.Equal(new[] { "K-01 Sticker.cdr", "SIP-0042-2 Ön yüz.cdr" }, files["k-01"].OrderBy(x => x, StringComparer.Ordinal));
+            Assert.True(LocalDesignScan.HasOrderLineFile(files["K-01"], "SIP-0042-2"));
+            Assert.False(LocalDesignScan.HasOrderLineFile(new[] { "SIP-0042-21.cdr", "K-01 Sticker.cdr" }, "SIP-0042-2"));
+        }
+
+        [Fact]
         public void PrintFileNameParts_TakesFirstWordsAndTheCode()
         {
             Assert.Equal(new[] { "Acme", "Parfüm", "K-01" },

@@ -24,6 +24,28 @@ namespace VallaBex.Addin
         public List<string> Files { get; set; } = new List<string>();
     }
 
+    /// <summary>Yerel tasarım klasörü taraması: ürün klasörü adına göre .cdr dosya adları.</summary>
+    internal static class LocalDesignScan
+    {
+        internal static void AddProductFolders(string customerDirectory, IDictionary<string, List<string>> files)
+        {
+            if (!Directory.Exists(customerDirectory)) return;
+            foreach (string productDirectory in Directory.GetDirectories(customerDirectory))
+            {
+                string folder = Path.GetFileName(productDirectory);
+                if (!files.TryGetValue(folder, out List<string> names)) files[folder] = names = new List<string>();
+                names.AddRange(Directory.GetFiles(productDirectory, "*.cdr").Select(Path.GetFileName));
+            }
+        }
+
+        /// <summary>Sipariş satırı dosyası: adı tam olarak kök ya da kök + boşluk + açıklama.</summary>
+        internal static bool HasOrderLineFile(IEnumerable<string> fileNames, string stem)
+        {
+            return fileNames.Select(Path.GetFileNameWithoutExtension).Any(name =>
+                name.StartsWith(stem, StringComparison.OrdinalIgnoreCase) && (name.Length == stem.Length || name[stem.Length] == ' '));
+        }
+    }
+
     internal static class CorelDocumentOperations
     {
         internal static void SaveDesign(Corel.Interop.VGCore.Application application, string path)

@@ -199,15 +199,7 @@ namespace VallaBex.Addin
                 if (company != null)
                 {
                     foreach (string customerDir in new[] { Path.Combine(company, CustomerLocalFolderName(customer)), Path.Combine(company, customer.CustomerId.ToString("N")) }.Distinct(StringComparer.OrdinalIgnoreCase))
-                    {
-                        if (!Directory.Exists(customerDir)) continue;
-                        foreach (string productDir in Directory.GetDirectories(customerDir))
-                        {
-                            string folder = Path.GetFileName(productDir);
-                            if (!entry.Files.TryGetValue(folder, out List<string> files)) entry.Files[folder] = files = new List<string>();
-                            files.AddRange(Directory.GetFiles(productDir, "*.cdr").Select(Path.GetFileName));
-                        }
-                    }
+                        LocalDesignScan.AddProductFolders(customerDir, entry.Files);
                 }
                 _localDesignCache[key] = entry;
                 return entry;
@@ -227,9 +219,7 @@ namespace VallaBex.Addin
 
         private static bool EntryHasOrderLineDesign(LocalDesignEntry entry, BrisaRaCustomerProduct product, BrisaRaOrderLine line)
         {
-            string stem = OrderLineFileStem(line);
-            return EntryProductFiles(entry, product).Select(Path.GetFileNameWithoutExtension).Any(name =>
-                name.StartsWith(stem, StringComparison.OrdinalIgnoreCase) && (name.Length == stem.Length || name[stem.Length] == ' '));
+            return LocalDesignScan.HasOrderLineFile(EntryProductFiles(entry, product), OrderLineFileStem(line));
         }
 
         private void InvalidateLocalDesignScan()
