@@ -56,8 +56,10 @@ namespace VallaBex.Addin
         {
             if (_disposed) return;
             _disposed = true;
+            // A destroyed window has already given its hot keys back.
+            if (_source.IsDisposed) return;
             _source.RemoveHook(WndProc);
-            if (!_source.IsDisposed) UnregisterHotKey(_source.Handle, _id);
+            UnregisterHotKey(_source.Handle, _id);
         }
 
         /// <summary>
