@@ -45,7 +45,7 @@ namespace VallaBex.Addin
         {
             xmpBloat = 0;
             long bloat = 0;
-            var known = new HashSet<int>(doc.ObjectNumbers);
+            var known = new HashSet<int>(doc.ObjectNumbers.Where(n => { try { return !(doc.GetObject(n) is PdfNull); } catch { return false; } }));
             int missing = 0;
 
             Action<PdfObj> walk = null;
@@ -201,9 +201,9 @@ namespace VallaBex.Addin
             PdfArr kids = doc.Resolve(node.Get("Kids")) as PdfArr;
             PdfName type = doc.Resolve(node.Get("Type")) as PdfName;
 
-            if (kids != null && (type == null || type.Value != "Page"))
+            if ((kids != null || node.Get("Kids") != null || IsName(type, "Pages")) && (type == null || type.Value != "Page"))
             {
-                foreach (var k in kids.Items)
+                foreach (var k in kids == null ? new List<PdfObj>() : kids.Items)
                     WalkPages(doc, doc.Resolve(k) as PdfDict, resources, report, visitedPages, visitedResources, fontKeys, depth + 1);
                 return;
             }

@@ -284,7 +284,7 @@ namespace VallaBex.Addin
                     + string.Join(", ", missing.Take(8)) + (missing.Count > 8 ? "…" : "") + ").");
 
             PdfObj root = doc.Trailer.Get("Root");
-            int nextNum = objects.Count == 0 ? 0 : objects.Keys.Max();
+            int nextNum = Math.Max(doc.ObjectNumbers.DefaultIfEmpty(0).Max(), doc.Trailer.Get("Size") is PdfNum trailerSize ? (int)trailerSize.Value - 1 : 0);
 
             // Sayfa ağacı (Root/Pages) kaybolduysa ama Type=/Page nesneleri bulunduysa:
             if (!PageTreeHasPages(doc, objects, root))
@@ -551,7 +551,7 @@ namespace VallaBex.Addin
             if (obj is PdfRef)
             {
                 sb.Append(((PdfRef)obj).Num.ToString(CultureInfo.InvariantCulture)).Append(' ')
-                  .Append(((PdfRef)obj).Gen.ToString(CultureInfo.InvariantCulture)).Append(" R");
+                  .Append("0 R"); // nesneler kuşak 0 ile yazılır
                 return;
             }
             if (obj is PdfArr)
@@ -644,7 +644,9 @@ namespace VallaBex.Addin
                         {
                             if (!_objects.ContainsKey(r.Num))
                             {
-                                arr.Items.RemoveAt(i);
+                                // Dizi kısaltılmaz (ör. [/Separation ad alternatif işlev]); yalnız Kids listesinden çıkarılır.
+                                if (parentKey == "Kids") arr.Items.RemoveAt(i);
+                                else arr.Items[i] = PdfNull.Instance;
                                 Removed++;
                             }
                         }
@@ -655,6 +657,602 @@ namespace VallaBex.Addin
                     }
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// PDF sözcük çözücü: boşlukları ve % yorumlarını atlar, düzenli karakter dizilerini okur.
+    /// </summary>
+    internal sealed class PdfLexer
+    {
+        public PdfLexer(byte[] data, int position)
+        {
+            Data = data;
+            Position = position;
+        }
+
+        public byte[] Data { get; }
+        public int Position { get; set; }
+
+        public bool AtEnd
+        {
+            get
+            {
+                SkipWhitespace();
+                return Position >= Data.Length;
+            }
+        }
+
+        public byte PeekByte()
+        {
+            SkipWhitespace();
+            return Position < Data.Length ? Data[Position] : (byte)0;
+        }
+
+        public string ReadToken()
+        {
+            SkipWhitespace();
+            int start = Position;
+            while (Position < Data.Length && !IsWhitespace(Data[Position]) && !IsDelimiter(Data[Position]))
+                Position++;
+            return Encoding.GetEncoding(28591).GetString(Data, start, Position - start);
+        }
+
+        private void SkipWhitespace()
+        {
+            while (Position < Data.Length)
+            {
+                byte b = Data[Position];
+                if (IsWhitespace(b)) { Position++; continue; }
+                if (b != '%') return;
+                while (Position < Data.Length && Data[Position] != '\n' && Data[Position] != '\r')
+                    Position++;
+            }
+        }
+
+        internal static bool IsWhitespace(byte b)
+        {
+            return b == 0x00 || b == 0x09 || b == 0x0A || b == 0x0C || b == 0x0D || b == 0x20;
+        }
+
+        internal static bool IsDelimiter(byte b)
+        {
+            return b == '(' || b == ')' || b == '<' || b == '>' || b == '[' || b == ']'
+                || b == '{' || b == '}' || b == '/' || b == '%';
+        }
+    }
+
+    /// <summary>
+    /// PDF okuyucu: başlık, klasik xref tablosu, xref akışları (Flate + PNG öngörücü),
+    /// /Prev zinciri, karma /XRefStm, nesne akışları. Xref bozuksa dosya "N G obj" için
+    /// baştan sona taranır ve tablo yeniden kurulur.
+    /// </summary>
+    internal sealed class PdfDocument
+    {
+        // Xref girdisi: Type 0 boş, 1 dosyada (Offset), 2 nesne akışında (Stream, Index).
+        private struct XrefEntry
+        {
+            public int Type;
+            public long Offset;
+            public int Stream;
+            public int Index;
+        }
+
+        private readonly byte[] _data;
+        private readonly Dictionary<int, XrefEntry> _entries = new Dictionary<int, XrefEntry>();
+        private readonly Dictionary<int, PdfObj> _cache = new Dictionary<int, PdfObj>();
+        private readonly Dictionary<int, KeyValuePair<byte[], Dictionary<int, int>>> _objectStreams = new Dictionary<int, KeyValuePair<byte[], Dictionary<int, int>>>();
+        private readonly HashSet<int> _loading = new HashSet<int>();
+        private int[] _order = new int[0];
+
+        private PdfDocument(byte[] data)
+        {
+            _data = data;
+            Version = "?";
+            Trailer = new PdfDict();
+        }
+
+        public string Version { get; private set; }
+        public bool Encrypted { get; private set; }
+        public bool XrefRebuilt { get; private set; }
+        public bool HasObjectStreams { get; private set; }
+        public PdfDict Trailer { get; private set; }
+
+        public IEnumerable<int> ObjectNumbers
+        {
+            get { return (int[])_order.Clone(); }
+        }
+
+        public static PdfDocument Open(byte[] data)
+        {
+            if (data == null) throw new ArgumentNullException("data");
+            PdfDocument doc = new PdfDocument(data);
+            int header = IndexOf(data, "%PDF-", 0, Math.Min(data.Length, 1024));
+            if (header >= 0)
+            {
+                int p = header + 5, start = p;
+                while (p < data.Length && p - start < 8 && (data[p] == '.' || (data[p] >= '0' && data[p] <= '9'))) p++;
+                if (p > start) doc.Version = Encoding.ASCII.GetString(data, start, p - start);
+            }
+
+            bool ok;
+            try { ok = doc.ReadXrefChain() && doc.XrefLandsOnObjects(); }
+            catch { ok = false; }
+            if (!ok)
+            {
+                doc.Rebuild();
+                if (doc._entries.Count == 0)
+                    throw new InvalidOperationException(header < 0
+                        ? "PDF başlığı yok; dosya PDF değil."
+                        : "Dosyada hiç PDF nesnesi bulunamadı.");
+            }
+            doc.Encrypted = doc.Trailer.Get("Encrypt") != null;
+            doc.HasObjectStreams = doc.HasObjectStreams || doc._entries.Values.Any(e => e.Type == 2);
+            doc.BuildOrder();
+            if (!(doc.Resolve(doc.Trailer.Get("Root")) is PdfDict))
+            {
+                int catalog = doc.FindCatalog();
+                if (catalog > 0) doc.Trailer.Map["Root"] = new PdfRef { Num = catalog, Gen = 0 };
+            }
+            return doc;
+        }
+
+        public PdfObj GetObject(int num)
+        {
+            PdfObj cached;
+            if (_cache.TryGetValue(num, out cached)) return cached;
+            XrefEntry entry;
+            if (!_entries.TryGetValue(num, out entry) || entry.Type == 0) return PdfNull.Instance;
+            if (!_loading.Add(num)) throw new InvalidOperationException("Nesne " + num + " kendine başvuruyor.");
+            try
+            {
+                PdfObj obj;
+                if (entry.Type == 1)
+                {
+                    int found;
+                    obj = ReadIndirectAt(entry.Offset, out found);
+                    if (found != num)
+                        throw new InvalidOperationException("Nesne " + num + " xref'te gösterilen yerde değil.");
+                }
+                else
+                {
+                    obj = ReadFromObjectStream(num, entry);
+                }
+                _cache[num] = obj;
+                return obj;
+            }
+            finally
+            {
+                _loading.Remove(num);
+            }
+        }
+
+        public PdfObj Resolve(PdfObj o)
+        {
+            PdfRef r = o as PdfRef;
+            if (r == null) return o;
+            try
+            {
+                PdfObj v = GetObject(r.Num);
+                return v is PdfNull ? null : v;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        // ---------------- xref okuma ----------------
+
+        private bool ReadXrefChain()
+        {
+            int sx = LastIndexOf(_data, "startxref");
+            if (sx < 0) return false;
+            PdfLexer lexer = new PdfLexer(_data, sx + 9);
+            long offset;
+            if (!long.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out offset)) return false;
+
+            HashSet<long> seen = new HashSet<long>();
+            bool any = false;
+            while (offset > 0 && offset < _data.Length && seen.Add(offset))
+            {
+                Dictionary<int, XrefEntry> section = new Dictionary<int, XrefEntry>();
+                PdfDict trailer = ReadXrefSection(offset, section);
+                PdfNum xrefStm = trailer.Get("XRefStm") as PdfNum;
+                if (xrefStm != null && seen.Add((long)xrefStm.Value))
+                {
+                    // Karma dosya: tablonun boş ya da yazmadığı nesneler akıştadır.
+                    Dictionary<int, XrefEntry> hybrid = new Dictionary<int, XrefEntry>();
+                    ReadXrefSection((long)xrefStm.Value, hybrid);
+                    foreach (KeyValuePair<int, XrefEntry> kv in hybrid)
+                    {
+                        XrefEntry old;
+                        if (kv.Value.Type != 0 && (!section.TryGetValue(kv.Key, out old) || old.Type == 0))
+                            section[kv.Key] = kv.Value;
+                    }
+                }
+                // Yeni düzeltme eskisini ezer: zincir yeniden eskiye okunur, ilk gelen kalır.
+                foreach (KeyValuePair<int, XrefEntry> kv in section)
+                    if (!_entries.ContainsKey(kv.Key)) _entries[kv.Key] = kv.Value;
+                foreach (KeyValuePair<string, PdfObj> kv in trailer.Map)
+                    if (!Trailer.Map.ContainsKey(kv.Key)) Trailer.Map[kv.Key] = kv.Value;
+                any = true;
+                PdfNum prev = trailer.Get("Prev") as PdfNum;
+                offset = prev == null ? 0 : (long)prev.Value;
+            }
+            return any;
+        }
+
+        private PdfDict ReadXrefSection(long offset, Dictionary<int, XrefEntry> section)
+        {
+            PdfLexer lexer = new PdfLexer(_data, (int)offset);
+            int save = lexer.Position;
+            if (lexer.ReadToken() == "xref")
+            {
+                while (true)
+                {
+                    save = lexer.Position;
+                    string token = lexer.ReadToken();
+                    if (token == "trailer") break;
+                    int first, count;
+                    if (!int.TryParse(token, NumberStyles.None, CultureInfo.InvariantCulture, out first)
+                        || !int.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out count))
+                        throw new InvalidOperationException("Xref tablosu bozuk.");
+                    for (int i = 0; i < count; i++)
+                    {
+                        long off = long.Parse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture);
+                        lexer.ReadToken(); // kuşak
+                        string kind = lexer.ReadToken();
+                        if (kind != "n" && kind != "f") throw new InvalidOperationException("Xref tablosu bozuk.");
+                        if (!section.ContainsKey(first + i))
+                            section[first + i] = new XrefEntry { Type = kind == "n" ? 1 : 0, Offset = off };
+                    }
+                }
+                PdfDict trailer = new PdfParser(lexer, this).ParseObject() as PdfDict;
+                if (trailer == null) throw new InvalidOperationException("Trailer sözlüğü okunamadı.");
+                return trailer;
+            }
+
+            // Xref akışı: "N G obj <</Type/XRef ...>> stream"
+            int num;
+            PdfStream stream = ReadIndirectAt(offset, out num) as PdfStream;
+            PdfName type = stream == null ? null : stream.Dict.Get("Type") as PdfName;
+            if (type == null || type.Value != "XRef") throw new InvalidOperationException("Xref bulunamadı.");
+            PdfArr w = stream.Dict.Get("W") as PdfArr;
+            if (w == null || w.Items.Count < 3) throw new InvalidOperationException("Xref akışında /W yok.");
+            int[] widths = w.Items.Take(3).Select(x => x is PdfNum ? (int)((PdfNum)x).Value : 0).ToArray();
+            int rowLength = widths.Sum();
+            PdfNum size = stream.Dict.Get("Size") as PdfNum;
+            PdfArr index = stream.Dict.Get("Index") as PdfArr;
+            List<int> ranges = index != null
+                ? index.Items.Select(x => x is PdfNum ? (int)((PdfNum)x).Value : 0).ToList()
+                : new List<int> { 0, size == null ? 0 : (int)size.Value };
+            byte[] rows = Decode(stream);
+            int pos = 0;
+            for (int r = 0; r + 1 < ranges.Count; r += 2)
+            {
+                for (int i = 0; i < ranges[r + 1] && pos + rowLength <= rows.Length; i++)
+                {
+                    long f1 = widths[0] == 0 ? 1 : ReadBigEndian(rows, pos, widths[0]);
+                    long f2 = ReadBigEndian(rows, pos + widths[0], widths[1]);
+                    long f3 = ReadBigEndian(rows, pos + widths[0] + widths[1], widths[2]);
+                    pos += rowLength;
+                    int objNum = ranges[r] + i;
+                    if (section.ContainsKey(objNum)) continue;
+                    if (f1 == 1) section[objNum] = new XrefEntry { Type = 1, Offset = f2 };
+                    else if (f1 == 2) section[objNum] = new XrefEntry { Type = 2, Stream = (int)f2, Index = (int)f3 };
+                    else section[objNum] = new XrefEntry { Type = 0 };
+                }
+            }
+            return stream.Dict;
+        }
+
+        private static long ReadBigEndian(byte[] data, int pos, int width)
+        {
+            long v = 0;
+            for (int i = 0; i < width; i++) v = (v << 8) | data[pos + i];
+            return v;
+        }
+
+        private bool XrefLandsOnObjects()
+        {
+            foreach (KeyValuePair<int, XrefEntry> kv in _entries)
+            {
+                if (kv.Value.Type != 1) continue;
+                if (kv.Value.Offset <= 0 || kv.Value.Offset >= _data.Length) return false;
+                PdfLexer lexer = new PdfLexer(_data, (int)kv.Value.Offset);
+                int num, gen;
+                if (!int.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out num) || num != kv.Key
+                    || !int.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out gen)
+                    || lexer.ReadToken() != "obj")
+                    return false;
+            }
+            return true;
+        }
+
+        // Xref kullanılamıyor: dosyadaki her "N G obj" bulunur, sonuncusu geçerlidir.
+        private void Rebuild()
+        {
+            XrefRebuilt = true;
+            _entries.Clear();
+            _cache.Clear();
+            _objectStreams.Clear();
+            byte[] data = _data;
+            for (int i = IndexOf(data, "obj", 0, data.Length); i >= 0; i = IndexOf(data, "obj", i + 3, data.Length))
+            {
+                if (i + 3 < data.Length && !PdfLexer.IsWhitespace(data[i + 3]) && !PdfLexer.IsDelimiter(data[i + 3])) continue;
+                int p = i - 1;
+                int genEnd, numEnd, numStart;
+                if (p < 0 || !PdfLexer.IsWhitespace(data[p])) continue;
+                while (p >= 0 && PdfLexer.IsWhitespace(data[p])) p--;
+                genEnd = p;
+                while (p >= 0 && data[p] >= '0' && data[p] <= '9') p--;
+                if (p == genEnd || p < 0 || !PdfLexer.IsWhitespace(data[p])) continue;
+                while (p >= 0 && PdfLexer.IsWhitespace(data[p])) p--;
+                numEnd = p;
+                while (p >= 0 && data[p] >= '0' && data[p] <= '9') p--;
+                if (p == numEnd) continue;
+                if (p >= 0 && !PdfLexer.IsWhitespace(data[p]) && !PdfLexer.IsDelimiter(data[p])) continue;
+                numStart = p + 1;
+                int num;
+                if (!int.TryParse(Encoding.ASCII.GetString(data, numStart, numEnd - numStart + 1), NumberStyles.None, CultureInfo.InvariantCulture, out num))
+                    continue;
+                _entries[num] = new XrefEntry { Type = 1, Offset = numStart };
+            }
+
+            PdfDict trailer = new PdfDict();
+            for (int i = IndexOf(data, "trailer", 0, data.Length); i >= 0; i = IndexOf(data, "trailer", i + 7, data.Length))
+            {
+                try
+                {
+                    PdfDict t = new PdfParser(new PdfLexer(data, i + 7), this).ParseObject() as PdfDict;
+                    if (t != null) foreach (KeyValuePair<string, PdfObj> kv in t.Map) trailer.Map[kv.Key] = kv.Value;
+                }
+                catch { }
+            }
+
+            foreach (int num in _entries.Keys.OrderBy(n => _entries[n].Offset).ToList())
+            {
+                PdfStream st;
+                try { st = GetObject(num) as PdfStream; } catch { continue; }
+                PdfName type = st == null ? null : st.Dict.Get("Type") as PdfName;
+                if (type == null) continue;
+                if (type.Value == "XRef")
+                {
+                    foreach (string key in new[] { "Root", "Info", "ID", "Encrypt" })
+                        if (st.Dict.Get(key) != null) trailer.Map[key] = st.Dict.Get(key);
+                }
+                else if (type.Value == "ObjStm")
+                {
+                    HasObjectStreams = true;
+                    try
+                    {
+                        int i = 0;
+                        foreach (int inner in LoadObjectStream(num).Value.Keys)
+                        {
+                            if (!_entries.ContainsKey(inner))
+                                _entries[inner] = new XrefEntry { Type = 2, Stream = num, Index = i };
+                            i++;
+                        }
+                    }
+                    catch { }
+                }
+            }
+            foreach (KeyValuePair<string, PdfObj> kv in trailer.Map)
+                Trailer.Map[kv.Key] = kv.Value;
+        }
+
+        private void BuildOrder()
+        {
+            Func<int, long> offsetOf = n =>
+            {
+                XrefEntry e = _entries[n];
+                if (e.Type == 1) return e.Offset * 65536;
+                XrefEntry s;
+                return _entries.TryGetValue(e.Stream, out s) && s.Type == 1 ? s.Offset * 65536 + 1 + Math.Min(e.Index, 65534) : long.MaxValue;
+            };
+            _order = _entries.Where(kv => kv.Value.Type != 0).Select(kv => kv.Key)
+                .OrderBy(offsetOf).ThenBy(n => n).ToArray();
+        }
+
+        private int FindCatalog()
+        {
+            int found = 0;
+            foreach (int num in _order)
+            {
+                PdfDict d;
+                try { d = GetObject(num) as PdfDict; } catch { continue; }
+                PdfName type = d == null ? null : d.Get("Type") as PdfName;
+                if (type != null && type.Value == "Catalog") found = num;
+            }
+            return found;
+        }
+
+        // ---------------- nesne okuma ----------------
+
+        // "N G obj" ve ardından gelen nesneyi okur; "stream" gelirse ham (kodlu) veriyi alır.
+        private PdfObj ReadIndirectAt(long offset, out int num)
+        {
+            PdfLexer lexer = new PdfLexer(_data, (int)offset);
+            int gen;
+            if (!int.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out num)
+                || !int.TryParse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture, out gen)
+                || lexer.ReadToken() != "obj")
+                throw new InvalidOperationException("Nesne başlığı (N G obj) bulunamadı: konum " + offset + ".");
+            PdfObj obj = new PdfParser(lexer, this).ParseObject();
+            PdfDict dict = obj as PdfDict;
+            if (dict == null) return obj;
+            int save = lexer.Position;
+            if (lexer.ReadToken() != "stream")
+            {
+                lexer.Position = save;
+                return obj;
+            }
+            int start = lexer.Position;
+            if (start < _data.Length && _data[start] == '\r') start++;
+            if (start < _data.Length && _data[start] == '\n') start++;
+
+            int length = -1;
+            PdfObj lengthObj = dict.Get("Length");
+            if (lengthObj is PdfRef)
+            {
+                try { lengthObj = GetObject(((PdfRef)lengthObj).Num); } catch { lengthObj = null; }
+            }
+            if (lengthObj is PdfNum) length = (int)((PdfNum)lengthObj).Value;
+            if (length < 0 || start + (long)length > _data.Length || !EndstreamFollows(start + length))
+            {
+                int end = IndexOf(_data, "endstream", start, _data.Length);
+                if (end < 0) end = _data.Length;
+                else if (end > start && _data[end - 1] == '\n') end -= end - 1 > start && _data[end - 2] == '\r' ? 2 : 1;
+                else if (end > start && _data[end - 1] == '\r') end--;
+                length = end - start;
+            }
+            byte[] raw = new byte[length];
+            Buffer.BlockCopy(_data, start, raw, 0, length);
+            return new PdfStream { Dict = dict, Raw = raw };
+        }
+
+        private bool EndstreamFollows(int pos)
+        {
+            PdfLexer lexer = new PdfLexer(_data, pos);
+            return lexer.ReadToken() == "endstream";
+        }
+
+        private PdfObj ReadFromObjectStream(int num, XrefEntry entry)
+        {
+            KeyValuePair<byte[], Dictionary<int, int>> stm = LoadObjectStream(entry.Stream);
+            int offset;
+            if (!stm.Value.TryGetValue(num, out offset))
+                throw new InvalidOperationException("Nesne " + num + " nesne akışında (" + entry.Stream + ") yok.");
+            return new PdfParser(new PdfLexer(stm.Key, offset), this).ParseObject();
+        }
+
+        // Nesne akışını açar: çözülmüş veri ve nesne numarası → veri içindeki konum.
+        private KeyValuePair<byte[], Dictionary<int, int>> LoadObjectStream(int streamNum)
+        {
+            KeyValuePair<byte[], Dictionary<int, int>> loaded;
+            if (_objectStreams.TryGetValue(streamNum, out loaded)) return loaded;
+            PdfStream stream = GetObject(streamNum) as PdfStream;
+            if (stream == null) throw new InvalidOperationException("Nesne akışı " + streamNum + " okunamadı.");
+            byte[] data = Decode(stream);
+            int n = (int)(((PdfNum)stream.Dict.Get("N")).Value);
+            int first = (int)(((PdfNum)stream.Dict.Get("First")).Value);
+            PdfLexer lexer = new PdfLexer(data, 0);
+            Dictionary<int, int> offsets = new Dictionary<int, int>();
+            for (int i = 0; i < n; i++)
+            {
+                int objNum = int.Parse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture);
+                int objOffset = int.Parse(lexer.ReadToken(), NumberStyles.None, CultureInfo.InvariantCulture);
+                if (!offsets.ContainsKey(objNum)) offsets[objNum] = first + objOffset;
+            }
+            loaded = new KeyValuePair<byte[], Dictionary<int, int>>(data, offsets);
+            _objectStreams[streamNum] = loaded;
+            return loaded;
+        }
+
+        // Akış verisini çözer (FlateDecode + PNG öngörücü); xref ve nesne akışları için.
+        private byte[] Decode(PdfStream stream)
+        {
+            PdfObj filter = Resolve(stream.Dict.Get("Filter"));
+            PdfObj parms = Resolve(stream.Dict.Get("DecodeParms"));
+            List<PdfObj> filters = filter is PdfArr ? ((PdfArr)filter).Items : filter == null ? new List<PdfObj>() : new List<PdfObj> { filter };
+            byte[] data = stream.Raw;
+            for (int i = 0; i < filters.Count; i++)
+            {
+                string name = (Resolve(filters[i]) as PdfName)?.Value;
+                PdfDict p = parms is PdfArr ? Resolve(((PdfArr)parms).Items.ElementAtOrDefault(i)) as PdfDict : parms as PdfDict;
+                if (name != "FlateDecode" && name != "Fl")
+                    throw new InvalidOperationException("Desteklenmeyen akış filtresi: " + name);
+                data = Unpredict(Inflate(data), p);
+            }
+            return data;
+        }
+
+        private static byte[] Inflate(byte[] data)
+        {
+            using (MemoryStream output = new MemoryStream())
+            {
+                try
+                {
+                    using (MemoryStream input = new MemoryStream(data, 2, Math.Max(0, data.Length - 2)))
+                    using (DeflateStream inflater = new DeflateStream(input, CompressionMode.Decompress))
+                        inflater.CopyTo(output);
+                }
+                catch (Exception)
+                {
+                    // Kesik akış: çözülebilen kadarı kullanılır.
+                    if (output.Length == 0) throw;
+                }
+                return output.ToArray();
+            }
+        }
+
+        private byte[] Unpredict(byte[] data, PdfDict parms)
+        {
+            PdfNum predictor = parms == null ? null : Resolve(parms.Get("Predictor")) as PdfNum;
+            if (predictor == null || predictor.Value < 10) return data;
+            PdfNum columnsObj = Resolve(parms.Get("Columns")) as PdfNum;
+            PdfNum colorsObj = Resolve(parms.Get("Colors")) as PdfNum;
+            PdfNum bitsObj = Resolve(parms.Get("BitsPerComponent")) as PdfNum;
+            int columns = columnsObj == null ? 1 : (int)columnsObj.Value;
+            int colors = colorsObj == null ? 1 : (int)colorsObj.Value;
+            int bits = bitsObj == null ? 8 : (int)bitsObj.Value;
+            int bpp = Math.Max(1, colors * bits / 8);
+            int rowLength = (columns * colors * bits + 7) / 8;
+            byte[] previous = new byte[rowLength];
+            using (MemoryStream output = new MemoryStream())
+            {
+                for (int pos = 0; pos + 1 + rowLength <= data.Length; pos += rowLength + 1)
+                {
+                    byte type = data[pos];
+                    byte[] row = new byte[rowLength];
+                    Buffer.BlockCopy(data, pos + 1, row, 0, rowLength);
+                    for (int i = 0; i < rowLength; i++)
+                    {
+                        int left = i >= bpp ? row[i - bpp] : 0;
+                        int up = previous[i];
+                        int upLeft = i >= bpp ? previous[i - bpp] : 0;
+                        switch (type)
+                        {
+                            case 1: row[i] = (byte)(row[i] + left); break;
+                            case 2: row[i] = (byte)(row[i] + up); break;
+                            case 3: row[i] = (byte)(row[i] + ((left + up) >> 1)); break;
+                            case 4:
+                                int pa = Math.Abs(up - upLeft), pb = Math.Abs(left - upLeft), pc = Math.Abs(left + up - 2 * upLeft);
+                                row[i] = (byte)(row[i] + (pa <= pb && pa <= pc ? left : pb <= pc ? up : upLeft));
+                                break;
+                        }
+                    }
+                    output.Write(row, 0, rowLength);
+                    previous = row;
+                }
+                return output.ToArray();
+            }
+        }
+
+        private static int IndexOf(byte[] data, string text, int start, int end)
+        {
+            byte first = (byte)text[0];
+            end = Math.Min(end, data.Length) - text.Length;
+            for (int i = Math.Max(0, start); i <= end; i++)
+            {
+                if (data[i] != first) continue;
+                int k = 1;
+                while (k < text.Length && data[i + k] == text[k]) k++;
+                if (k == text.Length) return i;
+            }
+            return -1;
+        }
+
+        private static int LastIndexOf(byte[] data, string text)
+        {
+            for (int i = data.Length - text.Length; i >= 0; i--)
+            {
+                int k = 0;
+                while (k < text.Length && data[i + k] == text[k]) k++;
+                if (k == text.Length) return i;
+            }
+            return -1;
         }
     }
 }
