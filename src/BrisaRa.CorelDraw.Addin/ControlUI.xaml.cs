@@ -501,6 +501,9 @@ namespace VallaBex.Addin
             }
         }
 
+        // Ayarlardaki font kütüphanesi klasörü; arka iş parçacığından okunur, denetimlere dokunmaz.
+        private string FontLibraryRoot => _apiSettings?.FontLibraryRoot;
+
         private string InstallMissingPdfFonts(List<PdfFontInfo> missing)
         {
             string root = FontLibraryRoot;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -193,6 +194,157 @@ namespace VallaBex.Addin
                 else { ToolsStatusText.Text = "Açıldı: " + picker.FileName; EnsureDocumentFontsAsync(true); }
             }
             catch (Exception exception) { CorelHost.Message(exception.Message, "Dosya Aç", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        }
+
+        // Corel açmadan önce .cdr'nin font tablosundaki eksik aileleri kütüphaneden ya da Google Fonts'tan kurar.
+        // Yalnız kullanıcı iptal ederse false döner; özet ToolsStatusText'e yazılır.
+        async System.Threading.Tasks.Task<bool> PrepareFontsBeforeOpenAsync(string cdrPath)
+        {
+            List<string> families = CdrFontTable.UsedFamilies(CdrFontTable.Read(cdrPath));
+            if (families.Count == 0) return true;
+            while (true)
+            {
+                ToolsStatusText.Text = "Belgenin fontları denetleniyor: " + string.Join(", ", families);
+                FontResolution resolution = await System.Threading.Tasks.Task.Run(() => ResolveAndInstallFonts(families));
+                ToolsStatusText.Text = FontResolutionSummary(families.Count, resolution);
+                if (resolution.Unresolved.Count == 0) return true;
+                FontReportAction action = ShowFontReport(Path.GetFileName(cdrPath), resolution);
+                if (action == FontReportAction.Cancel) return false;
+                if (action == FontReportAction.Continue) return true;
+            }
+        }
+
+        // Açık belgenin metinlerindeki fontları denetler ve eksikleri kurar. quiet: yalnız sorun varsa mesaj gösterir.
+        async System.Threading.Tasks.Task EnsureDocumentFontsAsync(bool quiet)
+        {
+            try
+            {
+                if (_corelApplication == null || _corelApplication.Documents.Count == 0) throw new InvalidOperationException("Açık bir CorelDRAW belgesi bulunamadı.");
+                Document document = _corelApplication.ActiveDocument;
+                var uses = new Dictionary<string, DocumentFontUse>(StringComparer.OrdinalIgnoreCase);
+                foreach (Corel.Interop.VGCore.Page page in document.Pages)
+                    foreach (Shape shape in page.Shapes.FindShapes(null, cdrShapeType.cdrTextShape, true))
+                    {
+                        TextRange story;
+                        try { story = shape.Text.Story; } catch { continue; }
+                        string font = story.Font;
+                        if (string.IsNullOrWhiteSpace(font)) continue;
+                        DocumentFontUse use;
+                        if (!uses.TryGetValue(font, out use)) uses[font] = use = new DocumentFontUse { Font = font };
+                        use.Shapes++;
+                        use.Ranges.Add(story);
+                    }
+                if (uses.Count == 0)
+                {
+                    ToolsStatusText.Text = "Belgede yazı bulunamadı; kurulacak font yok.";
+                    if (!quiet) CorelHost.Message(ToolsStatusText.Text, "Eksik Fontlar", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                var families = uses.Keys.ToList();
+                ToolsStatusText.Text = "Belgenin fontları denetleniyor: " + string.Join(", ", families);
+                FontResolution resolution = await System.Threading.Tasks.Task.Run(() => ResolveAndInstallFonts(families));
+                if (resolution.Resolved.Count > 0)
+                {
+                    // Corel yerine koyduğu fontla çizer; kurulan font metinlere yeniden atanır.
+                    document.BeginCommandGroup("Kurulan Fontları Uygula");
+                    try
+                    {
+                        foreach (DocumentFontUse use in uses.Values.Where(u => resolution.Resolved.ContainsKey(u.Font)))
+                            foreach (TextRange range in use.Ranges)
+                                try { range.Font = use.Font; } catch { }
+                    }
+                    finally { document.EndCommandGroup(); }
+                }
+                string summary = FontResolutionSummary(families.Count, resolution);
+                ToolsStatusText.Text = summary;
+                if (!quiet || resolution.Unresolved.Count > 0)
+                    CorelHost.Message(summary + (resolution.Unresolved.Count > 0 ? "\n\nEtkilenen metinler: " + string.Join(", ", resolution.Unresolved.Select(f => f + " (" + uses[f].Shapes + ")")) : ""),
+                        "Eksik Fontlar", MessageBoxButton.OK, resolution.Unresolved.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+            }
+            catch (Exception exception)
+            {
+                ToolsStatusText.Text = "Font denetimi yapılamadı: " + exception.Message;
+                if (!quiet) CorelHost.Message(exception.Message, "Eksik Fontlar", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+        async void ToolInstallMissingFonts_Click(object sender, RoutedEventArgs e)
+        {
+            await EnsureDocumentFontsAsync(false);
+        }
+
+        // Arka iş parçacığında: kurulu değilse kütüphanede, yoksa Google Fonts'ta arar; bulunanları kullanıcıya kurar.
+        FontResolution ResolveAndInstallFonts(List<string> families)
+        {
+            var resolution = new FontResolution();
+            try
+            {
+                string root = FontLibraryRoot;
+                if (string.IsNullOrWhiteSpace(root))
+                {
+                    root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VallaBex", "Fonts");
+                }
+                Directory.CreateDirectory(root);
+                HashSet<string> installed = FontLibraryService.InstalledFamilies();
+                Dictionary<string, List<string>> index = FontLibraryService.IndexLibrary(root);
+                var files = new List<string>();
+                foreach (string family in families)
+                {
+                    if (FontLibraryService.IsInstalled(family, installed)) continue;
+                    string source = "kütüphane";
+                    List<string> found = FontLibraryService.FindInLibrary(family, index);
+                    if (found.Count == 0)
+                    {
+                        source = "Google Fonts";
+                        try { found = FontLibraryService.DownloadFromGoogle(family, root, resolution.Log.Add); }
+                        catch (Exception exception) { resolution.Log.Add(family + ": " + exception.Message); }
+                    }
+                    if (found.Count == 0) { resolution.Unresolved.Add(family); continue; }
+                    files.AddRange(found);
+                    resolution.Resolved[family] = source;
+                }
+                if (files.Count > 0) FontLibraryService.InstallFontFiles(files, resolution.Log.Add);
+            }
+            catch (Exception exception)
+            {
+                resolution.Log.Add(exception.Message);
+                resolution.Unresolved.AddRange(families.Where(f => !resolution.Resolved.ContainsKey(f) && !resolution.Unresolved.Contains(f)));
+            }
+            return resolution;
+        }
+
+        static string FontResolutionSummary(int total, FontResolution resolution)
+        {
+            string text = "Fontlar: " + total + " aile";
+            if (resolution.Resolved.Count > 0) text += "; kuruldu: " + string.Join(", ", resolution.Resolved.Select(r => r.Key + " (" + r.Value + ")"));
+            if (resolution.Unresolved.Count > 0) text += "; bulunamadı: " + string.Join(", ", resolution.Unresolved);
+            if (resolution.Resolved.Count == 0 && resolution.Unresolved.Count == 0) text += ", hepsi kurulu";
+            return text + ".";
+        }
+
+        // Bulunamayan fontların raporu: devam et, tekrar dene (ör. kütüphaneye dosya ekledikten sonra) ya da iptal.
+        FontReportAction ShowFontReport(string fileName, FontResolution resolution)
+        {
+            FontReportAction action = FontReportAction.Cancel;
+            var panel = new StackPanel { Margin = new Thickness(18) };
+            panel.Children.Add(new TextBlock { Text = fileName, FontSize = 16, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+            panel.Children.Add(new TextBlock { Text = "Bu fontlar bilgisayarda, font kütüphanesinde ve Google Fonts'ta bulunamadı; Corel onları başka bir fontla değiştirir:", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) });
+            panel.Children.Add(new TextBlock { Text = string.Join("\n", resolution.Unresolved.Select(f => "•  " + f)), Foreground = System.Windows.Media.Brushes.Firebrick, TextWrapping = TextWrapping.Wrap });
+            if (resolution.Resolved.Count > 0)
+                panel.Children.Add(new TextBlock { Text = "Kurulanlar: " + string.Join(", ", resolution.Resolved.Keys), Foreground = System.Windows.Media.Brushes.DarkGreen, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
+            if (resolution.Log.Count > 0)
+                panel.Children.Add(new TextBlock { Text = string.Join("\n", resolution.Log), Foreground = System.Windows.Media.Brushes.DimGray, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
+            var buttons = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
+            var dialog = new Window { Title = "Eksik Fontlar", Width = 520, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel };
+            foreach (var choice in new[] { Tuple.Create("Yine de aç", FontReportAction.Continue), Tuple.Create("Tekrar dene", FontReportAction.Retry), Tuple.Create("İptal", FontReportAction.Cancel) })
+            {
+                var button = new Button { Content = choice.Item1, Height = 38, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 0, 14, 0), IsDefault = choice.Item2 == FontReportAction.Continue, IsCancel = choice.Item2 == FontReportAction.Cancel };
+                button.Click += (_, __) => { action = choice.Item2; dialog.Close(); };
+                buttons.Children.Add(button);
+            }
+            panel.Children.Add(buttons);
+            PrepareModernWindow(dialog); dialog.ShowDialog();
+            return action;
         }
 
         void ToolSaveDocument_Click(object sender, RoutedEventArgs e)
