@@ -42,7 +42,7 @@ namespace VallaBex.Addin
                 attributePanel.Children.Add(new TextBlock { Text = "Nitelikler yükleniyor…" });
                 try
                 {
-                    BrisaRaProductConfiguration config = await amy._apiClient.GetProductConfigurationAsync(selectedTemplate.Id);
+                    BrisaRaProductConfiguration config = await owner._apiClient.GetProductConfigurationAsync(selectedTemplate.Id);
                     if (closed || configVersion != configurationRevision) return;
                     attributePanel.Children.Clear();
                     foreach (BrisaRaProductAttribute attribute in config.Attributes ?? new List<BrisaRaProductAttribute>())
@@ -175,8 +175,8 @@ namespace VallaBex.Addin
                 save.IsEnabled = false;
                 try
                 {
-                    string image = await amy._apiClient.UploadProductImageAsync(previewImagePath);
-                    BrisaRaCreateResult created = await amy._apiClient.CreateProductAsync(new BrisaRaProductCreateRequest
+                    string image = await owner._apiClient.UploadProductImageAsync(previewImagePath);
+                    BrisaRaCreateResult created = await owner._apiClient.CreateProductAsync(new BrisaRaProductCreateRequest
                     {
                         AutoPrice = !manualPrice,
                         WidthMm = widthMm,
@@ -205,7 +205,7 @@ namespace VallaBex.Addin
                     });
                     CorelHost.Message(created.Message + "\nÜrün kodu: " + created.ProductCode, "BrisaRa");
                     window.DialogResult = true;
-                    await amy.LoadCustomerDetailsAsync(customer, false);
+                    await owner.LoadCustomerDetailsAsync(customer, false);
                 }
                 catch (Exception ex) { CorelHost.Message(ex.Message, "Ürün kaydedilemedi"); save.IsEnabled = true; }
             }
@@ -233,7 +233,7 @@ namespace VallaBex.Addin
             }
         }
 
-        private sealed partial class fd
+        private sealed partial class SalesDocumentDialog
         {
             public string documentCurrencyCode;
             public DataGrid lineGrid;
@@ -251,6 +251,21 @@ namespace VallaBex.Addin
             public TextBox narration;
             public Window window;
             public SalesDocumentContext context;
+            public Action refreshBillSummary;
+            public Action refreshLineTotals;
+
+            public SalesDocumentDialog()
+            {
+                refreshBillSummary = RefreshBillSummary;
+                refreshLineTotals = RefreshExchangeLines;
+            }
+
+            internal void RefreshBillSummary()
+            {
+                synchronizingBillFields = true;
+                RefreshLines();
+                synchronizingBillFields = false;
+            }
 
             internal bool MatchesDocumentCurrency(BrisaRaProductSummary x)
             {
@@ -306,7 +321,7 @@ namespace VallaBex.Addin
 
             internal bool EditLine(BrisaRaSalesLineDraft draft)
             {
-                decimal originalRate = draft?.Rate ?? 0m;
+                decimal? originalRate = draft?.Rate;
                 ComboBox itemProduct = DialogCombo(products.Cast<object>(), "", true);
                 itemProduct.IsTextSearchEnabled = false;
                 itemProduct.SelectedItem = draft?.Product ?? products[0];
@@ -407,8 +422,9 @@ namespace VallaBex.Addin
                     draft.DiscountPercent = itemLineDiscountPercent;
                     draft.PriceFromExchangeRate = string.Equals((selectedProduct.ReferenceCurrencyCode ?? "").Trim(),
                         documentCurrencyCode, StringComparison.OrdinalIgnoreCase)
-                        && Math.Abs(price - originalRate) < 0.001m;
+                        && Math.Abs(price - (originalRate ?? selectedProduct.SalesRate)) < 0.001m;
                     draft.TaxId = ((BrisaRaLookupItem)itemTax.SelectedItem).Id;
+                    draft.TaxRateOverride = ((BrisaRaLookupItem)itemTax.SelectedItem).Value;
                     draft.Description = itemDescription.Text;
                     saved = true;
                     editor.DialogResult = true;

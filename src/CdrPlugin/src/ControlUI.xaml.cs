@@ -112,14 +112,16 @@ namespace VallaBex.Addin
                 throw new InvalidOperationException("Dosyanın firması ile açık firma hesabı eşleşmiyor.");
             var client = _apiClient;
             var customers = await client.GetCustomersAsync(string.Empty);
-            var customer = customers.FirstOrDefault(c => c.CustomerId == link.CustomerId);
+            var customer = customers.FirstOrDefault(c => c.CustomerId == link.CustomerId
+                || (link.CustomerId == Guid.Empty && string.Equals(CustomerLocalFolderName(c), link.CustomerFolder, StringComparison.OrdinalIgnoreCase)));
             if (customer == null) throw new InvalidOperationException("Bağlı müşteri bulunamadı veya erişim yetkiniz yok.");
             const int pageSize = 100;
             int page = 1;
             while (true)
             {
                 var products = await client.GetCustomerProductsAsync(customer.CustomerId, page, pageSize, string.Empty, true);
-                var product = products.Items.FirstOrDefault(p => p.ProductId == link.ProductId);
+                var product = products.Items.FirstOrDefault(p => p.ProductId == link.ProductId
+                    || (link.ProductId == Guid.Empty && string.Equals(ProductLocalFolderName(p), link.ProductFolder, StringComparison.OrdinalIgnoreCase)));
                 if (product != null) return Tuple.Create(customer, product);
                 if (page >= products.TotalPages || products.Items.Count == 0) break;
                 page++;
@@ -161,7 +163,7 @@ namespace VallaBex.Addin
                 {
                     var customers = (FileCustomerSelector.ItemsSource as IEnumerable<BrisaRaCustomer>)?.ToList()
                                     ?? new List<BrisaRaCustomer>();
-                    customers.RemoveAll(c => c.CustomerId == link.CustomerId);
+                    customers.RemoveAll(c => c.CustomerId == resolved.Item1.CustomerId);
                     customers.Insert(0, resolved.Item1);
                     FileCustomerSelector.ItemsSource = customers;
                     FileCustomerSelector.SelectedItem = resolved.Item1;
@@ -247,6 +249,77 @@ namespace VallaBex.Addin
             {
                 CorelHost.Message(ex.Message, "Ürünle Eşleştir", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+        }
+
+        private async Task ShowDocumentPreviewAsync(BrisaRaDocumentDetail detail)
+        {
+            var customer = await ResolveDocumentCustomerAsync(detail);
+            await Task.Run(() => MarkDocumentLinesWithLocalDesign(detail, customer));
+            var lines = detail.Lines ?? new List<BrisaRaDocumentLine>();
+            string kindText = detail.Kind == "invoice" ? "Fatura" : detail.Kind == "order" ? "Sipariş" : "Teklif";
+
+            var header = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
+            header.Text = kindText + " " + detail.VoucherNo + "  •  " + detail.Date.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture)
+                + "  •  " + detail.Status + "\n" + detail.LedgerName;
+            var grid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, MinHeight = 260, ItemsSource = lines };
+            grid.Columns.Add(new DataGridTextColumn { Header = "Ürün Kodu", Binding = new System.Windows.Data.Binding("ProductCode"), Width = 95 });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Ürün", Binding = new System.Windows.Data.Binding("ProductName"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Miktar", Binding = new System.Windows.Data.Binding("Qty") { StringFormat = "N2" }, Width = 72 });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Satır açıklaması", Binding = new System.Windows.Data.Binding("LineDescription"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridCheckBoxColumn { Header = "Yerel tasarım", Binding = new System.Windows.Data.Binding("HasLocalDesign"), Width = 90 });
+
+            var openDesign = new Button { Content = "Satırın Tasarımını Aç", Height = 36, Margin = new Thickness(3), IsEnabled = false };
+            var linkLine = new Button { Content = "Bu Satırla Eşleştir", Height = 36, Margin = new Thickness(3), IsEnabled = false };
+            var copy = new Button { Content = "Belgeyi Kopyala", Height = 36, Margin = new Thickness(3) };
+            var close = new Button { Content = "Kapat", Height = 36, Margin = new Thickness(3), IsCancel = true };
+            var actions = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4, Margin = new Thickness(12, 0, 12, 12) };
+            actions.Children.Add(openDesign); actions.Children.Add(linkLine); actions.Children.Add(copy); actions.Children.Add(close);
+            var body = new DockPanel { Margin = new Thickness(12) };
+            DockPanel.SetDock(header, Dock.Top);
+            body.Children.Add(header);
+            body.Children.Add(grid);
+            var root = new DockPanel();
+            DockPanel.SetDock(actions, Dock.Bottom);
+            root.Children.Add(actions);
+            root.Children.Add(body);
+            var window = new System.Windows.Window
+            {
+                Title = kindText + " Önizleme · " + detail.VoucherNo,
+                Width = 860,
+                Height = 560,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                Content = root
+            };
+
+            grid.SelectionChanged += (s, args) =>
+            {
+                bool hasProduct = grid.SelectedItem is BrisaRaDocumentLine selected && selected.ProductId != Guid.Empty;
+                openDesign.IsEnabled = hasProduct;
+                linkLine.IsEnabled = hasProduct;
+            };
+            openDesign.Click += (s, args) =>
+            {
+                if (grid.SelectedItem is BrisaRaDocumentLine line) OpenDocumentLineDesign(detail, customer, line, lines.IndexOf(line) + 1);
+            };
+            grid.MouseDoubleClick += (s, args) =>
+            {
+                if (IsMouseOverDataRow(args) && grid.SelectedItem is BrisaRaDocumentLine line && line.HasLocalDesign) OpenDocumentLineDesign(detail, customer, line, lines.IndexOf(line) + 1);
+            };
+            linkLine.Click += async (s, args) =>
+            {
+                if (!(grid.SelectedItem is BrisaRaDocumentLine line)) return;
+                await LinkOpenDocumentToDocumentLineAsync(detail, customer, line, lines.IndexOf(line) + 1);
+                grid.Items.Refresh();
+            };
+            copy.Click += (s, args) =>
+            {
+                window.Close();
+                _documentCopySource = detail;
+                CreateDocument_Click(new Button { Tag = detail.Kind }, new RoutedEventArgs());
+            };
+            close.Click += (s, args) => window.Close();
+            PrepareModernWindow(window, null);
+            window.ShowDialog();
         }
 
         private async Task<BrisaRaCustomer> ResolveDocumentCustomerAsync(BrisaRaDocumentDetail detail)
