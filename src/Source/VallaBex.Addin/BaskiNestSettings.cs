@@ -83,8 +83,9 @@ namespace VallaBex.Addin
             };
 
             var defaultsPath = System.IO.Path.Combine(_dataDirectory, "baskinest-defaults.json");
-            var sheetWidthBox = DialogTextBox(ReadSavedText(defaultsPath, "SheetWidth", "980"));
-            var sheetHeightBox = DialogTextBox(ReadSavedText(defaultsPath, "SheetHeight", ""));
+            var savedDefaults = new BaskiNestDialogState { baskiNestDefaultsPath = defaultsPath };
+            var sheetWidthBox = DialogTextBox(savedDefaults.GetDefault("SheetWidth", "980"));
+            var sheetHeightBox = DialogTextBox(savedDefaults.GetDefault("SheetHeight", ""));
             var gapBox = DialogTextBox("0");
             sheetWidthBox.ToolTip = sheetHeightBox.ToolTip = "Varsayılan değeri değiştirmek için çift tıklayın.";
             var form = CreateFormGrid(3);
@@ -259,23 +260,6 @@ namespace VallaBex.Addin
 
             PrepareModernWindow(dialog, null);
             dialog.ShowDialog();
-        }
-
-        // Kayıtlı varsayılanlar (anahtar → metin JSON'u); dosya/anahtar yoksa ya da okunamazsa fallback.
-        private static string ReadSavedText(string jsonPath, string key, string fallback)
-        {
-            try
-            {
-                if (!System.IO.File.Exists(jsonPath)) return fallback;
-                var values = new System.Web.Script.Serialization.JavaScriptSerializer()
-                    .Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(jsonPath));
-                string value;
-                return values != null && values.TryGetValue(key, out value) && value != null ? value : fallback;
-            }
-            catch
-            {
-                return fallback;
-            }
         }
     }
 }
