@@ -501,16 +501,19 @@ namespace VallaBex.Addin
             }
         }
 
-        // Ayarlardaki font kütüphanesi klasörü; arka iş parçacığından okunur, denetimlere dokunmaz.
-        private string FontLibraryRoot => _apiSettings?.FontLibraryRoot;
+        // Ayarlardaki font kütüphanesi klasörü, boşsa %LOCALAPPDATA%\VallaBex\Fonts; arka iş parçacığından okunur, denetimlere dokunmaz.
+        private string FontLibraryRoot
+        {
+            get
+            {
+                string root = _apiSettings?.FontLibraryRoot;
+                return string.IsNullOrWhiteSpace(root) ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VallaBex", "Fonts") : root;
+            }
+        }
 
         private string InstallMissingPdfFonts(List<PdfFontInfo> missing)
         {
             string root = FontLibraryRoot;
-            if (string.IsNullOrWhiteSpace(root))
-            {
-                root = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VallaBex", "Fonts");
-            }
             Directory.CreateDirectory(root);
             HashSet<string> installedStart = FontLibraryService.InstalledFamilies();
             Dictionary<string, List<string>> index = FontLibraryService.IndexLibrary(root);

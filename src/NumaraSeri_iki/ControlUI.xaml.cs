@@ -341,10 +341,6 @@ namespace VallaBex.Addin
             try
             {
                 string root = FontLibraryRoot;
-                if (string.IsNullOrWhiteSpace(root))
-                {
-                    root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VallaBex", "Fonts");
-                }
                 Directory.CreateDirectory(root);
                 HashSet<string> installed = FontLibraryService.InstalledFamilies();
                 Dictionary<string, List<string>> index = FontLibraryService.IndexLibrary(root);
