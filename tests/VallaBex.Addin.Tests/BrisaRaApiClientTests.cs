@@ -1,10 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -12,74 +7,33 @@ namespace VallaBex.Addin.Tests
 {
     public class BrisaRaApiClientTests
     {
-        /// <summary>127.0.0.1'de boş bir portta BrisaRa sunucusu rolünü oynar; gelen istekleri kaydeder.</summary>
-        private sealed class FakeServer : IDisposable
+        private static BrisaRaApiClient Client(LocalHttpServer server)
         {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly Func<HttpListenerRequest, string, (int, string)> _answer;
-            public readonly ConcurrentQueue<(string Method, string Url, string ApiKey, string Body)> Requests = new ConcurrentQueue<(string, string, string, string)>();
-            public string BaseUrl { get; }
-
-            public FakeServer(Func<HttpListenerRequest, string, (int, string)> answer)
-            {
-                _answer = answer;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                BaseUrl = "http://127.0.0.1:" + port;
-                _listener.Prefixes.Add(BaseUrl + "/");
-                _listener.Start();
-                Task.Run(Serve);
-            }
-
-            private async Task Serve()
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); } catch { return; }
-                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    Requests.Enqueue((context.Request.HttpMethod, context.Request.Url.PathAndQuery, context.Request.Headers["X-Api-Key"], body));
-                    (int status, string answer) = _answer(context.Request, body);
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = "application/json; charset=utf-8";
-                    context.Response.ContentLength64 = bytes.Length;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }
-
-            public BrisaRaApiClient Client(string apiKey = "anahtar-1")
-            {
-                return new BrisaRaApiClient(new BrisaRaApiSettings { BaseUrl = BaseUrl, ApiKey = apiKey });
-            }
-
-            public void Dispose() { _listener.Close(); }
+            return new BrisaRaApiClient(new BrisaRaApiSettings { BaseUrl = server.Url.TrimEnd('/'), ApiKey = "anahtar-1" });
         }
 
         [Fact]
         public async Task CustomerSearch_SendsKeyAndSearchAndParsesCustomers()
         {
-            using (var server = new FakeServer((r, b) => (200, "[{\"customerId\":\"8a0c2c1e-0000-4000-8000-000000000001\",\"name\":\"Çınar Reklam\",\"code\":\"C-01\",\"email\":\"info@cinar.test\"}]")))
+            using (var server = new LocalHttpServer(_ => (200, "[{\"customerId\":\"8a0c2c1e-0000-4000-8000-000000000001\",\"name\":\"Çınar Reklam\",\"code\":\"C-01\",\"email\":\"info@cinar.test\"}]")))
             {
-                var customers = await server.Client().GetCustomersAsync("çınar");
+                var customers = await Client(server).GetCustomersAsync("çınar");
 
                 Assert.Equal("Çınar Reklam", Assert.Single(customers).Name);
                 Assert.Equal(new Guid("8a0c2c1e-0000-4000-8000-000000000001"), customers[0].CustomerId);
-                Assert.True(server.Requests.TryPeek(out var request));
-                Assert.Equal("anahtar-1", request.ApiKey);
-                Assert.Equal("/api/corel/customers?search=%C3%A7%C4%B1nar", request.Url);
+                Assert.NotEmpty(server.Requests);
+                var request = server.Requests[0];
+                Assert.Equal("anahtar-1", request.Headers["X-Api-Key"]);
+                Assert.Equal("/api/corel/customers?search=%C3%A7%C4%B1nar", request.Path + request.Query);
             }
         }
 
         [Fact]
         public async Task CustomerProducts_PassPagingAndAreCachedUntilForceRefresh()
         {
-            using (var server = new FakeServer((r, b) => (200, "{\"items\":[{\"productId\":\"8a0c2c1e-0000-4000-8000-000000000002\",\"productCode\":\"ETK-7\",\"productName\":\"Etiket\",\"salesRate\":12.5}],\"page\":2,\"totalPages\":3,\"totalCount\":51}")))
+            using (var server = new LocalHttpServer(_ => (200, "{\"items\":[{\"productId\":\"8a0c2c1e-0000-4000-8000-000000000002\",\"productCode\":\"ETK-7\",\"productName\":\"Etiket\",\"salesRate\":12.5}],\"page\":2,\"totalPages\":3,\"totalCount\":51}")))
             {
-                var client = server.Client();
+                var client = Client(server);
                 var customer = new Guid("8a0c2c1e-0000-4000-8000-000000000001");
 
                 var page = await client.GetCustomerProductsAsync(customer, 2, 25, "etiket", false);
@@ -88,7 +42,7 @@ namespace VallaBex.Addin.Tests
                 await client.GetCustomerProductsAsync(customer, 2, 25, "etiket", true);
 
                 Assert.Equal(2, server.Requests.Count);
-                Assert.Equal("/api/corel/customers/" + customer + "/products?page=2&pageSize=25&search=etiket", server.Requests.ToArray()[0].Url);
+                Assert.Equal("/api/corel/customers/" + customer + "/products?page=2&pageSize=25&search=etiket", server.Requests[0].Path + server.Requests[0].Query);
                 Assert.Equal((2, 3, 51), (page.Page, page.TotalPages, page.TotalCount));
                 Assert.Equal(12.5m, Assert.Single(page.Items).SalesRate);
             }
@@ -97,15 +51,16 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task UpdateProduct_PutsTheRequestAndReturnsTheServerResult()
         {
-            using (var server = new FakeServer((r, b) => (200, "{\"productId\":\"8a0c2c1e-0000-4000-8000-000000000002\",\"productCode\":\"ETK-8\",\"message\":\"Güncellendi\"}")))
+            using (var server = new LocalHttpServer(_ => (200, "{\"productId\":\"8a0c2c1e-0000-4000-8000-000000000002\",\"productCode\":\"ETK-8\",\"message\":\"Güncellendi\"}")))
             {
                 var id = new Guid("8a0c2c1e-0000-4000-8000-000000000002");
 
-                var result = await server.Client().UpdateProductAsync(id, new BrisaRaProductUpdateRequest { ProductName = "Yeni Etiket", SalesRate = 14.25m });
+                var result = await Client(server).UpdateProductAsync(id, new BrisaRaProductUpdateRequest { ProductName = "Yeni Etiket", SalesRate = 14.25m });
 
                 Assert.Equal(("ETK-8", id), (result.ProductCode, result.ProductId));
-                Assert.True(server.Requests.TryPeek(out var request));
-                Assert.Equal(("PUT", "/api/corel/products/" + id), (request.Method, request.Url));
+                Assert.NotEmpty(server.Requests);
+                var request = server.Requests[0];
+                Assert.Equal(("PUT", "/api/corel/products/" + id), (request.Method, request.Path + request.Query));
                 Assert.Contains("\"ProductName\":\"Yeni Etiket\"", request.Body);
                 Assert.Contains("\"SalesRate\":14.25", request.Body);
             }
@@ -114,9 +69,9 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task ErrorStatus_BecomesReadableTurkishMessage()
         {
-            using (var server = new FakeServer((r, b) => (401, "{\"message\":\"Anahtar iptal edildi.\"}")))
+            using (var server = new LocalHttpServer(_ => (401, "{\"message\":\"Anahtar iptal edildi.\"}")))
             {
-                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => server.Client().GetCustomersAsync(""));
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Client(server).GetCustomersAsync(""));
 
                 Assert.Equal("API anahtarı geçersiz veya iptal edilmiş (HTTP 401): Anahtar iptal edildi.", error.Message);
             }
@@ -128,9 +83,9 @@ namespace VallaBex.Addin.Tests
         [InlineData(200, "{\"isActive\":true,\"companyName\":\"Çınar\",\"membershipType\":\"Pro\",\"validUntil\":\"2020-01-31T00:00:00Z\"}", "süresi")]
         public async Task Licence_RefusedOrExpired_Throws(int status, string answer, string expected)
         {
-            using (var server = new FakeServer((r, b) => (status, answer)))
+            using (var server = new LocalHttpServer(_ => (status, answer)))
             {
-                var client = server.Client();
+                var client = Client(server);
 
                 var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetLicenseStatusAsync());
 
@@ -143,7 +98,7 @@ namespace VallaBex.Addin.Tests
         public async Task Licence_ServerUnreachable_Throws()
         {
             string baseUrl;
-            using (var server = new FakeServer((r, b) => (200, "{}"))) baseUrl = server.BaseUrl;
+            using (var server = new LocalHttpServer(_ => (200, "{}"))) baseUrl = server.Url.TrimEnd('/');
             var client = new BrisaRaApiClient(new BrisaRaApiSettings { BaseUrl = baseUrl, ApiKey = "anahtar-1" });
 
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetLicenseStatusAsync());
@@ -154,16 +109,17 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task Licence_ActiveAnswer_FillsTheCompany()
         {
-            using (var server = new FakeServer((r, b) => (200, "{\"isActive\":true,\"companyId\":\"8a0c2c1e-0000-4000-8000-0000000000aa\",\"companyName\":\"Çınar Matbaa\",\"membershipType\":\"Pro\",\"validUntil\":\"" + DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) + "\"}")))
+            using (var server = new LocalHttpServer(_ => (200, "{\"isActive\":true,\"companyId\":\"8a0c2c1e-0000-4000-8000-0000000000aa\",\"companyName\":\"Çınar Matbaa\",\"membershipType\":\"Pro\",\"validUntil\":\"" + DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) + "\"}")))
             {
-                var client = server.Client();
+                var client = Client(server);
 
                 var licence = await client.GetLicenseStatusAsync();
 
                 Assert.Equal("Pro", licence.MembershipType);
                 Assert.Equal((new Guid("8a0c2c1e-0000-4000-8000-0000000000aa"), "Çınar Matbaa"), (client.CurrentCompanyId, client.CurrentCompanyName));
-                Assert.True(server.Requests.TryPeek(out var request));
-                Assert.Equal("/api/corel/license", request.Url);
+                Assert.NotEmpty(server.Requests);
+                var request = server.Requests[0];
+                Assert.Equal("/api/corel/license", request.Path + request.Query);
             }
         }
     }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -110,7 +108,7 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task CloudUpload_CustomServiceReceivesTheFileFolderAndApiKey()
         {
-            using (var server = new LocalServer(_ => "{}"))
+            using (var server = new LocalHttpServer(_ => (200, "{}")))
             {
                 string file = TempFile("a.cdr", "tasarım");
                 var settings = new BrisaRaApiSettings { StorageProvider = "BrisaRaStorage", StorageServiceUrl = server.Url, StorageServiceApiKey = "k-123", StorageFolder = "Müşteri" };
@@ -128,7 +126,7 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task CloudUpload_DropboxArgumentHeaderIsEscapedAscii()
         {
-            using (var server = new LocalServer(_ => "{}"))
+            using (var server = new LocalHttpServer(_ => (200, "{}")))
             {
                 string file = TempFile("a.cdr", "x");
                 var settings = new BrisaRaApiSettings { StorageProvider = "Dropbox", StorageAccessToken = "tok", StorageFolder = "Corel Tasarımları" };
@@ -144,8 +142,8 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public async Task CloudUpload_GoogleDriveCreatesTheFolderAndUploadsIntoItsId()
         {
-            using (var server = new LocalServer(r =>
-                r.Method == "GET" ? "{\"files\":[]}" : r.Path == "/drive/v3/files" ? "{\"id\":\"FOLDER-1\"}" : "{\"id\":\"FILE-1\"}"))
+            using (var server = new LocalHttpServer(r =>
+                (200, r.Method == "GET" ? "{\"files\":[]}" : r.Path == "/drive/v3/files" ? "{\"id\":\"FOLDER-1\"}" : "{\"id\":\"FILE-1\"}")))
             {
                 string file = TempFile("a.cdr", "x");
                 var settings = new BrisaRaApiSettings { StorageProvider = "GoogleDrive", StorageAccessToken = "tok", StorageFolder = "Corel Tasarımları" };
@@ -166,52 +164,6 @@ namespace VallaBex.Addin.Tests
             string path = Path.Combine(directory, name);
             File.WriteAllText(path, content, Encoding.UTF8);
             return path;
-        }
-
-        private sealed class Received
-        {
-            public string Method, Path, Query, Body;
-            public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        }
-
-        /// <summary>An HttpListener on 127.0.0.1 that records each request and answers 200 with the handler's JSON.</summary>
-        private sealed class LocalServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            public readonly List<Received> Requests = new List<Received>();
-            public readonly string Url;
-
-            public LocalServer(Func<Received, string> answer)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = "http://127.0.0.1:" + port + "/";
-                _listener.Prefixes.Add(Url);
-                _listener.Start();
-                Task.Run(() =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        HttpListenerContext context;
-                        try { context = _listener.GetContext(); } catch { return; }
-                        var received = new Received { Method = context.Request.HttpMethod, Path = context.Request.Url.AbsolutePath, Query = context.Request.Url.Query };
-                        foreach (string key in context.Request.Headers.AllKeys) received.Headers[key] = context.Request.Headers[key];
-                        using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) received.Body = reader.ReadToEnd();
-                        lock (Requests) Requests.Add(received);
-                        byte[] body = Encoding.UTF8.GetBytes(answer(received));
-                        context.Response.ContentType = "application/json";
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose()
-            {
-                _listener.Close();
-            }
         }
     }
 }

@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using VallaBex.Addin;
 using Xunit;
@@ -11,30 +8,13 @@ namespace VallaBex.Addin.Tests
 {
     public class StartupToolsTests
     {
-        // Serves one answer to the update check on 127.0.0.1 and returns what the check made of it.
+        // Serves the answer to the update check on 127.0.0.1 and returns what the check made of it.
         private static async Task<AutoUpdateService.CorelUpdateInfo> CheckAgainst(int status, string body)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string prefix = "http://127.0.0.1:" + port + "/";
-            using (var listener = new HttpListener())
+            using (var server = new LocalHttpServer(_ => (status, body)))
             {
-                listener.Prefixes.Add(prefix);
-                listener.Start();
-                Task serve = listener.GetContextAsync().ContinueWith(t =>
-                {
-                    HttpListenerResponse response = t.Result.Response;
-                    byte[] bytes = Encoding.UTF8.GetBytes(body);
-                    response.StatusCode = status;
-                    response.ContentType = "application/json";
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
-                    response.Close();
-                });
-                AutoUpdateService.UpdateUrl = prefix + "update.json";
-                try { return await AutoUpdateService.CheckForAvailableUpdateAsync(); }
-                finally { await serve; }
+                AutoUpdateService.UpdateUrl = server.Url + "update.json";
+                return await AutoUpdateService.CheckForAvailableUpdateAsync();
             }
         }
 
