@@ -148,8 +148,8 @@ namespace VallaBex.Addin
                     (schema.Units ?? new List<BrisaRaLookupItem>()).Cast<object>(), "", false);
                 ComboBox tax = DialogCombo(
                     (schema.Taxes ?? new List<BrisaRaLookupItem>()).Cast<object>(), "", false);
-                group.SelectedIndex = brand.SelectedIndex = unitBox.SelectedIndex = tax.SelectedIndex = 0;
                 group.SelectedValuePath = brand.SelectedValuePath = unitBox.SelectedValuePath = tax.SelectedValuePath = recipe.SelectedValuePath = recipeVariant.SelectedValuePath = "Id";
+                group.SelectedIndex = brand.SelectedIndex = unitBox.SelectedIndex = tax.SelectedIndex = 0;
                 int preferredTaxIndex = DesignProductDefaults.PreferredTaxIndex(
                     (schema.Taxes ?? new List<BrisaRaLookupItem>()).Select(x => x.Name).ToList());
                 if (preferredTaxIndex >= 0) tax.SelectedIndex = preferredTaxIndex;

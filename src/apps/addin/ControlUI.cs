@@ -333,6 +333,9 @@ namespace VallaBex.Addin {
                     } else if (conflictTarget != null) {
                         _buttonShortcuts.Remove(conflictTarget.Id);
                     }
+                    // The other target may be kept in the other file (tab vs button).
+                    SaveShortcuts();
+                    SaveButtonShortcuts();
                 }
                 if (target.Tab != null) {
                     _tabShortcuts[target.Tab.Name] = gesture;
