@@ -282,12 +282,6 @@ namespace VallaBex.Addin
             }
         }
 
-        /// <summary>Evet/Hayır sorusu (varsayılan Hayır); Evet'e basılınca true.</summary>
-        public static bool Confirm(string caption, string message)
-        {
-            return Message(message, caption, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
-        }
-
         static uint DefaultButtonFlag(MessageBoxButton button, MessageBoxResult defaultResult)
         {
             switch (button)

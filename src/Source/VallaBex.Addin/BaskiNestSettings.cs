@@ -145,18 +145,10 @@ namespace VallaBex.Addin
                 Background = System.Windows.Media.Brushes.WhiteSmoke
             };
 
-            sheetWidthBox.MouseDoubleClick += delegate
-            {
-                if (CorelHost.Confirm("Genele Varsayılan",
-                        states.Count + " tasarım/sayfa satırı '" + sheetWidthBox.Text.Trim() + "' baskı alanı genişliğiyle sınırlanacak.\n\nOnaylıyor musunuz?"))
-                    foreach (BaskiNestRowState state in states) state.StepWidthBox.Text = sheetWidthBox.Text.Trim();
-            };
-            sheetHeightBox.MouseDoubleClick += delegate
-            {
-                if (CorelHost.Confirm("Genele Varsayılan",
-                        states.Count + " tasarım/sayfa satırı '" + sheetHeightBox.Text.Trim() + "' azami uzunluk değeriyle sınırlanacak.\n\nOnaylıyor musunuz?"))
-                    foreach (BaskiNestRowState state in states) state.StepHeightBox.Text = sheetHeightBox.Text.Trim();
-            };
+            // Çift tık, araç ipucunun dediği gibi varsayılanı düzenler ve baskinest-defaults.json'a yazar.
+            var defaults = new BaskiNestDialogState { owner = this, dialog = dialog, baskiNestDefaultsPath = defaultsPath, sheetWidthBox = sheetWidthBox, sheetHeightBox = sheetHeightBox };
+            sheetWidthBox.MouseDoubleClick += defaults.OnSheetWidthCaptionClicked;
+            sheetHeightBox.MouseDoubleClick += defaults.OnSheetHeightCaptionClicked;
             create.Click += async delegate
             {
                 double sheetWidth, sheetLimit = 0, gap;
