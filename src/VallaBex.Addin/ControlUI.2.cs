@@ -229,7 +229,19 @@ public partial class ControlUI : UserControl
                 else
                 {
                     Key key = ((args.Key == Key.System) ? args.SystemKey : args.Key);
-                    _tabShortcuts[tabKey] = new KeyGesture(key, Keyboard.Modifiers);
+                    KeyGesture gesture;
+                    try
+                    {
+                        gesture = new KeyGesture(key, Keyboard.Modifiers);
+                    }
+                    catch (NotSupportedException)
+                    {
+                        // Shift alone with a letter or digit is typing, not a gesture.
+                        input.Text = "Harf ve rakamlar için Ctrl veya Alt ile birlikte basın.";
+                        args.Handled = true;
+                        return;
+                    }
+                    _tabShortcuts[tabKey] = gesture;
                     input.Text = new KeyGestureConverter().ConvertToString(_tabShortcuts[tabKey]);
                     SaveShortcuts();
                     args.Handled = true;

@@ -304,7 +304,15 @@ namespace VallaBex.Addin {
                     return;
                 }
                 Key key = args.Key == Key.System ? args.SystemKey : args.Key;
-                KeyGesture gesture = new KeyGesture(key, Keyboard.Modifiers);
+                KeyGesture gesture;
+                try {
+                    gesture = new KeyGesture(key, Keyboard.Modifiers);
+                } catch (NotSupportedException) {
+                    // Shift alone with a letter or digit is typing, not a gesture.
+                    status.Text = "Harf ve rakamlar için Ctrl veya Alt ile birlikte basın.";
+                    args.Handled = true;
+                    return;
+                }
                 string display = new KeyGestureConverter().ConvertToString(gesture);
                 input.Text = display;
                 args.Handled = true;
