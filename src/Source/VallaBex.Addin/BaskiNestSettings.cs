@@ -83,9 +83,9 @@ namespace VallaBex.Addin
             };
 
             var defaultsPath = System.IO.Path.Combine(_dataDirectory, "baskinest-defaults.json");
-            var savedDefaults = new BaskiNestDialogState { baskiNestDefaultsPath = defaultsPath };
-            var sheetWidthBox = DialogTextBox(savedDefaults.GetDefault("SheetWidth", "980"));
-            var sheetHeightBox = DialogTextBox(savedDefaults.GetDefault("SheetHeight", ""));
+            var defaults = new BaskiNestDialogState { owner = this, baskiNestDefaultsPath = defaultsPath };
+            var sheetWidthBox = DialogTextBox(defaults.GetDefault("SheetWidth", "980"));
+            var sheetHeightBox = DialogTextBox(defaults.GetDefault("SheetHeight", ""));
             var gapBox = DialogTextBox("0");
             sheetWidthBox.ToolTip = sheetHeightBox.ToolTip = "Varsayılan değeri değiştirmek için çift tıklayın.";
             var form = CreateFormGrid(3);
@@ -147,7 +147,9 @@ namespace VallaBex.Addin
             };
 
             // Çift tık, araç ipucunun dediği gibi varsayılanı düzenler ve baskinest-defaults.json'a yazar.
-            var defaults = new BaskiNestDialogState { owner = this, dialog = dialog, baskiNestDefaultsPath = defaultsPath, sheetWidthBox = sheetWidthBox, sheetHeightBox = sheetHeightBox };
+            defaults.dialog = dialog;
+            defaults.sheetWidthBox = sheetWidthBox;
+            defaults.sheetHeightBox = sheetHeightBox;
             sheetWidthBox.MouseDoubleClick += defaults.OnSheetWidthCaptionClicked;
             sheetHeightBox.MouseDoubleClick += defaults.OnSheetHeightCaptionClicked;
             create.Click += async delegate
