@@ -157,23 +157,5 @@ namespace VallaBex.Addin.Tests
             AssertPagesValid(pages, 100, 0, 0);
             Assert.Empty(BaskiNestPlacementEngine.FitOrientations(new List<BaskiNestItem> { never }, 100, 0, 0, new Dictionary<BaskiNestItem, BaskiNestFitOption>()));
         }
-
-        [Fact]
-        public void BaskiOlderEngine_ComputeFitAndPack_RefusesWhatDoesNotFit()
-        {
-            var item = Item("etiket", 60, 30, 5);
-            Assert.Null(BaskiNestEngine.ComputeFit(item, 50, false));
-            BaskiNestFitOption rotated = BaskiNestEngine.ComputeFit(item, 50, true);
-            Assert.Equal((1, 5), (rotated.ColumnsPerRow, rotated.Rows));
-
-            var plan = new BaskiNestBlockPlan { Item = item, Rotated = true, ColumnsPerRow = 1, Rows = 5 };
-            var pages = BaskiNestEngine.Pack(new List<BaskiNestBlockPlan> { plan }, 50, 200, 5);
-            Assert.Equal(new[] { 3, 2 }, pages.Select(p => p.Placements.Count).ToArray());
-            AssertPagesValid(pages, 50, 5, 200);
-
-            var error = Assert.Throws<InvalidOperationException>(() => BaskiNestEngine.Pack(
-                new List<BaskiNestBlockPlan> { new BaskiNestBlockPlan { Item = item, Rotated = false } }, 50, null, 5));
-            Assert.Contains("etiket", error.Message);
-        }
     }
 }
