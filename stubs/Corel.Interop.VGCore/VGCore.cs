@@ -12,7 +12,7 @@ namespace Corel.Interop.VGCore
     public interface ColorProfile : IVGColorProfile { }
     public interface CommandBars : ICUICommandBars { }
     public interface Curve : IVGCurve { }
-    public interface Document : IVGDocument, DIVGDocumentEvents_Event { }
+    public interface Document : IVGDocument { }
     public interface Documents : IVGDocuments { }
     public interface Effect : IVGEffect { }
     public interface EffectLens : IVGEffectLens { }
@@ -130,12 +130,12 @@ namespace Corel.Interop.VGCore
         bool IntersectsWith(Curve Curve);
     }
 
-    public interface IVGDocuments : IEnumerable { int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGDocuments : IEnumerable { int Count { get; } }
     public interface IVGEffect { cdrEffectType Type { get; } EffectLens Lens { get; } ShapeRange Separate(); }
     public interface IVGEffectLens { cdrLensType Type { get; set; } int Rate { get; set; } }
-    public interface IVGEffects : IEnumerable { int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGEffects : IEnumerable { int Count { get; } }
     public interface IVGFountainColor { Color Color { get; set; } }
-    public interface IVGFountainColors : IEnumerable { int Count { get; } FountainColor First { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGFountainColors : IEnumerable { int Count { get; } FountainColor First { get; } }
 
     public interface IVGFountainFill
     {
@@ -152,8 +152,8 @@ namespace Corel.Interop.VGCore
         double CenterOffsetY { get; set; }
     }
 
-    public interface IVGLayers : IEnumerable { new IEnumerator GetEnumerator(); }
-    public interface IVGNodes : IEnumerable { Node this[int Index] { get; } int Count { get; } Node First { get; } Node Last { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGLayers : IEnumerable { }
+    public interface IVGNodes : IEnumerable { Node this[int Index] { get; } int Count { get; } Node First { get; } Node Last { get; } }
 
     public interface IVGOutline
     {
@@ -189,10 +189,10 @@ namespace Corel.Interop.VGCore
         double TopY { get; }
     }
 
-    public interface IVGPages : IEnumerable { Page this[int Index] { get; } int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGPages : IEnumerable { Page this[int Index] { get; } int Count { get; } }
     public interface IVGPalette { string Name { get; set; } string FileName { get; } int FindColor(string Name); Color get_Color(int Index); }
     public interface IVGPaletteManager { Palettes OpenPalettes { get; } Palette LoadPalette(string FileName); }
-    public interface IVGPalettes : IEnumerable { Palette this[object IndexOrName] { get; } int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGPalettes : IEnumerable { Palette this[object IndexOrName] { get; } int Count { get; } }
     public interface IVGPoint { }
     public interface IVGPowerClip { Shapes Shapes { get; } ShapeRange ExtractShapes(); }
     public interface IVGProperties { object this[string Name, int ID] { get; set; } void Delete(string Name, int ID); bool Exists(string Name, int ID); }
@@ -206,7 +206,7 @@ namespace Corel.Interop.VGCore
         Node EndNode { get; }
     }
 
-    public interface IVGSegments : IEnumerable { Segment this[int Index] { get; } int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGSegments : IEnumerable { Segment this[int Index] { get; } int Count { get; } }
 
     public interface IVGStructExportOptions
     {
@@ -227,7 +227,7 @@ namespace Corel.Interop.VGCore
     public interface IVGStructPaletteOptions { }
     public interface IVGStructPasteOptions { }
     public interface IVGStructSaveAsOptions { cdrFilter Filter { get; set; } cdrExportRange Range { get; set; } bool Overwrite { get; set; } }
-    public interface IVGSubPaths : IEnumerable { SubPath this[int Index] { get; } int Count { get; } new IEnumerator GetEnumerator(); }
+    public interface IVGSubPaths : IEnumerable { SubPath this[int Index] { get; } int Count { get; } }
     public interface IVGSymbol { SymbolDefinition Definition { get; } }
 
     public interface IVGSymbolDefinition
@@ -257,8 +257,6 @@ namespace Corel.Interop.VGCore
     public delegate void DIVGApplicationEvents_DocumentNewEventHandler(Document Doc, bool FromTemplate, string Template, bool IncludeGraphics);
     public delegate void DIVGApplicationEvents_DocumentCloseEventHandler(Document Doc);
 
-    public interface DIVGApplicationEvents { }
-
     public interface DIVGApplicationEvents_Event
     {
         event DIVGApplicationEvents_SelectionChangeEventHandler SelectionChange;
@@ -266,9 +264,6 @@ namespace Corel.Interop.VGCore
         event DIVGApplicationEvents_DocumentNewEventHandler DocumentNew;
         event DIVGApplicationEvents_DocumentCloseEventHandler DocumentClose;
     }
-
-    public interface DIVGDocumentEvents { }
-    public interface DIVGDocumentEvents_Event { }
 
     public enum cdrFountainFillBlendType { cdrDirectFountainFillBlend = 0 }
     public enum cdrFountainFillType { cdrLinearFountainFill = 1 }
