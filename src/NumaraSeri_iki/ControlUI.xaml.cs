@@ -190,7 +190,7 @@ namespace VallaBex.Addin
                 GetLabelCutSizeMm(source, out cutWidth, out cutHeight);
                 string customerName, productName, productCode;
                 if (!TryResolveDesignNaming(out customerName, out productName, out productCode)) customerName = string.Empty;
-                TextBox total = DialogTextBox(ObralorV5Engine.QuantityFromPageName(_corelApplication.ActivePage.Name)), gap = DialogTextBox("0"), frameGap = DialogTextBox("5");
+                TextBox total = DialogTextBox(GetQuantityFromPageName(_corelApplication.ActivePage.Name)), gap = DialogTextBox("0"), frameGap = DialogTextBox("5");
                 var columnCounts = new List<object>();
                 for (int n = 1; n <= 20; n++) columnCounts.Add(n.ToString(System.Globalization.CultureInfo.CurrentCulture));
                 ComboBox labelColumns = DialogCombo(columnCounts, "1", true);
@@ -347,7 +347,7 @@ namespace VallaBex.Addin
                 var files = new List<string>();
                 foreach (string family in families)
                 {
-                    if (FontLibraryService.IsInstalled(family, installed)) continue;
+                    if (installed.Contains(family.Trim())) continue;
                     string source = "kütüphane";
                     List<string> found = FontLibraryService.FindInLibrary(family, index);
                     if (found.Count == 0)

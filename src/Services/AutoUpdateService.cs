@@ -83,7 +83,7 @@ namespace VallaBex.Addin
                 "tasklist /FI \"PID eq " + pid + "\" /NH | find \" " + pid + " \" >nul && (timeout /t 1 /nobreak >nul & goto wait)",
                 "start \"\" /wait " + install,
                 "start \"\" \"" + corelExe + "\"",
-            }) + "\r\n", Encoding.Default);
+            }) + "\r\n", Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
             {
                 UseShellExecute = false,

@@ -646,7 +646,7 @@ public partial class ControlUI : UserControl
         double length = 0.0;
         foreach (Shape shape in cutContours.Shapes)
         {
-            try { length += shape.Curve.Length; } catch { }
+            try { length += shape.DisplayCurve.Length; } catch { }
         }
         return ToMillimeters(length);
     }

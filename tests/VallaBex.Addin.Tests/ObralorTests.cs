@@ -187,6 +187,15 @@ namespace VallaBex.Addin.Tests
             Assert.True(loop.Length > 100);
         }
 
+        [Fact]
+        public void Fill_LabelNarrowerThanTheSmallestDrop_PlacesNothing()
+        {
+            var result = ObralorFillEngine.Fill(Regions(Polygon(0, 0, 40, 0, 40, 20, 0, 20)), new ObralorFillSettings { MinDiameter = 30, MaxDiameter = 40 });
+
+            Assert.Empty(result.Drops);
+            Assert.Empty(result.Lines);
+        }
+
         [Theory]
         [InlineData("triangle", 3)]
         [InlineData("square", 4)]

@@ -581,6 +581,7 @@ namespace VallaBex.Addin
                 _customerCacheTask = null;
                 ApiSettingsStatusText.Text = "Ayarlar bu Windows kullanıcısı için şifrelenerek kaydedildi.";
                 await RefreshLicenseStateAsync();
+                if (_licenseActive) _ = RefreshCalculatorCurrenciesAsync();
             }
             catch (Exception ex) { ApiSettingsStatusText.Text = "Kaydedilemedi: " + ex.Message; }
         }
@@ -594,6 +595,7 @@ namespace VallaBex.Addin
                 _apiClient = new BrisaRaApiClient(_apiSettings);
                 await _apiClient.TestAsync();
                 await RefreshLicenseStateAsync();
+                if (_licenseActive) _ = RefreshCalculatorCurrenciesAsync();
             }
             catch (Exception ex) { ApiSettingsStatusText.Text = "Bağlantı başarısız: " + ex.Message; }
         }

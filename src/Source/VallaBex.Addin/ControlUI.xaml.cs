@@ -180,7 +180,7 @@ namespace VallaBex.Addin
         private static int ClampCmyk(int value) { return Math.Max(0, Math.Min(100, value)); }
         private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_tabDragActive) return;
+            if (_tabDragActive || e.OriginalSource != MainTabs) return;
             if (SelectionTab != null && SelectionTab.IsSelected) _ = RefreshSelectionBusinessContextAsync();
             if (CalculatorTab != null && CalculatorTab.IsSelected) FocusCalculatorKeyboard();
             if (BrisaRaTab != null && BrisaRaTab.IsSelected && !_customersLoaded) _ = LoadCustomersAsync(string.Empty);
