@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using Xunit;
@@ -63,6 +64,51 @@ namespace VallaBex.Addin.Tests
                 Assert.Equal(("PUT", "/api/corel/products/" + id), (request.Method, request.Path + request.Query));
                 Assert.Contains("\"ProductName\":\"Yeni Etiket\"", request.Body);
                 Assert.Contains("\"SalesRate\":14.25", request.Body);
+            }
+        }
+
+        [Fact]
+        public async Task Documents_ListsAKindBetweenDatesAndOpensADetail()
+        {
+            using (var server = new LocalHttpServer(r => (200, r.Path.StartsWith("/api/corel/documents/")
+                ? "{\"documentId\":\"8a0c2c1e-0000-4000-8000-000000000003\",\"voucherNo\":\"SIP-0042\",\"ledgerName\":\"Çınar Reklam\",\"lines\":[{\"productCode\":\"ETK-7\",\"qty\":500,\"lineDescription\":\"Ön yüz\"}]}"
+                : "{\"items\":[{\"kind\":\"order\",\"documentId\":\"8a0c2c1e-0000-4000-8000-000000000003\",\"voucherNo\":\"SIP-0042\",\"date\":\"2024-05-02T00:00:00\",\"total\":1250.5}],\"page\":2,\"totalPages\":2,\"totalCount\":26}")))
+            {
+                var client = Client(server);
+                var customer = new Guid("8a0c2c1e-0000-4000-8000-000000000001");
+
+                var page = await client.GetCustomerDocumentsAsync(customer, "order", new DateTime(2024, 5, 1, 18, 30, 0), new DateTime(2024, 5, 31), 2, 25, false);
+                var document = Assert.Single(page.Items);
+                var detail = await client.GetDocumentDetailAsync(document.Kind, document.DocumentId);
+
+                Assert.Equal("/api/corel/customers/" + customer + "/documents?kind=order&from=2024-05-01&to=2024-05-31&page=2&pageSize=25", server.Requests[0].Path + server.Requests[0].Query);
+                Assert.Equal((2, 2, 26), (page.Page, page.TotalPages, page.TotalCount));
+                Assert.Equal(("SIP-0042", new DateTime(2024, 5, 2), 1250.5m), (document.VoucherNo, document.Date, document.Total));
+                Assert.Equal("/api/corel/documents/order/8a0c2c1e-0000-4000-8000-000000000003", server.Requests[1].Path);
+                Assert.Equal(("order", "Çınar Reklam"), (detail.Kind, detail.LedgerName));
+                Assert.Equal(("ETK-7", 500m, "Ön yüz"), (detail.Lines[0].ProductCode, detail.Lines[0].Qty, detail.Lines[0].LineDescription));
+            }
+        }
+
+        [Fact]
+        public async Task SalesDocument_PostsTheDialogsDraftAndReadsTheVoucher()
+        {
+            using (var server = new LocalHttpServer(_ => (200, "{\"documentId\":\"8a0c2c1e-0000-4000-8000-000000000004\",\"voucherNo\":\"TKL-0007\",\"message\":\"Teklif taslağı oluşturuldu.\"}")))
+            {
+                var product = new Guid("8a0c2c1e-0000-4000-8000-000000000002");
+
+                var result = await Client(server).CreateSalesDocumentAsync("quotation", new BrisaRaSalesDocumentRequest
+                {
+                    CustomerId = new Guid("8a0c2c1e-0000-4000-8000-000000000001"), Date = "2024-05-02", ValidityDate = "2024-05-16",
+                    Narration = "Acil", BillDiscountPercent = 5m, IdempotencyKey = "k-1",
+                    Lines = new List<BrisaRaSalesDocumentLineRequest> { new BrisaRaSalesDocumentLineRequest { ProductId = product, Quantity = 500, UnitPrice = 0.35m, DiscountPercent = 10m, LineDescription = "Ön yüz" } }
+                });
+
+                var request = Assert.Single(server.Requests);
+                Assert.Equal("POST /api/corel/documents/quotation", request.Method + " " + request.Path);
+                Assert.Contains("\"CustomerId\":\"8a0c2c1e-0000-4000-8000-000000000001\",\"Date\":\"2024-05-02\",\"ValidityDate\":\"2024-05-16\",\"Narration\":\"Acil\",\"BillDiscountPercent\":5,\"IdempotencyKey\":\"k-1\"", request.Body);
+                Assert.Contains("\"Lines\":[{\"ProductId\":\"" + product + "\",\"Quantity\":500,\"UnitPrice\":0.35,\"DiscountPercent\":10,\"TaxId\":null,\"LineDescription\":\"Ön yüz\"}]", request.Body);
+                Assert.Equal(("TKL-0007", new Guid("8a0c2c1e-0000-4000-8000-000000000004")), (result.VoucherNo, result.DocumentId));
             }
         }
 

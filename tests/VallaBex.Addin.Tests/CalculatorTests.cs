@@ -11,10 +11,15 @@ namespace VallaBex.Addin.Tests
     {
         private static CalculatorEngine Press(string culture, params string[] keys)
         {
+            CultureInfo saved = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
-            var calculator = new CalculatorEngine();
-            foreach (string key in keys) calculator.Process(key);
-            return calculator;
+            try
+            {
+                var calculator = new CalculatorEngine();
+                foreach (string key in keys) calculator.Process(key);
+                return calculator;
+            }
+            finally { Thread.CurrentThread.CurrentCulture = saved; }
         }
 
         [Fact]
@@ -47,10 +52,15 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public void HistoryResult_IgnoresTheTimeAndErrorLines()
         {
+            CultureInfo saved = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            Assert.False(CalculatorEngine.TryParseHistoryResult("14:05   Hata", out _));
-            Assert.True(CalculatorEngine.TryParseHistoryResult("14:05   100 USD × 34.5 = 3450 TL", out decimal value));
-            Assert.Equal(3450m, value);
+            try
+            {
+                Assert.False(CalculatorEngine.TryParseHistoryResult("14:05   Hata", out _));
+                Assert.True(CalculatorEngine.TryParseHistoryResult("14:05   100 USD × 34.5 = 3450 TL", out decimal value));
+                Assert.Equal(3450m, value);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = saved; }
         }
 
         private static readonly Dictionary<string, decimal> Values = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase)
@@ -87,16 +97,16 @@ namespace VallaBex.Addin.Tests
         }
 
         [Theory]
-        [InlineData("{sonuc} = 2 x 3")]
-        [InlineData("a = 1")]
-        [InlineData("{sonuc} = bilinmeyen + 1")]
-        [InlineData("{sonuc} = 1 / 0")]
-        [InlineData("ad = inputbox(\"Ad\", false)\n{sonuc} = ad + 1")]
-        [InlineData("{sonuc} = 1\n{sonuc} = 2")]
-        public void Function_RefusesBadFormulasWithAReadableError(string formula)
+        [InlineData("{sonuc} = 2 x 3", "Satır 1: Beklenmeyen 'x 3'.")]
+        [InlineData("a = 1", "Formülde \"{sonuc} = …\" satırı yok.")]
+        [InlineData("{sonuc} = bilinmeyen + 1", "Satır 1: Bilinmeyen ad: bilinmeyen")]
+        [InlineData("{sonuc} = 1 / 0", "Satır 1: Sıfıra bölünemez.")]
+        [InlineData("ad = inputbox(\"Ad\", false)\n{sonuc} = ad + 1", "Satır 2: Metin ve mantıksal değerler hesapta kullanılamaz.")]
+        [InlineData("{sonuc} = 1\n{sonuc} = 2", "Satır 2: {sonuc} satırı bir kez olmalıdır.")]
+        public void Function_RefusesBadFormulasWithAReadableError(string formula, string message)
         {
             var error = Assert.Throws<InvalidOperationException>(() => CalculatorFunctionEngine.Execute(formula, Values, (title, numeric) => "metin"));
-            Assert.False(string.IsNullOrWhiteSpace(error.Message));
+            Assert.Equal(message, error.Message);
         }
 
         [Fact]

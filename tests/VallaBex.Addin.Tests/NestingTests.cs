@@ -157,5 +157,49 @@ namespace VallaBex.Addin.Tests
             AssertPagesValid(pages, 100, 0, 0);
             Assert.Empty(BaskiNestPlacementEngine.FitOrientations(new List<BaskiNestItem> { never }, 100, 0, 0, new Dictionary<BaskiNestItem, BaskiNestFitOption>()));
         }
+
+        // ---------- Etiket Çoğalt: LabelDuplicateEngine ----------
+
+        [Fact]
+        public void LabelDuplicate_CopiesAtTheSingleStepAndShiftsSheetsByTheirVbaInteger()
+        {
+            // Copies sit label step + gap apart in VBA's Single arithmetic, not at 33.4.
+            Assert.Equal((double)(33.3f + 0.1f), LabelDuplicateEngine.CopyStep(33.3, 0.1));
+            // The sheet width the dialog fills in (3 labels of 20.5 mm, 2 mm apart, in a 4.5 or 5 mm frame) is
+            // rounded to the sheet shift like VBA's CInt: halves to the even neighbour.
+            Func<double, double> sheet = frame => 3 * LabelDuplicateEngine.CopyStep(20.5, 2) - 2 + 2 * frame;
+            Assert.Equal(new[] { 74, 76 }, new[] { LabelDuplicateEngine.VbaInteger(sheet(4.5)), LabelDuplicateEngine.VbaInteger(sheet(5)) });
+        }
+
+        // ---------- Grupla ve diz: ClusterArrangeEngine ----------
+
+        [Fact]
+        public void ClusterArrange_GroupsTouchingLabelsAndGridsThemInReadingOrder()
+        {
+            // Two labels of two touching parts each, the lower one placed first; one loose part top right.
+            var boxes = new[]
+            {
+                new ArrangeBox { Left = 0, Right = 10, Bottom = 0, Top = 10 },
+                new ArrangeBox { Left = 10.05, Right = 20, Bottom = 0, Top = 10 },
+                new ArrangeBox { Left = 0, Right = 10, Bottom = 30, Top = 40 },
+                new ArrangeBox { Left = 5, Right = 15, Bottom = 35, Top = 45 },
+                new ArrangeBox { Left = 50, Right = 55, Bottom = 38, Top = 43 },
+            };
+            var settings = new ClusterArrangeSettings();
+
+            var clusters = ClusterArrangeEngine.Cluster(boxes, settings.Tolerance);
+            var clusterBoxes = clusters.Select(c => ClusterArrangeEngine.Bounds(boxes, c)).ToList();
+            var order = ClusterArrangeEngine.ReadingOrder(clusterBoxes);
+            var ordered = order.Select(i => clusterBoxes[i]).ToList();
+            var targets = ClusterArrangeEngine.GridTargets(ordered, settings.Columns, settings.GapX, settings.GapY,
+                clusterBoxes.Min(b => b.Left), clusterBoxes.Max(b => b.Top));
+
+            Assert.Equal(new[] { new[] { 0, 1 }, new[] { 2, 3 }, new[] { 4 } },
+                clusters.Select(c => c.OrderBy(i => i).ToArray()).OrderBy(c => c[0]).ToArray());
+            Assert.Equal(new[] { 0.0, 45, 50, 43, 0, 10 },
+                ordered.SelectMany(b => new[] { b.Left, b.Top }).ToArray());
+            Assert.Equal(new[] { (0.0, 45.0), (23.0, 45.0), (0.0, 27.0) },
+                targets.Select(t => (t.Item1, t.Item2)).ToArray());
+        }
     }
 }

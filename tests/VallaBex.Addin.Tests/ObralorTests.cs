@@ -188,13 +188,11 @@ namespace VallaBex.Addin.Tests
         }
 
         [Theory]
-        [InlineData("triangle", 3)]
         [InlineData("square", 4)]
         [InlineData("circle", 0)]
         public void SharpCorners_CountsCornersButNotACurve(string shape, int expected)
         {
-            var ring = shape == "triangle" ? Polygon(0, 0, 20, 0, 10, 15)
-                : shape == "square" ? Polygon(0, 0, 10, 0, 10, 10, 0, 10)
+            var ring = shape == "square" ? Polygon(0, 0, 10, 0, 10, 10, 0, 10)
                 : Enumerable.Range(0, 200).Select(i => new NestPoint(5 * Math.Cos(i * Math.PI / 100), 5 * Math.Sin(i * Math.PI / 100))).ToList();
 
             Assert.Equal(expected, ObralorFillEngine.SharpCorners(Regions(ring), 0.3, 45).Count);

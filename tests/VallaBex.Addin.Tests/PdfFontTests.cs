@@ -220,7 +220,8 @@ namespace VallaBex.Addin.Tests
         [Fact]
         public void Open_RefusesAFileThatIsNotAPdf()
         {
-            Assert.ThrowsAny<Exception>(() => PdfDocument.Open(Encoding.ASCII.GetBytes("PK\u0003\u0004 not a pdf at all")));
+            var error = Assert.Throws<InvalidOperationException>(() => PdfDocument.Open(Encoding.ASCII.GetBytes("PK\u0003\u0004 not a pdf at all")));
+            Assert.Equal("PDF başlığı yok; dosya PDF değil.", error.Message);
         }
 
         [Fact]

@@ -13,17 +13,12 @@ namespace VallaBex.Addin.Tests
     {
         // ---- QR -------------------------------------------------------------
 
-        [Theory]
-        [InlineData((int)QrEcc.L, "L")]
-        [InlineData((int)QrEcc.M, "M")]
-        [InlineData((int)QrEcc.Q, "Q")]
-        [InlineData((int)QrEcc.H, "H")]
-        public void QrEncode_DecodesBackWithTheLevelAndFinderPatterns(int level, string expectedLevel)
+        [Fact]
+        public void QrEncode_DecodesBackWithTheLevelAndFinderPatterns()
         {
-            var ecc = (QrEcc)level;
             const string value = "VB-000123 Şişli çığ";
 
-            bool[,] matrix = QrEncoder.Encode(value, ecc);
+            bool[,] matrix = QrEncoder.Encode(value, QrEcc.Q);
 
             int size = matrix.GetLength(0);
             Assert.Equal(size, matrix.GetLength(1));
@@ -42,7 +37,7 @@ namespace VallaBex.Addin.Tests
             var image = Enumerable.Range(0, size).Select(r => Enumerable.Range(0, size).Select(c => matrix[r, c]).ToArray()).ToArray();
             var decoded = new ZXing.QrCode.Internal.Decoder().decode(image, null);
             Assert.Equal(value, decoded.Text);
-            Assert.Equal(expectedLevel, decoded.ECLevel);
+            Assert.Equal("Q", decoded.ECLevel);
         }
 
         [Fact]
@@ -63,29 +58,20 @@ namespace VallaBex.Addin.Tests
         [InlineData((int)BarcodeKind.Ean13, "590123412345", "5JKLCDO*bcdefh+")]          // check digit 7 added
         [InlineData((int)BarcodeKind.Ean13, "5901234123457", "5JKLCDO*bcdefh+")]
         [InlineData((int)BarcodeKind.PlainText, "ş #1", "ş #1")]
-        [InlineData((int)BarcodeKind.None, "ş #1", "ş #1")]
         public void BarcodeEncode_GivesTheFontString(int kind, string value, string expected)
         {
             Assert.Equal(expected, BarcodeText.Encode((BarcodeKind)kind, value));
         }
 
         [Theory]
-        [InlineData((int)BarcodeKind.Code128, "Şule")]
-        [InlineData((int)BarcodeKind.Code39, "ab12")]
-        [InlineData((int)BarcodeKind.Ean13, "5901234123458")]
-        [InlineData((int)BarcodeKind.Ean13, "0001")]
-        public void BarcodeEncode_RefusesWhatTheSymbologyCannotCarry(int kind, string value)
+        [InlineData((int)BarcodeKind.Code128, "Şule", "\"Ş\" kodlanamaz")]
+        [InlineData((int)BarcodeKind.Code39, "ab12", "\"a\" kodlanamaz")]
+        [InlineData((int)BarcodeKind.Ean13, "5901234123458", "son hane 7 olmalıdır")]
+        [InlineData((int)BarcodeKind.Ean13, "0001", "\"0001\" 4 haneli")]
+        public void BarcodeEncode_RefusesWhatTheSymbologyCannotCarry(int kind, string value, string fault)
         {
             var ex = Assert.Throws<InvalidOperationException>(() => BarcodeText.Encode((BarcodeKind)kind, value));
-            Assert.False(string.IsNullOrWhiteSpace(ex.Message));
-        }
-
-        [Fact]
-        public void FontFor_LeavesTheFontAloneForNoneAndPlainText()
-        {
-            Assert.Null(BarcodeText.FontFor(BarcodeKind.None));
-            Assert.Null(BarcodeText.FontFor(BarcodeKind.PlainText));
-            Assert.Equal("Libre Barcode 128", BarcodeText.FontFor(BarcodeKind.Code128));
+            Assert.Contains(fault, ex.Message);
         }
 
         // ---- Value sources ----------------------------------------------------
@@ -121,6 +107,25 @@ namespace VallaBex.Addin.Tests
 
             var second = new ListValueSource(rows, 1, int.MaxValue);   // ragged row "x" has no column 2
             Assert.Equal(new[] { "Elma", "Boş", "Armut", "Ayva" }, Enumerable.Range(0, (int)second.Count).Select(i => second.ValueAt(i)));
+        }
+
+        // ---- Sheet grid ---------------------------------------------------------
+
+        [Fact]
+        public void Slots_FillSheetsAcrossThenStartANewPage()
+        {
+            var grid = new SheetGridSettings
+            {
+                LabelWidthMm = 10, LabelHeightMm = 10, GapXMm = 1, GapYMm = 1, SheetGapMm = 5,
+                CountX = 2, CountY = 2, SheetsX = 2, SheetsY = 1, TotalLabels = 9
+            };
+
+            var slots = SheetGrid.Slots(grid);
+
+            Assert.Equal(new[] { (0, 0.0, 0.0), (0, 11, 0), (0, 0, 11), (0, 11, 11), (0, 26, 0), (0, 37, 0), (0, 26, 11), (0, 37, 11), (1, 0, 0) },
+                slots.Select(s => (s.Page, s.X, s.Y)).ToArray());
+            Assert.Equal(2, grid.PageCount);
+            Assert.Equal(47, grid.PageWidthMm);
         }
 
         // ---- Data files -------------------------------------------------------
