@@ -552,6 +552,7 @@ namespace VallaBex.Addin
             if (installed.Count > 0) summary.AppendLine("Kuruldu: " + string.Join(", ", installed.Distinct()) + ". Corel fontu görmezse programı yeniden başlatın, sonra PDF'i açın.");
             if (alreadyInstalled.Count > 0) summary.AppendLine("Zaten kurulu: " + string.Join(", ", alreadyInstalled.Distinct()) + ".");
             if (notFound.Count > 0) summary.AppendLine("Bulunamadı (Google Fonts'ta yok): " + string.Join(", ", notFound.Distinct()) + ". Bu fontlar için \"Yazıları eğriye çevirerek aç\" kullanın.");
+            if (notes.Count > 0) summary.AppendLine(string.Join(" ", notes));
             return summary.ToString().Trim();
         }
 

@@ -56,6 +56,9 @@ namespace VallaBex.Addin
         {
             if (info == null || !Uri.TryCreate(info.Url, UriKind.Absolute, out Uri source))
                 throw new InvalidOperationException("Güncelleme dosyasının adresi bilinmiyor.");
+            // Çalıştırılacak kurulum yolda değiştirilemesin: yalnız https adresinden indirilir.
+            if (source.Scheme != Uri.UriSchemeHttps)
+                throw new InvalidOperationException("Güncelleme dosyası yalnız https adresinden indirilir: " + source);
             string folder = Path.Combine(Path.GetTempPath(), "VallaBex-update");
             Directory.CreateDirectory(folder);
             string fileName = Path.GetFileName(source.LocalPath);

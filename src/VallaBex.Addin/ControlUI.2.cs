@@ -219,7 +219,8 @@ public partial class ControlUI : UserControl
         };
         input.PreviewKeyDown += delegate(object sender, KeyEventArgs args)
         {
-            if (args.Key != Key.LeftCtrl && args.Key != Key.RightCtrl && args.Key != Key.LeftShift && args.Key != Key.RightShift && args.Key != Key.LeftAlt && args.Key != Key.RightAlt)
+            Key key = ((args.Key == Key.System) ? args.SystemKey : args.Key);
+            if (key != Key.LeftCtrl && key != Key.RightCtrl && key != Key.LeftShift && key != Key.RightShift && key != Key.LeftAlt && key != Key.RightAlt)
             {
                 if (Keyboard.Modifiers == ModifierKeys.None)
                 {
@@ -228,7 +229,6 @@ public partial class ControlUI : UserControl
                 }
                 else
                 {
-                    Key key = ((args.Key == Key.System) ? args.SystemKey : args.Key);
                     KeyGesture gesture;
                     try
                     {

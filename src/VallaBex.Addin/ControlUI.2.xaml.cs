@@ -99,7 +99,7 @@ namespace VallaBex.Addin
                         : Path.GetFileNameWithoutExtension(document.Name) + "_" + (string.IsNullOrWhiteSpace(quantity.Text) ? "0" : quantity.Text.Trim()) + "_Adet";
                     if (string.IsNullOrWhiteSpace(baskiBase)) baskiBase = Path.GetFileNameWithoutExtension(document.Name) + "_" + (string.IsNullOrWhiteSpace(quantity.Text) ? "0" : quantity.Text.Trim()) + "_Adet";
                     // Symbol içeren tasarımlar EPS olarak aktarılır.
-                    var hasSymbol = DesignHasSymbol(document);
+                    var hasSymbol = DesignHasSymbol(document, selectedOnly.IsChecked == true);
                     var dialogSave = new Microsoft.Win32.SaveFileDialog
                     {
                         Title = hasSymbol ? "EPS Kaydet" : "PDF Kaydet",
@@ -119,11 +119,11 @@ namespace VallaBex.Addin
                         return;
                     }
                     dynamic settings = document.PDFSettings;
-                    settings.PublishRange = selectedOnly.IsChecked == true ? 2 : 1;
+                    settings.PublishRange = selectedOnly.IsChecked == true ? 3 : 1;
                     settings.TextAsCurves = false;
                     settings.EmbedFonts = true;
                     settings.Overprints = true;
-                    settings.ColorMode = 1;
+                    settings.ColorMode = 2;
                     settings.OutputSpotColorsAs = 0;
                     PublishFileAtomically(dialogSave.FileName, path => document.PublishToPDF(path));
                     dialog.DialogResult = true;

@@ -558,7 +558,7 @@ namespace VallaBex.Addin
             {
                 foreach (Palette loaded in _corelApplication.PaletteManager.OpenPalettes)
                 {
-                    if (string.Equals(Path.GetFullPath(loaded.FileName), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) return;
+                    if (!string.IsNullOrEmpty(loaded.FileName) && string.Equals(Path.GetFullPath(loaded.FileName), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) return;
                 }
                 _corelApplication.PaletteManager.LoadPalette(path);
             }

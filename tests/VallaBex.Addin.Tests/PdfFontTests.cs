@@ -218,6 +218,25 @@ namespace VallaBex.Addin.Tests
         }
 
         [Fact]
+        public void Normalize_DropsAnUnreadablePageFromThePageCountsUpTheTree()
+        {
+            // Root Pages → inner Pages → [page 4, page 6]; page 6 is not in the file.
+            var tree = new (int, int, string)[]
+            {
+                (1, 0, "<</Type/Catalog/Pages 2 0 R>>"),
+                (2, 0, "<</Type/Pages/Kids[3 0 R]/Count 2>>"),
+                (3, 0, "<</Type/Pages/Parent 2 0 R/Kids[4 0 R 6 0 R]/Count 2>>"),
+                (4, 0, "<</Type/Page/Parent 3 0 R/MediaBox[0 0 100 100]>>"),
+            };
+            var doc = PdfDocument.Open(PdfWriter.Normalize(PdfDocument.Open(ClassicPdf(tree))));
+
+            var root = (PdfDict)doc.Resolve(((PdfDict)doc.Resolve(doc.Trailer.Get("Root"))).Get("Pages"));
+            var inner = (PdfDict)doc.Resolve(((PdfArr)root.Get("Kids")).Items[0]);
+            Assert.Single(((PdfArr)inner.Get("Kids")).Items);
+            Assert.Equal(new[] { 1.0, 1.0 }, new[] { ((PdfNum)root.Get("Count")).Value, ((PdfNum)inner.Get("Count")).Value });
+        }
+
+        [Fact]
         public void Open_RefusesAFileThatIsNotAPdf()
         {
             var error = Assert.Throws<InvalidOperationException>(() => PdfDocument.Open(Encoding.ASCII.GetBytes("PK\u0003\u0004 not a pdf at all")));

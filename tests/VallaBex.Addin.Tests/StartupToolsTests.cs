@@ -51,5 +51,18 @@ namespace VallaBex.Addin.Tests
         {
             await Assert.ThrowsAsync<InvalidOperationException>(() => CheckAgainst(status, body));
         }
+
+        [Fact]
+        public async Task UpdateInstall_AnInstallerOverPlainHttpIsNotDownloaded()
+        {
+            using (var server = new LocalHttpServer(_ => (200, "{}")))
+            {
+                var info = new AutoUpdateService.CorelUpdateInfo { Version = Running(1), Url = server.Url + "VallaBex-setup.exe" };
+
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => AutoUpdateService.CloseInstallAndRestartAsync(info));
+                Assert.Contains("https", error.Message);
+                Assert.Empty(server.Requests);
+            }
+        }
     }
 }

@@ -63,7 +63,7 @@ namespace VallaBex.Addin
         private async Task UploadOneDriveAsync(string path)
         {
             string remotePath = JoinRemotePath(_settings.StorageFolder, Path.GetFileName(path));
-            string encoded = string.Join("/", remotePath.Split('/').Where(x => x.Length > 0).Select(HttpUtility.UrlPathEncode));
+            string encoded = string.Join("/", remotePath.Split('/').Where(x => x.Length > 0).Select(Uri.EscapeDataString));
             using (var client = CreateBearerClient())
             using (var content = new StreamContent(File.OpenRead(path))) { content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream"); await EnsureSuccessAsync(await client.PutAsync("https://graph.microsoft.com/v1.0/me/drive/root:/" + encoded + ":/content", content)); }
         }

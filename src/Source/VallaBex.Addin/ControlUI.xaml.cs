@@ -21,9 +21,9 @@ namespace VallaBex.Addin
 {
     public partial class ControlUI : UserControl
     {
-        private bool DesignHasSymbol(Document document)
+        private bool DesignHasSymbol(Document document, bool selectedOnly)
         {
-            if (_corelApplication.ActiveSelectionRange.Count > 0) return ShapesContainSymbol(_corelApplication.ActiveSelectionRange);
+            if (selectedOnly) return ShapesContainSymbol(_corelApplication.ActiveSelectionRange);
             foreach (Layer layer in document.ActivePage.Layers)
                 if (ShapesContainSymbol(layer.Shapes)) return true;
             return false;
@@ -102,7 +102,7 @@ namespace VallaBex.Addin
                 {
                     try
                     {
-                        var hasSymbol = DesignHasSymbol(document);
+                        var hasSymbol = DesignHasSymbol(document, selectedOnly.IsChecked == true);
                         var extension = hasSymbol ? ".eps" : ".pdf";
                         var name = BaskiFileNameText(fileName.Text); if (string.IsNullOrWhiteSpace(name)) { CorelHost.Message("Dosya adı boş olamaz.", "ExportToBaski", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None); return; }
                         if (!name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) name += extension;

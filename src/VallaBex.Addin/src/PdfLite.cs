@@ -629,7 +629,9 @@ namespace VallaBex.Addin
                         }
                         else
                         {
+                            int removedBefore = Removed;
                             Walk(value, key);
+                            if (key == "Kids") DropFromCount(dict, Removed - removedBefore);
                         }
                     }
                     return;
@@ -655,6 +657,20 @@ namespace VallaBex.Addin
                             Walk(arr.Items[i], parentKey);
                         }
                     }
+                }
+            }
+
+            // Kids listesinden çıkarılan sayfalar düğümün ve üst düğümlerinin /Count değerinden düşülür.
+            private void DropFromCount(PdfDict node, int pages)
+            {
+                HashSet<PdfDict> visited = new HashSet<PdfDict>();
+                while (pages > 0 && node != null && visited.Add(node))
+                {
+                    PdfNum count = node.Get("Count") as PdfNum;
+                    if (count != null) node.Map["Count"] = new PdfNum { Value = Math.Max(0, count.Value - pages), IsInt = true };
+                    PdfRef parent = node.Get("Parent") as PdfRef;
+                    PdfObj next;
+                    node = parent != null && _objects.TryGetValue(parent.Num, out next) ? next as PdfDict : null;
                 }
             }
         }

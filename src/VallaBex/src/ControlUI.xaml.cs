@@ -22,7 +22,7 @@ namespace VallaBex.Addin
             if (CorelMajorVersion() >= BaskiPdfX4MinimumVersion && TryLoadBaskiPdfX4Preset(document))
             {
                 dynamic pdf = document.PDFSettings;
-                pdf.PublishRange = selectionOnly ? 2 : 0;
+                pdf.PublishRange = selectionOnly ? 3 : 0;
                 pdf.IncludeBleed = true;
                 pdf.Bleed = BaskiPdfBleedRawUnits;
                 pdf.ColorMode = 3;
@@ -30,7 +30,7 @@ namespace VallaBex.Addin
             }
 
             dynamic manualPdf = document.PDFSettings;
-            manualPdf.PublishRange = selectionOnly ? 2 : 0;
+            manualPdf.PublishRange = selectionOnly ? 3 : 0;
             manualPdf.Author = "User";
             manualPdf.Subject = "";
             manualPdf.Keywords = "";

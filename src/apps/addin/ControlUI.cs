@@ -295,7 +295,8 @@ namespace VallaBex.Addin {
                 Content = shell
             };
             input.PreviewKeyDown += (sender, args) => {
-                if (args.Key == Key.LeftCtrl || args.Key == Key.RightCtrl || args.Key == Key.LeftShift || args.Key == Key.RightShift || args.Key == Key.LeftAlt || args.Key == Key.RightAlt) {
+                Key key = args.Key == Key.System ? args.SystemKey : args.Key;
+                if (key == Key.LeftCtrl || key == Key.RightCtrl || key == Key.LeftShift || key == Key.RightShift || key == Key.LeftAlt || key == Key.RightAlt) {
                     return;
                 }
                 if (Keyboard.Modifiers == ModifierKeys.None) {
@@ -303,7 +304,6 @@ namespace VallaBex.Addin {
                     args.Handled = true;
                     return;
                 }
-                Key key = args.Key == Key.System ? args.SystemKey : args.Key;
                 KeyGesture gesture;
                 try {
                     gesture = new KeyGesture(key, Keyboard.Modifiers);
