@@ -148,7 +148,7 @@ namespace VallaBex.Addin
         {
             Validate(paths);
             if(s.HorizontalCount>1 && s.HorizontalStep<=0) throw new InvalidOperationException("Tekrarlamalı kod için yatay etiket adımı sıfırdan büyük olmalıdır.");
-            for(int c=1;c<s.HorizontalOffsets.Count;c++) if(Math.Abs(Math.Abs(s.HorizontalOffsets[c]-s.HorizontalOffsets[c-1])-s.HorizontalStep)>0.05)
+            for(int c=1;c<s.HorizontalOffsets.Count;c++) if(Math.Abs(s.HorizontalOffsets[c]-s.HorizontalOffsets[c-1]-s.HorizontalStep)>0.05)
                 throw new InvalidOperationException("Tekrarlamalı kod eşit yatay adım ister; "+(c+1)+". etiketin adımı farklı. Açık G-Code kullanın.");
             var groups=Groups(paths);
             bool needReverse=s.Bidirectional && s.ReversePourOrder;

@@ -64,6 +64,7 @@ namespace VallaBex.Addin
 
                 DtfContourStatusText.Text = "Kontur çıkarılıyor…";
 
+                var traceErrors = new List<string>();
                 var results = await System.Threading.Tasks.Task.Run(() => pixelSets
                     .Select(px =>
                     {
@@ -75,8 +76,9 @@ namespace VallaBex.Addin
                                 px.WidthMm / px.Width, px.HeightMm / px.Height,
                                 options);
                         }
-                        catch (Exception)
+                        catch (Exception error)
                         {
+                            traceErrors.Add(error.Message);
                             return (ContourResult)null;
                         }
                     })
@@ -96,7 +98,7 @@ namespace VallaBex.Addin
                         ContourResult result = results[i];
                         if (result == null || result.Empty)
                         {
-                            skipCount++;
+                            if (result != null) skipCount++;
                             continue;
                         }
 
@@ -138,6 +140,10 @@ namespace VallaBex.Addin
                 if (skipCount > 0)
                 {
                     message += "\n" + skipCount + " resimde kontur bulunamadı (tamamen boş ya da tek renk); dokunulmadı. Zemin türünü değiştirmeyi ya da Gelişmiş ayarlardan hassasiyeti artırmayı deneyin.";
+                }
+                if (traceErrors.Count > 0)
+                {
+                    message += "\n" + traceErrors.Count + " resimde kontur çıkarılamadı: " + string.Join("; ", traceErrors.Distinct()) + "; dokunulmadı.";
                 }
                 if (failCount > 0)
                 {

@@ -295,6 +295,7 @@ namespace Corel.Interop.VGCore
     public enum cdrShapeType
     {
         cdrNoShape = 0,
+        cdrRectangleShape = 1,
         cdrEllipseShape = 2,
         cdrCurveShape = 3,
         cdrBitmapShape = 5,

@@ -134,6 +134,26 @@ namespace VallaBex.Addin.Tests
             });
         }
 
+        // Nesting cancelled with interleave off: the items not yet nested count as unplaced, so the complete row layout is kept.
+        [Fact]
+        public void FilmLayout_NestCancelledWithoutInterleave_FallsBackToTheCompleteRows()
+        {
+            var items = new List<DtfMultiItem> { new DtfMultiItem { Label = "A", Quantity = 4 }, new DtfMultiItem { Label = "B", Quantity = 3 } };
+            items[0].Regions.Add(DtfMultiLayoutEngine.Rectangle(0, 0, 100, 50));
+            items[1].Regions.Add(DtfMultiLayoutEngine.Rectangle(0, 0, 60, 40));
+            var settings = new DtfMultiSettings
+            {
+                FilmWidthMm = 580, GapMm = 5, EdgeMarginMm = 10, Nest = true, Interleave = false,
+                RotationsDeg = new[] { 0d }, CellMm = 0.5, TimeBudgetMsPerChunk = 1500,
+            };
+
+            DtfMultiResult result = DtfMultiLayoutEngine.Layout(items, settings, () => true);
+
+            Assert.True(result.UsedRowFallback);
+            Assert.Equal(7, result.Placements.Count);
+            Assert.Empty(result.Unplaced);
+        }
+
         // Frame mode (Tag "frame"): one frame up to 1300 mm, else frames of at most 1000 mm.
         [Theory]
         [InlineData(100, 1)]
@@ -164,6 +184,15 @@ namespace VallaBex.Addin.Tests
         {
             Assert.Equal(length, DtfQuantityMath.LengthForQuantity(100, 50, 560, 5, allowRotate, 12), 6);
             Assert.Equal(fullRows, DtfQuantityMath.QuantityForLength(100, 50, 560, 5, allowRotate, length));
+        }
+
+        // Two sheets share a band of the page; a single (odd last) sheet still takes a band of its own.
+        [Fact]
+        public void SheetLayout_SingleSheet_PageIsOneSheetHigh()
+        {
+            var layout = new DtfSheetLayoutResult { BaseLayout = DtfLayoutResult.Calculate(100, 50, 560, 5, 12), RowsPerSheet = 3, SheetCount = 1 };
+
+            Assert.Equal(layout.SheetHeightMm, layout.PageHeightMm, 6);
         }
     }
 }

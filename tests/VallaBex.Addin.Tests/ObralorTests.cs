@@ -103,6 +103,15 @@ namespace VallaBex.Addin.Tests
         }
 
         [Fact]
+        public void GenerateRepeated_DecreasingOffsets_AreRefusedAsTheSubprogramOnlyStepsForward()
+        {
+            var s = Board();
+            s.HorizontalOffsets.Reverse();
+
+            Assert.Throws<InvalidOperationException>(() => new ObralorV5Engine(s).GenerateRepeated(Pours()));
+        }
+
+        [Fact]
         public void QuantityFromPageName_TakesTheLastNumberBeforeDokum()
         {
             Assert.Equal("500", ObralorV5Engine.QuantityFromPageName("Baski 2 - 500 Dokum"));

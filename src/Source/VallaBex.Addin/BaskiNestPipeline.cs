@@ -135,6 +135,7 @@ namespace VallaBex.Addin
                     ShapeRange pasted = targetLayer.PasteEx(_corelApplication.CreateStructPasteOptions());
                     if (pasted != null && pasted.Count == source.Count)
                         return pasted;
+                    if (pasted != null) pasted.Delete();
                     lastError = new InvalidOperationException(
                         "Yapıştırılan parça sayısı (" + (pasted != null ? pasted.Count : 0) + ") kaynaktan (" + source.Count + ") farklı çıktı.");
                 }

@@ -211,7 +211,7 @@ namespace VallaBex.Addin
                 foreach (Shape original in GetObralorReferences())
                 {
                     Shape copy = original.Duplicate(0, 0); owned.Add(copy);
-                    bool rectangle = copy.Type == cdrShapeType.cdrCurveShape;
+                    bool rectangle = copy.Type == cdrShapeType.cdrRectangleShape;
                     copy.ConvertToCurves();
                     if (copy.Type != cdrShapeType.cdrCurveShape || !copy.Curve.Closed) throw new InvalidOperationException("Etiket alanı kapalı bir eğri olmalıdır: " + ShapeKey(original));
                     if (rectangle)

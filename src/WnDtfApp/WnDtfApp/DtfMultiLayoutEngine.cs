@@ -252,7 +252,11 @@ namespace VallaBex.Addin
             var all = new Plan();
             for (int i = 0; i < items.Count; i++)
             {
-                if (cancelled != null && cancelled()) break;
+                if (cancelled != null && cancelled())
+                {
+                    if (items[i].Quantity > 0) all.Unplaced[i] = items[i].Quantity;
+                    continue;
+                }
                 var one = NestGroup(items, new List<int> { i }, s, cancelled, progress);
                 all.Batches.AddRange(one.Batches);
                 foreach (var kv in one.Unplaced) all.Unplaced[kv.Key] = kv.Value;

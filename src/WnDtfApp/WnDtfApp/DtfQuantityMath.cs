@@ -55,7 +55,7 @@ namespace VallaBex.Addin
         public DtfLayoutResult BaseLayout { get; set; }
         public double VerticalInsetMm { get; set; } = 10;
         public int RowsPerSheet { get; set; }
-        public int Bands { get { return SheetCount / 2; } }
+        public int Bands { get { return (SheetCount + 1) / 2; } }
         public int SheetCount { get; set; }
         public int CapacityPerSheet { get { return BaseLayout.Columns * RowsPerSheet; } }
         public int ProducedQuantity { get { return CapacityPerSheet * SheetCount; } }

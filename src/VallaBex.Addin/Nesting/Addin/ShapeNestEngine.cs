@@ -157,7 +157,7 @@ namespace VallaBex.Addin
         {
             return ((long)r.Placements.Count << 40)
                    - ((long)r.UsedTopRow << 20)
-                   + ((long)r.UsedCells & 0xFFFFF);
+                   + Math.Min((long)r.UsedCells, 0xFFFFF);
         }
 
         /// <summary>
