@@ -72,6 +72,17 @@ namespace VallaBex.Addin.Tests
                 Assert.Equal(90.0, result.Placements.Single(p => p.PartIndex == 1).AngleDeg);
         }
 
+        [Fact]
+        public void ShapeNest_Cancelled_CountsTheInstancesNotTriedAsUnplaced()
+        {
+            var result = ShapeNestEngine.Nest(new List<NestRegion> { Rect(0, 0, 120, 100) }, new[] { Part(20, 20, 4), Part(30, 10, 3) },
+                new NestSettings { CellMm = 0.5, TimeBudgetMs = 0 }, () => true);
+
+            Assert.Empty(result.Placements);
+            Assert.Equal(4, result.Unplaced[0]);
+            Assert.Equal(3, result.Unplaced[1]);
+        }
+
         // ---------- Baskı sayfalarını birleştir ----------
 
         private static BaskiNestItem Item(string label, double w, double h, int quantity)

@@ -271,8 +271,7 @@ namespace VallaBex.Addin
             {
                 foreach (int partIndex in order)
                 {
-                    if (cancelled != null && cancelled()) break;
-                    if (!placeOne(partIndex))
+                    if ((cancelled != null && cancelled()) || !placeOne(partIndex))
                     {
                         result.Unplaced.TryGetValue(partIndex, out int u);
                         result.Unplaced[partIndex] = u + 1;
