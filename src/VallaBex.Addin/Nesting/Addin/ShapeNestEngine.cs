@@ -157,7 +157,7 @@ namespace VallaBex.Addin
         {
             return ((long)r.Placements.Count << 40)
                    - ((long)r.UsedTopRow << 20)
-                   + ((long)r.UsedCells & 0xFFFFF);
+                   + Math.Min((long)r.UsedCells, 0xFFFFF);
         }
 
         /// <summary>
@@ -271,8 +271,7 @@ namespace VallaBex.Addin
             {
                 foreach (int partIndex in order)
                 {
-                    if (cancelled != null && cancelled()) break;
-                    if (!placeOne(partIndex))
+                    if ((cancelled != null && cancelled()) || !placeOne(partIndex))
                     {
                         result.Unplaced.TryGetValue(partIndex, out int u);
                         result.Unplaced[partIndex] = u + 1;
