@@ -69,6 +69,8 @@ namespace VallaBex.Addin
                 }
             }
             else sources.Add(source);
+            long created = (long)qty * rows * sheetQty * sheetRowCount * sources.Count;
+            if (created < 1 || created > 100000) throw new InvalidOperationException("Tek işlemde 1–100.000 etiket oluşturulabilir.");
             if (asSymbol) { step = "sembol tanımına çevirme"; for (int sourceIndex = 0; sourceIndex < sources.Count; sourceIndex++) {
                 ShapeRange oneSource = sources[sourceIndex];
                 Shape only = oneSource.Count > 1 ? oneSource.Group() : oneSource.Shapes.First;
@@ -83,11 +85,10 @@ namespace VallaBex.Addin
                 converted.Add(only);
                 sources[sourceIndex] = converted;
             } }
-            long created = (long)qty * rows * sheetQty * sheetRowCount * sources.Count;
-            if (created < 1 || created > 100000) throw new InvalidOperationException("Tek işlemde 1–100.000 etiket oluşturulabilir.");
             step = "sayfadaki nesneleri okuma";
             HashSet<string> existingShapeKeys = new HashSet<string>();
             foreach (Shape existingShape in source.Shapes) existingShapeKeys.Add(ShapeKey(existingShape));
+            foreach (ShapeRange sourceRange in sources) foreach (Shape sourceShape in sourceRange.Shapes) existingShapeKeys.Add(ShapeKey(sourceShape));
                 ShapeRange existingShapes = _corelApplication.CreateShapeRange();
                 foreach (Shape candidate in document.ActiveLayer.Shapes)
                 {
@@ -113,7 +114,7 @@ namespace VallaBex.Addin
                     for (int sheetXIndex=0;sheetXIndex<sheetQty;sheetXIndex++) for (int sheetYIndex=0;sheetYIndex<sheetRowCount;sheetYIndex++) for (int rowIndex=0;rowIndex<rows;rowIndex++) for (int qtyIndex=0;qtyIndex<qty;qtyIndex++) {
                         if (firstAsSymbol && sheetXIndex == 0 && sheetYIndex == 0 && rowIndex == 0 && qtyIndex == 0)
                         {
-                            Shape symbol = sourceRange.Shapes.First; allShapes.Add(symbol); groupPart.Add(symbol);
+                            Shape symbol = sourceRange.Shapes.First; groupPart.Add(symbol);
                         }
                         else
                         {
@@ -149,7 +150,7 @@ namespace VallaBex.Addin
                 }
 
                 step = "kaynağı kaldırma ve sayfayı düzenleme";
-                // Collect the selected design range and the symbol-preparation wrappers,
+                // Collect the selected design ranges (a symbol seed stays as the first copy),
                 // then remove the subset whose identity is not present in the finished
                 // replicated output.
                 List<Shape> originalShapes = new List<Shape>();
@@ -158,7 +159,7 @@ namespace VallaBex.Addin
                     try { foreach (Shape original in range.Shapes) originalShapes.Add(original); } catch { }
                 };
                 if (!asSymbol) addOriginals(source);
-                foreach (ShapeRange sourceRange in sources) addOriginals(sourceRange);
+                if (!asSymbol) foreach (ShapeRange sourceRange in sources) addOriginals(sourceRange);
                     HashSet<string> deletedOriginalKeys = new HashSet<string>();
                     HashSet<string> createdShapeKeys = new HashSet<string>();
                     foreach (Shape producedShape in allShapes) {
@@ -173,7 +174,7 @@ namespace VallaBex.Addin
                     commitSucceeded = true;
                     ShapeRange all = document.ActiveLayer.Shapes.All(); document.ActivePage.SetSize(all.SizeWidth + 20 * unit, all.SizeHeight + 20 * unit); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignHCenter); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignVCenter); document.ActivePage.Name = DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) + " - Baski - " + count; created0.CreateSelection(); ToolsStatusText.Text = created + " etiketlik baskı yerleşimi oluşturuldu; sipariş: " + count + " adet.";
                 }
-            catch { if (!commitSucceeded) for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { allShapes[createdIndex].Delete(); } catch { } } throw; }
+            catch { if (!commitSucceeded) for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { if (allShapes[createdIndex].Type == cdrShapeType.cdrGroupShape) allShapes[createdIndex].UngroupEx(); else allShapes[createdIndex].Delete(); } catch { } } throw; }
                 finally { document.EndCommandGroup(); _corelApplication.Refresh(); }
             }
             catch (Exception exception) { throw new InvalidOperationException("Etiket Çoğalt (" + step + "): " + exception.Message, exception); }
@@ -546,14 +547,14 @@ namespace VallaBex.Addin
                 create.Click += (_, __) => {
                     int serial, copiesX, copiesY;
                     double deltaX, deltaY;
-                    if (!int.TryParse(start.Text, out serial) || !int.TryParse(columns.Text, out copiesX) || copiesX < 1 || !int.TryParse(rows.Text, out copiesY) || copiesY < 1 || !double.TryParse(horizontalStep.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out deltaX) || !double.TryParse(verticalStep.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out deltaY)) { CorelHost.Message("Sayısal alanları kontrol edin."); return; }
+                    if (!int.TryParse(start.Text, out serial) || !int.TryParse(columns.Text, out copiesX) || copiesX < 1 || !int.TryParse(rows.Text, out copiesY) || copiesY < 1 || !TryDouble(horizontalStep.Text, out deltaX) || !TryDouble(verticalStep.Text, out deltaY)) { CorelHost.Message("Sayısal alanları kontrol edin."); return; }
                     SaveNumberingSettings(new NumberingSettings { Start = start.Text, Columns = columns.Text, Rows = rows.Text, StepX = horizontalStep.Text, StepY = verticalStep.Text, ConvertText = convert.IsChecked == true, BottomUp = bottomUp.IsChecked == true, Barcode = barcodeKind.SelectedIndex }); BarcodeKind barcodeMode = barcodeKind.SelectedIndex == 1 ? BarcodeKind.Code128 : barcodeKind.SelectedIndex == 2 ? BarcodeKind.Code39 : barcodeKind.SelectedIndex == 3 ? BarcodeKind.Ean13 : BarcodeKind.None;
                     try
                     {
                         BarcodeText.Encode(barcodeMode, serial.ToString(new string('0', Math.Max(1, start.Text.Length)), System.Globalization.CultureInfo.InvariantCulture));
                     }
                     catch (Exception exception) { CorelHost.Message(exception.Message); return; }
-                    if (barcodeMode != BarcodeKind.None) try { BarcodeFontInstaller.EnsureInstalled(); } catch { }
+                    if (barcodeMode != BarcodeKind.None) try { BarcodeFontInstaller.EnsureInstalled(); } catch (Exception exception) { CorelHost.Message("Barkod yazı tipleri kurulamadı; barkodlar okunamayabilir: " + exception.Message, "Numaralandırma", MessageBoxButton.OK, MessageBoxImage.Warning); }
                     dialog.DialogResult = true;
                     CreateNumberedCopies(serial, start.Text.Length, copiesX, copiesY, deltaX, deltaY, bottomUp.IsChecked == true, convert.IsChecked == true, barcodeMode);
                 };

@@ -10,7 +10,7 @@ namespace VallaBex.Addin
     // 128 / 39 / EAN13 Text) eksikse geçerli kullanıcı için kurar: önce yazı
     // tipi kitaplığında (%LOCALAPPDATA%\VallaBex\Fonts) arar, yoksa Google
     // Fonts'tan indirir (FontLibraryService). Bu çağrıda kurulan aileleri
-    // döndürür. Hata atabilir; çağıranlar yutar.
+    // döndürür. Hata atabilir.
     // ----------------------------------------------------------------------
     internal static class BarcodeFontInstaller
     {

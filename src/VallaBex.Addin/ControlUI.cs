@@ -285,7 +285,7 @@ public partial class ControlUI
             var installedFonts = await Task.Run(() =>
             {
                 try { return BarcodeFontInstaller.EnsureInstalled(); }
-                catch { return new List<string>(); }
+                catch (Exception exception) { fontNote = " Barkod yazı tipleri kurulamadı; barkodlar okunamayabilir: " + exception.Message; return new List<string>(); }
             });
             if (installedFonts.Count > 0)
                 fontNote = " Barkod yazı tipleri bu çalışmada kuruldu; CorelDRAW yazı tipi listesini görmezse programı yeniden başlatın.";
