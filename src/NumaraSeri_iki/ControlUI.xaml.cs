@@ -174,7 +174,7 @@ namespace VallaBex.Addin
                     commitSucceeded = true;
                     ShapeRange all = document.ActiveLayer.Shapes.All(); document.ActivePage.SetSize(all.SizeWidth + 20 * unit, all.SizeHeight + 20 * unit); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignHCenter); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignVCenter); document.ActivePage.Name = DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) + " - Baski - " + count; created0.CreateSelection(); ToolsStatusText.Text = created + " etiketlik baskı yerleşimi oluşturuldu; sipariş: " + count + " adet.";
                 }
-            catch { if (!commitSucceeded) for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { if (allShapes[createdIndex].Type == cdrShapeType.cdrGroupShape) allShapes[createdIndex].UngroupEx(); else allShapes[createdIndex].Delete(); } catch { } } throw; }
+            catch { if (!commitSucceeded) { foreach (Shape finished in created0.Shapes) { try { finished.UngroupEx(); } catch { } } for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { allShapes[createdIndex].Delete(); } catch { } } } throw; }
                 finally { document.EndCommandGroup(); _corelApplication.Refresh(); }
             }
             catch (Exception exception) { throw new InvalidOperationException("Etiket Çoğalt (" + step + "): " + exception.Message, exception); }
