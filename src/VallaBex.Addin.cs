@@ -130,21 +130,21 @@ namespace VallaBex.Addin
 
         async System.Threading.Tasks.Task LoadCustomerProductsAsync(BrisaRaCustomer customer, bool forceRefresh = false)
         {
-            int detailsVersion = ++_customerDetailsVersion;
+            int productsVersion = ++_customerProductsVersion;
             string searchText = ProductSearchText == null ? string.Empty : ProductSearchText.Text;
             try
             {
                 var products = await _apiClient.GetCustomerProductsAsync(customer.CustomerId, _productPage, CustomerPageSize, searchText, forceRefresh);
                 var selected = CustomerSelector.SelectedItem as BrisaRaCustomer;
-                if (detailsVersion != _customerDetailsVersion || selected == null || selected.CustomerId != customer.CustomerId) return;
+                if (productsVersion != _customerProductsVersion || selected == null || selected.CustomerId != customer.CustomerId) return;
                 CustomerProductList.ItemsSource = products.Items;
-                StartProductImageLoad(products.Items, () => detailsVersion == _customerDetailsVersion);
+                StartProductImageLoad(products.Items, () => productsVersion == _customerProductsVersion);
                 _productTotalPages = products.TotalPages;
                 ProductPageText.Text = PageText(products);
             }
             catch (System.Exception ex)
             {
-                if (detailsVersion == _customerDetailsVersion)
+                if (productsVersion == _customerProductsVersion)
                     BrisaRaStatusText.Text = "Ürün araması yapılamadı: " + ex.Message;
             }
         }
@@ -152,6 +152,7 @@ namespace VallaBex.Addin
         async System.Threading.Tasks.Task LoadCustomerDetailsAsync(BrisaRaCustomer customer, bool forceRefresh = false)
         {
             int detailsVersion = ++_customerDetailsVersion;
+            int productsVersion = ++_customerProductsVersion;
             InvoiceList.ItemsSource = null;
             OrderList.ItemsSource = null;
             QuotationList.ItemsSource = null;
@@ -174,16 +175,19 @@ namespace VallaBex.Addin
                 InvoiceList.ItemsSource = invoicesTask.Result.Items;
                 OrderList.ItemsSource = ordersTask.Result.Items;
                 QuotationList.ItemsSource = quotationsTask.Result.Items;
-                CustomerProductList.ItemsSource = productsTask.Result.Items;
-                StartProductImageLoad(productsTask.Result.Items, () => detailsVersion == _customerDetailsVersion);
+                if (productsVersion == _customerProductsVersion)
+                {
+                    CustomerProductList.ItemsSource = productsTask.Result.Items;
+                    StartProductImageLoad(productsTask.Result.Items, () => productsVersion == _customerProductsVersion);
+                    _productTotalPages = productsTask.Result.TotalPages;
+                    ProductPageText.Text = PageText(productsTask.Result);
+                }
                 _invoiceTotalPages = invoicesTask.Result.TotalPages;
                 _orderTotalPages = ordersTask.Result.TotalPages;
                 _quotationTotalPages = quotationsTask.Result.TotalPages;
-                _productTotalPages = productsTask.Result.TotalPages;
                 InvoicePageText.Text = PageText(invoicesTask.Result);
                 OrderPageText.Text = PageText(ordersTask.Result);
                 QuotationPageText.Text = PageText(quotationsTask.Result);
-                ProductPageText.Text = PageText(productsTask.Result);
                 BrisaRaStatusText.Text = customer.Name + ": " + invoicesTask.Result.TotalCount.ToString() + " fatura, "
                     + ordersTask.Result.TotalCount.ToString() + " sipariş, " + quotationsTask.Result.TotalCount.ToString() + " teklif, "
                     + productsTask.Result.TotalCount.ToString() + " ürün.";

@@ -585,7 +585,7 @@ namespace VallaBex.Addin
                 var customer = FileCustomerSelector.SelectedItem as BrisaRaCustomer;
                 if (customer != null)
                 {
-                    FileSelectionText.Text = customer.Name + " • " + updated.ProductCode + " " + updated.ProductName;
+                    UpdateFileSelectionText();
                 }
             }
         }

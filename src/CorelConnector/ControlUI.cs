@@ -34,7 +34,7 @@ namespace VallaBex.Addin
                 if (taxes.Count == 0) { CorelHost.Message("Global Ayarlarda tanımlı aktif KDV oranı bulunamadı.", title, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None); return; }
 
                 var documentCurrencyCode = products.Select(x => (x.ReferenceCurrencyCode ?? "").Trim().ToUpperInvariant()).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "TL";
-                var initialRate = products.Where(x => string.Equals(x.ReferenceCurrencyCode, documentCurrencyCode, StringComparison.OrdinalIgnoreCase)).Select(x => x.ExchangeRate.Value).FirstOrDefault();
+                var initialRate = products.Where(x => string.Equals(x.ReferenceCurrencyCode, documentCurrencyCode, StringComparison.OrdinalIgnoreCase) && x.ExchangeRate.HasValue).Select(x => x.ExchangeRate.Value).FirstOrDefault();
                 if (initialRate <= 0m) initialRate = 1m;
                 var billDiscount = DialogTextBox("0");
                 var billTotal = DialogTextBox("0");

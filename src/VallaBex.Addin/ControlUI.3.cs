@@ -304,10 +304,12 @@ namespace VallaBex.Addin
             internal void RefreshExchangeLines()
             {
                 decimal parsedExchangeRate;
-                if (!TryDecimal(exchangeRate.Text, out parsedExchangeRate) || parsedExchangeRate <= 0) return;
-                foreach (BrisaRaSalesLineDraft draft in lines.Where(IsExchangePricedLine))
+                if (TryDecimal(exchangeRate.Text, out parsedExchangeRate) && parsedExchangeRate > 0)
                 {
-                    draft.UnitPrice = Math.Round(draft.Product.BaseSalesPriceInRefCurrency.Value * parsedExchangeRate, 2, MidpointRounding.AwayFromZero);
+                    foreach (BrisaRaSalesLineDraft draft in lines.Where(IsExchangePricedLine))
+                    {
+                        draft.UnitPrice = Math.Round(draft.Product.BaseSalesPriceInRefCurrency.Value * parsedExchangeRate, 2, MidpointRounding.AwayFromZero);
+                    }
                 }
                 RefreshLines();
             }

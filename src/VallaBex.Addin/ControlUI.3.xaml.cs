@@ -340,7 +340,7 @@ namespace VallaBex.Addin
                 }
 
                 // Referans döviz seçildiğinde kuru ve çevrilmiş fiyatı anında göster.
-                referenceCurrency.SelectionChanged += (rSender, rArgs) =>
+                SelectionChangedEventHandler referenceCurrencyChanged = (rSender, rArgs) =>
                 {
                     BrisaRaCurrencyRate currency =
                         referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
@@ -351,8 +351,9 @@ namespace VallaBex.Addin
                             : "   ·   " + currency.RateUpdatedAt);
                     UpdateReferenceSales();
                 };
+                referenceCurrency.SelectionChanged += referenceCurrencyChanged;
                 sales.TextChanged += (rSender, rArgs) => UpdateReferenceSales();
-                UpdateReferenceSales();
+                referenceCurrencyChanged(null, null);
                 template.SelectionChanged += async (tSender, tArgs) =>
                 {
                     BrisaRaLookupItem selected = template.SelectedItem as BrisaRaLookupItem;
@@ -503,6 +504,7 @@ namespace VallaBex.Addin
                             priceStatus.Text = "Bu ürün özelliği ürün nitelikleri olarak tanımlanmamış.";
                             return;
                         }
+                        if ((data.Attributes ?? new List<BrisaRaCustomizableAttribute>()).Count == 0) attributesReady = true;
                         decimal selectedBasePrice = selected.Price ?? 0;
                         sales.Text = withSurcharges(selectedBasePrice).ToString("0.00", CultureInfo.CurrentCulture);
                         sales.IsReadOnly = true;
@@ -700,6 +702,7 @@ namespace VallaBex.Addin
                             : _apiClient.CreateCustomizableProductAsync(
                                 productPayload, CancellationToken.None);
                         ProductCreationResult created = await createTask;
+                        completed = true;
                         Guid productId = created.ProductId;
                         await _apiClient.UploadProductImageAsync(
                             productId, previewImagePath, cdrFileName, CancellationToken.None);
@@ -711,7 +714,6 @@ namespace VallaBex.Addin
                                 productId, width, height, automaticPlan);
                             automaticProductionCreated = true;
                         }
-                        completed = true;
                         window.Close();
                         CorelHost.Message(localAutoProduction && automaticProductionCreated
                             ? "Ürün kaydedildi; BrisaRa üzerinden sipariş (özelleştirilebilir otomatik üretim) oluşturuldu."

@@ -111,7 +111,9 @@ namespace VallaBex.Addin
         private List<BrisaRaCustomer> _customerCache;
         private Task<List<BrisaRaCustomer>> _customerCacheTask;
         private int _customerDetailsVersion;
+        private int _customerProductsVersion;
         private const int CustomerPageSize = 25;
+        private const int ProductFileNameMaxLength = 24;
 
         private bool _licenseActive;
         private bool _checkingLicense;

@@ -142,7 +142,7 @@ namespace VallaBex.Addin
             }
             string beforeSize = digit < 0 ? name : (digit == 0 ? string.Empty : name.Substring(0, digit));
             beforeSize = beforeSize.Trim().Trim('-', '_', ',', '.').Trim();
-            return beforeSize.Length > 0 && beforeSize.Length <= BaskiPdfX4MinimumVersion ? beforeSize : string.Empty;
+            return beforeSize.Length > 0 && beforeSize.Length <= ProductFileNameMaxLength ? beforeSize : string.Empty;
         }
         private string ProductLocalDesignPath(BrisaRaCustomer customer, BrisaRaCustomerProduct product)
         {
