@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 namespace VallaBex.Addin {
-	// BrisaRa API yanıt/istek sınıfları (Controls.cs'deki BrisaRa sınıflarının eksikleri). Sunucunun camelCase JSON'u
+	// BrisaRa API yanıt/istek sınıfları (BrisaRaModels.cs'deki BrisaRa sınıflarının eksikleri). Sunucunun camelCase JSON'u
 	// JavaScriptSerializer ile büyük/küçük harf duyarsız eşlenir.
 	sealed class BrisaRaCustomer {
 		public Guid CustomerId { get; set; } public string Name { get; set; } public string Code { get; set; } public string Email { get; set; }
