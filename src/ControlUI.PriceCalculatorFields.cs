@@ -14,14 +14,14 @@ namespace VallaBex.Addin
             public string key;
             public string caption;
             public string currencyKey;
-            public go owner;
+            public PriceCalculatorState owner;
 
             internal void OnCaptionClicked(
                 object s,
                 MouseButtonEventArgs args
             )
             {
-                owner.atp(key, caption, string.IsNullOrEmpty(currencyKey) ? null : currencyKey);
+                owner.EditDefault(key, caption, string.IsNullOrEmpty(currencyKey) ? null : currencyKey);
                 args.Handled = true;
             }
         }
@@ -30,14 +30,14 @@ namespace VallaBex.Addin
         {
             public string changedKey;
             public Action changed;
-            public go owner;
+            public PriceCalculatorState owner;
 
             internal void OnFieldChanged()
             {
                 if (owner.updating) return;
                 if (changedKey == "Quantity") owner.quantityManuallyEdited = true;
                 string action = changedKey == "Heads" ? "automatic" : changedKey == "Length" ? "rows" : new string[] { "Width", "Height", "Columns", "Rows", "Gap", "Margin", "Film" }.Contains(changedKey) ? "counts" : "values";
-                owner.ats(action);
+                owner.RecalculateAndSaveState(action);
             }
 
             internal void OnTextChanged(

@@ -13,7 +13,7 @@ namespace VallaBex.Addin
 {
     public partial class ControlUI : UserControl
     {
-        private sealed partial class go
+        private sealed partial class PriceCalculatorState
         {
             internal void OnPresetSelected(
                 object s,
@@ -23,16 +23,16 @@ namespace VallaBex.Addin
                 string selected = presetName.SelectedItem as string;
                 if (string.IsNullOrWhiteSpace(selected)) return;
                 Dictionary<string, string> preset;
-                if (!aue().TryGetValue(selected, out preset)) return;
+                if (!LoadPresets().TryGetValue(selected, out preset)) return;
                 if (preset.ContainsKey("Quantity")) quantityManuallyEdited = true;
                 updating = true;
                 try
                 {
                     foreach (KeyValuePair<string, string> pair in preset)
-                        if (fields.ContainsKey(pair.Key) && presetKeys.Contains(pair.Key)) atg(pair.Key, pair.Value);
+                        if (fields.ContainsKey(pair.Key) && presetKeys.Contains(pair.Key)) SetField(pair.Key, pair.Value);
                 }
                 finally { updating = false; }
-                ats("values");
+                RecalculateAndSaveState("values");
             }
 
             internal void OnNewPresetClicked(
@@ -40,12 +40,12 @@ namespace VallaBex.Addin
                 RoutedEventArgs args
             )
             {
-                if (!atb.PromptText("Yeni PreSet", "Ayar adını giriniz", "", out string name) || string.IsNullOrWhiteSpace(name)) return;
-                Dictionary<string, Dictionary<string, string>> presets = aue();
-                presets[name.Trim()] = presetKeys.ToDictionary(key => key, atf);
-                Directory.CreateDirectory(atb._dataDirectory);
+                if (!owner.PromptText("Yeni PreSet", "Ayar adını giriniz", "", out string name) || string.IsNullOrWhiteSpace(name)) return;
+                Dictionary<string, Dictionary<string, string>> presets = LoadPresets();
+                presets[name.Trim()] = presetKeys.ToDictionary(key => key, GetField);
+                Directory.CreateDirectory(owner._dataDirectory);
                 File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
-                auf(name.Trim());
+                RefreshPresetNames(name.Trim());
             }
 
             internal void OnUpdatePresetClicked(
@@ -59,11 +59,11 @@ namespace VallaBex.Addin
                     CorelHost.Message("Önce bir PreSet seçin ya da \"Yeni\" ile oluşturun.", "PreSet Güncelle", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
-                Dictionary<string, Dictionary<string, string>> presets = aue();
-                presets[selected] = presetKeys.ToDictionary(key => key, atf);
-                Directory.CreateDirectory(atb._dataDirectory);
+                Dictionary<string, Dictionary<string, string>> presets = LoadPresets();
+                presets[selected] = presetKeys.ToDictionary(key => key, GetField);
+                Directory.CreateDirectory(owner._dataDirectory);
                 File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
-                auf(selected);
+                RefreshPresetNames(selected);
             }
 
             internal void OnDeletePresetClicked(
@@ -72,10 +72,10 @@ namespace VallaBex.Addin
             )
             {
                 string selected = presetName.Text;
-                Dictionary<string, Dictionary<string, string>> presets = aue();
+                Dictionary<string, Dictionary<string, string>> presets = LoadPresets();
                 if (!presets.Remove(selected)) return;
                 File.WriteAllText(presetPath, new JavaScriptSerializer().Serialize(presets));
-                auf("");
+                RefreshPresetNames("");
             }
 
             internal void OnResetClicked(
@@ -83,7 +83,7 @@ namespace VallaBex.Addin
                 RoutedEventArgs args
             )
             {
-                auf("");
+                RefreshPresetNames("");
                 bool restored = false;
                 try
                 {
@@ -93,7 +93,7 @@ namespace VallaBex.Addin
                         if (state.TryGetValue("Width", out string width) && state.TryGetValue("Height", out string height) && TryDouble(width, out double savedWidth) && TryDouble(height, out double savedHeight) && Math.Abs(savedWidth - sourceWidth) < 0.051 && Math.Abs(savedHeight - sourceHeight) < 0.051)
                         {
                             updating = true;
-                            foreach (KeyValuePair<string, string> pair in state) if (fields.ContainsKey(pair.Key) && editableKeys.Contains(pair.Key)) atg(pair.Key, pair.Value);
+                            foreach (KeyValuePair<string, string> pair in state) if (fields.ContainsKey(pair.Key) && editableKeys.Contains(pair.Key)) SetField(pair.Key, pair.Value);
                             foreach (string key in new string[] { "MaterialCurrency", "PrintCurrency" }) if (state.TryGetValue(key, out string code)) ((ComboBox)fields[key]).SelectedItem = currencies.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase)) ?? currencies[0];
                             if (state.TryGetValue("Info", out string customer)) info.Text = customer;
                             if (state.TryGetValue("Quotation", out string quotation)) quote.Text = quotation;
@@ -105,22 +105,22 @@ namespace VallaBex.Addin
                 catch { }
                 finally { updating = false; }
 
-                Dictionary<string, string> preferences = atn();
+                Dictionary<string, string> preferences = LoadDefaults();
                 updating = true;
                 try
                 {
                     foreach (string key in new string[] { "Gap", "Margin", "Thickness", "MaterialKgPrice", "PrintPrice" })
-                        if (preferences.TryGetValue(key, out string value)) atg(key, value);
+                        if (preferences.TryGetValue(key, out string value)) SetField(key, value);
                     if (!string.IsNullOrWhiteSpace(linkedCustomerName)) info.Text = linkedCustomerName;
                     foreach (string key in new string[] { "MaterialCurrency", "PrintCurrency" })
                         if (preferences.TryGetValue(key, out string code)) ((ComboBox)fields[key]).SelectedItem = currencies.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase)) ?? currencies[0];
                 }
                 finally { updating = false; }
-                ats(restored ? "counts" : "automatic");
+                RecalculateAndSaveState(restored ? "counts" : "automatic");
             }
 
             // The price-calculator dialog that owns this state fills these fields and sets `recalculate`.
-            internal ControlUI atb;
+            internal ControlUI owner;
             internal ComboBox presetName;
             internal Dictionary<string, Control> fields = new Dictionary<string, Control>();
             internal List<string> presetKeys = new List<string>();
@@ -138,7 +138,7 @@ namespace VallaBex.Addin
             internal string linkedCustomerName;
             internal Action<string> recalculate;
 
-            internal Dictionary<string, Dictionary<string, string>> aue()
+            internal Dictionary<string, Dictionary<string, string>> LoadPresets()
             {
                 try
                 {
@@ -149,14 +149,14 @@ namespace VallaBex.Addin
                 return new Dictionary<string, Dictionary<string, string>>();
             }
 
-            internal void auf(string select)
+            internal void RefreshPresetNames(string select)
             {
                 presetName.Items.Clear();
-                foreach (string name in aue().Keys.OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)) presetName.Items.Add(name);
+                foreach (string name in LoadPresets().Keys.OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)) presetName.Items.Add(name);
                 presetName.SelectedItem = string.IsNullOrEmpty(select) ? null : select;
             }
 
-            internal void atg(string key, string value)
+            internal void SetField(string key, string value)
             {
                 if (!fields.TryGetValue(key, out Control control)) return;
                 if (control is TextBox box) box.Text = value ?? string.Empty;
@@ -164,7 +164,7 @@ namespace VallaBex.Addin
                     combo.SelectedItem = combo.Items.Cast<object>().FirstOrDefault(item => string.Equals(item is BrisaRaCurrencyRate rate ? rate.Code : item?.ToString(), value, StringComparison.OrdinalIgnoreCase)) ?? combo.SelectedItem;
             }
 
-            internal string atf(string key)
+            internal string GetField(string key)
             {
                 if (!fields.TryGetValue(key, out Control control)) return string.Empty;
                 if (control is TextBox box) return box.Text ?? string.Empty;
@@ -173,22 +173,22 @@ namespace VallaBex.Addin
             }
 
             // Recalculates through the dialog, then keeps the state that "reset" restores for the same source size.
-            internal void ats(string action)
+            internal void RecalculateAndSaveState(string action)
             {
                 recalculate?.Invoke(action);
                 try
                 {
-                    Dictionary<string, string> state = fields.Keys.ToDictionary(key => key, atf);
+                    Dictionary<string, string> state = fields.Keys.ToDictionary(key => key, GetField);
                     if (info != null) state["Info"] = info.Text;
                     if (quote != null) state["Quotation"] = quote.Text;
                     state["QuantityManual"] = quantityManuallyEdited ? "1" : "0";
-                    Directory.CreateDirectory(atb._dataDirectory);
+                    Directory.CreateDirectory(owner._dataDirectory);
                     File.WriteAllText(statePath, new JavaScriptSerializer().Serialize(state));
                 }
                 catch { }
             }
 
-            internal Dictionary<string, string> atn()
+            internal Dictionary<string, string> LoadDefaults()
             {
                 try
                 {
@@ -199,15 +199,15 @@ namespace VallaBex.Addin
                 return new Dictionary<string, string>();
             }
 
-            internal string atj(string currencyKey)
+            internal string SavedCurrencyCode(string currencyKey)
             {
-                return currencyKey != null && atn().TryGetValue(currencyKey, out string code) ? code : null;
+                return currencyKey != null && LoadDefaults().TryGetValue(currencyKey, out string code) ? code : null;
             }
 
-            internal void atp(string key, string caption, string currencyKey)
+            internal void EditDefault(string key, string caption, string currencyKey)
             {
                 var state = new DefaultValueEditorState { owner = this, key = key, currencyKey = currencyKey };
-                state.input = DialogTextBox(atn().TryGetValue(key, out string saved) ? saved : atf(key));
+                state.input = DialogTextBox(LoadDefaults().TryGetValue(key, out string saved) ? saved : GetField(key));
                 state.input.Margin = new Thickness(12, 6, 12, 6);
                 var content = new StackPanel();
                 content.Children.Add(new TextBlock { Text = caption + " varsayılan değeri", FontWeight = FontWeights.SemiBold, Margin = new Thickness(12, 14, 12, 2), TextWrapping = TextWrapping.Wrap });
@@ -230,7 +230,7 @@ namespace VallaBex.Addin
                 content.Children.Add(buttons);
                 state.editor = new Window { Title = "Varsayılan Değer · " + caption, Width = 360, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = content };
                 state.editor.Loaded += state.OnEditorLoaded;
-                atb.PrepareModernWindow(state.editor);
+                owner.PrepareModernWindow(state.editor);
                 state.editor.ShowDialog();
             }
         }
@@ -247,11 +247,11 @@ namespace VallaBex.Addin
 
             public ComboBox currencyInput;
 
-            public go owner;
+            public PriceCalculatorState owner;
 
             internal bool IsSavedCurrency(BrisaRaCurrencyRate x)
             {
-                return string.Equals(x.Code, owner.atj(currencyKey), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(x.Code, owner.SavedCurrencyCode(currencyKey), StringComparison.OrdinalIgnoreCase);
             }
 
             internal void OnCancelClicked(
@@ -273,7 +273,7 @@ namespace VallaBex.Addin
                     return;
                 }
                 string invariant = value.ToString("0.###", CultureInfo.CurrentCulture);
-                var values = owner.atn();
+                var values = owner.LoadDefaults();
                 values[key] = invariant;
                 if (currencyKey != null)
                 {
@@ -284,9 +284,9 @@ namespace VallaBex.Addin
                         ((ComboBox)owner.fields[currencyKey]).SelectedItem = currency;
                     }
                 }
-                Directory.CreateDirectory(owner.atb._dataDirectory);
+                Directory.CreateDirectory(owner.owner._dataDirectory);
                 File.WriteAllText(owner.defaultsPath, new JavaScriptSerializer().Serialize(values));
-                owner.atg(key, invariant);
+                owner.SetField(key, invariant);
                 editor.DialogResult = true;
             }
 
