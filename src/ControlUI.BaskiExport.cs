@@ -150,21 +150,21 @@ namespace VallaBex.Addin
         private void EnsureSelection() { EnsureActiveDocument(); if (_corelApplication.ActiveSelectionRange.Count == 0) throw new InvalidOperationException("Önce en az bir obje seçin."); }
         private bool PromptNumber(string title, string label, string initial, out double value)
         {
-            value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, DtfCutMarginMm), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, 10), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 0) }); panel.Children.Add(input); panel.Children.Add(ok);
             var dialog = new Window { Title = title, Width = 310, Height = 170, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel }; dialog.Loaded += (s, args) => { input.Focus(); Keyboard.Focus(input); input.SelectAll(); }; PrepareModernWindow(dialog); ok.Click += (s, args) => { dialog.DialogResult = true; };
             return dialog.ShowDialog() == true && TryDouble(input.Text, out value);
         }
         private bool PromptSizeWithLock(string title, string label, string initial, out double value, out bool keepRatio)
         {
-            value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, 6), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var keep = new CheckBox { Content = "Oranları koru", IsChecked = true, Margin = new Thickness(12, 0, 12, DtfCutMarginMm) }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            value = 0; var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, 6), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var keep = new CheckBox { Content = "Oranları koru", IsChecked = true, Margin = new Thickness(12, 0, 12, 10) }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 0) }); panel.Children.Add(input); panel.Children.Add(keep); panel.Children.Add(ok);
             var dialog = new Window { Title = title, Width = 310, Height = 200, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel }; dialog.Loaded += (s, args) => { input.Focus(); Keyboard.Focus(input); input.SelectAll(); }; PrepareModernWindow(dialog); ok.Click += (s, args) => { dialog.DialogResult = true; };
             bool accepted = dialog.ShowDialog() == true && TryDouble(input.Text, out value); keepRatio = keep.IsChecked == true; return accepted;
         }
         private bool PromptText(string title, string label, string initial, out string value)
         {
-            var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, DtfCutMarginMm), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            var input = new TextBox { Text = initial, Height = 34, Margin = new Thickness(12, 5, 12, 10), Padding = new Thickness(7, 3, 7, 3), FontSize = 15 }; var ok = new Button { Content = "Uygula", Width = 100, Height = 34, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 0), TextWrapping = TextWrapping.Wrap }); panel.Children.Add(input); panel.Children.Add(ok);
             var dialog = new Window { Title = title, Width = 390, Height = 175, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel }; input.SelectAll(); dialog.Loaded += (s, args) => { input.Focus(); Keyboard.Focus(input); }; ok.Click += (s, args) => { dialog.DialogResult = true; }; PrepareModernWindow(dialog);
             bool result = dialog.ShowDialog() == true; value = input.Text; return result;

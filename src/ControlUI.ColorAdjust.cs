@@ -432,7 +432,7 @@ namespace VallaBex.Addin
                         ? "Negatif değer küçültür. Her obje kendi Corel referans noktasında kalır."
                         : "Her obje kendi Corel referans noktasında kalır.",
                     TextWrapping = TextWrapping.Wrap,
-                    Margin = new Thickness(0, 0, 0, DtfCutMarginMm)
+                    Margin = new Thickness(0, 0, 0, 10)
                 });
                 content.Children.Add(form);
                 var apply = new System.Windows.Controls.Button

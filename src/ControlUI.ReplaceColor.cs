@@ -32,7 +32,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
                 Content = "Grupladıktan sonra ızgaraya diz",
                 IsChecked = settings.ArrangeAfterGroup,
                 FontWeight = FontWeights.SemiBold,
-                Margin = new Thickness(0, 0, 0, DtfCutMarginMm)
+                Margin = new Thickness(0, 0, 0, 10)
             };
             var rowsInfo = new TextBlock
             {
