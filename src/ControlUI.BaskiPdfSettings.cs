@@ -12,9 +12,6 @@ using Window = System.Windows.Window;
 
 namespace VallaBex.Addin
 {
-    /// <summary>
-    /// Interaction logic for ControlUI.xaml
-    /// </summary>
     public partial class ControlUI : System.Windows.Controls.UserControl
     {
         private void ApplyBaskiPdfSettings(Document document, bool selectionOnly)

@@ -185,7 +185,7 @@ public partial class ControlUI : UserControl
 
     private void Tab_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (!((Enum)Keyboard.Modifiers).HasFlag(ModifierKeys.Control))
+        if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
             return;
         }
@@ -297,10 +297,10 @@ public partial class ControlUI : UserControl
             if (System.IO.File.Exists(shortcutPath))
             {
                 bool upgraded = false;
-                string[] lines2 = System.IO.File.ReadAllLines(shortcutPath);
-                foreach (string line2 in lines2)
+                string[] lines = System.IO.File.ReadAllLines(shortcutPath);
+                foreach (string line in lines)
                 {
-                    string[] parts = line2.Split('|');
+                    string[] parts = line.Split('|');
                     if (parts.Length != 3 || !int.TryParse(parts[1], out var keyValue) || !int.TryParse(parts[2], out var modifiersValue) || modifiersValue == 0)
                     {
                         continue;
@@ -333,13 +333,13 @@ public partial class ControlUI : UserControl
             string memoryPath = Path.Combine(_dataDirectory, "memory-slots.txt");
             if (System.IO.File.Exists(memoryPath))
             {
-                string[] lines3 = System.IO.File.ReadAllLines(memoryPath);
-                foreach (string line3 in lines3)
+                string[] lines = System.IO.File.ReadAllLines(memoryPath);
+                foreach (string line in lines)
                 {
-                    string[] parts2 = line3.Split('|');
-                    if (parts2.Length == 2 && !string.IsNullOrWhiteSpace(parts2[0]) && decimal.TryParse(parts2[1], NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+                    string[] parts = line.Split('|');
+                    if (parts.Length == 2 && !string.IsNullOrWhiteSpace(parts[0]) && decimal.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
                     {
-                        _memorySlots[parts2[0]] = value;
+                        _memorySlots[parts[0]] = value;
                     }
                 }
             }
@@ -350,10 +350,10 @@ public partial class ControlUI : UserControl
             string vatPath = Path.Combine(_dataDirectory, "vat-rates.txt");
             if (System.IO.File.Exists(vatPath))
             {
-                string[] lines4 = System.IO.File.ReadAllLines(vatPath);
-                foreach (string line4 in lines4)
+                string[] lines = System.IO.File.ReadAllLines(vatPath);
+                foreach (string line in lines)
                 {
-                    if (decimal.TryParse(line4, NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) && rate >= 0m && !_vatRates.Contains(rate))
+                    if (decimal.TryParse(line, NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) && rate >= 0m && !_vatRates.Contains(rate))
                     {
                         _vatRates.Add(rate);
                     }
@@ -608,7 +608,7 @@ public partial class ControlUI : UserControl
         {
             foreach (Shape selected in selection.Shapes)
             {
-                TemporaryMeasurement item = new TemporaryMeasurement { Copy = ((IVGShape)selected).Duplicate(0, 0) };
+                TemporaryMeasurement item = new TemporaryMeasurement { Copy = selected.Duplicate(0, 0) };
                 MeasureTemporaryShape(item.Copy, item);
                 measurements.Add(item);
             }
@@ -837,9 +837,9 @@ public partial class ControlUI : UserControl
         List<Shape> whiteAreas = new List<Shape>();
         List<Shape> cutContourLabels = new List<Shape>();
         List<Shape> allShapes = new List<Shape>();
-        foreach (object item in _corelApplication.ActivePage.Shapes)
+        foreach (Shape item in _corelApplication.ActivePage.Shapes)
         {
-            AddLeafShapes((Shape)item, allShapes);
+            AddLeafShapes(item, allShapes);
         }
         foreach (Shape shape in allShapes)
         {

@@ -365,15 +365,15 @@ public partial class ControlUI
         VatRateSelector.Items.Add(new ComboBoxItem { Content = DeleteListItem, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(182, 35, 35)) });
         SelectComboItem(VatRateSelector, selected.ToString("G", CultureInfo.CurrentCulture));
         _updatingLists = false;
-        decimal value2;
-        if (decimal.TryParse(GetComboText(VatRateSelector), NumberStyles.Number, CultureInfo.CurrentCulture, out value2)) _lastVatRate = value2;
+        decimal rate;
+        if (decimal.TryParse(GetComboText(VatRateSelector), NumberStyles.Number, CultureInfo.CurrentCulture, out rate)) _lastVatRate = rate;
     }
     private static void SelectComboItem(ComboBox combo, string value)
     {
         foreach (object item in combo.Items)
         {
-            ComboBoxItem combo2 = item as ComboBoxItem;
-            if (string.Equals(combo2?.Content?.ToString(), value, StringComparison.CurrentCultureIgnoreCase)) { combo.SelectedItem = combo2; return; }
+            ComboBoxItem option = item as ComboBoxItem;
+            if (string.Equals(option?.Content?.ToString(), value, StringComparison.CurrentCultureIgnoreCase)) { combo.SelectedItem = option; return; }
         }
         combo.SelectedIndex = 0;
     }

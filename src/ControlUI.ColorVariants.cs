@@ -60,7 +60,7 @@ namespace VallaBex.Addin
                 string paletteColorName = null;
                 try
                 {
-                    paletteColorName = ((IVGColor)color).ToString();
+                    paletteColorName = color.ToString();
                 }
                 catch
                 {
@@ -271,7 +271,7 @@ namespace VallaBex.Addin
                 for (int point = 0; point < 400; point++)
                 {
                     int[] ch = new int[sourceChannels.Length];
-                    for (int i = 0; i < sourceChannels.Length; i++) ch[i] = ClampLab(sourceChannels[i] + random.Next(-step, step + 1), 0, maximum);
+                    for (int i = 0; i < sourceChannels.Length; i++) ch[i] = ClampChannel(sourceChannels[i] + random.Next(-step, step + 1), 0, maximum);
                     string recipe = string.Join("/", ch.Select(v => v.ToString(CultureInfo.InvariantCulture)));
                     if (!seen.Add(recipe)) continue;
                     Color lab = MakeVariantColor(cmyk, ch);
@@ -312,7 +312,7 @@ namespace VallaBex.Addin
             return selected.OrderBy(r => r.DeltaE).ToList();
         }
 
-        private static int ClampLab(int value, int minimum, int maximum) { return Math.Max(minimum, Math.Min(maximum, value)); }
+        private static int ClampChannel(int value, int minimum, int maximum) { return Math.Max(minimum, Math.Min(maximum, value)); }
         private static double ColorVariantMinDeltaE(double maxDeltaE) { return Math.Max(1.0, maxDeltaE / 3.0); }
 
         private string ColorVariantClosenessPath
@@ -487,7 +487,7 @@ namespace VallaBex.Addin
             cornerX -= inwardX * bleed;
             cornerY -= inwardY * bleed;
             Curve curve = _corelApplication.CreateCurve(document);
-            IVGSubPath path = (IVGSubPath)curve.CreateSubPath(cornerX, cornerY);
+            IVGSubPath path = curve.CreateSubPath(cornerX, cornerY);
             path.AppendLineSegment(cornerX + inwardX * cut, cornerY, false);
             path.AppendLineSegment(cornerX + inwardX * cut, cornerY + inwardY * width, false);
             path.AppendLineSegment(cornerX + inwardX * width, cornerY + inwardY * width, false);

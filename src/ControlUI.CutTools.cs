@@ -311,7 +311,7 @@ public partial class ControlUI
     private static Shape CreateBleedContourShape(Shape shape, double offset, Color seed)
     {
         // IVGShape.CreateContour(cdrContourDirection, Double, Integer, cdrFountainFillBlendType, Color, Color, Color, Integer, Integer, cdrContourEndCapType, cdrContourCornerType, Double)
-        var result = ((IVGShape)shape).CreateContour(
+        var result = shape.CreateContour(
             cdrContourDirection.cdrContourOutside, offset, 1,
             cdrFountainFillBlendType.cdrDirectFountainFillBlend, seed, seed, seed, 0, 0,
             cdrContourEndCapType.cdrContourSquareCap, cdrContourCornerType.cdrContourCornerMiteredOffsetBevel, 15.0).Separate();

@@ -381,8 +381,8 @@ namespace VallaBex.Addin
                     throw new InvalidOperationException("İlk seçili nesne bir eğri olmalıdır.");
 
                 double radius = _corelApplication.ConvertUnits(radiusMillimeters, cdrUnit.cdrMillimeter, _corelApplication.ActiveDocument.Unit);
-                dynamic shapeRange = ((dynamic)shape.Curve).Selection();
-                if (shapeRange.Count < 1)
+                dynamic selectedNodes = ((dynamic)shape.Curve).Selection();
+                if (selectedNodes.Count < 1)
                 {
                     FilletCuspNodes(radiusMillimeters);
                     return;
@@ -392,7 +392,7 @@ namespace VallaBex.Addin
                 int count = 0;
                 try
                 {
-                    foreach (dynamic selectedNode in shapeRange)
+                    foreach (dynamic selectedNode in selectedNodes)
                     {
                         Node node = (Node)selectedNode;
                         if (node.Type == cdrNodeType.cdrCuspNode)

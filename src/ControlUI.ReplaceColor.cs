@@ -109,8 +109,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
                 settings.ArrangeAfterGroup = arranging;
                 SaveJsonSettings(ClusterArrangeSettingsPath, settings, "cluster-arrange-settings");
                 dialog.DialogResult = true;
-                var message = ClusterAndArrange(settings);
-                ToolsStatusText.Text = message;
+                ToolsStatusText.Text = ClusterAndArrange(settings);
             };
             dialog.Loaded += (_, _) =>
             {
@@ -432,7 +431,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
         RunToolCommand("Rengi Dönüştür", selection =>
         {
             int changed = 0, gradientStops = 0, examined = 0;
-            var skippedStatus = ApplyToColorTargets(selection, shape =>
+            var missing = ApplyToColorTargets(selection, shape =>
             {
                 if (fill)
                 {
@@ -480,7 +479,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl
                 : changed == 0
                     ? "Aranan renk bulunamadı (" + examined + " renk incelendi). Toleransı artırmayı deneyin."
                     : changed + " renk dönüştürüldü" + (gradientStops > 0 ? " (degrade durağı: " + gradientStops + ")" : "") + "."
-                        + (skippedStatus > 0 ? " Düzenlenemeyen sembol: " + skippedStatus + "." : "");
+                        + (missing > 0 ? " Düzenlenemeyen sembol: " + missing + "." : "");
         });
     }
 
