@@ -44,7 +44,6 @@ namespace VallaBex.Addin
         private static int CountMissingReferences(PdfDocument doc, out long xmpBloat)
         {
             xmpBloat = 0;
-            long bloat = 0;
             var known = new HashSet<int>(doc.ObjectNumbers.Where(n => { try { return !(doc.GetObject(n) is PdfNull); } catch { return false; } }));
             int missing = 0;
 
@@ -86,11 +85,10 @@ namespace VallaBex.Addin
                     if (type != null && (type.Value == "ObjStm" || type.Value == "XRef")) continue;
                     if (type != null && type.Value == "Metadata" && str != null
                         && dict.Get("Filter") == null && PdfWriter.TrimXmpAncestors(str.Raw) != null)
-                        bloat = str.Raw.Length;
+                        xmpBloat = str.Raw.Length;
                 }
                 walk(o);
             }
-            xmpBloat = bloat;
             return missing;
         }
 
@@ -128,8 +126,8 @@ namespace VallaBex.Addin
             // doğrudan taranır; bulunanlar sayfa ağacının kopuk olduğunu gösterir.
             if (report.PageCount == 0 && !doc.Encrypted)
             {
-                var volatileVisited = new HashSet<object>(ReferenceComparer.Instance);
-                var volatileFonts = new HashSet<string>(StringComparer.Ordinal);
+                var orphanVisited = new HashSet<object>(ReferenceComparer.Instance);
+                var orphanFonts = new HashSet<string>(StringComparer.Ordinal);
                 foreach (int n in doc.ObjectNumbers)
                 {
                     PdfDict dd = null;
@@ -139,7 +137,7 @@ namespace VallaBex.Addin
                     {
                         report.OrphanPages++;
                         WalkResources(doc, doc.Resolve(dd.Get("Resources")) as PdfDict,
-                                      report, volatileVisited, volatileFonts, 0);
+                                      report, orphanVisited, orphanFonts, 0);
                     }
                 }
                 if (report.OrphanPages > 0) { report.PageTreeBroken = true; report.PageCount = report.OrphanPages; }
@@ -359,8 +357,8 @@ namespace VallaBex.Addin
                     }
             }
             info.Standard14 = !info.Embedded && Standard14.Contains(displayName);
-            string key2 = info.Name + "|" + info.Subtype + "|" + info.Embedded;
-            if (fontKeys.Add(key2)) report.Fonts.Add(info);
+            string fontKey = info.Name + "|" + info.Subtype + "|" + info.Embedded;
+            if (fontKeys.Add(fontKey)) report.Fonts.Add(info);
         }
 
         private static void BuildIssues(PdfReport report)
