@@ -272,9 +272,9 @@ namespace VallaBex.Addin
                     CorelHost.Message("Geçerli bir sayı giriniz.", "Varsayılan Değer", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                string invariant = value.ToString("0.###", CultureInfo.CurrentCulture);
+                string formatted = value.ToString("0.###", CultureInfo.CurrentCulture);
                 var values = owner.LoadDefaults();
-                values[key] = invariant;
+                values[key] = formatted;
                 if (currencyKey != null)
                 {
                     var currency = currencyInput.SelectedItem as BrisaRaCurrencyRate;
@@ -286,7 +286,7 @@ namespace VallaBex.Addin
                 }
                 Directory.CreateDirectory(owner.owner._dataDirectory);
                 File.WriteAllText(owner.defaultsPath, new JavaScriptSerializer().Serialize(values));
-                owner.SetField(key, invariant);
+                owner.SetField(key, formatted);
                 editor.DialogResult = true;
             }
 
