@@ -18,7 +18,7 @@ namespace VallaBex.Addin
     {
         private partial class SalesDocumentDialog
         {
-            internal void OnBillTotalChanged(object a, TextChangedEventArgs b)
+            internal void OnBillTotalChanged(object sender, TextChangedEventArgs e)
             {
                 if (synchronizingBillFields) return;
                 if (!TryDecimal(billTotal.Text, out var total)) return;
@@ -30,11 +30,11 @@ namespace VallaBex.Addin
                 synchronizingBillFields = false;
                 refreshBillSummary();
             }
-            internal void OnBillDiscountChanged(object a, TextChangedEventArgs b)
+            internal void OnBillDiscountChanged(object sender, TextChangedEventArgs e)
             {
                 refreshLineTotals();
             }
-            internal async void OnSaveClick(object a, RoutedEventArgs b)
+            internal async void OnSaveClick(object sender, RoutedEventArgs e)
             {
                 if (!TryDecimal(billDiscount.Text, out var documentDiscount)) { CorelHost.Message("Fiş indirimini kontrol edin.", context.title, MessageBoxButton.OK); return; }
                 documentDiscount = Math.Max(0m, Math.Min(100m, documentDiscount));
@@ -140,11 +140,11 @@ namespace VallaBex.Addin
                 }
                 finally { updatingProductItems = false; }
             }
-            internal void OnProductTextChanged(object a, TextChangedEventArgs b)
+            internal void OnProductTextChanged(object sender, TextChangedEventArgs e)
             {
                 FilterProducts();
             }
-            internal void OnProductSelectionChanged(object a, SelectionChangedEventArgs b)
+            internal void OnProductSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (product.SelectedItem is BrisaRaProductSummary selected)
                 {
@@ -153,7 +153,7 @@ namespace VallaBex.Addin
                     product.IsDropDownOpen = false;
                 }
             }
-            internal void OnSaveLineClick(object a, RoutedEventArgs b)
+            internal void OnSaveLineClick(object sender, RoutedEventArgs e)
             {
                 if (product.SelectedItem == null || tax.SelectedItem == null || !TryDecimal(quantity.Text, out var amount) || amount <= 0 || !TryDecimal(rate.Text, out var price) || price < 0 || !TryDecimal(lineDiscount.Text, out var discount) || discount < 0 || discount > 100) { CorelHost.Message("Ürün, KDV, miktar, fiyat ve indirim değerlerini kontrol edin.", document.context.title, MessageBoxButton.OK); return; }
                 var taxItem = (BrisaRaLookupItem)tax.SelectedItem;
@@ -187,11 +187,11 @@ namespace VallaBex.Addin
             {
                 closenessText.Text = "ΔE " + ColorVariantMinDeltaE(closeness.Value).ToString("0.#", CultureInfo.CurrentCulture) + "–" + closeness.Value.ToString("0.#", CultureInfo.CurrentCulture);
             }
-            internal void OnClosenessChanged(object a, RoutedPropertyChangedEventArgs<double> b)
+            internal void OnClosenessChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
                 UpdateClosenessText();
             }
-            internal void OnCreateClick(object a, RoutedEventArgs b)
+            internal void OnCreateClick(object sender, RoutedEventArgs e)
             {
                 if (!int.TryParse(count.Text, out var number) || number < 2 || number > 500) { CorelHost.Message("Varyant sayısı 2–500 arasında olmalıdır.", "", MessageBoxButton.OK); return; }
                 if (!double.TryParse(size.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var pad) || pad <= 0
@@ -334,7 +334,7 @@ namespace VallaBex.Addin
             {
                 return flags[key].IsChecked == true;
             }
-            internal void OnSortChanged(object a, SelectionChangedEventArgs b)
+            internal void OnSortChanged(object sender, SelectionChangedEventArgs e)
             {
                 var sortIndex = sort.SelectedIndex; owner.SortObralorPours(pours, originals, sortIndex);
             }
@@ -351,11 +351,11 @@ namespace VallaBex.Addin
             {
                 depthBox.IsEnabled = IsFlagSet("Depth"); afterBox.IsEnabled = IsFlagSet("After"); backlashBox.IsEnabled = IsFlagSet("Backlash"); firstBox.IsEnabled = IsFlagSet("First"); fields["Az obralor sınırı"].IsEnabled = fields["Az obralor bekleme"].IsEnabled = IsFlagSet("Small"); fields["Bitiş X"].IsEnabled = fields["Bitiş Y"].IsEnabled = fields["Bitiş A"].IsEnabled = IsFlagSet("End");
             }
-            internal void OnFlagChecked(object a, RoutedEventArgs b)
+            internal void OnFlagChecked(object sender, RoutedEventArgs e)
             {
                 refreshEnabled();
             }
-            internal void OnFlagUnchecked(object a, RoutedEventArgs b)
+            internal void OnFlagUnchecked(object sender, RoutedEventArgs e)
             {
                 refreshEnabled();
             }
@@ -363,45 +363,45 @@ namespace VallaBex.Addin
             {
                 output.Clear(); first.Clear(); lastSettings = null;
             }
-            internal void OnFieldTextChanged(object a, TextChangedEventArgs b)
+            internal void OnFieldTextChanged(object sender, TextChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnFieldSelectionChanged(object a, SelectionChangedEventArgs b)
+            internal void OnFieldSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnBoxTextChanged(object a, TextChangedEventArgs b)
+            internal void OnBoxTextChanged(object sender, TextChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnOptionChecked(object a, RoutedEventArgs b)
+            internal void OnOptionChecked(object sender, RoutedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnOptionUnchecked(object a, RoutedEventArgs b)
+            internal void OnOptionUnchecked(object sender, RoutedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnMovementChanged(object a, SelectionChangedEventArgs b)
+            internal void OnMovementChanged(object sender, SelectionChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnPourDirectionChanged(object a, SelectionChangedEventArgs b)
+            internal void OnPourDirectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnHorizontalChanged(object a, SelectionChangedEventArgs b)
+            internal void OnHorizontalChanged(object sender, SelectionChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnVerticalChanged(object a, SelectionChangedEventArgs b)
+            internal void OnVerticalChanged(object sender, SelectionChangedEventArgs e)
             {
                 invalidate();
             }
-            internal void OnButtonClick(object a, RoutedEventArgs b)
+            internal void OnButtonClick(object sender, RoutedEventArgs e)
             {
-                if (!ReferenceEquals(b.OriginalSource, calculate)) invalidate();
+                if (!ReferenceEquals(e.OriginalSource, calculate)) invalidate();
             }
             internal void FillSummary(ObralorV5Settings s)
             {

@@ -12,7 +12,7 @@ namespace VallaBex.Addin
 {
     public partial class ControlUI : UserControl
     {
-        private sealed partial class eu
+        private sealed partial class NewProductDialog
         {
             internal async void TemplateChanged(object sender, SelectionChangedEventArgs e)
             {

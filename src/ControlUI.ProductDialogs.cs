@@ -19,7 +19,7 @@ public partial class ControlUI : System.Windows.Controls.UserControl {
 
 private sealed partial class ProductEditContext
 {
-    internal void UpdateFromSelection_Click(object a, RoutedEventArgs b)
+    internal void UpdateFromSelection_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -47,27 +47,27 @@ private sealed partial class ProductEditContext
 
     internal void RefreshCurrencyInfo()
     {
-        BrisaRaCurrencyRate col = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
-        bool gte = col != null && !string.IsNullOrWhiteSpace(col.Code) && col.Rate > 0m;
-        referenceSales.IsEnabled = (calculateReference.IsEnabled = gte);
-        rateInfo.Text = (gte ? ("1 " + col.Code + " = " + col.Rate.ToString("0.000000", CultureInfo.CurrentCulture) + " TL") : "Referans kur kullanılmayacak.");
-        if (!gte)
+        BrisaRaCurrencyRate currency = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
+        bool hasRate = currency != null && !string.IsNullOrWhiteSpace(currency.Code) && currency.Rate > 0m;
+        referenceSales.IsEnabled = (calculateReference.IsEnabled = hasRate);
+        rateInfo.Text = (hasRate ? ("1 " + currency.Code + " = " + currency.Rate.ToString("0.000000", CultureInfo.CurrentCulture) + " TL") : "Referans kur kullanılmayacak.");
+        if (!hasRate)
         {
             referenceSales.Clear();
         }
     }
 
-    internal void CalculateReference_Click(object a, RoutedEventArgs b)
+    internal void CalculateReference_Click(object sender, RoutedEventArgs e)
     {
-        BrisaRaCurrencyRate col = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
-        decimal num;
-        if (col != null && col.Rate > 0m && ControlUI.TryDecimal(sales.Text, out num))
+        BrisaRaCurrencyRate currency = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
+        decimal salesRate;
+        if (currency != null && currency.Rate > 0m && ControlUI.TryDecimal(sales.Text, out salesRate))
         {
-            referenceSales.Text = (num / col.Rate).ToString("0.######", CultureInfo.CurrentCulture);
+            referenceSales.Text = (salesRate / currency.Rate).ToString("0.######", CultureInfo.CurrentCulture);
         }
     }
 
-    internal void ReferenceCurrency_SelectionChanged(object a, SelectionChangedEventArgs b)
+    internal void ReferenceCurrency_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         refreshCurrency();
     }
@@ -87,21 +87,21 @@ private sealed partial class ProductEditContext
             }
             string directoryName = Path.Combine(context.owner._dataDirectory, "ClipboardImages");
             Directory.CreateDirectory(directoryName);
-            string text = Path.Combine(directoryName, "product-" + Guid.NewGuid().ToString("N") + ".png");
-            BitmapFrame bitmapFrame = BitmapFrame.Create((BitmapSource)bitmapSource);
+            string imagePath = Path.Combine(directoryName, "product-" + Guid.NewGuid().ToString("N") + ".png");
+            BitmapFrame bitmapFrame = BitmapFrame.Create(bitmapSource);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
             pngBitmapEncoder.Frames.Add(bitmapFrame);
-            using (FileStream stream = File.Create(text))
+            using (FileStream stream = File.Create(imagePath))
             {
-                pngBitmapEncoder.Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
             }
             if (!string.IsNullOrWhiteSpace(clipboardImagePath))
             {
                 try { File.Delete(clipboardImagePath); } catch { }
             }
-            clipboardImagePath = text;
-            replacementImagePath = text;
-            showReplacement(text);
+            clipboardImagePath = imagePath;
+            replacementImagePath = imagePath;
+            showReplacement(imagePath);
             pasteHint.Text = "Panodaki resim hazır. Kaydettiğinizde yüklenecek.";
             keyArgs.Handled = true;
         }
@@ -112,17 +112,17 @@ private sealed partial class ProductEditContext
         }
     }
 
-    internal async void Save_Click(object a, RoutedEventArgs b)
+    internal async void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(code.Text) || !ControlUI.TryDecimal(sales.Text, out var value) || value < 0m)
+        if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(code.Text) || !ControlUI.TryDecimal(sales.Text, out var salesRate) || salesRate < 0m)
         {
             CorelHost.Message("Ürün adı, kodu ve satış fiyatını kontrol edin.");
             return;
         }
 
         BrisaRaCurrencyRate item = referenceCurrency.SelectedItem as BrisaRaCurrencyRate;
-        decimal value2 = default;
-        if (item != null && !string.IsNullOrWhiteSpace(item.Code) && (!ControlUI.TryDecimal(referenceSales.Text, out value2) || value2 < 0m))
+        decimal referenceSalesRate = default;
+        if (item != null && !string.IsNullOrWhiteSpace(item.Code) && (!ControlUI.TryDecimal(referenceSales.Text, out referenceSalesRate) || referenceSalesRate < 0m))
         {
             CorelHost.Message("Referans satış fiyatını kontrol edin.");
             return;
@@ -132,35 +132,34 @@ private sealed partial class ProductEditContext
         try
         {
             string imageUrl = ((replacementImagePath == null) ? null : await context.owner._apiClient.UploadProductImageAsync(replacementImagePath));
-            string imageUrl2 = imageUrl;
-            BrisaRaCreateResult brisaRaCreateResult = await context.owner._apiClient.UpdateProductAsync(context.product.ProductId, new BrisaRaProductUpdateRequest
+            await context.owner._apiClient.UpdateProductAsync(context.product.ProductId, new BrisaRaProductUpdateRequest
             {
                 ProductName = name.Text.Trim(),
                 ProductCode = code.Text.Trim(),
-                SalesRate = value,
+                SalesRate = salesRate,
                 Description = description.Text,
-                ImageUrl = imageUrl2,
+                ImageUrl = imageUrl,
                 ReferenceCurrencyCode = item?.Code ?? string.Empty,
-                BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null)
+                BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(referenceSalesRate) : null)
             });
             context.product.ProductName = name.Text.Trim();
             context.product.ProductCode = code.Text.Trim();
-            context.product.SalesRate = value;
+            context.product.SalesRate = salesRate;
             context.product.Narration = description.Text;
             context.product.ReferenceCurrencyCode = item?.Code ?? string.Empty;
-            context.product.BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(value2) : null);
-            if (imageUrl2 != null)
+            context.product.BaseSalesPriceInRefCurrency = ((item != null && !string.IsNullOrWhiteSpace(item.Code)) ? new decimal?(referenceSalesRate) : null);
+            if (imageUrl != null)
             {
-                context.product.ImageUrl = imageUrl2;
+                context.product.ImageUrl = imageUrl;
                 context.owner._productImageCacheKey.Invalidate(context.owner._apiClient.CurrentCompanyId, context.product.ProductId);
                 context.product.LocalImagePath = null;
                 try
                 {
                     string directoryName = Path.Combine(context.owner._dataDirectory, "ProductImages");
                     Directory.CreateDirectory(directoryName);
-                    string text = Path.Combine(directoryName, context.owner._productImageCacheKey.FileName(context.owner._apiClient.CurrentCompanyId, context.product.ProductId, imageUrl2));
-                    File.Copy(replacementImagePath, text, overwrite: true);
-                    context.product.LocalImagePath = text;
+                    string imagePath = Path.Combine(directoryName, context.owner._productImageCacheKey.FileName(context.owner._apiClient.CurrentCompanyId, context.product.ProductId, imageUrl));
+                    File.Copy(replacementImagePath, imagePath, overwrite: true);
+                    context.product.LocalImagePath = imagePath;
                 }
                 catch
                 {
@@ -179,7 +178,7 @@ private sealed partial class ProductEditContext
         }
     }
 
-    internal void Editor_Closed(object a, EventArgs b)
+    internal void Editor_Closed(object sender, EventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(clipboardImagePath))
         {
@@ -192,7 +191,7 @@ private sealed partial class ProductEditContext
     }
 }
 
-private sealed partial class eu
+private sealed partial class NewProductDialog
 {
     public ControlUI owner;
     public BrisaRaCustomer customer;
@@ -237,31 +236,31 @@ private sealed partial class eu
     public SelectionChangedEventHandler recipeChangedHandler;
     public TextChangedEventHandler descriptionChangedHandler;
 
-    public eu()
+    public NewProductDialog()
     {
         isManualPrice = IsManualPrice;
     }
 
-        internal void Recipe_SelectionChanged(object a, SelectionChangedEventArgs b)
+        internal void Recipe_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             BrisaRaLookupItem selectedRecipe = recipe.SelectedItem as BrisaRaLookupItem;
-            recipeVariant.ItemsSource = ((selectedRecipe == null) ? ((IEnumerable)new object[0]) : ((IEnumerable)Enumerable.ToList(Enumerable.Cast<object>(Enumerable.Where(schema.RecipeVariants ?? new List<BrisaRaLookupItem>(), (BrisaRaLookupItem x) => x.ParentId == selectedRecipe.Id)))));
+            recipeVariant.ItemsSource = ((selectedRecipe == null) ? ((IEnumerable)new object[0]) : Enumerable.ToList(Enumerable.Cast<object>(Enumerable.Where(schema.RecipeVariants ?? new List<BrisaRaLookupItem>(), (BrisaRaLookupItem x) => x.ParentId == selectedRecipe.Id))));
             recipeVariant.SelectedIndex = 0;
             recipeVariant.IsEnabled = selectedRecipe != null;
         }
 
-        internal void RecipeOption_Checked(object a, RoutedEventArgs b)
+        internal void RecipeOption_Checked(object sender, RoutedEventArgs e)
         {
             recipe.IsEnabled = true;
             recipeVariant.IsEnabled = recipe.SelectedItem != null;
         }
 
-        internal void RecipeOption_Unchecked(object a, RoutedEventArgs b)
+        internal void RecipeOption_Unchecked(object sender, RoutedEventArgs e)
         {
             recipe.IsEnabled = (recipeVariant.IsEnabled = false);
         }
 
-        internal void Description_TextChanged(object a, TextChangedEventArgs b)
+        internal void Description_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (!settingAutomaticDescription)
             {
@@ -292,12 +291,12 @@ private sealed partial class eu
             }
         }
 
-        internal void ReferenceCurrency_SelectionChanged(object a, SelectionChangedEventArgs b)
+        internal void ReferenceCurrency_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RefreshReferencePrice();
         }
 
-        internal void Sales_TextChanged(object a, TextChangedEventArgs b)
+        internal void Sales_TextChanged(object sender, TextChangedEventArgs e)
         {
             RefreshReferencePrice();
         }
@@ -363,10 +362,10 @@ private sealed partial class eu
             {
                 return;
             }
-            List<string> list2 = Enumerable.Where(Enumerable.Select(descriptionReaders, (Func<string> read) => read()), (string value) => !string.IsNullOrWhiteSpace(value)).ToList();
-            string str = (template.SelectedItem is BrisaRaLookupItem brisaRaLookupItem ? ("Özelleştirilebilir ürün: " + brisaRaLookupItem.Name) : string.Empty);
+            List<string> attributeTexts = Enumerable.Where(Enumerable.Select(descriptionReaders, (Func<string> read) => read()), (string value) => !string.IsNullOrWhiteSpace(value)).ToList();
+            string templateText = (template.SelectedItem is BrisaRaLookupItem brisaRaLookupItem ? ("Özelleştirilebilir ürün: " + brisaRaLookupItem.Name) : string.Empty);
             settingAutomaticDescription = true;
-            description.Text = string.Join("\n", Enumerable.Where(Enumerable.Concat(new string[] { descriptionBase, str }, list2), (string value) => !string.IsNullOrWhiteSpace(value)));
+            description.Text = string.Join("\n", Enumerable.Where(Enumerable.Concat(new string[] { descriptionBase, templateText }, attributeTexts), (string value) => !string.IsNullOrWhiteSpace(value)));
             settingAutomaticDescription = false;
         }
     }

@@ -121,8 +121,8 @@ namespace VallaBex.Addin
                 billTotal.TextChanged += (sd, ev) => { if (!synchronizingBillFields) RefreshSalesLines(); };
                 exchangeRate.TextChanged += (sd, ev) => { if (!synchronizingBillFields) RefreshSalesLines(); };
                 RefreshSalesLines();
-                save.Click += SaveConnectorInvoice;
-                PrepareModernWindow(Window, () => { save.Click -= SaveConnectorInvoice; Window = null; LineGrid = null; Totals = null; return null; });
+                save.Click += SaveSalesDocument_Click;
+                PrepareModernWindow(Window, () => { save.Click -= SaveSalesDocument_Click; Window = null; LineGrid = null; Totals = null; return null; });
                 Window.ShowDialog();
             }
             catch (Exception ex) { CorelHost.Message(ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None); }
@@ -148,7 +148,7 @@ namespace VallaBex.Addin
             else _salesDocument.refreshLineTotals();
         }
 
-        private void SaveConnectorInvoice(object sender, RoutedEventArgs e)
+        private void SaveSalesDocument_Click(object sender, RoutedEventArgs e)
         {
             _salesDocument.OnSaveClick(sender, e);
         }
