@@ -58,7 +58,7 @@ namespace VallaBex.Addin {
 	sealed class BrisaRaCustomizableText { public Guid Id { get; set; } public string Name { get; set; } public int SortOrder { get; set; } }
 
 	sealed class BrisaRaProductConfigurationData { public List<BrisaRaCustomizableAttribute> Attributes { get; set; } public List<BrisaRaCustomizableText> Texts { get; set; } public ProductPricingUnit PricingUnit { get; set; } public ProductCostControl CostControl { get; set; } }
-	// Yalnız ProductCostEngine'e aktarılır (ürün maliyeti; products-documents).
+	// Yalnız ProductCostEngine'e aktarılır (ürün maliyeti).
 	sealed class ProductPricingUnit { }
 	sealed class ProductCostControl { public string CurrencyCode { get; set; } public decimal UnitPrice { get; set; } public decimal MinimumQuantity { get; set; } }
 

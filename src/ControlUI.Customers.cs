@@ -197,8 +197,7 @@ namespace VallaBex.Addin
                 if (detailsVersion == _customerDetailsVersion)
                     BrisaRaStatusText.Text = customer.Name + " verileri alınamadı: " + ex.Message;
             }
-
-}
+        }
 
         static string PageText<T>(BrisaRaPage<T> page)
         {

@@ -64,7 +64,7 @@ namespace VallaBex.Addin
             }
             internal string SerializeLines()
             {
-                var serialized = new JavaScriptSerializer().Serialize(lines.Select(line => new
+                return new JavaScriptSerializer().Serialize(lines.Select(line => new
                 {
                     productId = line.Product.ProductId,
                     quantity = line.Quantity,
@@ -72,7 +72,6 @@ namespace VallaBex.Addin
                     discountPercent = line.DiscountPercent,
                     description = line.Description
                 }));
-                return serialized;
             }
         }
 
@@ -215,11 +214,11 @@ namespace VallaBex.Addin
 
         private class ContainingShapeScope
         {
-            public Corel.Interop.VGCore.Shape p;
+            public Corel.Interop.VGCore.Shape shape;
             public ObralorPourScope scope;
             internal bool IsContainer(Corel.Interop.VGCore.Shape other)
             {
-                return Math.Abs(other.Curve.Area) > Math.Abs(p.Curve.Area) && scope.owner.ObralorInsidePercent(other, p) > 33;
+                return Math.Abs(other.Curve.Area) > Math.Abs(shape.Curve.Area) && scope.owner.ObralorInsidePercent(other, shape) > 33;
             }
         }
 
@@ -336,7 +335,7 @@ namespace VallaBex.Addin
             }
             internal void OnSortChanged(object sender, SelectionChangedEventArgs e)
             {
-                var sortIndex = sort.SelectedIndex; owner.SortObralorPours(pours, originals, sortIndex);
+                owner.SortObralorPours(pours, originals, sort.SelectedIndex);
             }
             internal void AddToLists(UIElement element, int row)
             {

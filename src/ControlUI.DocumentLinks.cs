@@ -527,8 +527,8 @@ namespace VallaBex.Addin
         // "Detay" 10'da en ayrıntılı, 1'de en yuvarlak.
         internal static double DetailToSimplifyMm(double detail)
         {
-            double clamped = Math.Max(1.0, Math.Min(DtfCutMarginMm, detail));
-            double t = (clamped - 1.0) / (DtfCutMarginMm - 1.0);
+            double clamped = Math.Max(1.0, Math.Min(10.0, detail));
+            double t = (clamped - 1.0) / (10.0 - 1.0);
             return 0.5 * Math.Pow(0.04, t);
         }
 

@@ -427,8 +427,7 @@ namespace VallaBex.Addin
             try
             {
                 EnsureActiveDocument();
-                dynamic activeDocument = _corelApplication.ActiveDocument;
-                string path = activeDocument.FullFileName as string;
+                string path = _corelApplication.ActiveDocument.FullFileName;
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new InvalidOperationException("Önce açık tasarım dosyasını kaydedin.");
                 if (!_apiSettings.IsCloudStorageConfigured)
                 {

@@ -319,7 +319,7 @@ namespace VallaBex.Addin
                         "   •   Saydamlık grubu: " + report.TransparencyGroups +
                         (report.BlendModes.Count > 0 ? "   •   Karışım: " + string.Join(", ", report.BlendModes) : ""),
                     TextWrapping = System.Windows.TextWrapping.Wrap,
-                    Margin = new System.Windows.Thickness(0, 0, 0, DtfCutMarginMm)
+                    Margin = new System.Windows.Thickness(0, 0, 0, 10)
                 });
                 body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Bulgular", FontWeight = System.Windows.FontWeights.SemiBold, Margin = new System.Windows.Thickness(0, 0, 0, 4) });
                 foreach (var issue in report.Issues)
@@ -360,14 +360,14 @@ namespace VallaBex.Addin
             };
             var openPlain = makeButton("Olduğu gibi aç", "Dosyayı Corel'in kendi içe aktarmasıyla açar.");
             var openRepaired = makeButton("Onar ve aç", "Xref ve nesne akışlarını yeniden yazarak onarılmış bir kopya üretir ve açar (içerik değişmez).");
-            var cls = makeButton("Yazıları eğriye çevirerek aç", gs == null ? "Ghostscript kurulu değil." : "Ghostscript ile yazılar eğriye çevrilir (metin düzenlenemez, görünüm sabit).");
+            var openCurves = makeButton("Yazıları eğriye çevirerek aç", gs == null ? "Ghostscript kurulu değil." : "Ghostscript ile yazılar eğriye çevrilir (metin düzenlenemez, görünüm sabit).");
             var flatten = makeButton("Eğriye çevir + düzleştir", gs == null ? "Ghostscript kurulu değil." : "Yazılar eğriye çevrilir; saydamlık, gölge ve karışım modları düzleştirilir.");
             var installFonts = makeButton("Eksik fontları kur", "Gömülü olmayan fontları Google Fonts'tan indirip kurar (Corel yeniden başlatılabilir).");
             var close = new System.Windows.Controls.Button { Content = "Kapat", Height = 38, Width = 90, IsCancel = true, Margin = new System.Windows.Thickness(0, 0, 0, 8) };
             buttons.Children.Add(close);
 
             openRepaired.IsEnabled = report != null && !report.Encrypted;
-            cls.IsEnabled = flatten.IsEnabled = gs != null;
+            openCurves.IsEnabled = flatten.IsEnabled = gs != null;
             installFonts.IsEnabled = report != null && report.MissingFonts.Count > 0;
             if (gs == null)
             {
@@ -462,7 +462,7 @@ namespace VallaBex.Addin
             };
             openPlain.Click += (s, a) => OpenPdfInCorel(path, status);
             openRepaired.Click += async (s, a) => await produce("-onarilmis", "repair");
-            cls.Click += async (s, a) => await produce("-egri", "curves");
+            openCurves.Click += async (s, a) => await produce("-egri", "curves");
             flatten.Click += async (s, a) => await produce("-egri-duzlestirilmis", "flatten");
             installFonts.Click += async (s, a) =>
             {

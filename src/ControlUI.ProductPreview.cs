@@ -447,8 +447,7 @@ namespace VallaBex.Addin
 
             internal void ShowReplacement(string path)
             {
-                Border border = replacementPreview;
-                object child;
+                UIElement child;
                 if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
                 {
                     child = new TextBlock
@@ -467,7 +466,7 @@ namespace VallaBex.Addin
                         Stretch = Stretch.Uniform
                     };
                 }
-                border.Child = (UIElement)child;
+                replacementPreview.Child = child;
             }
 
             internal void ChangeImage_Click(object sender, RoutedEventArgs e)

@@ -90,7 +90,7 @@ namespace VallaBex.Addin
                 _salesDocument.save = save;
                 var root = new DockPanel(); DockPanel.SetDock(save, Dock.Bottom); root.Children.Add(save);
                 var body = new StackPanel { Margin = new Thickness(12) };
-                body.Children.Add(form); body.Children.Add(new TextBlock { Text = "Fatura satırları", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, DtfCutMarginMm, 0, 0) }); body.Children.Add(LineGrid); body.Children.Add(lineActions); body.Children.Add(Totals); body.Children.Add(narrationPanel);
+                body.Children.Add(form); body.Children.Add(new TextBlock { Text = "Fatura satırları", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) }); body.Children.Add(LineGrid); body.Children.Add(lineActions); body.Children.Add(Totals); body.Children.Add(narrationPanel);
                 root.Children.Add(new ScrollViewer { Content = body });
                 Window = new Window { Title = title + " · " + customer.Name, Width = 820, Height = 760, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = root };
                 addLine.Click += (sd, ev) => {

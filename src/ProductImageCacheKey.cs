@@ -17,11 +17,11 @@ namespace VallaBex.Addin
 
         public string FileName(Guid company, Guid product, string url)
         {
-            string product_key = company.ToString("N") + product.ToString("N");
+            string productKey = company.ToString("N") + product.ToString("N");
             string revision;
-            _revisions.TryGetValue(product_key, out revision);
+            _revisions.TryGetValue(productKey, out revision);
             using (SHA256 sha = SHA256.Create())
-                return product_key + "-" + BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url + "|" + revision + "|" + Format))).Replace("-", "") + ".img";
+                return productKey + "-" + BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url + "|" + revision + "|" + Format))).Replace("-", "") + ".img";
         }
     }
 }

@@ -55,8 +55,7 @@ namespace VallaBex.Addin
                 var parts = fullFile.Substring(prefix.Length).Split(Path.DirectorySeparatorChar);
                 if (parts.Length != 4) continue;
                 Guid.TryParseExact(parts[0], "N", out Guid company); Guid.TryParseExact(parts[1], "N", out Guid customer); Guid.TryParseExact(parts[2], "N", out Guid product);
-                var link = new DesignDocumentLink { CompanyId = company, CustomerId = customer, ProductId = product, CompanyFolder = parts[0], CustomerFolder = parts[1], ProductFolder = parts[2] };
-                return link;
+                return new DesignDocumentLink { CompanyId = company, CustomerId = customer, ProductId = product, CompanyFolder = parts[0], CustomerFolder = parts[1], ProductFolder = parts[2] };
             }
             return null;
         }
