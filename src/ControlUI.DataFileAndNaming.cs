@@ -195,10 +195,10 @@ public partial class ControlUI
             var totalBox = fields.Add("total", "Etiket sayısı (dosyadan)", "0", 0, 4);
             var kind = new ComboBox { Height = 30, Margin = new Thickness(0,3,0,3) };
             foreach (var text in new[] { "Code 128 (Libre Barcode 128)", "Code 39 (Libre Barcode 39)", "EAN-13 (12-13 haneli değer)", "Düz metin (yazı tipine dokunma)" }) kind.Items.Add(text);
-            kind.SelectedIndex = fields.Saved.TryGetValue("dat.kind", out var s1) && int.TryParse(s1, out var k1) && k1 >= 0 && k1 < 4 ? k1 : 0;
+            kind.SelectedIndex = fields.Saved.TryGetValue("dat.kind", out var savedKind) && int.TryParse(savedKind, out var kindIndex) && kindIndex >= 0 && kindIndex < 4 ? kindIndex : 0;
             var eccBox = new ComboBox { Height = 30, Margin = new Thickness(0,3,0,3) };
             foreach (var text in new[] { "L (düşük)", "M (orta)", "Q (yüksek)", "H (en yüksek)" }) eccBox.Items.Add(text);
-            eccBox.SelectedIndex = fields.Saved.TryGetValue("dat.ecc", out var s2) && int.TryParse(s2, out var k2) && k2 >= 0 && k2 < 4 ? k2 : 1;
+            eccBox.SelectedIndex = fields.Saved.TryGetValue("dat.ecc", out var savedEcc) && int.TryParse(savedEcc, out var eccIndex) && eccIndex >= 0 && eccIndex < 4 ? eccIndex : 1;
             while (fields.Grid.RowDefinitions.Count <= 8) fields.Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var kindLabel = new TextBlock { Text = "Barkod türü (#)", VerticalAlignment = VerticalAlignment.Center }; Grid.SetRow(kindLabel, 6); Grid.SetColumn(kindLabel, 0); Grid.SetRow(kind, 6); Grid.SetColumn(kind, 1);
             var eccLabel = new TextBlock { Text = "QR hata düzeltme ($)", VerticalAlignment = VerticalAlignment.Center }; Grid.SetRow(eccLabel, 7); Grid.SetColumn(eccLabel, 0); Grid.SetRow(eccBox, 7); Grid.SetColumn(eccBox, 1);
