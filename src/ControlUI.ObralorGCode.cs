@@ -199,8 +199,8 @@ namespace VallaBex.Addin
         private List<ObralorPath> PrepareObralorPaths(IList<Shape> pours, ObralorV5Settings settings)
         {
             ObralorPreparation preparation = new ObralorPreparation { Tabla = settings };
-            var @out = new List<ObralorPath>();
-            var temp = new List<Tuple<Shape, ObralorLabelRecord>>();
+            var paths = new List<ObralorPath>();
+            var rootLabels = new List<Tuple<Shape, ObralorLabelRecord>>();
             var owned = new List<Shape>();
             Document document = _corelApplication.ActiveDocument;
             cdrUnit oldUnit = document.Unit;
@@ -242,14 +242,14 @@ namespace VallaBex.Addin
                     {
                         var record = pair.Value;
                         if (record.Ana != "0") continue;
-                        temp.Add(Tuple.Create(pair.Key, record));
+                        rootLabels.Add(Tuple.Create(pair.Key, record));
                     }
                 }
 
                 ObralorCalculation.CalculateLabels(preparation.Etiket);
                 foreach (Shape pour in pours)
                 {
-                    var owner = temp.Where(item => item.Item1.LeftX < pour.RightX && item.Item1.RightX > pour.LeftX && item.Item1.BottomY < pour.TopY && item.Item1.TopY > pour.BottomY).ToList();
+                    var owner = rootLabels.Where(item => item.Item1.LeftX < pour.RightX && item.Item1.RightX > pour.LeftX && item.Item1.BottomY < pour.TopY && item.Item1.TopY > pour.BottomY).ToList();
                     if (owner.Count != 1) throw new InvalidOperationException("Döküm nesnesi tek bir etiket alanına bağlanamadı: " + ShapeKey(pour) + " (" + owner.Count + " eşleşme)");
                     ObralorLabelRecord record = owner[0].Item2;
                     var leaves = new List<Shape>(); AddLeafShapes(pour, leaves); double totalArea = 0;
@@ -266,22 +266,22 @@ namespace VallaBex.Addin
                             Node node = copy.Curve.Nodes[i];
                             path.Points.Add(new ObralorPoint { X = node.PositionX, Y = node.PositionY, IsEnding = node.IsEnding, DistanceFromPrevious = i == 1 ? 0 : node.GetDistanceFrom(copy.Curve.Nodes[i - 1]) });
                         }
-                        @out.Add(path); totalArea += path.Area;
+                        paths.Add(path); totalArea += path.Area;
                     }
                     preparation.Dokum.Add(new ObralorPourRecord { Kendi = ShapeKey(pour), Etiket = record.Kendi, Alan = totalArea });
                 }
 
                 ObralorCalculation.CalculateCoefficients(preparation.Etiket, preparation.Dokum);
-                foreach (var root in temp)
+                foreach (var root in rootLabels)
                     foreach (var record in preparation.Dokum.Where(p => p.Etiket == root.Item2.Kendi))
-                        foreach (var path in @out.Where(p => p.GroupId == record.Kendi)) path.Coefficient = root.Item2.ObralorKatsayi;
+                        foreach (var path in paths.Where(p => p.GroupId == record.Kendi)) path.Coefficient = root.Item2.ObralorKatsayi;
                 ObralorPourRecord firstPour = preparation.Dokum.FirstOrDefault();
                 if (firstPour == null) throw new InvalidOperationException("Döküm nesnesi seçilmedi.");
                 settings.CylinderHeight = settings.ManualCylinderHeight > 0 ? settings.ManualCylinderHeight
                     : Math.Round(preparation.Etiket.First(l => l.Kendi == firstPour.Etiket).SY, 2, MidpointRounding.ToEven);
                 Directory.CreateDirectory(Path.Combine(_dataDirectory, "Obralor"));
                 File.WriteAllText(Path.Combine(_dataDirectory, "Obralor", "last-calculation.json"), new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(preparation));
-                return @out;
+                return paths;
             }
             finally
             {

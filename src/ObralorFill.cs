@@ -32,14 +32,14 @@ namespace VallaBex.Addin
             var byId = labels.ToDictionary(r => r.Kendi);
             var visiting = new HashSet<string>();
             var completed = new HashSet<string>();
-            double Bsf(ObralorLabelRecord r)
+            double RealArea(ObralorLabelRecord r)
             {
                 if (completed.Contains(r.Kendi)) return r.GercekAlan;
                 if (!visiting.Add(r.Kendi))
                     throw new InvalidOperationException("Etiket alanlarında döngüsel üst/alt ilişkisi var.");
                 if (r.Ana != "0" && !byId.ContainsKey(r.Ana))
                     throw new InvalidOperationException("Etiket üst alanı bulunamadı: " + r.Ana);
-                r.GercekAlan = r.Alan - labels.Where(child => child.Ana == r.Kendi).Sum(Bsf);
+                r.GercekAlan = r.Alan - labels.Where(child => child.Ana == r.Kendi).Sum(RealArea);
                 if (double.IsNaN(r.GercekAlan) || double.IsInfinity(r.GercekAlan) || r.GercekAlan <= 0)
                     throw new InvalidOperationException("Geçersiz etiket alan ilişkisi: " + r.SourceId);
                 visiting.Remove(r.Kendi);
@@ -48,7 +48,7 @@ namespace VallaBex.Addin
             }
             foreach (var label in labels)
             {
-                Bsf(label);
+                RealArea(label);
                 if (label.Ana == "0")
                 {
                     label.Hacim = label.GercekAlan * label.Kalinlik - label.Cevre * (label.Kalinlik / 1.25);
