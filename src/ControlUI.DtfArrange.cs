@@ -302,7 +302,7 @@ namespace VallaBex.Addin
                 int slotCountOut = mode == "sheet" ? result.Batches.Count + (result.Batches.Count % 2) : result.Batches.Count;
                 string status = items.Count + " tasarım, " + result.Placements.Count + " adet yerleşti • sayfa "
                     + filmWidth.ToString("0.##", CultureInfo.CurrentCulture) + " × " + pageLength.ToString("0.#", CultureInfo.CurrentCulture)
-                    + " mm (" + (pageLength / DtfFrameMaxMm).ToString("0.###", CultureInfo.CurrentCulture) + " mt)";
+                    + " mm (" + (pageLength / 1000.0).ToString("0.###", CultureInfo.CurrentCulture) + " mt)";
                 if (mode == "frame") status += " • " + result.Batches.Count + " çerçeve";
                 if (mode == "sheet") status += " • " + slotCountOut + " tabaka (" + (slotCountOut / 2) + " bant)";
                 if (nest && result.UsedRowFallback) status += "\nSınır kutusu satır düzeni yuvalamadan kısa çıktığı için o kullanıldı.";

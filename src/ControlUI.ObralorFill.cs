@@ -228,7 +228,7 @@ namespace VallaBex.Addin
 
         private static double GramsFromZ(double z, double density)
         {
-            return z * 8.0 * 8.0 * Math.PI * 2.0 * density / DtfFrameMaxMm;
+            return z * 8.0 * 8.0 * Math.PI * 2.0 * density / 1000.0;
         }
 
         // ---------- Ayarlar ----------
@@ -365,7 +365,7 @@ namespace VallaBex.Addin
                         "Etiketin kapalı dış hattı okunamadı (kesim çizgisi ya da kapalı eğri gerekir).");
                 // Köşe denetimi: keskin köşe varsa kullanıcıdan yarıçap alınıp seçime
                 // uygulanıyor, ardından bölgeler yeniden okunuyor.
-                var sharp = ObralorFillEngine.SharpCorners(regions, 0.3, 45);
+                var sharp = ObralorFillEngine.SharpCorners(regions, ObralorFillEngine.CornerEdgeMm, ObralorFillEngine.CornerAngleDeg);
                 if (sharp.Count > 0)
                 {
                     double radius;
@@ -378,7 +378,7 @@ namespace VallaBex.Addin
                     }
                     int filleted = ApplyFilletToSelection(selection, radius);
                     regions = ExtractNestRegions(outer, unitMm, out info);
-                    var remaining = ObralorFillEngine.SharpCorners(regions, 0.3, 45).Count;
+                    var remaining = ObralorFillEngine.SharpCorners(regions, ObralorFillEngine.CornerEdgeMm, ObralorFillEngine.CornerAngleDeg).Count;
                     ObralorFillStatusText.Text = filleted.ToString() + " dış hat nesnesine " + F2(radius) +
                         " mm yarıçap verildi" + (remaining > 0 ? "; " + remaining.ToString() + " köşe hâlâ keskin (yarıçap kenar uzunluğundan büyük olabilir)." : ".");
                 }
@@ -423,7 +423,7 @@ namespace VallaBex.Addin
                         shape.Fill.ApplyNoFill();
                         shape.Outline.Color = dropColor;
                         shape.Outline.Width = FromMillimeters(0.1);
-                        shape.Name = "DV6 obralor " + counter.ToString() + " ø" + d.Diameter.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+                        shape.Name = ObralorFillNamePrefix + "obralor " + counter.ToString() + " ø" + d.Diameter.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
                         createdSelection.Add(shape);
                     }
                     int lineCounter = 0;
@@ -438,7 +438,7 @@ namespace VallaBex.Addin
                         shape.Fill.ApplyNoFill();
                         shape.Outline.Color = lineColor;
                         shape.Outline.Width = FromMillimeters(ln.Width);
-                        shape.Name = "DV6 cizgi " + lineCounter.ToString() + " w" + ln.Width.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                        shape.Name = ObralorFillNamePrefix + "cizgi " + lineCounter.ToString() + " w" + ln.Width.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                         createdSelection.Add(shape);
                     }
                     _obralorFillCreatedIds.Clear();

@@ -184,8 +184,8 @@ namespace VallaBex.Addin
                 }
 
                 Shape seed = doc.SelectionRange.Count == 1 ? doc.SelectionRange.Shapes.First : null;
-                double width = DtfCutMarginMm;
-                double height = DtfCutMarginMm;
+                double width = 10.0;
+                double height = 10.0;
                 int[] startCmyk = new int[4];
                 if (seed != null)
                 {
@@ -196,7 +196,7 @@ namespace VallaBex.Addin
                         throw new InvalidOperationException("Seçili nesne tek renk dolgulu olmalıdır.");
                     }
                     Corel.Interop.VGCore.Color color = seed.Fill.UniformColor.GetCopy();
-                    ((IVGColor)color).ConvertTo(cdrColorType.cdrColorCMYK, doc.ColorContext, doc.ColorContext);
+                    color.ConvertTo(cdrColorType.cdrColorCMYK, doc.ColorContext, doc.ColorContext);
                     startCmyk = new[] { color.CMYKCyan, color.CMYKMagenta, color.CMYKYellow, color.CMYKBlack };
                 }
                 else
