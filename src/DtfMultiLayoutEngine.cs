@@ -176,22 +176,22 @@ namespace VallaBex.Addin
                 && !(s.SingleBatchUpToMm > 0 && contentH + 2 * verticalInset <= s.SingleBatchUpToMm))
                 limit = Math.Max(s.MaxBatchLengthMm, 1) - 2 * verticalInset;
             var chunks = new List<List<RowInfo>>();
-            var cq = new List<RowInfo>();
-            double cqUsed = 0;
+            var chunk = new List<RowInfo>();
+            double chunkUsed = 0;
             foreach (var row in rowsList)
             {
-                double need = row.Height + (cq.Count == 0 ? 0 : s.GapMm);
-                if (cq.Count > 0 && cqUsed + need > limit + 1e-9)
+                double need = row.Height + (chunk.Count == 0 ? 0 : s.GapMm);
+                if (chunk.Count > 0 && chunkUsed + need > limit + 1e-9)
                 {
-                    chunks.Add(cq);
-                    cq = new List<RowInfo>();
-                    cqUsed = 0;
+                    chunks.Add(chunk);
+                    chunk = new List<RowInfo>();
+                    chunkUsed = 0;
                     need = row.Height;
                 }
-                cq.Add(row);
-                cqUsed += need;
+                chunk.Add(row);
+                chunkUsed += need;
             }
-            if (cq.Count > 0) chunks.Add(cq);
+            if (chunk.Count > 0) chunks.Add(chunk);
 
             // Satırlar dilimin üstünden aşağı doğru dizilir (dilim-yerel koordinat).
             foreach (var rows in chunks)

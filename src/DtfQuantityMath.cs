@@ -15,8 +15,7 @@ namespace VallaBex.Addin
             var baseLayout = DtfLayoutResult.Calculate(widthMm, heightMm, usableWidthMm, gapMm, 1);
             if (!allowRotate)
             {
-                int c = (int)Math.Floor((usableWidthMm + gapMm) / (widthMm + gapMm));
-                columns = Math.Max(0, c);
+                columns = Math.Max(0, (int)Math.Floor((usableWidthMm + gapMm) / (widthMm + gapMm)));
                 itemHeightMm = heightMm;
                 return;
             }

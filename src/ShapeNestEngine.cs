@@ -157,7 +157,7 @@ namespace VallaBex.Addin
         {
             return ((long)r.Placements.Count << 40)
                    - ((long)r.UsedTopRow << 20)
-                   + Math.Min((long)r.UsedCells, 0xFFFFF);
+                   + Math.Min(r.UsedCells, 0xFFFFF);
         }
 
         /// <summary>
@@ -721,9 +721,9 @@ namespace VallaBex.Addin
                     int runStart = -1;
                     for (int x = 0; x <= Width; x++)
                     {
-                        bool free = x < Width && Get(x, y);
-                        if (free && runStart < 0) runStart = x;
-                        if (!free && runStart >= 0)
+                        bool set = x < Width && Get(x, y);
+                        if (set && runStart < 0) runStart = x;
+                        if (!set && runStart >= 0)
                         {
                             if (x - runStart > length)
                             {
