@@ -152,7 +152,7 @@ namespace VallaBex.Addin
                 List<Shape> sources = new List<Shape>();
                 double pageLength = result.LengthMm;
 
-                ((IVGDocument)document).BeginCommandGroup(mode == "free" ? "DTF Firesiz Diz" : mode == "frame" ? "DTF Kesim Çizgisi ile Diz" : "DTF Tabakalayarak Diz");
+                document.BeginCommandGroup(mode == "free" ? "DTF Firesiz Diz" : mode == "frame" ? "DTF Kesim Çizgisi ile Diz" : "DTF Tabakalayarak Diz");
                 try
                 {
                     Dictionary<int, Shape> itemSource = new Dictionary<int, Shape>();
@@ -283,7 +283,7 @@ namespace VallaBex.Addin
                         try { h.Shape.Delete(); } catch { }
                     }
 
-                    document.ActivePage.SetSize(FromMillimeters(mode == "sheet" ? filmWidth : filmWidth), FromMillimeters(pageLength));
+                    document.ActivePage.SetSize(FromMillimeters(filmWidth), FromMillimeters(pageLength));
                     Shape group = created.Count > 1 ? created.Group() : created.Shapes[1];
                     try { group.Name = mode == "free" ? "DTF Dizim" : mode == "frame" ? "DTF Kesim Çizgili Dizim" : "DTF Tabakalı Dizim"; } catch { }
                     group.SetPositionEx(cdrReferencePoint.cdrCenter, document.ActivePage.CenterX, document.ActivePage.CenterY);

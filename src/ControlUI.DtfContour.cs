@@ -79,7 +79,7 @@ namespace VallaBex.Addin
                         catch (Exception error)
                         {
                             traceErrors.Add(error.Message);
-                            return (ContourResult)null;
+                            return null;
                         }
                     })
                     .ToList());
