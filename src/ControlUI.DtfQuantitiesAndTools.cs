@@ -283,7 +283,7 @@ namespace VallaBex.Addin
                 {
                     try
                     {
-                        var probe = shape.SizeWidth;
+                        _ = shape.SizeWidth;
                         range.Add(shape);
                     }
                     catch { }
@@ -796,10 +796,9 @@ namespace VallaBex.Addin
                     continue;
                 }
                 _builtInFieldDefaults[name] = box.Text ?? string.Empty;
-                string captured = name;
                 box.MouseDoubleClick += (s, e) =>
                 {
-                    OpenFieldDefaultEditor(captured);
+                    OpenFieldDefaultEditor(name);
                     e.Handled = true;
                 };
                 var tip = box.ToolTip as string;

@@ -189,7 +189,6 @@ namespace VallaBex.Addin
             StackPanel arrows = new StackPanel { Width = 26 };
             foreach (int direction in new[] { -1, 1 })
             {
-                int dir = direction;
                 Button button = new Button
                 {
                     Content = direction < 0 ? "^" : "v",
@@ -199,7 +198,7 @@ namespace VallaBex.Addin
                     Margin = new Thickness(0, 0, 0, 2),
                     FontSize = 12
                 };
-                button.Click += (s, e) => MoveObralorListItem(list, dir);
+                button.Click += (s, e) => MoveObralorListItem(list, direction);
                 arrows.Children.Add(button);
             }
             DockPanel.SetDock(arrows, Dock.Right);

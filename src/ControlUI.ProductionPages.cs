@@ -107,7 +107,7 @@ namespace VallaBex.Addin
                 List<Shape> sourceShapes = new List<Shape>();
                 foreach (Shape item in (casting ? selection : cutContours).Shapes)
                 {
-                    sourceShapes.Add(((IVGShape)item).Duplicate(0, 0));
+                    sourceShapes.Add(item.Duplicate(0, 0));
                 }
 
                 Page page = document.InsertPages(1, false, originalPage.Index);
@@ -134,7 +134,7 @@ namespace VallaBex.Addin
                 {
                     moved.CreateSelection();
                     moved.UngroupAll();
-                    ShapeRange printShapes = ((IVGShapes)page.ActiveLayer.Shapes).FindShapes(null, cdrShapeType.cdrNoShape, true, "@colors.find('CutContour') or ((@outline.width = {0.4 mm} or @outline.width = {0.2 mm}) and (@outline.color = 'Black'))");
+                    ShapeRange printShapes = page.ActiveLayer.Shapes.FindShapes(null, cdrShapeType.cdrNoShape, true, "@colors.find('CutContour') or ((@outline.width = {0.4 mm} or @outline.width = {0.2 mm}) and (@outline.color = 'Black'))");
                     page.ActiveLayer.Shapes.All().CreateSelection();
                     printShapes.RemoveFromSelection();
                     if (_corelApplication.ActiveSelectionRange.Count > 0)
@@ -146,7 +146,7 @@ namespace VallaBex.Addin
                 }
                 else
                 {
-                    Shape cutRectangle = ((IVGLayer)page.ActiveLayer).CreateRectangle(printableLeft, printableTop, printableRight, printableBottom);
+                    Shape cutRectangle = page.ActiveLayer.CreateRectangle(printableLeft, printableTop, printableRight, printableBottom);
                     cutRectangle.CenterX = page.CenterX;
                     cutRectangle.CenterY = page.CenterY;
                     moved.Add(cutRectangle);
@@ -276,13 +276,13 @@ namespace VallaBex.Addin
                                     int k = ClampCmyk(startCmyk[3] + m3 * step[3]);
                                     double x = cardX + m0 * (swatchWidth + cardGap);
                                     double yBottom = cardTopY - m1 * (swatchHeight + cardGap);
-                                    Shape shape = ((IVGLayer)doc.ActiveLayer).CreateRectangle2(x, yBottom - swatchHeight, swatchWidth, swatchHeight);
+                                    Shape shape = doc.ActiveLayer.CreateRectangle2(x, yBottom - swatchHeight, swatchWidth, swatchHeight);
                                     shape.Fill.ApplyUniformFill(_corelApplication.CreateCMYKColor(c, m, y, k));
                                     shape.Outline.SetNoOutline();
                                     createdRange.Add(shape);
                                     if (printValues)
                                     {
-                                        Shape text = ((IVGLayer)doc.ActiveLayer).CreateArtisticText(x + swatchWidth / 2, yBottom - swatchHeight + 0.5 * toDoc, c + "," + m + "," + y + "," + k);
+                                        Shape text = doc.ActiveLayer.CreateArtisticText(x + swatchWidth / 2, yBottom - swatchHeight + 0.5 * toDoc, c + "," + m + "," + y + "," + k);
                                         text.Text.Story.Font = "Arial";
                                         text.Text.Story.Size = 2f;
                                         text.Text.Story.Alignment = cdrAlignment.cdrCenterAlignment;
