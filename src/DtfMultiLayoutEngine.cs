@@ -58,12 +58,12 @@ namespace VallaBex.Addin
         {
             var result = new DtfMultiResult { UsedRowFallback = fallback };
             foreach (var kv in plan.Unplaced) result.Unplaced[kv.Key] = kv.Value;
-            double totalLen = plan.TotalLength, baseB = 0;
+            double totalLen = plan.TotalLength, lengthBefore = 0;
             result.LengthMm = totalLen;
             for (int bi = 0; bi < plan.Batches.Count; bi++)
             {
                 var b = plan.Batches[bi];
-                double bottom = totalLen - baseB - b.Length;        // y-AYNALI
+                double bottom = totalLen - lengthBefore - b.Length;        // y-AYNALI
                 result.Batches.Add(new DtfBatch { BottomMm = bottom, LengthMm = b.Length });
                 result.Rows += b.Rows;
                 foreach (var pl in b.Placements)
@@ -78,7 +78,7 @@ namespace VallaBex.Addin
                         BoxWidth = pl.BoxWidth, BoxHeight = pl.BoxHeight
                     });
                 }
-                baseB += b.Length;
+                lengthBefore += b.Length;
             }
             return result;
         }
