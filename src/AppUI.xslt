@@ -1,7 +1,7 @@
 <?xml version="1.0" encoding="utf-8"?>
 <!-- CorelDRAW reads this file from the add-in's folder (Addons\VallaBex) and adds the VallaBex docker:
      a WPF item hosting VallaBex.Addin.ControlUI, inside the docker whose guid is DockerGuid
-     (src/VallaBex/ControlUI.xaml.cs), which ShowDocker opens, and the check button that shows it
+     (src/ControlUI.BaskiNestPicker.cs), which ShowDocker opens, and the check button that shows it
      (UserUI.xslt puts it at the end of Window > Dockers). -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:frmwrk="Corel Framework Data">
   <xsl:output method="xml" encoding="UTF-8" indent="yes"/>
