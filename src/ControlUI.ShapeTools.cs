@@ -579,7 +579,7 @@ namespace VallaBex.Addin
 					foreach (Shape item in sources)
 					{
 						var referenceColor = item.Fill.Type == cdrFillType.cdrUniformFill ? item.Fill.UniformColor.GetCopy() : _corelApplication.CreateCMYKColor(0,0,0,0);
-						var contour = ((IVGShape)item).CreateContour(cdrContourDirection.cdrContourOutside, margin, 1, cdrFountainFillBlendType.cdrDirectFountainFillBlend, referenceColor, referenceColor, referenceColor, 0, 0, cdrContourEndCapType.cdrContourRoundCap, cdrContourCornerType.cdrContourCornerRound, 15.0).Separate().Shapes.First;
+						var contour = item.CreateContour(cdrContourDirection.cdrContourOutside, margin, 1, cdrFountainFillBlendType.cdrDirectFountainFillBlend, referenceColor, referenceColor, referenceColor, 0, 0, cdrContourEndCapType.cdrContourRoundCap, cdrContourCornerType.cdrContourCornerRound, 15.0).Separate().Shapes.First;
 						contour.Fill.ApplyNoFill();
 						contour.Outline.Color = cutContour;
 						contour.CenterX = item.CenterX;
@@ -662,7 +662,7 @@ namespace VallaBex.Addin
 					int index = 0;
 					foreach (Shape selected in _corelApplication.ActiveSelectionRange.Shapes)
 					{
-						var copy = ((IVGShape)selected).Duplicate(0, 0);
+						var copy = selected.Duplicate(0, 0);
 						var item = new TemporaryMeasurement { Index = ++index, Copy = copy, Name = GetShapeDisplayName(selected) };
 						MeasureTemporaryShape(copy, item);
 						measurements.Add(item);
