@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using MoreButton = System.Windows.Controls.Button;
 
 namespace VallaBex.Addin
 {
@@ -129,14 +128,14 @@ namespace VallaBex.Addin
                 WrapPanel keys = new WrapPanel();
                 foreach (FunctionSnippet snippet in group.Item2)
                 {
-                    MoreButton key = new MoreButton { Content = snippet.Label, ToolTip = snippet.Tip, Margin = new Thickness(2), Padding = new Thickness(6, 2, 6, 2), Focusable = false };
+                    Button key = new Button { Content = snippet.Label, ToolTip = snippet.Tip, Margin = new Thickness(2), Padding = new Thickness(6, 2, 6, 2), Focusable = false };
                     key.Click += (s, e) => InsertFunctionSnippet(formula, snippet);
                     keys.Children.Add(key);
                 }
                 panel.Children.Add(keys);
             }
-            MoreButton ok = new MoreButton { Content = "Kaydet", Width = 90, Height = 32, IsDefault = true, Margin = new Thickness(0, 12, 8, 0) };
-            MoreButton cancel = new MoreButton { Content = "İptal", Width = 90, Height = 32, IsCancel = true, Margin = new Thickness(0, 12, 0, 0) };
+            Button ok = new Button { Content = "Kaydet", Width = 90, Height = 32, IsDefault = true, Margin = new Thickness(0, 12, 8, 0) };
+            Button cancel = new Button { Content = "İptal", Width = 90, Height = 32, IsCancel = true, Margin = new Thickness(0, 12, 0, 0) };
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             buttons.Children.Add(ok);
             buttons.Children.Add(cancel);
@@ -535,7 +534,7 @@ namespace VallaBex.Addin
             public string Label;
             public string GroupLabel;
             public TabItem Tab;
-            public MoreButton Button;
+            public Button Button;
         }
 
         private sealed class TemporaryMeasurement
