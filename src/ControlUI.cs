@@ -187,7 +187,7 @@ namespace VallaBex.Addin {
                 FontSize = 11.5,
                 Foreground = Brushes.Gray,
                 TextWrapping = System.Windows.TextWrapping.Wrap,
-                Margin = new Thickness(0, 0, 0, DtfCutMarginMm)
+                Margin = new Thickness(0, 0, 0, 10)
             });
 
             Action refreshRows = null;
@@ -423,13 +423,13 @@ namespace VallaBex.Addin {
                 body.Children.Add(versions);
                 body.Children.Add(new TextBlock {
                     TextWrapping = System.Windows.TextWrapping.Wrap,
-                    Margin = new Thickness(0, 0, 0, DtfCutMarginMm),
+                    Margin = new Thickness(0, 0, 0, 10),
                     Text = "Şimdi güncellemek ister misiniz? CorelDRAW kapatılır, yeni sürüm kurulur ve CorelDRAW yeniden açılır."
                 });
                 if (dirtyDocuments > 0) {
                     body.Children.Add(new TextBlock {
                         TextWrapping = System.Windows.TextWrapping.Wrap,
-                        Margin = new Thickness(0, 0, 0, DtfCutMarginMm),
+                        Margin = new Thickness(0, 0, 0, 10),
                         Foreground = Brushes.Firebrick,
                         Text = "Kaydedilmemiş " + dirtyDocuments + " belge açık. Güncellemeden önce CorelDRAW kaydetmeyi soracak; isterseniz önce \"Sonra\" deyip belgeleri kaydedin."
                     });
