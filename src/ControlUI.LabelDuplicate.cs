@@ -31,13 +31,13 @@ namespace VallaBex.Addin
             int sheetQty = int.Parse(sheetColumns.Text);
             int sheetRowCount = int.Parse(sheetRows.Text);
             int count = int.Parse(total.Text);
-            double mm = LabelDuplicateEngine.CopyStep(Number(labelStepX.Text), Number(gap.Text));
-            double horizontalMm = LabelDuplicateEngine.CopyStep(Number(labelStepY.Text), Number(gap.Text));
+            double copyXMm = LabelDuplicateEngine.CopyStep(Number(labelStepX.Text), Number(gap.Text));
+            double copyYMm = LabelDuplicateEngine.CopyStep(Number(labelStepY.Text), Number(gap.Text));
             double sheetHorizontalMm = Number(sheetStepX.Text);
             double sheetVerticalMm = Number(sheetStepY.Text);
             Document document = _corelApplication.ActiveDocument;
             double unit = _corelApplication.ConvertUnits(1, cdrUnit.cdrMillimeter, document.Unit);
-            double copyX = mm * unit, copyY = horizontalMm * unit;
+            double copyX = copyXMm * unit, copyY = copyYMm * unit;
             double sheetX = sheetHorizontalMm * unit, sheetY = sheetVerticalMm * unit;
             // VBA's "As Single" progression. Fractional spacing occurs only when
             // creating the next label and frame, not when the next unit is searched.
@@ -62,9 +62,9 @@ namespace VallaBex.Addin
                 {
                     ShapeRange one = _corelApplication.CreateShapeRange();
                     one.Add(selectedShape);
-                    double oneMm, oneHeight;
-                    GetLabelCutSizeMm(one, out oneMm, out oneHeight);
-                    if (Math.Abs(oneMm - Number(labelStepX.Text)) > .051 || Math.Abs(oneHeight - Number(labelStepY.Text)) > .051) throw new InvalidOperationException("Ayrı çoğaltılacak tasarımların CutContour ölçüleri aynı olmalıdır. Farklı ölçülü tasarımları ayrı çalıştırın.");
+                    double oneWidth, oneHeight;
+                    GetLabelCutSizeMm(one, out oneWidth, out oneHeight);
+                    if (Math.Abs(oneWidth - Number(labelStepX.Text)) > .051 || Math.Abs(oneHeight - Number(labelStepY.Text)) > .051) throw new InvalidOperationException("Ayrı çoğaltılacak tasarımların CutContour ölçüleri aynı olmalıdır. Farklı ölçülü tasarımları ayrı çalıştırın.");
                     sources.Add(one);
                 }
             }
@@ -98,7 +98,7 @@ namespace VallaBex.Addin
             double existingLeft = existingShapes.Count > 0 ? existingShapes.LeftX : 0;
             double existingY = existingShapes.Count > 0 ? existingShapes.TopY : 0;
             double existingBottom = existingShapes.Count > 0 ? existingShapes.BottomY : 0;
-            ShapeRange created0 = _corelApplication.CreateShapeRange();
+            ShapeRange finishedGroups = _corelApplication.CreateShapeRange();
             List<Shape> allShapes = new List<Shape>();
             bool commitSucceeded = false;
             document.BeginCommandGroup("Etiket Çoğalt");
@@ -125,8 +125,8 @@ namespace VallaBex.Addin
                     }
                     step = "çerçeveleri oluşturma";
                     {
-                        string sizeCode, sheetCode, extensionCode;
-                        string designCodeForName = TryResolveDesignNaming(out sizeCode, out sheetCode, out extensionCode) ? BaskiPdfBaseName(string.Empty, sheetCode, extensionCode, null) : string.Empty;
+                        string customerName, productName, productCode;
+                        string designCodeForName = TryResolveDesignNaming(out customerName, out productName, out productCode) ? BaskiPdfBaseName(string.Empty, productName, productCode, null) : string.Empty;
                         if (string.IsNullOrWhiteSpace(designCodeForName)) designCodeForName = Path.GetFileNameWithoutExtension(document.Name);
                         for (int columnIndex=0;columnIndex<sheetQty;columnIndex++) for (int rowIndex=0;rowIndex<sheetRowCount;rowIndex++) {
                             double left = groupPart.LeftX + columnIndex * sheetX - frame, bottom = groupPart.TopY - rowIndex * sheetY + frame;
@@ -146,7 +146,7 @@ namespace VallaBex.Addin
                     step = "tasarımı ve çerçeveyi hizalama";
                     frameRange.LeftX = appendHorizontal ? existingX : existingLeft; frameRange.TopY = appendHorizontal ? existingY : existingBottom;
                     groupPart.AlignRangeToShapeRange(cdrAlignType.cdrAlignHCenter, frameRange); groupPart.AlignRangeToShapeRange(cdrAlignType.cdrAlignVCenter, frameRange);
-                    frameRange.AddRange(groupPart); { Shape finished = frameRange.Group(); allShapes.Add(finished); created0.Add(finished); existingX = Math.Max(existingX, finished.RightX); existingLeft = Math.Min(existingLeft, finished.LeftX); existingY = Math.Max(existingY, finished.TopY); existingBottom = Math.Min(existingBottom, finished.BottomY); }
+                    frameRange.AddRange(groupPart); { Shape finished = frameRange.Group(); allShapes.Add(finished); finishedGroups.Add(finished); existingX = Math.Max(existingX, finished.RightX); existingLeft = Math.Min(existingLeft, finished.LeftX); existingY = Math.Max(existingY, finished.TopY); existingBottom = Math.Min(existingBottom, finished.BottomY); }
                 }
 
                 step = "kaynağı kaldırma ve sayfayı düzenleme";
@@ -172,9 +172,9 @@ namespace VallaBex.Addin
                         try { original.Delete(); } catch { }
                     }
                     commitSucceeded = true;
-                    ShapeRange all = document.ActiveLayer.Shapes.All(); document.ActivePage.SetSize(all.SizeWidth + 20 * unit, all.SizeHeight + 20 * unit); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignHCenter); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignVCenter); document.ActivePage.Name = DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) + " - Baski - " + count; created0.CreateSelection(); ToolsStatusText.Text = created + " etiketlik baskı yerleşimi oluşturuldu; sipariş: " + count + " adet.";
+                    ShapeRange all = document.ActiveLayer.Shapes.All(); document.ActivePage.SetSize(all.SizeWidth + 20 * unit, all.SizeHeight + 20 * unit); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignHCenter); all.AlignRangeToPageCenter(cdrAlignType.cdrAlignVCenter); document.ActivePage.Name = DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) + " - Baski - " + count; finishedGroups.CreateSelection(); ToolsStatusText.Text = created + " etiketlik baskı yerleşimi oluşturuldu; sipariş: " + count + " adet.";
                 }
-            catch { if (!commitSucceeded) { foreach (Shape finished in created0.Shapes) { try { finished.UngroupEx(); } catch { } } for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { allShapes[createdIndex].Delete(); } catch { } } } throw; }
+            catch { if (!commitSucceeded) { foreach (Shape finished in finishedGroups.Shapes) { try { finished.UngroupEx(); } catch { } } for (int createdIndex = allShapes.Count - 1; createdIndex >= 0; createdIndex--) { try { allShapes[createdIndex].Delete(); } catch { } } } throw; }
                 finally { document.EndCommandGroup(); _corelApplication.Refresh(); }
             }
             catch (Exception exception) { throw new InvalidOperationException("Etiket Çoğalt (" + step + "): " + exception.Message, exception); }
