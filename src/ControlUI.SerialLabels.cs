@@ -151,7 +151,7 @@ public partial class ControlUI
             var kind = new ComboBox { Height = 30, Margin = new Thickness(0, 3, 0, 3) };
             foreach (string label in new[] { "Code 128 (Libre Barcode 128)", "Code 39 (Libre Barcode 39)", "EAN-13 (12-13 haneli seri)", "Düz metin (yazı tipine dokunma)" })
                 kind.Items.Add(label);
-            kind.SelectedIndex = fields.Saved.TryGetValue("lbl.kind", out string k) && int.TryParse(k, out int ki) && ki is >= 0 and < 4 ? ki : 0;
+            kind.SelectedIndex = fields.Saved.TryGetValue("lbl.kind", out string kindStored) && int.TryParse(kindStored, out int kindIndex) && kindIndex is >= 0 and < 4 ? kindIndex : 0;
             var kindLabel = new TextBlock { Text = "Barkod türü (#)", VerticalAlignment = VerticalAlignment.Center };
             while (fields.Grid.RowDefinitions.Count <= 1) fields.Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(kindLabel, 1); Grid.SetColumn(kindLabel, 0);
@@ -166,7 +166,7 @@ public partial class ControlUI
             var eccBox = new ComboBox { Height = 30, Margin = new Thickness(0, 3, 0, 3) };
             foreach (string label in new[] { "L (düşük)", "M (orta)", "Q (yüksek)", "H (en yüksek)" })
                 eccBox.Items.Add(label);
-            eccBox.SelectedIndex = fields.Saved.TryGetValue("lbl.ecc", out string kp) && int.TryParse(kp, out int kpIndex) && kpIndex is >= 0 and < 4 ? kpIndex : 1;
+            eccBox.SelectedIndex = fields.Saved.TryGetValue("lbl.ecc", out string eccStored) && int.TryParse(eccStored, out int eccIndex) && eccIndex is >= 0 and < 4 ? eccIndex : 1;
             var eccLabel = new TextBlock { Text = "QR hata düzeltme ($)", VerticalAlignment = VerticalAlignment.Center };
             while (fields.Grid.RowDefinitions.Count <= 8) fields.Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(eccLabel, 8); Grid.SetColumn(eccLabel, 0);
