@@ -94,7 +94,7 @@ public partial class ControlUI
             {
                 try
                 {
-                    var serial = ReadSerial(fields, fields.Text("end"), null);
+                    var serial = ReadSerial(fields, fields.Text("end"));
                     var grid = new SheetGridSettings
                     {
                         LabelWidthMm = ParseSerialDouble(fields.Text("size"), "QR boyutu"),
@@ -206,7 +206,7 @@ public partial class ControlUI
                 {
                     int total = ParseSerialInt(fields.Text("total"), "Toplam etiket sayısı");
                     long startForEnd = ParseSerialLong(fields.Text("start"), "Seri başlangıç");
-                    var serial = ReadSerial(fields, (startForEnd + total - 1).ToString(System.Globalization.CultureInfo.InvariantCulture), null);
+                    var serial = ReadSerial(fields, (startForEnd + total - 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     var grid = new SheetGridSettings
                     {
                         LabelWidthMm = ParseSerialDouble(fields.Text("w"), "Etiket eni"),
@@ -255,7 +255,7 @@ public partial class ControlUI
         }
     }
 
-    private static SerialSpec ReadSerial(SerialDialogFields fields, string endText, string unused)
+    private static SerialSpec ReadSerial(SerialDialogFields fields, string endText)
     {
         long start = ParseSerialLong(fields.Text("start"), "Seri başlangıç");
         long end = ParseSerialLong(endText, "Seri bitiş");
