@@ -118,7 +118,7 @@ namespace VallaBex.Addin
                         }
                         else
                         {
-                        ShapeRange replica = ((IVGShapeRange)sourceRange).Duplicate(sheetXIndex * sheetShiftX + qtyIndex * copyX, -sheetYIndex * sheetShiftY - rowIndex * copyY);
+                        ShapeRange replica = sourceRange.Duplicate(sheetXIndex * sheetShiftX + qtyIndex * copyX, -sheetYIndex * sheetShiftY - rowIndex * copyY);
                         foreach (Shape createdShape in replica.Shapes) allShapes.Add(createdShape);
                         if (replica.Count > 1) { Shape grouped = replica.Group(); allShapes.Add(grouped); groupPart.Add(grouped); } else groupPart.AddRange(replica);
                         }

@@ -433,7 +433,7 @@ public partial class ControlUI
                 double xb = originX + x * module;
                 double ya = originY - y * module;
                 double yb = originY - (y + 1) * module;
-                var sub = (IVGSubPath)curve.CreateSubPath(xa, ya);
+                var sub = curve.CreateSubPath(xa, ya);
                 sub.AppendLineSegment(xb, ya);
                 sub.AppendLineSegment(xb, yb);
                 sub.AppendLineSegment(xa, yb);
