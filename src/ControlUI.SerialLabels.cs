@@ -346,7 +346,7 @@ public partial class ControlUI
                     }
                     created.AddRange(design);
                 }
-                if (++done % CustomerPageSize == 0)
+                if (++done % 25 == 0)
                 {
                     ToolsStatusText.Text = title + ": " + done + " / " + slots.Count + "…";
                     await Task.Yield();
