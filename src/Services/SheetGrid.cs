@@ -28,15 +28,15 @@ namespace VallaBex.Addin
             Validate(settings);
 
             var slots = new List<SheetSlot>(settings.TotalLabels);
-            int rowLen = settings.CountX * settings.CountY;
+            int labelsPerSheet = settings.CountX * settings.CountY;
             int pageCap = settings.LabelsPerPage;
 
             for (int i = 0; i < settings.TotalLabels; i++)
             {
                 int page = i / pageCap;
                 int inPage = i % pageCap;
-                int strip = inPage / rowLen;      // sayfa içindeki tabaka sırası
-                int inStrip = inPage % rowLen;
+                int strip = inPage / labelsPerSheet;      // sayfa içindeki tabaka sırası
+                int inStrip = inPage % labelsPerSheet;
                 int sheetRow = strip / settings.SheetsX;
                 int sheetCol = strip % settings.SheetsX;
                 int row = inStrip / settings.CountX;
