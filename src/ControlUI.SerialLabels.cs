@@ -94,7 +94,7 @@ public partial class ControlUI
             {
                 try
                 {
-                    var serial = ReadSerial(fields, fields.Text("end"), null);
+                    var serial = ReadSerial(fields, fields.Text("end"));
                     var grid = new SheetGridSettings
                     {
                         LabelWidthMm = ParseSerialDouble(fields.Text("size"), "QR boyutu"),
@@ -151,7 +151,7 @@ public partial class ControlUI
             var kind = new ComboBox { Height = 30, Margin = new Thickness(0, 3, 0, 3) };
             foreach (string label in new[] { "Code 128 (Libre Barcode 128)", "Code 39 (Libre Barcode 39)", "EAN-13 (12-13 haneli seri)", "Düz metin (yazı tipine dokunma)" })
                 kind.Items.Add(label);
-            kind.SelectedIndex = fields.Saved.TryGetValue("lbl.kind", out string k) && int.TryParse(k, out int ki) && ki is >= 0 and < 4 ? ki : 0;
+            kind.SelectedIndex = fields.Saved.TryGetValue("lbl.kind", out string kindStored) && int.TryParse(kindStored, out int kindIndex) && kindIndex is >= 0 and < 4 ? kindIndex : 0;
             var kindLabel = new TextBlock { Text = "Barkod türü (#)", VerticalAlignment = VerticalAlignment.Center };
             while (fields.Grid.RowDefinitions.Count <= 1) fields.Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(kindLabel, 1); Grid.SetColumn(kindLabel, 0);
@@ -166,7 +166,7 @@ public partial class ControlUI
             var eccBox = new ComboBox { Height = 30, Margin = new Thickness(0, 3, 0, 3) };
             foreach (string label in new[] { "L (düşük)", "M (orta)", "Q (yüksek)", "H (en yüksek)" })
                 eccBox.Items.Add(label);
-            eccBox.SelectedIndex = fields.Saved.TryGetValue("lbl.ecc", out string kp) && int.TryParse(kp, out int kpIndex) && kpIndex is >= 0 and < 4 ? kpIndex : 1;
+            eccBox.SelectedIndex = fields.Saved.TryGetValue("lbl.ecc", out string eccStored) && int.TryParse(eccStored, out int eccIndex) && eccIndex is >= 0 and < 4 ? eccIndex : 1;
             var eccLabel = new TextBlock { Text = "QR hata düzeltme ($)", VerticalAlignment = VerticalAlignment.Center };
             while (fields.Grid.RowDefinitions.Count <= 8) fields.Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(eccLabel, 8); Grid.SetColumn(eccLabel, 0);
@@ -206,7 +206,7 @@ public partial class ControlUI
                 {
                     int total = ParseSerialInt(fields.Text("total"), "Toplam etiket sayısı");
                     long startForEnd = ParseSerialLong(fields.Text("start"), "Seri başlangıç");
-                    var serial = ReadSerial(fields, (startForEnd + total - 1).ToString(System.Globalization.CultureInfo.InvariantCulture), null);
+                    var serial = ReadSerial(fields, (startForEnd + total - 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     var grid = new SheetGridSettings
                     {
                         LabelWidthMm = ParseSerialDouble(fields.Text("w"), "Etiket eni"),
@@ -255,7 +255,7 @@ public partial class ControlUI
         }
     }
 
-    private static SerialSpec ReadSerial(SerialDialogFields fields, string endText, string unused)
+    private static SerialSpec ReadSerial(SerialDialogFields fields, string endText)
     {
         long start = ParseSerialLong(fields.Text("start"), "Seri başlangıç");
         long end = ParseSerialLong(endText, "Seri bitiş");
@@ -346,7 +346,7 @@ public partial class ControlUI
                     }
                     created.AddRange(design);
                 }
-                if (++done % CustomerPageSize == 0)
+                if (++done % 25 == 0)
                 {
                     ToolsStatusText.Text = title + ": " + done + " / " + slots.Count + "…";
                     await Task.Yield();
@@ -433,7 +433,7 @@ public partial class ControlUI
                 double xb = originX + x * module;
                 double ya = originY - y * module;
                 double yb = originY - (y + 1) * module;
-                var sub = (IVGSubPath)curve.CreateSubPath(xa, ya);
+                var sub = curve.CreateSubPath(xa, ya);
                 sub.AppendLineSegment(xb, ya);
                 sub.AppendLineSegment(xb, yb);
                 sub.AppendLineSegment(xa, yb);
