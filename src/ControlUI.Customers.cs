@@ -240,7 +240,7 @@ namespace VallaBex.Addin
         {
             if (products == null || products.Count == 0) return;
             string cacheDirectory = ProductImageCacheDirectory();
-            using (var gate = new global::System.Threading.SemaphoreSlim(4))
+            using (var gate = new global::System.Threading.SemaphoreSlim(ProductImageDownloadConcurrency))
             await System.Threading.Tasks.Task.WhenAll(
                 System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(products, async product =>
                 {
