@@ -23,8 +23,8 @@ namespace VallaBex.Addin
         {
             if (_corelApplication == null || _corelApplication.Documents.Count == 0) return "none";
             var document = _corelApplication.ActiveDocument;
-            string linkJson = document.Properties.Exists("VallaBex.ProductLink.v1", 0)
-                ? Convert.ToString(document.Properties["VallaBex.ProductLink.v1", 0])
+            string linkJson = document.Properties.Exists(DesignDocumentLink.PropertyName, 0)
+                ? Convert.ToString(document.Properties[DesignDocumentLink.PropertyName, 0])
                 : "";
             return document.GetHashCode() + "|" + document.FullFileName + "|" + document.Name + "|" +
                    linkJson + "|" + (_apiClient?.GetHashCode().ToString() ?? "") + "|" + (_apiClient?.CurrentCompanyId.ToString() ?? "") + "|" +
