@@ -306,12 +306,12 @@ namespace VallaBex.Addin
         {
             int steps = ObralorCalculation.NodeSteps(copy.Curve.Length, step);
             copy.Curve.Nodes.First.BreakApart();
-            double l = copy.Curve.Length / steps;
+            double stepLength = copy.Curve.Length / steps;
             for (int i = 0, guard = 0; i < steps - 1; )
             {
                 if (++guard > 200000 || i + 1 > copy.Curve.Segments.Count) throw new InvalidOperationException("İki düğümlü çizgi adımlara bölünemedi.");
                 Segment segment = copy.Curve.Segments[i + 1];
-                if (segment.Length > l) { Node node = segment.AddNodeAt(l / segment.Length, cdrSegmentOffsetType.cdrParamSegmentOffset); node.Type = cdrNodeType.cdrCuspNode; node.Segment.Type = cdrSegmentType.cdrLineSegment; i++; }
+                if (segment.Length > stepLength) { Node node = segment.AddNodeAt(stepLength / segment.Length, cdrSegmentOffsetType.cdrParamSegmentOffset); node.Type = cdrNodeType.cdrCuspNode; node.Segment.Type = cdrSegmentType.cdrLineSegment; i++; }
                 else segment.EndNode.Delete();
             }
             copy.Curve.Nodes.Last.Type = cdrNodeType.cdrCuspNode;
